@@ -1,0 +1,27 @@
+using UnityEngine;
+
+namespace Operator.Cassette;
+
+internal sealed class CassetteShimmer : MonoBehaviour
+{
+    private Renderer? _renderer;
+    private bool _misprint;
+    private float _phase;
+
+    internal void Init(bool misprint, float phase)
+    {
+        _renderer = GetComponent<Renderer>();
+        _misprint = misprint;
+        _phase = phase;
+        enabled = true;
+    }
+
+    private void Update()
+    {
+        if (_renderer == null || !_renderer.isVisible) return;
+
+        var hue = Mathf.Repeat(_phase + Time.time * 0.08f, 1f);
+        var color = Color.HSVToRGB(hue, 0.25f, 1f);
+        CassetteShellColor.SetBand(_renderer, CassetteTier.Holo, _misprint, color);
+    }
+}
