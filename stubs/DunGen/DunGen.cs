@@ -1,0 +1,9 @@
+// Stand-in for DunGen (Aegis Dungeon generator): src/ only imports the namespace; the generated dungeon is a plain holder.
+using UnityEngine;
+
+namespace DunGen
+{
+    public class Dungeon : MonoBehaviour
+    {
+    }
+}
