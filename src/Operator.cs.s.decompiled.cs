@@ -238,7 +238,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		{
 			UpdateZoom();
 			UpdateHints();
-			MirrorPlayerCamera(back: false);
+			MirrorPlayerCamera(forceAll: false);
 			AlignBackCamera();
 			UpdateCameraBob();
 			ApplyRemoteFeedViewpoint();
@@ -545,6 +545,73 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			_shellCloseCutTime = Time.unscaledTimeAsDouble + GetClipLength(_shellAnimation, "ScreenClosing") * 0.63f;
 			PlayShellAnimation(opening: false);
 			ApplyLensCover(open: false, animate: true);
+		}
+	}
+
+	private void OnHeldChanged(bool held)
+	{
+		CancelShellDelay();
+		if (held)
+		{
+			_lastHolder = playerHeldBy;
+			if (_deadManActive)
+			{
+				FinalizeHandoffSession();
+			}
+			if (IsHeldLocally())
+			{
+				SubscribeInput();
+			}
+			else
+			{
+				UnsubscribeInput();
+			}
+			_equipDelayCoroutine = StartCoroutine(OpenShellAfter(Constants.Camera.ShellOpenDelay));
+		}
+		else
+		{
+			UnsubscribeInput();
+			if (!_recordingState.Value)
+			{
+				CloseShell();
+			}
+			OnDropped(_lastHolder != null && _lastHolder.isPlayerDead);
+		}
+		ApplyLedVisuals();
+		RefreshTooltips();
+	}
+
+	private void CloseOnPocket(bool stowed)
+	{
+		CancelShellDelay();
+		if (stowed)
+		{
+			CloseShell();
+		}
+		else
+		{
+			_equipDelayCoroutine = StartCoroutine(OpenShellAfter(Constants.Camera.SlotOpenDelay));
+		}
+	}
+
+	private void Stow() => PlayWalletAnimation(opening: false);
+
+	private IEnumerator OpenShellAfter(float delay)
+	{
+		yield return new WaitForSecondsRealtime(delay);
+		_equipDelayCoroutine = null;
+		if (this != null && playerHeldBy != null && !isPocketed && !_wasSeatedLastFrame)
+		{
+			OpenShell();
+		}
+	}
+
+	private void CancelShellDelay()
+	{
+		if (_equipDelayCoroutine != null)
+		{
+			StopCoroutine(_equipDelayCoroutine);
+			_equipDelayCoroutine = null;
 		}
 	}
 

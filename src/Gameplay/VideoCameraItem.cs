@@ -758,6 +758,17 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		RequestEjectCassette();
 	}
 
+	/// <summary>Marks camera hovered while local player's crosshair rests on it, within grab reach.</summary>
+	private void UpdateHoverState()
+	{
+		var player = StartOfRound.Instance.localPlayerController;
+		Camera eye = player != null ? player.gameplayCamera : null;
+		// 832 is the game's interactable object layers, the ones its own grab ray uses.
+		_isHovered = eye != null
+			&& Physics.Raycast(eye.transform.position, eye.transform.forward, out var hit, player.grabDistance, 832)
+			&& hit.collider.GetComponentInParent<VideoCameraItem>() == this;
+	}
+
 	/// <summary>Tracks last holder, and cracks front lens when dropped camera lands after a long fall.</summary>
 	private void UpdateCrackDetection()
 	{
@@ -984,6 +995,172 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		return baseSeed + 43f;
 	}
 
+	/// <summary>Draws cracks of lens in use and rain on its glass over feed, crack edges lit by lamps around camera.</summary>
+	internal void DrawGlassDamage()
+	{
+		if (_feedTexture == null || !LoadGlassShaders())
+		{
+			return;
+		}
+
+		bool back = _cameraMode.Value;
+		int stage = VideoCameraConfig.CrackOnLens.Value ? (back ? _crackStageBack.Value : _crackStageFront.Value) : 0;
+		if (stage <= 0 && _crackMaskRt != null)
+		{
+			ReleaseCrackRts();
+		}
+
+		float rainAmount = UpdateRain();
+		if (stage <= 0 && rainAmount <= 0.001f)
+		{
+			return;
+		}
+
+		int width = _feedTexture.width;
+		int height = _feedTexture.height;
+		int star = _crackStarMask.Value;
+		if (stage > 0 && (stage != _bakedStage || star != _bakedStar || back != _bakedBack
+			|| width != _bakedWidth || height != _bakedHeight))
+		{
+			BakeCracks(stage, star, back, width, height);
+		}
+
+		if (_glassSceneCopy == null || _glassSceneCopy.width != width || _glassSceneCopy.height != height)
+		{
+			ReleaseGlassRt(ref _glassSceneCopy);
+			_glassSceneCopy = CreateGlassRt("VC_GlassSceneCopy", width, height, _feedTexture.format, true);
+		}
+
+		Material mat = _glassApplyMat;
+		bool cracked = stage > 0;
+		mat.SetFloat(StageId, stage);
+		mat.SetTexture(CrackMaskId, cracked ? _crackMaskRt : Texture2D.blackTexture);
+		mat.SetTexture(CrackFaceId, cracked ? _crackFaceRt : Texture2D.blackTexture);
+		mat.SetTexture(CrackRoughId, cracked ? _crackRoughRt : Texture2D.blackTexture);
+		mat.SetFloat(AspectId, (float)width / height);
+		mat.SetFloat(IntensityId, Constants.Cracks.EffectIntensity);
+		mat.SetFloat(WarpId, Constants.Cracks.Warp);
+		mat.SetFloat(CaId, Constants.Cracks.ChromaticAberration);
+		mat.SetFloat(DarkenId, Constants.Cracks.Darken);
+		mat.SetFloat(GlowId, Constants.Cracks.Glow);
+		mat.SetFloat(SpecLoId, Constants.Cracks.SpecLo);
+		// Wet glass glints harder.
+		mat.SetFloat(SpecHiId, Constants.Cracks.SpecHi + (Constants.Cracks.WetGlintBoost * _rainWetness));
+		mat.SetFloat(MilkId, Constants.Cracks.Milk);
+		mat.SetFloat(SeedSparkId, LensSeed(back));
+		mat.SetFloat(RoomLumId, (0.2126f * _rawAmbient.r) + (0.7152f * _rawAmbient.g) + (0.0722f * _rawAmbient.b));
+		mat.SetColor(RoomColorId, _rawAmbient);
+		// The back lens sits turned around on the item, so its shard faces point the other way.
+		mat.SetFloat(FaceOutId, back ? -1f : 1f);
+		Camera cam = ActiveCamera;
+		if (cracked && cam != null)
+		{
+			Transform view = cam.transform;
+			mat.SetVector(FaceRightId, view.right);
+			mat.SetVector(FaceUpId, view.up);
+			mat.SetVector(FaceForwardId, view.forward);
+			mat.SetFloat(FaceTanId, Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad));
+			_lamps.Update(cam, transform, playerHeldBy != null ? playerHeldBy.transform : null, !IsInside);
+			_lamps.Apply(mat);
+		}
+		else
+		{
+			_lamps.Clear(mat);
+		}
+
+		BindRainParams(mat, rainAmount);
+		Graphics.Blit(_feedTexture, _glassSceneCopy);
+		_glassSceneCopy.GenerateMips();
+		Graphics.Blit(_glassSceneCopy, _feedTexture, mat);
+	}
+
+	/// <summary>Bakes crack lines and shard faces of one lens, supersampled up to bake width, and hands their layout to rain.</summary>
+	private void BakeCracks(int stage, int star, bool back, int width, int height)
+	{
+		ReleaseGlassRt(ref _crackMaskRt);
+		ReleaseGlassRt(ref _crackFaceRt);
+		ReleaseGlassRt(ref _crackRoughRt);
+		int maskWidth = Mathf.Min(Constants.Cracks.MaskBakeWidth, width * Constants.Cracks.MaskSupersampleMax);
+		int maskHeight = Mathf.Max(1, Mathf.RoundToInt(maskWidth * (float)height / width));
+		_crackMaskRt = CreateGlassRt("VC_CrackMask", maskWidth, maskHeight, RenderTextureFormat.R8, false);
+		_crackFaceRt = CreateGlassRt("VC_CrackFace", maskWidth, maskHeight, RenderTextureFormat.ARGBHalf, false);
+		_crackRoughRt = CreateGlassRt("VC_CrackRough", Mathf.Max(1, maskWidth / 4), Mathf.Max(1, maskHeight / 4), RenderTextureFormat.R8, false);
+
+		_crackBakeMat.SetFloat(StageId, stage);
+		_crackBakeMat.SetFloat(SeedId, LensSeed(back));
+		_crackBakeMat.SetFloat(AspectId, (float)width / height);
+		_crackBakeMat.SetFloat(FlipYId, Constants.Cracks.BakeFlipY);
+		_crackBakeMat.SetFloat(StarSitesId, star);
+		_crackBakeMat.SetFloat(CrushRadiusId, Constants.Cracks.CrushRadius);
+		_crackBakeMat.SetFloat(CrushStrengthId, Constants.Cracks.CrushStrength);
+		_crackBakeMat.SetFloat(FaceDepthId, Constants.Cracks.FaceDepth);
+		_crackBakeMat.SetVector(MaskTexelId, new Vector4(1f / maskWidth, 1f / maskHeight, maskWidth, maskHeight));
+		_glassApplyMat.SetVector(MaskTexelId, new Vector4(1f / maskWidth, 1f / maskHeight, maskWidth, maskHeight));
+		Graphics.Blit(null, _crackMaskRt, _crackBakeMat, LinePass);
+		_crackBakeMat.SetTexture(CrackMaskId, _crackMaskRt);
+		Graphics.Blit(_crackMaskRt, _crackFaceRt, _crackBakeMat, FacePass);
+		Graphics.Blit(_crackMaskRt, _crackRoughRt);
+		_bakedStage = stage;
+		_bakedStar = star;
+		_bakedBack = back;
+		_bakedWidth = width;
+		_bakedHeight = height;
+
+		// Rain runs along cracks: the mask is read back on the rain's crack grid.
+		RenderTexture grid = RenderTexture.GetTemporary(FeedCrackFlow.GridW, FeedCrackFlow.GridH, 0, RenderTextureFormat.R8);
+		Graphics.Blit(_crackMaskRt, grid);
+		UnityEngine.Rendering.AsyncGPUReadback.Request(grid, 0, TextureFormat.R8, OnCrackFlowReadback);
+		RenderTexture.ReleaseTemporary(grid);
+	}
+
+	private void OnCrackFlowReadback(UnityEngine.Rendering.AsyncGPUReadbackRequest request)
+	{
+		if (this == null || request.hasError || _crackMaskRt == null)
+		{
+			return;
+		}
+
+		_rainSim.CrackFlow.SetGrid(request.GetData<byte>().ToArray());
+	}
+
+	private static RenderTexture CreateGlassRt(string name, int width, int height, RenderTextureFormat format, bool mips)
+	{
+		var rt = new RenderTexture(width, height, 0, format)
+		{
+			name = name,
+			wrapMode = TextureWrapMode.Clamp,
+			filterMode = FilterMode.Bilinear,
+			useMipMap = mips,
+			autoGenerateMips = false,
+		};
+		rt.Create();
+		return rt;
+	}
+
+	private static void ReleaseGlassRt(ref RenderTexture rt)
+	{
+		if (rt == null)
+		{
+			return;
+		}
+
+		rt.Release();
+		UnityEngine.Object.Destroy(rt);
+		rt = null;
+	}
+
+	/// <summary>Frees baked crack masks and glass scene copy, next crack draw bakes again.</summary>
+	private void ReleaseCrackRts()
+	{
+		ReleaseGlassRt(ref _crackMaskRt);
+		ReleaseGlassRt(ref _crackFaceRt);
+		ReleaseGlassRt(ref _crackRoughRt);
+		ReleaseGlassRt(ref _glassSceneCopy);
+		_bakedStage = -1;
+		_bakedStar = -1;
+		_rainSim.CrackFlow.Clear();
+	}
+
 	private static void LogIfShaderStale(Material mat, string label)
 	{
 		int revision = mat.HasProperty(ShaderRevId) ? Mathf.RoundToInt(mat.GetFloat(ShaderRevId)) : 0;
@@ -993,5 +1170,57 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		}
 
 		Plugin.Log.LogWarning($"Shader {label} in bundle is revision {revision} but mod needs {4}.");
+	}
+
+	static VideoCameraItem()
+	{
+		__registerRpc(2912928695u, __rpc_handler_2912928695, "SubmitEncodeResultServerRpc");
+		__registerRpc(3562363617u, __rpc_handler_3562363617, "UpdateWalletDecorScanClientRpc");
+		__registerRpc(3188655991u, __rpc_handler_3188655991, "RequestPendingServerRpc");
+		__registerRpc(4117400607u, __rpc_handler_4117400607, "CrackHitServerRpc");
+	}
+
+	private static void __rpc_handler_2912928695(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+	{
+		reader.ReadValueSafe(out bool hasName);
+		string fileName = null;
+		if (hasName)
+		{
+			reader.ReadValueSafe(out fileName, false);
+		}
+
+		reader.ReadValueSafe(out bool ok);
+		reader.ReadValueSafe(out float duration);
+		((VideoCameraItem)target).SubmitEncodeResultServerRpc(fileName, ok, duration, rpcParams.Server);
+	}
+
+	private static void __rpc_handler_3562363617(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+	{
+		reader.ReadValueSafe(out bool enable);
+		reader.ReadValueSafe(out bool hasId);
+		string id = null;
+		if (hasId)
+		{
+			reader.ReadValueSafe(out id, false);
+		}
+
+		ByteUnpacker.ReadValueBitPacked(reader, out int value);
+		reader.ReadValueSafe(out bool hasTimestamp);
+		string timestamp = null;
+		if (hasTimestamp)
+		{
+			reader.ReadValueSafe(out timestamp, false);
+		}
+
+		((VideoCameraItem)target).UpdateWalletDecorScanClientRpc(enable, id, value, timestamp);
+	}
+
+	private static void __rpc_handler_3188655991(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams) =>
+		((VideoCameraItem)target).RequestPendingServerRpc();
+
+	private static void __rpc_handler_4117400607(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+	{
+		ByteUnpacker.ReadValueBitPacked(reader, out int damage);
+		((VideoCameraItem)target).CrackHitServerRpc(damage, rpcParams.Server);
 	}
 }

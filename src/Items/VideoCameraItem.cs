@@ -66,7 +66,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
     private readonly List<ChainSegment> _serverStored = new();
     private string _serverStoredAwait = string.Empty;            // a part is still awaited by the current holder
     // One session per job, ticked by the server.
-    private readonly Dictionary<string, (int Session, float Remaining, string Breakdown)> _serverClosingByJob = new();
+    private readonly Dictionary<string, (int Value, float Duration, string Breakdown)> _serverClosingByJob = new();
 
     // Resting hand point, as a unit-square uv point.
     private Vector2 _restHand = new(-0.294f, 0.585f);
@@ -249,7 +249,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         _weatherAudioPositions.Clear();
     }
 
-    private bool SuppressFeedWeather()
+    internal bool SuppressFeedWeather()
     {
         _weatherRestore.Clear();
         if (!VideoCameraConfig.WeatherPerspective.Value)

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using BepInEx.Logging;
 using GameNetcodeStuff;
 using Operator.Cassette;
-using Operator.Configuration;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
@@ -12,7 +11,6 @@ using UnityEngine.Animations.Rigging;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
-using Utils = Operator.Utils.Utils;
 
 namespace Operator;
 
@@ -457,7 +455,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         return true;
     }
 
-    private void DrawVeilingGlare()
+    internal void DrawVeilingGlare()
     {
         var feedTexture = _feedTexture;
         if (feedTexture == null) return;
@@ -476,9 +474,9 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 
         var w = feedTexture.width;
         var h = feedTexture.height;
-        var hw = Mathf.Max(2, w / 4), hh = Mathf.Max(2, h / 4);
-        var qw = Mathf.Max(2, w / 8), qh = Mathf.Max(2, h / 8);
-        var ew = Mathf.Max(2, w / 16), eh = Mathf.Max(2, h / 16);
+        int hw = Mathf.Max(2, w / 4), hh = Mathf.Max(2, h / 4);
+        int qw = Mathf.Max(2, w / 8), qh = Mathf.Max(2, h / 8);
+        int ew = Mathf.Max(2, w / 16), eh = Mathf.Max(2, h / 16);
 
         var hA = Temp(hw, hh, feedTexture.format);
         var hB = Temp(hw, hh, feedTexture.format);

@@ -1,6 +1,5 @@
 using GameNetcodeStuff;
 using HarmonyLib;
-using Operator.Rendering;
 
 namespace Operator.Patches
 {

@@ -84,7 +84,7 @@ namespace Operator.Recording
             _duckGain = gain;
         }
 
-        private void OnAudioFilterRead(float[] data, int channels)
+        internal void OnAudioFilterRead(float[] data, int channels)
         {
             if (_stopped || _pipe == null || data == null || data.Length == 0)
             {

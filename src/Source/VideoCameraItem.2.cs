@@ -221,7 +221,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		// The value is recounted from the breakdown and clamped, so a tampered client can't
 		// mint any of it.
 		List<EnemyBountyTracker.EnemyRow> rows = EnemyBountyTracker.SetDanger(
-			EnemyBountyTracker.Parse(breakdown ?? string.Empty, subtractTripwire: false), EnemyBountyTracker.GetDanger());
+			EnemyBountyTracker.Parse(breakdown ?? string.Empty, trusted: false), EnemyBountyTracker.GetDanger());
 		int value = _serverSessionWorthless ? 0 : EnemyBountyTracker.GetValue(rows);
 		value = CassetteLimits.ClampValue(value, ownerClientId, "Segment value");
 		string? normalized = _serverSessionWorthless ? null
@@ -589,10 +589,10 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			if (string.Equals(seg.FileName, closingFileName, StringComparison.OrdinalIgnoreCase))
 			{
 				closing = GetHeldRows(closingFileName)
-					?? EnemyBountyTracker.Parse(seg.Breakdown, subtractTripwire: true);
+					?? EnemyBountyTracker.Parse(seg.Breakdown, trusted: true);
 				all.AddRange(closing);
 			}
-			else all.AddRange(EnemyBountyTracker.Parse(seg.Breakdown, subtractTripwire: true));
+			else all.AddRange(EnemyBountyTracker.Parse(seg.Breakdown, trusted: true));
 		}
 		string normalized = string.Empty;
 		string closingNormalized = string.Empty;

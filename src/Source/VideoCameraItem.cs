@@ -14,6 +14,25 @@ namespace Operator
 {
     internal sealed partial class VideoCameraItem : GrabbableObject
     {
+        // Holds the HUD's screen filters at zero while the feed renders; true when one was on.
+        private static bool SuppressHudFilters(out HudFilterState snapshot)
+        {
+            HUDManager hud = HUDManager.Instance;
+            snapshot = new HudFilterState(MuteFilter(hud.drunknessFilter), MuteFilter(hud.poisonFilter),
+                MuteFilter(hud.insanityScreenFilter), MuteFilter(hud.flashbangScreenFilter),
+                MuteFilter(hud.CadaverBloomFilter), MuteFilter(hud.underwaterScreenFilter));
+            return snapshot.Drunkness + snapshot.Poison + snapshot.Insanity + snapshot.Flashbang
+                + snapshot.CadaverBloom + snapshot.Underwater > 0f;
+        }
+
+        private static float MuteFilter(Volume? filter)
+        {
+            if (filter == null) return 0f;
+            float weight = filter.weight;
+            filter.weight = 0f;
+            return weight;
+        }
+
         private static void RestoreHudFilters(in HudFilterState snapshot)
         {
             HUDManager hud = HUDManager.Instance;
@@ -154,7 +173,7 @@ namespace Operator
         }
 
         // Renders one frame of the feed. Callers own OnRendered and the cadence bookkeeping.
-        private bool RenderFeed()
+        internal bool RenderFeed()
         {
             Camera? cam = ActiveCamera;
             if (cam == null) return false;
@@ -354,6 +373,22 @@ namespace Operator
             data.renderingPathCustomFrameSettingsOverrideMask.mask[(uint)field] = true;
         }
 
+        // Copies the holder's camera frame settings onto a feed camera, with the feed's render quality on
+        // top; false while either camera has no HD data, so the caller tries again.
+        private bool CopyFrameSettings(Camera? feed)
+        {
+            Camera? playerCamera = playerHeldBy?.gameplayCamera;
+            HDAdditionalCameraData? source = playerCamera != null ? playerCamera.GetComponent<HDAdditionalCameraData>() : null;
+            HDAdditionalCameraData? target = feed != null ? feed.GetComponent<HDAdditionalCameraData>() : null;
+            if (source == null || target == null) return false;
+
+            target.customRenderingSettings = true;
+            target.renderingPathCustomFrameSettings = source.renderingPathCustomFrameSettings;
+            target.renderingPathCustomFrameSettingsOverrideMask = source.renderingPathCustomFrameSettingsOverrideMask;
+            ApplyFeedRenderQuality(target);
+            return true;
+        }
+
         // Performance quality drops the costlier passes from the feed and caps its LOD level,
         // material quality and MSAA; other qualities leave the frame settings as copied.
         private static void ApplyFeedRenderQuality(HDAdditionalCameraData feedHd)
@@ -463,6 +498,14 @@ namespace Operator
         }
 
         private Camera? ActiveCamera => _camera;
+
+        // The scan pulse's sphere, hidden from the feed.
+        private Renderer? GetScanEffect()
+        {
+            Animator scan = HUDManager.Instance.scanEffectAnimator;
+            if (_scanEffectRenderer == null && scan != null) _scanEffectRenderer = scan.GetComponent<Renderer>();
+            return _scanEffectRenderer;
+        }
 
         private void DisableCameras()
         {

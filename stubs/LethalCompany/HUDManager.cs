@@ -26,6 +26,7 @@ public class HUDManager : MonoBehaviour
     public Volume flashbangScreenFilter;
     public Volume CadaverBloomFilter;
     public Volume underwaterScreenFilter;
+    public Animator scanEffectAnimator;
     public bool nearDepthOfFieldEnabled = true;
 
     // Raised with header, body and warning flag when a tip shows, for the host to print.

@@ -63,6 +63,8 @@ public class ManualCameraRenderer : NetworkBehaviour
     public Camera cam;
     public Camera mapCamera;
     public MeshRenderer mesh;
+    public Material onScreenMat;
+    public Material offScreenMat;
 }
 
 public class StartOfRound : NetworkBehaviour

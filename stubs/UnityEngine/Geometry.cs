@@ -83,6 +83,8 @@ namespace UnityEngine
             return CalculateFrustumPlanes(Matrix4x4.Perspective(camera.fieldOfView, camera.aspect, camera.nearClipPlane, camera.farClipPlane) * view);
         }
 
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes) => Array.Copy(CalculateFrustumPlanes(camera), planes, 6);
+
         public static Plane[] CalculateFrustumPlanes(Matrix4x4 worldToProjectionMatrix)
         {
             var m = worldToProjectionMatrix;

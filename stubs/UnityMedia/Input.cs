@@ -289,3 +289,12 @@ namespace LethalCompanyInputUtils.Api
         }
     }
 }
+
+namespace LethalCompanyInputUtils
+{
+    // Stand-in for LethalCompanyInputUtils' own plug-in entry, so that plug-ins depending on it load.
+    [BepInEx.BepInPlugin("com.rune580.LethalCompanyInputUtils", "LethalCompany InputUtils", "0.7.7")]
+    public sealed class LethalCompanyInputUtilsPlugin : BepInEx.BaseUnityPlugin
+    {
+    }
+}

@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
-using Operator.Visual;
 using Unity.Netcode;
 using Unity.Profiling;
 using Operator.Compat;
@@ -97,6 +96,72 @@ namespace Operator
 			}
 
 			ShowClosedScreen();
+		}
+
+		// Whether the screen is in the local view; the view's frustum is found once a frame for every camera.
+		// A screen farther than FarScreenSize metres counts as far.
+		private bool IsScreenVisible()
+		{
+			Camera view = StartOfRound.Instance.activeCamera;
+			if (view == null || _screenRenderer == null)
+			{
+				_screenFar = false;
+				return true;
+			}
+
+			if (_viewPlanesFrame != Time.frameCount)
+			{
+				_viewPlanesFrame = Time.frameCount;
+				GeometryUtility.CalculateFrustumPlanes(view, ViewPlanes);
+			}
+
+			Bounds bounds = _screenRenderer.bounds;
+			float far = Constants.Visual.FarScreenSize;
+			_screenFar = (bounds.center - view.transform.position).sqrMagnitude > far * far;
+			return GeometryUtility.TestPlanesAABB(ViewPlanes, bounds);
+		}
+
+		// While it records, the recorder's capture sets the feed's pace.
+		private Recording.FrameCapture GetDrivingCapture() => _recorder?.Capture;
+
+		// A frame is rendered when the capture has one due by the next tick. While its queue is full the
+		// screen keeps the live feed's pace.
+		private bool ShouldRenderCapture(Recording.FrameCapture capture)
+		{
+			if (capture.Stalled)
+			{
+				return ShouldRenderFeed(false);
+			}
+
+			_gapAllowance = capture.Interval;
+			return capture.TryDrive(Time.unscaledDeltaTime);
+		}
+
+		// The live feed renders RenderFps times a second, a far screen FarScreenRate times.
+		private bool ShouldRenderFeed(bool far)
+		{
+			double interval = 1.0 / (far ? Constants.Visual.FarScreenRate : Mathf.Clamp(VideoCameraConfig.RenderFps.Value, 24, 60));
+			_gapAllowance = interval;
+			double now = Time.unscaledTimeAsDouble;
+			if (interval != _lastInterval)
+			{
+				// A new pace starts at once instead of waiting out the old one.
+				_lastInterval = interval;
+				_nextFeedRenderTime = now;
+			}
+
+			if (now < _nextFeedRenderTime)
+			{
+				return false;
+			}
+
+			_nextFeedRenderTime += interval;
+			if (_nextFeedRenderTime <= now)
+			{
+				_nextFeedRenderTime = now + interval;
+			}
+
+			return true;
 		}
 
 		// One shared matte texture for every closed camera.

@@ -271,7 +271,7 @@ namespace Operator.Recording
             pipe.Enqueue(buffer, repeats);
         }
 
-        private void OnReadback(AsyncGPUReadbackRequest request, int repeats, float capturedAt)
+        internal void OnReadback(AsyncGPUReadbackRequest request, int repeats, float capturedAt)
         {
             RecordingStats.OnReadback((Time.realtimeSinceStartup - capturedAt) * 1000f);
             if (_stopped || _pipe == null)

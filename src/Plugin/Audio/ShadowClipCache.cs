@@ -109,7 +109,7 @@ namespace Operator.Recording
             pcm.Samples = fresh;
         }
 
-        private static Pcm Build(AudioClip clip)
+        internal static Pcm Build(AudioClip clip)
         {
             _stillLoading = false;
             if (clip.loadType == AudioClipLoadType.Streaming || clip.loadType == AudioClipLoadType.CompressedInMemory)

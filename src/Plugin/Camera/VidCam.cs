@@ -508,7 +508,7 @@ namespace Operator {
 		}
 
 		// Blur veil: a Gaussian blur over the whole image.
-		void DrawAutoFocusBlur() {
+		internal void DrawAutoFocusBlur() {
 			if (_afBlur <= 0.002f) {
 				return;
 			}
@@ -569,6 +569,89 @@ namespace Operator {
 			rt.filterMode = FilterMode.Bilinear;
 			rt.wrapMode = TextureWrapMode.Clamp;
 			return rt;
+		}
+
+		// ---- EXPOSURE ----
+		// The feed's exposure catches up with the scene as a camcorder's does: the adapted EV chases the metered one
+		// (the raw feed probe), and the error past a dead band, up to a few stops, shows as over- or underexposure.
+		void UpdateExposureAdaptation() {
+			float dt = Mathf.Min(Time.deltaTime, Constants.Exposure.MaxDeltaTime);
+			// Night vision sets its own gain, and an unread probe meters nothing.
+			if (!_rawAmbientReady || _nvAmount > 0.5f) {
+				_expAdaptedValid = false;
+				_expMultiplier = Mathf.MoveTowards(_expMultiplier, 1f, Constants.Exposure.RelaxSpeed * dt);
+				return;
+			}
+			float luma = 0.2126f * _rawAmbient.r + 0.7152f * _rawAmbient.g + 0.0722f * _rawAmbient.b;
+			float ev = Mathf.Log(Mathf.Max(luma, Constants.Exposure.EvFloor), 2f);
+			if (!_expAdaptedValid) {
+				_expAdaptedValid = true;
+				_expSettle = Constants.Exposure.SettleTime;
+			}
+			// A fresh meter holds on the scene until it settles.
+			if (_expSettle > 0f) {
+				_expSettle -= dt;
+				_expAdaptedEv = ev;
+			}
+			bool real = VideoCameraConfig.FeedExposure.Value == FeedExposureMode.Real;
+			bool brighter = ev > _expAdaptedEv;
+			float tau = real
+				? (brighter ? Constants.Exposure.RealTauRise : Constants.Exposure.RealTauFall)
+				: (brighter ? Constants.Exposure.CasualTauRise : Constants.Exposure.CasualTauFall);
+			_expAdaptedEv = Mathf.Lerp(_expAdaptedEv, ev, 1f - Mathf.Exp(-dt / tau));
+			float error = ev - _expAdaptedEv;
+			float stops = error >= 0f
+				? Mathf.Clamp(error - (real ? Constants.Exposure.RealDeadOver : Constants.Exposure.CasualDeadOver),
+					0f, real ? Constants.Exposure.RealMaxOver : Constants.Exposure.CasualMaxOver)
+				: -Mathf.Clamp(-error - (real ? Constants.Exposure.RealDeadUnder : Constants.Exposure.CasualDeadUnder),
+					0f, real ? Constants.Exposure.RealMaxUnder : Constants.Exposure.CasualMaxUnder);
+			float shown = Mathf.MoveTowards(Mathf.Log(_expMultiplier, 2f), stops, Constants.Exposure.MaxSlewRate * dt);
+			_expMultiplier = Mathf.Pow(2f, shown);
+		}
+
+		void ResetExposure() {
+			_expAdaptedValid = false;
+			_expMultiplier = 1f;
+		}
+
+		// Scales the feed by the exposure error through the tint of a sprite material.
+		internal void DrawExposureAdaptation() {
+			RenderTexture target = _feedTexture;
+			if (target == null || Mathf.Abs(_expMultiplier - 1f) < Constants.Exposure.ApplyEpsilon) {
+				return;
+			}
+			if (_exposureMaterial == null) {
+				var sh = Shader.Find("Sprites/Default");
+				if (sh == null) {
+					return;
+				}
+				_exposureMaterial = new Material(sh) { name = "VideoCamExposure" };
+			}
+			if (_exposureTemp == null || _exposureTemp.width != target.width || _exposureTemp.height != target.height) {
+				ReleaseExposureTemp();
+				_exposureTemp = new RenderTexture(target.width, target.height, 0, target.format) { name = "VC_ExposureTemp" };
+				_exposureTemp.Create();
+			}
+			float m = _expMultiplier;
+			_exposureMaterial.SetColor(ExposureTintId, new Color(m, m, m, 1f));
+			Graphics.Blit(target, _exposureTemp);
+			Graphics.Blit(_exposureTemp, target, _exposureMaterial);
+		}
+
+		void ReleaseExposureTemp() {
+			if (_exposureTemp != null) {
+				_exposureTemp.Release();
+				Object.Destroy(_exposureTemp);
+				_exposureTemp = null;
+			}
+		}
+
+		void ReleaseExposureResources() {
+			ReleaseExposureTemp();
+			if (_exposureMaterial != null) {
+				Object.Destroy(_exposureMaterial);
+				_exposureMaterial = null;
+			}
 		}
 
 		bool HasUsableBattery() {

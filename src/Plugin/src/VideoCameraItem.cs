@@ -365,7 +365,7 @@ namespace Operator
         }
 
         /// <summary>Mip-averaged feed color, unfiltered.</summary>
-        private void SampleRawFeedAmbient()
+        internal void SampleRawFeedAmbient()
         {
             if (_feedTexture == null) return;
 
@@ -506,7 +506,7 @@ namespace Operator
             _fearPrev = effectiveFear;
         }
 
-        private void DrawCamcorderLook()
+        internal void DrawCamcorderLook()
         {
             if (_feedTexture == null) return;
             if (!LoadCamcorderMaterial() || _camcorderMat == null) return;
@@ -574,7 +574,7 @@ namespace Operator
             float breath = 0f;
             float breathEffect = VideoCameraConfig.GetEffect(VideoCameraConfig.FocusBreathing);
             if (breathEffect > 0f &&
-                VideoCameraConfig.FocusMode.Value != AutofocusMode.Off)
+                VideoCameraConfig.FocusMode.Value != CameraFocusMode.Off)
             {
                 breath = _afBreath * breathEffect;
             }

@@ -61,7 +61,7 @@ namespace Operator.Recording.Voice
             _occludeCutoff = 22000f;
         }
 
-        private void Update()
+        internal void Update()
         {
             PlayerControllerB? local = GameNetworkManager.Instance.localPlayerController;
             bool inside = _held && local != null ? local.isInsideFactory : _inside;

@@ -147,8 +147,8 @@ namespace Operator
             switch (button)
             {
                 case CameraButton.Record: return FindClip(anim, "Down") != null;
-                case CameraButton.Flash:
-                case CameraButton.Details: return FindClip(anim, "On") != null;
+                case CameraButton.Flip:
+                case CameraButton.NightVision: return FindClip(anim, "On") != null;
                 default: return false;
             }
         }
@@ -515,7 +515,7 @@ namespace Operator
 
         // ---------------- recording lifecycle ----------------
 
-        private void TryStartRecording(bool continuation = false)
+        internal void TryStartRecording(bool continuation = false)
         {
             if (playerHeldBy == null || !playerHeldBy.IsOwner)
             {
@@ -536,7 +536,7 @@ namespace Operator
             if (!FfmpegLocator.IsReady)
             {
                 Plugin.Log.LogWarning("Cannot start recording, ffmpeg is not ready.");
-                ShowRecordingBlockTip(FfmpegLocator.GaveUp ? RecordingBlock.FfmpegMissing : RecordingBlock.FfmpegDownloading);
+                ShowRecordingBlockTip(FfmpegLocator.GaveUp ? RecordingBlock.Unavailable : RecordingBlock.Preparing);
                 AbandonFailedStart(reportFailure: true);
                 return;
             }
@@ -629,9 +629,9 @@ namespace Operator
             {
                 _broadcaster = ClipBroadcaster.Instance;
             }
-            Recorder.DeadManMode deadMan = mode == DeathRecordingBehavior.Crystallize
-                ? Recorder.DeadManMode.Habit
-                : Recorder.DeadManMode.Geologist;
+            Recorder.DeadManMode deadMan = mode == DeathRecordingBehavior.DeadManRoll
+                ? Recorder.DeadManMode.Static
+                : Recorder.DeadManMode.Live;
             _shadowAudio.Begin();
             _shadowVoices.Begin();
             _recorder = new Recorder { ShadowPool = _shadowAudio.Pool };

@@ -536,7 +536,7 @@ namespace Operator.Cassette
             bool tossed = false;
             try
             {
-                tossed = item.ServerBeginEjectToss(toss, upForce, horizontalForce, 0.18f, 6f);
+                tossed = item.ServerBeginEjectToss(toss, horizontalForce, upForce, 0.18f, 6f);
             }
             catch (Exception ex)
             {

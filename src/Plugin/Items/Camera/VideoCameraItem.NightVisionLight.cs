@@ -327,7 +327,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         RenderTexture.active = prev;
     }
 
-    private void DrawNightVision()
+    internal void DrawNightVision()
     {
         if (_nvAmount <= 0.001f && _nvBloom <= 0.001f)
         {

@@ -290,7 +290,7 @@ namespace Operator.Cassette
             return true;
         }
 
-        internal bool ServerStartArc(Shared.Items.VideoCameraItem camera, Vector3 land, float yaw, float up)
+        internal bool ServerStartArc(VideoCameraItem camera, Vector3 land, float yaw, float up)
         {
             if (!IsServer) return false;
             Transform parent = transform.parent;
@@ -307,14 +307,14 @@ namespace Operator.Cassette
             if (nm == null || !nm.IsListening) return;
             if (IsServer) return;
 
-            Shared.Items.VideoCameraItem cam = null;
+            VideoCameraItem cam = null;
             NetworkObject nob;
             if (camera.TryGet(out nob, null))
-                cam = nob.GetComponent<Shared.Items.VideoCameraItem>();
+                cam = nob.GetComponent<VideoCameraItem>();
             StartArc(cam, landLocal, yaw, up);
         }
 
-        private void StartArc(Shared.Items.VideoCameraItem camera, Vector3 landLocal, float yaw, float up)
+        private void StartArc(VideoCameraItem camera, Vector3 landLocal, float yaw, float up)
         {
             if (isHeld || parentObject != null) return;
 

@@ -32,7 +32,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
     }
 
     // Draws the wall-blocking effect over the feed in the configured style; t is the effect strength (0-1).
-    private void DrawOcclusionOverlay(float t) {
+    internal void DrawOcclusionOverlay(float t) {
         if (_feedTexture == null) {
             return;
         }
@@ -523,7 +523,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
         return string.Format("{0:00}:{1:00}:{2:00}:{3:00}", h, m, s, frame);
     }
 
-    private void DrawFeedOsd() {
+    internal void DrawFeedOsd() {
         CameraOverlayStyle style = VideoCameraConfig.Overlay.Value;
         if (style == CameraOverlayStyle.None) {
             return;

@@ -927,7 +927,8 @@ namespace Operator.Recording
 
                 if (_mainThread != null)
                 {
-                    _mainThread.Post(_ =>
+                    _mainThread.Post(_ => FinalizeOnMainThread(), null);
+                    void FinalizeOnMainThread()
                     {
                         MarkWriting(false);
                         if (doBroadcast && broadcaster != null && outputPath != null)
@@ -939,7 +940,7 @@ namespace Operator.Recording
                         catch (Exception ex) { Plugin.Log.LogError($"Failed to hand finished recording to camera: {ex}"); }
                         _voiceChain?.Dispose();
                         _voiceChain = null;
-                    }, null);
+                    }
                 }
                 else
                 {

@@ -98,7 +98,7 @@ namespace Operator.Cassette
         private void Draw()
         {
             Array.Fill(_pixels, Dark);
-            if (_mode == DeckMode.Off)
+            if (_mode == DeckMode.NoPower)
             {
                 return;
             }
@@ -118,13 +118,13 @@ namespace Operator.Cassette
                 return;
             }
 
-            if (_mode == DeckMode.Loading)
+            if (_mode == DeckMode.Advancing)
             {
                 SegText("LOAdInG", (W - SegWidth("LOAdInG", h)) / 2f, m, h, Hot);
                 return;
             }
 
-            if (_mode == DeckMode.Play)
+            if (_mode == DeckMode.Playing)
             {
                 float arm = h / 2f;
                 for (int r = Mathf.FloorToInt(m); r <= Mathf.CeilToInt(m + h); r++)
@@ -134,7 +134,7 @@ namespace Operator.Cassette
                         Rect(14f, r, 14f + h * 0.84f * frac, r + 1f, Hot);
                 }
             }
-            else if (_mode == DeckMode.Pause)
+            else if (_mode == DeckMode.Paused)
             {
                 float barW = h * 0.28f;
                 Rect(14f, m, 14f + barW, m + h, Hot);
@@ -146,7 +146,7 @@ namespace Operator.Cassette
             }
 
             float gx = 14f + h * 0.84f + 22f;
-            if (_mode != DeckMode.Stop)
+            if (_mode != DeckMode.Stopped)
             {
                 gx = SegText(_speedTenths / 10 + "." + _speedTenths % 10, gx, m, h, Hot) + 6f;
                 float xsize = h * 0.3f;
@@ -158,7 +158,7 @@ namespace Operator.Cassette
                 gx = cx + xsize / 2f + 22f;
             }
 
-            int shown = _mode == DeckMode.Stop ? 0 : _elapsed;
+            int shown = _mode == DeckMode.Stopped ? 0 : _elapsed;
             SegText($"{shown / 3600}:{shown / 60 % 60:00}:{shown % 60:00}", gx, m, h, Hot);
 
             float dh = h * 0.52f;
@@ -167,7 +167,7 @@ namespace Operator.Cassette
             SegText(durText, dg, m + h - dh, dh, Hot);
             Line(dg - 26f, m + h, dg - 12f, m + h - dh, 4f, Hot);
 
-            if (_mode != DeckMode.Stop && _bar > 0)
+            if (_mode != DeckMode.Stopped && _bar > 0)
             {
                 Rect(16f, ty0 + 4f, 16f + _bar, ty1 - 4f, Hot);
             }

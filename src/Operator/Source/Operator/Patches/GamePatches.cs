@@ -37,7 +37,7 @@ internal static class ProfilingPatch
         ("Operator.Rec.Start",             typeof(VideoCameraItem),               nameof(VideoCameraItem.TryStartRecording)),
         ("Operator.Rec.Capture",           typeof(FrameCapture),                  nameof(FrameCapture.CaptureFrame)),
         ("Operator.Rec.Readback",          typeof(FrameCapture),                  nameof(FrameCapture.OnReadback)),
-        ("Operator.Rec.Finalize",          typeof(Recorder),                      nameof(Recorder.FinalizeOnMainThread)),
+        ("Operator.Rec.Finalize",          typeof(Recorder),                      "FinalizeOnMainThread"),
 
         ("Operator.Audio.Filter",          typeof(AudioCapture),                  nameof(AudioCapture.OnAudioFilterRead)),
         ("Operator.Audio.Shadow",          typeof(ShadowVoicePool),               nameof(ShadowVoicePool.Mix)),

@@ -54,7 +54,7 @@ internal sealed class MicCapture : MonoBehaviour
 
     public void SetSubmerged(bool submerged) => _submerged = submerged;
 
-    private void OnAudioFilterRead(float[] data, int channels)
+    internal void OnAudioFilterRead(float[] data, int channels)
     {
         var reverb = _reverb;
         if (reverb == null)
