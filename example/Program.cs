@@ -1,11 +1,11 @@
-// The host example: starts the frame loop and BepInEx's Chainloader on the folder that holds Operator.dll, then
-// reads one player action per line from standard input.
+// The host example: boots BepInEx and the ship world (World), then reads one player action per line from standard input
+// and prints what the player sees. Usage: Example [GAME_FOLDER] [MOD...]  (mods by stand-in plug-in name or GUID).
 using System;
+using System.Globalization;
 using System.IO;
-using System.Threading;
-using BepInEx;
-using BepInEx.Bootstrap;
-using UnityEngine;
+using System.Linq;
+using GameNetcodeStuff;
+using LethalConfig;
 
 namespace Example
 {
@@ -13,56 +13,107 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            Paths.GameRootPath = Path.GetFullPath(args.Length > 0 ? args[0] : "game");
-            Directory.CreateDirectory(Paths.GameRootPath);
-            EngineLoop.Tick();
-            Chainloader.Start(Path.GetDirectoryName(typeof(Program).Assembly.Location));
-            EngineLoop.Tick();
+            World.Boot(args.Length > 0 ? args[0] : "game", args.Skip(1).ToArray());
             Console.WriteLine("ready");
-
             string line;
             while ((line = Console.ReadLine()) != null)
             {
                 string[] words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0 || words[0].StartsWith("#")) continue;
-                string rest = words.Length > 1 ? words[1] : "";
-                switch (words[0])
-                {
-                    case "frames":
-                        Frames(int.Parse(rest));
-                        break;
-                    case "wait":
-                        Wait(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture));
-                        break;
-                    case "quit":
-                        Application.Quit();
-                        EngineLoop.Tick();
-                        return 0;
-                    default:
-                        Console.WriteLine($"unknown command: {words[0]}");
-                        break;
-                }
+                if (words[0] == "quit") break;
+                try { Run(words[0], words.Length > 1 ? words[1].Trim() : ""); }
+                catch (Exception e) { Console.WriteLine($"{words[0]} failed: {e}"); }
             }
-            Application.Quit();
+            World.Quit();
             return 0;
         }
 
-        private static void Frames(int count)
+        static void Run(string command, string rest)
         {
-            for (int i = 0; i < count; i++) EngineLoop.Tick();
-            Console.WriteLine($"frame {Time.frameCount}");
+            PlayerControllerB player = World.Player;
+            switch (command)
+            {
+                case "frames":
+                    World.Frames(int.Parse(rest));
+                    Console.WriteLine($"frame {UnityEngine.Time.frameCount}");
+                    break;
+                case "wait":
+                    World.Wait(float.Parse(rest, CultureInfo.InvariantCulture));
+                    Console.WriteLine($"frame {UnityEngine.Time.frameCount}");
+                    break;
+                case "key": World.Key(rest); break;
+                case "hold": World.Hold(rest); break;
+                case "release": World.Release(rest); break;
+                case "terminal": Screen(World.Type(rest)); break;
+                case "buy":
+                    Screen(World.Type("buy " + rest));
+                    Screen(World.Type("confirm"));
+                    break;
+                case "spawn":
+                    Item kind = World.FindItem(rest);
+                    Console.WriteLine(kind == null ? $"no item '{rest}'" : $"spawned {World.Spawn(kind).itemProperties.itemName}");
+                    break;
+                case "grab":
+                    GrabbableObject grabbed = World.Grab(rest);
+                    Console.WriteLine(grabbed == null ? "nothing to grab" : $"holding {grabbed.itemProperties.itemName} in slot {player.currentItemSlot + 1}");
+                    break;
+                case "slot":
+                    World.Slot(int.Parse(rest) - 1);
+                    Console.WriteLine($"slot {player.currentItemSlot + 1}: {(player.currentlyHeldObjectServer != null ? player.currentlyHeldObjectServer.itemProperties.itemName : "empty")}");
+                    break;
+                case "drop":
+                case "place":
+                    GrabbableObject item = command == "drop" ? World.Drop() : World.Place();
+                    Console.WriteLine(item == null ? "nothing in hand" : $"{(command == "drop" ? "dropped" : "placed")} {item.itemProperties.itemName}");
+                    break;
+                case "interact":
+                    InteractTrigger trigger = World.Interact(rest);
+                    Console.WriteLine(trigger == null ? $"no trigger '{rest}'" : $"interacted with {trigger.name} ({trigger.hoverTip})");
+                    break;
+                case "land":
+                    SelectableLevel level = World.Land(rest);
+                    Console.WriteLine(level == null ? $"cannot land on '{rest}'" : $"landed on {level.PlanetName}");
+                    break;
+                case "leave":
+                    World.Leave();
+                    Console.WriteLine($"in orbit, day {World.Round.gameStats.daysSpent}, {World.Time.daysUntilDeadline} days to the deadline");
+                    break;
+                case "quota":
+                    World.NewQuota();
+                    Console.WriteLine($"new quota ${World.Time.profitQuota}, credits ${World.Terminal.groupCredits}");
+                    break;
+                case "enemy":
+                    EnemyType type = World.FindEnemy(rest);
+                    Console.WriteLine(type == null ? $"no enemy '{rest}'" : $"{World.SpawnEnemy(type).enemyType.enemyName} appears in front of you");
+                    break;
+                case "kill":
+                    EnemyAI killed = World.KillNearestEnemy();
+                    Console.WriteLine(killed == null ? "no enemy to kill" : $"killed {killed.enemyType.enemyName}");
+                    break;
+                case "damage":
+                    World.Damage(int.Parse(rest));
+                    Console.WriteLine(player.isPlayerDead ? "you died" : $"health {player.health}");
+                    break;
+                case "die":
+                    World.Die();
+                    Console.WriteLine(player.isPlayerDead ? "you died" : "you cannot die here (in orbit)");
+                    break;
+                case "save":
+                    World.Save();
+                    Console.WriteLine($"saved {World.Game.currentSaveFileName}");
+                    break;
+                case "load":
+                    World.Reload();
+                    Console.WriteLine($"loaded {World.Game.currentSaveFileName}: {World.Round.GetShipItems().Count} items in the ship");
+                    break;
+                case "config":
+                    Console.WriteLine($"{World.ConfigFile}{(File.Exists(World.ConfigFile) ? "" : " (not written)")}");
+                    foreach (var entry in LethalConfigManager.Items) Console.WriteLine("  " + entry);
+                    break;
+                default: Console.WriteLine($"unknown command: {command}"); break;
+            }
         }
 
-        // Runs frames in real time (for the recorder and the mixer), about 60 a second.
-        private static void Wait(float seconds)
-        {
-            var until = DateTime.UtcNow.AddSeconds(seconds);
-            while (DateTime.UtcNow < until)
-            {
-                EngineLoop.Tick();
-                Thread.Sleep(16);
-            }
-            Console.WriteLine($"frame {Time.frameCount}");
-        }
+        static void Screen(string text) => Console.WriteLine("[terminal]\n" + text.Trim('\n') + "\n[/terminal]");
     }
 }

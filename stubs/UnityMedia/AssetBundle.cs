@@ -7,7 +7,7 @@
 //   set MEMBER VALUE                    sets a field or property of the asset. Special members, read when the asset is made:
 //                                       AudioClip length (seconds, 1) frequency (48000) channels (1): a silent clip;
 //                                       AnimationClip length (seconds, 1); Texture2D and Sprite width height (4): blank;
-//                                       Material shader (HDRP/Lit); Shader shader (the asset name). A Material member that
+//                                       Material shader (HDRP/Lit); Shader shader (the asset name), passes (1). A Shader or Material member that
 //                                       starts with '_' is a shader property: SetColor for 3-4 numbers, else SetFloat.
 // Lines for a GameObject (a prefab: outside the scene, Instantiate makes live copies):
 //   component TYPE[,TYPE...]            components on the root.
@@ -100,7 +100,8 @@ namespace UnityEngine
                 EngineLoop.MarkPrefab(go);
                 return go;
             }
-            if (type == typeof(Shader)) return Shader.Find(Text(def, "shader", def.name));
+            if (type == typeof(Shader))
+                return Shader.Find(Text(def, "shader", def.name)) ?? new Shader(def.name) { passes = (int)Number(def, "passes", 1) };
             if (type == typeof(AudioClip))
             {
                 int rate = (int)Number(def, "frequency", 48000);
@@ -124,6 +125,7 @@ namespace UnityEngine
                 case "frequency": case "channels": return o is AudioClip;
                 case "width": case "height": return o is Texture2D || o is Sprite;
                 case "shader": return o is Material || o is Shader;
+                case "passes": return o is Shader;
                 default: return false;
             }
         }
@@ -218,6 +220,11 @@ namespace UnityEngine
                 if (f != null) { f.SetValue(owner, Parse(f.FieldType, text)); return; }
                 var p = t.GetProperty(member, all);
                 if (p != null && p.CanWrite) { p.SetValue(owner, Parse(p.PropertyType, text)); return; }
+            }
+            if (owner is Shader shader && member.StartsWith("_"))
+            {
+                shader.properties[Shader.PropertyToID(member)] = float.Parse(text, Inv);
+                return;
             }
             if (owner is Material m && member.StartsWith("_"))
             {
