@@ -1,0 +1,58 @@
+// Stand-in for LethalSponge (Scoops): simplifies the meshes of the items that appear in the world by vertex clustering (vertices within one grid cell merged into their average), each mesh once.
+using System.Collections.Generic;
+using BepInEx;
+using Scoops.service;
+using UnityEngine;
+
+namespace Scoops
+{
+    [BepInPlugin("LethalSponge", "LethalSponge", "1.2.0")]
+    public sealed class LethalSpongePlugin : BaseUnityPlugin
+    {
+        private readonly HashSet<GrabbableObject> seen = new HashSet<GrabbableObject>();
+
+        private void Update()
+        {
+            foreach (GrabbableObject item in FindObjectsOfType<GrabbableObject>())
+            {
+                if (seen.Add(item)) MeshService.DecimateAllMeshes(item.gameObject);
+            }
+            seen.RemoveWhere(i => i == null);
+        }
+    }
+}
+
+namespace Scoops.service
+{
+    public static class MeshService
+    {
+        internal const float Cell = 0.1f;
+        private static readonly HashSet<Mesh> done = new HashSet<Mesh>();
+
+        static MeshService() => EngineLoop.Resetting += done.Clear;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static void DecimateAllMeshes(GameObject gameObject)
+        {
+            foreach (MeshFilter filter in gameObject.GetComponentsInChildren<MeshFilter>(true)) Decimate(filter.sharedMesh);
+            foreach (SkinnedMeshRenderer skinned in gameObject.GetComponentsInChildren<SkinnedMeshRenderer>(true)) Decimate(skinned.sharedMesh);
+        }
+
+        private static void Decimate(Mesh mesh)
+        {
+            if (mesh == null || !done.Add(mesh)) return;
+            var cells = new Dictionary<(int, int, int), (Vector3 Sum, int Count)>();
+            var order = new List<(int, int, int)>();
+            foreach (Vector3 v in mesh.vertices)
+            {
+                var key = (Mathf.FloorToInt(v.x / Cell), Mathf.FloorToInt(v.y / Cell), Mathf.FloorToInt(v.z / Cell));
+                if (!cells.TryGetValue(key, out var c)) order.Add(key);
+                cells[key] = (c.Sum + v, c.Count + 1);
+            }
+            if (order.Count == mesh.vertexCount) return;
+            var kept = new Vector3[order.Count];
+            for (int i = 0; i < kept.Length; i++) kept[i] = cells[order[i]].Sum / cells[order[i]].Count;
+            mesh.vertices = kept;
+        }
+    }
+}
