@@ -301,7 +301,7 @@ namespace Dawn
             {
                 case null: sb.Append("null"); break;
                 case bool b: sb.Append(b ? "true" : "false"); break;
-                case string s: WriteString(s, sb); break;
+                case string s: UnityEngine.JsonUtility.Quote(sb, s); break;
                 case double d: sb.Append(d.ToString("R", Inv)); break;
                 case Dictionary<string, object> obj:
                     sb.Append('{');
@@ -309,7 +309,7 @@ namespace Dawn
                     foreach (KeyValuePair<string, object> pair in obj)
                     {
                         sb.Append(n++ > 0 ? "," : "").Append('\n').Append(' ', 2 * depth + 2);
-                        WriteString(pair.Key, sb);
+                        UnityEngine.JsonUtility.Quote(sb, pair.Key);
                         sb.Append(": ");
                         Write(pair.Value, sb, depth + 1);
                     }
@@ -328,108 +328,10 @@ namespace Dawn
             }
         }
 
-        private static void WriteString(string s, StringBuilder sb)
-        {
-            sb.Append('"');
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            sb.Append('"');
-        }
-
         public static object Parse(string text)
         {
             int i = 0;
-            object value = Read(text, ref i);
-            return value;
-        }
-
-        private static object Read(string t, ref int i)
-        {
-            while (char.IsWhiteSpace(t[i])) i++;
-            char c = t[i];
-            if (c == '{')
-            {
-                var obj = new Dictionary<string, object>();
-                i++;
-                while (Skip(t, ref i) != '}')
-                {
-                    string key = (string)Read(t, ref i);
-                    Skip(t, ref i);
-                    i++; // ':'
-                    obj[key] = Read(t, ref i);
-                    if (Skip(t, ref i) == ',') i++;
-                }
-                i++;
-                return obj;
-            }
-            if (c == '[')
-            {
-                var arr = new List<object>();
-                i++;
-                while (Skip(t, ref i) != ']')
-                {
-                    arr.Add(Read(t, ref i));
-                    if (Skip(t, ref i) == ',') i++;
-                }
-                i++;
-                return arr;
-            }
-            if (c == '"')
-            {
-                var sb = new StringBuilder();
-                for (i++; t[i] != '"'; i++)
-                {
-                    if (t[i] != '\\')
-                    {
-                        sb.Append(t[i]);
-                        continue;
-                    }
-                    char e = t[++i];
-                    switch (e)
-                    {
-                        case 'n': sb.Append('\n'); break;
-                        case 'r': sb.Append('\r'); break;
-                        case 't': sb.Append('\t'); break;
-                        case 'b': sb.Append('\b'); break;
-                        case 'f': sb.Append('\f'); break;
-                        case 'u': sb.Append((char)Convert.ToInt32(t.Substring(i + 1, 4), 16)); i += 4; break;
-                        default: sb.Append(e); break;
-                    }
-                }
-                i++;
-                return sb.ToString();
-            }
-            int start = i;
-            while (i < t.Length && ",}] \t\r\n".IndexOf(t[i]) < 0) i++;
-            string word = t.Substring(start, i - start);
-            switch (word)
-            {
-                case "null": return null;
-                case "true": return true;
-                case "false": return false;
-            }
-            if (long.TryParse(word, NumberStyles.Integer, Inv, out long whole)) return whole;
-            if (decimal.TryParse(word, NumberStyles.Integer, Inv, out decimal big)) return big;
-            return double.Parse(word, NumberStyles.Float, Inv);
-        }
-
-        private static char Skip(string t, ref int i)
-        {
-            while (char.IsWhiteSpace(t[i])) i++;
-            return t[i];
+            return UnityEngine.JsonUtility.Parse(text, ref i);
         }
     }
 }

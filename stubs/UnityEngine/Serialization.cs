@@ -147,7 +147,7 @@ namespace UnityEngine
             sb.Append('}');
         }
 
-        static void Quote(StringBuilder sb, string s)
+        internal static void Quote(StringBuilder sb, string s)
         {
             sb.Append('"');
             foreach (char c in s)
@@ -168,9 +168,8 @@ namespace UnityEngine
             sb.Append('"');
         }
 
-        sealed class Number { internal string text; }
-
-        static object Parse(string s, ref int i)
+        // Objects come back as dictionaries, arrays as lists, numbers as decimal (double past its range).
+        internal static object Parse(string s, ref int i)
         {
             while (i < s.Length && char.IsWhiteSpace(s[i])) i++;
             if (i >= s.Length) return null;
@@ -221,7 +220,10 @@ namespace UnityEngine
             int start = i;
             while (i < s.Length && ",}] \t\r\n".IndexOf(s[i]) < 0) i++;
             string word = s.Substring(start, i - start);
-            return word == "true" ? true : word == "false" ? false : word == "null" ? null : (object)new Number { text = word };
+            if (word == "true" || word == "false") return word == "true";
+            if (word == "null") return null;
+            var inv = CultureInfo.InvariantCulture;
+            return decimal.TryParse(word, NumberStyles.Float, inv, out var m) ? m : (object)double.Parse(word, NumberStyles.Float, inv);
         }
 
         static void Apply(object target, Dictionary<string, object> node)
@@ -236,13 +238,7 @@ namespace UnityEngine
             if (typeof(Object).IsAssignableFrom(t)) return existing;
             if (t == typeof(string)) return v as string;
             if (t == typeof(bool)) return v is bool b && b;
-            if (v is Number n)
-            {
-                if (t.IsEnum) return Enum.ToObject(t, long.Parse(n.text, inv));
-                if (t == typeof(float)) return float.Parse(n.text, NumberStyles.Float, inv);
-                if (t == typeof(double)) return double.Parse(n.text, NumberStyles.Float, inv);
-                return Convert.ChangeType(decimal.Parse(n.text, NumberStyles.Float, inv), t, inv);
-            }
+            if (v is decimal || v is double) return t.IsEnum ? Enum.ToObject(t, Convert.ToInt64(v, inv)) : Convert.ChangeType(v, t, inv);
             if (v is List<object> items)
             {
                 var et = t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
