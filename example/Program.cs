@@ -1,11 +1,18 @@
 // The host example: boots BepInEx and the ship world (World), then reads one player action per line from standard input
-// and prints what the player sees. Usage: Example [GAME_FOLDER] [MOD...]  (mods by stand-in plug-in name or GUID).
+// and prints what the player sees. Usage: Example [GAME_FOLDER] [--port N | --join ADDRESS:PORT [--nostamp]] [MOD...]
+// (mods by stand-in plug-in name or GUID). It hosts a lobby on 127.0.0.1:7777 (--port 0: alone) or joins one as a client.
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using GameNetcodeStuff;
+using GeneralImprovements.API;
 using LethalConfig;
+using OpenBodyCams.API;
+using UnityEngine;
+using UnityEngine.Video;
 
 namespace Example
 {
@@ -13,11 +20,38 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            World.Boot(args.Length > 0 ? args[0] : "game", args.Skip(1).ToArray());
-            Console.WriteLine("ready");
-            string line;
-            while ((line = Console.ReadLine()) != null)
+            var rest = new List<string>();
+            World.Port = 7777;
+            for (int i = 0; i < args.Length; i++)
             {
+                if (args[i] == "--port" && i + 1 < args.Length) World.Port = ushort.Parse(args[++i]);
+                else if (args[i] == "--join" && i + 1 < args.Length)
+                {
+                    string[] at = args[++i].Split(':');
+                    World.Joining = true;
+                    World.Address = at[0];
+                    World.Port = ushort.Parse(at[1]);
+                }
+                else if (args[i] == "--nostamp") World.NoStamp = true;
+                else rest.Add(args[i]);
+            }
+            World.Boot(rest.Count > 0 ? rest[0] : "game", rest.Skip(1).ToArray());
+            Console.WriteLine("ready");
+            // In a lobby the world runs in real time between commands, so that the other players' messages are handled.
+            var lines = new BlockingCollection<string>();
+            new System.Threading.Thread(() =>
+            {
+                string read;
+                while ((read = Console.ReadLine()) != null) lines.Add(read);
+                lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+            while (!lines.IsCompleted)
+            {
+                if (!lines.TryTake(out string line, World.Port != 0 ? 16 : -1))
+                {
+                    if (World.Port != 0) World.Frames(1);
+                    continue;
+                }
                 string[] words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0 || words[0].StartsWith("#")) continue;
                 if (words[0] == "quit") break;
@@ -106,9 +140,31 @@ namespace Example
                     World.Reload();
                     Console.WriteLine($"loaded {World.Game.currentSaveFileName}: {World.Round.GetShipItems().Count} items in the ship");
                     break;
+                case "players":
+                    Console.WriteLine($"players: {string.Join(", ", World.Network.ConnectedClientsIds)} (you are {World.Network.LocalClientId})");
+                    break;
+                case "screens":
+                    var playing = UnityEngine.Object.FindObjectsOfType<VideoPlayer>().Where(v => v.isPlaying).ToList();
+                    if (playing.Count == 0) Console.WriteLine("nothing plays");
+                    foreach (VideoPlayer v in playing) Console.WriteLine($"{v.name} plays {Path.GetFileName(v.url)} at {v.time:0.0} s");
+                    break;
                 case "config":
                     Console.WriteLine($"{World.ConfigFile}{(File.Exists(World.ConfigFile) ? "" : " (not written)")}");
                     foreach (var entry in LethalConfigManager.Items) Console.WriteLine("  " + entry);
+                    break;
+                case "monitors":
+                    // the ship's screens and what each shows: the game's map screen, GeneralImprovements' monitors, OpenBodyCams' screen
+                    var screens = new List<(string name, Renderer renderer, int slot)> { ("map screen", World.MapScreen.mesh, 1) };
+                    for (int i = 0; i < MonitorsAPI.NumMonitorsActive; i++)
+                        screens.Add(($"monitor {i + 1}", MonitorsAPI.GetMonitorAtIndex(i).MeshRenderer, MonitorsAPI.GetMonitorAtIndex(i).ScreenMaterialIndex));
+                    Renderer bodyCam = BodyCam.MainBodyCam != null ? BodyCam.MainBodyCam.MonitorRenderer : null;
+                    if (bodyCam != null && !screens.Any(s => s.renderer == bodyCam)) screens.Add(("body cam screen", bodyCam, 0));
+                    foreach (var (name, renderer, slot) in screens)
+                    {
+                        Material shown = slot < renderer.sharedMaterials.Length ? renderer.sharedMaterials[slot] : null;
+                        Texture picture = shown != null ? shown.mainTexture : null;
+                        Console.WriteLine($"{name}{(renderer == bodyCam ? " (body cam)" : "")}: {(shown != null ? shown.name : "nothing")}{(picture != null && picture.name.Length > 0 ? $" ({picture.name})" : "")}");
+                    }
                     break;
                 default: Console.WriteLine($"unknown command: {command}"); break;
             }

@@ -13,6 +13,7 @@ using Dissonance.Audio.Playback;
 using GameNetcodeStuff;
 using TMPro;
 using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
@@ -27,6 +28,11 @@ namespace Example
         // Where the world prints what the player sees (HUD tips, control tips); tests may collect it instead.
         public static Action<string> Output = Console.WriteLine;
         public static int StartCredits = 1000;
+        // The lobby's address and port: the host listens there (no port: a lobby of one), a client (Joining) joins there;
+        // NoStamp joins with the game's connection data alone, as a client without the plug-in's netcode stamp.
+        public static string Address = "127.0.0.1";
+        public static ushort Port;
+        public static bool Joining, NoStamp;
 
         public static NetworkManager Network { get; private set; }
         public static GameNetworkManager Game { get; private set; }
@@ -240,6 +246,9 @@ namespace Example
             roots.Clear();
             store.Clear();
             Network = Root("NetworkManager").AddComponent<NetworkManager>();
+            if (Port != 0) Network.NetworkConfig.NetworkTransport = Network.gameObject.AddComponent<UnityTransport>();
+            Network.OnClientConnectedCallback += id => { if (id != Network.LocalClientId) Output($"player {id} joined"); };
+            Network.OnClientDisconnectCallback += id => Output(id == Network.LocalClientId ? "disconnected: " + Network.DisconnectReason : $"player {id} left");
             foreach (GameObject prefab in DawnLib.NetworkPrefabs) Network.AddNetworkPrefab(prefab);
             foreach (Item item in VanillaItems) Network.AddNetworkPrefab(item.spawnPrefab);
             Game = Root("GameNetworkManager").AddComponent<GameNetworkManager>();
@@ -565,12 +574,30 @@ namespace Example
             return hud;
         }
 
-        // The host: NetworkManager starts as host (spawning the scene's network objects), the ship's saved items
-        // come back, and the first frames run.
+        // The host: NetworkManager starts as host (spawning the scene's network objects, listening on Address:Port),
+        // the ship's saved items come back, and the first frames run. Joining, this process joins that host instead
+        // and its world (ship, terminal, player) stays its own.
         public static void Host()
         {
-            if (!Game.StartHost()) Output("could not start the host");
-            Round.LoadShipGrabbableItems();
+            if (Joining)
+            {
+                bool joined;
+                if (NoStamp)
+                {
+                    Network.GetComponent<UnityTransport>().SetConnectionData(Address, Port);
+                    Network.NetworkConfig.ConnectionData = System.Text.Encoding.ASCII.GetBytes(Game.gameVersionNum.ToString());
+                    joined = Network.StartClient();
+                    Game.disconnectionReasonMessage = Network.DisconnectReason;
+                }
+                else joined = Game.JoinLobby(Address, Port);
+                Output(joined ? $"joined {Address}:{Port} as player {Network.LocalClientId}" : $"could not join {Address}:{Port}: {Game.disconnectionReasonMessage}");
+            }
+            else
+            {
+                if (Port != 0) Network.GetComponent<UnityTransport>().SetConnectionData(Address, Port);
+                if (!Game.StartHost()) Output("could not start the host");
+                Round.LoadShipGrabbableItems();
+            }
             Frames(2);
         }
 

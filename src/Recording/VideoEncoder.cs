@@ -451,7 +451,7 @@ internal static class VideoEncoder
 
 	private static bool TestShortestBuffer(string exePath)
 	{
-		string args = "-hide_banner -loglevel error -f lavfi -i anullsrc=r=48000:cl=stereo -t 0.05 -shortest -shortest_buf_duration 0.5 -f null -";
+		string args = "-hide_banner -nostdin -loglevel error -f lavfi -i anullsrc=r=48000:cl=stereo -t 0.05 -shortest -shortest_buf_duration 0.5 -f null -";
 		try
 		{
 			return RunExitCode(exePath, args, 8000, new List<string>()) == 0;
@@ -468,7 +468,7 @@ internal static class VideoEncoder
 		var (num, num2) = GetProbeSize();
 		int recordingFps = VideoCameraConfig.GetRecordingFps();
 		string text = Args(codec, variant, VideoCameraConfig.RecordingCrf.Value, num, num2, recordingFps);
-		string args = $"-hide_banner -loglevel error -f lavfi -i testsrc=size={num}x{num2}:rate={recordingFps},format=rgba -t 0.5 " + "-c:v " + codec + " -vf vflip " + text + " -fps_mode cfr -f null -";
+		string args = $"-hide_banner -nostdin -loglevel error -f lavfi -i testsrc=size={num}x{num2}:rate={recordingFps},format=rgba -t 0.5 " + "-c:v " + codec + " -vf vflip " + text + " -fps_mode cfr -f null -";
 		List<string> list = new List<string>();
 		try
 		{

@@ -1,10 +1,11 @@
-// Stand-in for Lethal Company's GameNetworkManager (the game): hosting, the connection data and approval, disconnecting, and a plain save file of the ship items' saved values.
+// Stand-in for Lethal Company's GameNetworkManager (the game): hosting or joining a host, the connection data and approval, disconnecting, and a plain save file of the ship items' saved values.
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text;
 using GameNetcodeStuff;
 using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 
 public class GameNetworkManager : MonoBehaviour
@@ -18,6 +19,7 @@ public class GameNetworkManager : MonoBehaviour
     public int maxAllowedPlayers = 4;
     public bool disableSteam = true;
     public bool isHostingGame;
+    public string disconnectionReasonMessage;
 
     public string SaveFilePath => Path.Combine(saveFolder, currentSaveFileName + ".items.txt");
 
@@ -32,6 +34,32 @@ public class GameNetworkManager : MonoBehaviour
         network.ConnectionApprovalCallback = ConnectionApproval;
         isHostingGame = network.StartHost();
         return isHostingGame;
+    }
+
+    // Client-facing: joins the host at address:port with this game's connection data; refused, the reason is kept for the menu to show.
+    public bool JoinLobby(string address, ushort port)
+    {
+        NetworkManager network = NetworkManager.Singleton;
+        network.GetComponent<UnityTransport>().SetConnectionData(address, port);
+        SetConnectionDataBeforeConnecting();
+        network.OnClientDisconnectCallback -= OnClientDisconnect;
+        network.OnClientDisconnectCallback += OnClientDisconnect;
+        if (network.StartClient())
+        {
+            return true;
+        }
+        disconnectionReasonMessage = network.DisconnectReason;
+        return false;
+    }
+
+    // A client whose own connection ends (the host left) leaves the lobby.
+    void OnClientDisconnect(ulong clientId)
+    {
+        if (!isHostingGame && clientId == NetworkManager.Singleton.LocalClientId)
+        {
+            disconnectionReasonMessage = NetworkManager.Singleton.DisconnectReason;
+            Disconnect();
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,11 +1,11 @@
-// Stand-in for Unity.Netcode's NetworkManager (Netcode for GameObjects): host mode, this process is the server and client 0; every message goes through Deliver.
+// Stand-in for Unity.Netcode's NetworkManager (Netcode for GameObjects): this process hosts (server and client 0) or joins a host as a client (Transport.cs); every message goes through Deliver.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public class NetworkManager : MonoBehaviour
+    public partial class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0;
 
@@ -57,6 +57,7 @@ namespace Unity.Netcode
 
         void Update()
         {
+            Pump();
             while (inbox.Count > 0 && inbox.Peek().frame < Time.frameCount)
             {
                 var m = inbox.Dequeue();
@@ -84,18 +85,25 @@ namespace Unity.Netcode
             CustomMessagingManager = new CustomMessagingManager(this);
             clients.Clear();
             clients.Add(ServerClientId);
-            // The NetworkObjects already in the scene are spawned now; later ones call Spawn.
-            foreach (var obj in FindObjectsOfType<NetworkObject>())
-                if (!obj.IsSpawned) obj.Spawn();
+            SpawnSceneObjects();
+            Listen();
             OnServerStarted?.Invoke();
             OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
+        }
+
+        // The NetworkObjects already in the scene are spawned now; later ones call Spawn.
+        void SpawnSceneObjects()
+        {
+            foreach (var obj in FindObjectsOfType<NetworkObject>())
+                if (!obj.IsSpawned) obj.Spawn();
         }
 
         public void Shutdown(bool discardMessageQueue = false)
         {
             if (!IsListening) return;
             ShutdownInProgress = true;
+            CloseLinks();
             foreach (var obj in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values)) obj.Despawn(false);
             IsServer = IsClient = IsHost = IsListening = false;
             clients.Clear();
@@ -104,11 +112,12 @@ namespace Unity.Netcode
             ShutdownInProgress = false;
         }
 
-        // The one way out for every message. The host is client 0, so a message to itself is received here;
-        // other ids need the transport that the network issue adds (until then nobody else is connected).
+        // The one way out for every message: one to this process's own id is received here; a named message for another
+        // id goes over the transport. Objects are local to each process, so an RPC for another id is dropped.
         internal void Deliver(ulong targetClientId, NetworkMessage message)
         {
             if (targetClientId == LocalClientId) Receive(LocalClientId, message);
+            else if (message.Name != null) SendRemote(targetClientId, message);
         }
 
         // Where a message arrives: RPCs run at once, named messages on the next frame.
@@ -142,6 +151,7 @@ namespace Unity.Netcode
     {
         public byte[] ConnectionData = new byte[0];
         public bool ConnectionApproval;
+        public NetworkTransport NetworkTransport;
         public uint TickRate = 30;
         public NetworkPrefabs Prefabs = new NetworkPrefabs();
     }

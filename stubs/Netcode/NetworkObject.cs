@@ -21,10 +21,10 @@ namespace Unity.Netcode
         {
             var manager = NetworkManager;
             if (manager == null || !manager.IsListening) throw new InvalidOperationException("NetworkManager is not listening, start a server or host first.");
-            if (!manager.IsServer) throw new InvalidOperationException("Only the server can spawn NetworkObjects.");
             if (IsSpawned) throw new InvalidOperationException($"{name} is already spawned.");
+            // Objects are local to each process: a joined client spawns its own, owned by itself.
             NetworkObjectId = manager.SpawnManager.NextId();
-            OwnerClientId = NetworkManager.ServerClientId;
+            OwnerClientId = manager.LocalClientId;
             IsSpawned = true;
             manager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             ChildNetworkBehaviours.Clear();
