@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using GeneralImprovements.API;
 using LethalConfig;
@@ -153,21 +154,35 @@ namespace Example
                     foreach (var entry in LethalConfigManager.Items) Console.WriteLine("  " + entry);
                     break;
                 case "monitors":
-                    // the ship's screens and what each shows: the game's map screen, GeneralImprovements' monitors, OpenBodyCams' screen
-                    var screens = new List<(string name, Renderer renderer, int slot)> { ("map screen", World.MapScreen.mesh, 1) };
-                    for (int i = 0; i < MonitorsAPI.NumMonitorsActive; i++)
-                        screens.Add(($"monitor {i + 1}", MonitorsAPI.GetMonitorAtIndex(i).MeshRenderer, MonitorsAPI.GetMonitorAtIndex(i).ScreenMaterialIndex));
-                    Renderer bodyCam = BodyCam.MainBodyCam != null ? BodyCam.MainBodyCam.MonitorRenderer : null;
-                    if (bodyCam != null && !screens.Any(s => s.renderer == bodyCam)) screens.Add(("body cam screen", bodyCam, 0));
-                    foreach (var (name, renderer, slot) in screens)
-                    {
-                        Material shown = slot < renderer.sharedMaterials.Length ? renderer.sharedMaterials[slot] : null;
-                        Texture picture = shown != null ? shown.mainTexture : null;
-                        Console.WriteLine($"{name}{(renderer == bodyCam ? " (body cam)" : "")}: {(shown != null ? shown.name : "nothing")}{(picture != null && picture.name.Length > 0 ? $" ({picture.name})" : "")}");
-                    }
+                    Monitors();
                     break;
                 default: Console.WriteLine($"unknown command: {command}"); break;
             }
+        }
+
+        // The ship's screens and what each shows: the game's map screen, and GeneralImprovements' monitors and OpenBodyCams'
+        // screen when the mods are installed.
+        static void Monitors()
+        {
+            var screens = new List<(string name, Renderer renderer, int slot)> { ("map screen", World.MapScreen.mesh, 1) };
+            Renderer bodyCam = World.ModsLoaded ? ModScreens(screens) : null;
+            foreach (var (name, renderer, slot) in screens)
+            {
+                Material shown = slot < renderer.sharedMaterials.Length ? renderer.sharedMaterials[slot] : null;
+                Texture picture = shown != null ? shown.mainTexture : null;
+                Console.WriteLine($"{name}{(renderer == bodyCam ? " (body cam)" : "")}: {(shown != null ? shown.name : "nothing")}{(picture != null && picture.name.Length > 0 ? $" ({picture.name})" : "")}");
+            }
+        }
+
+        // Touches the mods' stand-ins, so only once they are loaded.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static Renderer ModScreens(List<(string name, Renderer renderer, int slot)> screens)
+        {
+            for (int i = 0; i < MonitorsAPI.NumMonitorsActive; i++)
+                screens.Add(($"monitor {i + 1}", MonitorsAPI.GetMonitorAtIndex(i).MeshRenderer, MonitorsAPI.GetMonitorAtIndex(i).ScreenMaterialIndex));
+            Renderer bodyCam = BodyCam.MainBodyCam != null ? BodyCam.MainBodyCam.MonitorRenderer : null;
+            if (bodyCam != null && !screens.Any(s => s.renderer == bodyCam)) screens.Add(("body cam screen", bodyCam, 0));
+            return bodyCam;
         }
 
         static void Screen(string text) => Console.WriteLine("[terminal]\n" + text.Trim('\n') + "\n[/terminal]");

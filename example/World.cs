@@ -28,6 +28,7 @@ namespace Example
         // Where the world prints what the player sees (HUD tips, control tips); tests may collect it instead.
         public static Action<string> Output = Console.WriteLine;
         public static int StartCredits = 1000;
+        public static bool ModsLoaded { get; private set; }
         // The lobby's address and port: the host listens there (no port: a lobby of one), a client (Joining) joins there;
         // NoStamp joins with the game's connection data alone, as a client without the plug-in's netcode stamp.
         public static string Address = "127.0.0.1";
@@ -80,7 +81,13 @@ namespace Example
             var wanted = new List<string> { "com.github.teamxiaolan.dawnlib", "com.rune580.LethalCompanyInputUtils" };
             wanted.AddRange(mods);
             var found = new List<Type>();
-            foreach (Type t in Types(typeof(BaseUnityPlugin).Assembly))
+            var assemblies = new List<Assembly> { typeof(BaseUnityPlugin).Assembly };
+            if (mods.Length > 0)
+            {
+                assemblies.Add(Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(typeof(World).Assembly.Location), "mods", "Mods.dll")));
+                ModsLoaded = true;
+            }
+            foreach (Type t in assemblies.SelectMany(Types))
                 if (!t.IsAbstract && wanted.Any(w => Named(t, w))) found.Add(t);
             foreach (string m in mods)
                 if (!found.Any(t => Named(t, m))) Output($"no stand-in for the mod '{m}'");
