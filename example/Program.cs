@@ -92,6 +92,10 @@ namespace Example
                     GrabbableObject grabbed = World.Grab(rest);
                     Console.WriteLine(grabbed == null ? "nothing to grab" : $"holding {grabbed.itemProperties.itemName} in slot {player.currentItemSlot + 1}");
                     break;
+                case "battery":
+                    GrabbableObject held = player.currentlyHeldObjectServer;
+                    Console.WriteLine(held == null || !held.itemProperties.requiresBattery ? "no battery in hand" : $"battery of the {held.itemProperties.itemName}: {held.insertedBattery.charge * 100f:0.000}%");
+                    break;
                 case "slot":
                     World.Slot(int.Parse(rest) - 1);
                     Console.WriteLine($"slot {player.currentItemSlot + 1}: {(player.currentlyHeldObjectServer != null ? player.currentlyHeldObjectServer.itemProperties.itemName : "empty")}");

@@ -143,6 +143,8 @@ namespace Example
             }
             var boombox = Prefab("BoomboxItem", typeof(BoomboxItem), typeof(AudioSource));
             boombox.GetComponent<BoomboxItem>().stopAudios = new[] { Clip("BoomboxStop", 0.5f) };
+            // its two speaker grilles, two points each, which LethalSponge's vertex clustering merges
+            boombox.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "BoomboxMesh", vertices = new[] { new Vector3(-0.13f, 0.02f, 0.08f), new Vector3(-0.11f, 0.04f, 0.08f), new Vector3(0.11f, 0.02f, 0.08f), new Vector3(0.13f, 0.04f, 0.08f) } };
             Item boomboxItem = ItemKind("Boombox", boombox, 60);
             VanillaItems.Add(boomboxItem);
             LethalContent.Items.Register(new DawnItemInfo(NamespacedKey<DawnItemInfo>.From("lethal_company", "boombox"), boomboxItem, new DawnShopItemInfo(new FuncProvider<int>(() => 60))));

@@ -16,7 +16,8 @@
 //                                       GameObject or left out) on the root, or on the child at PATH.
 //   anim [PATH:]CLIP LENGTH [WRAPMODE]  an Animation on the root (or PATH) holding a legacy clip CLIP of LENGTH seconds.
 // VALUE: the rest of the line. Numbers are invariant ("0.5"), bools true/false, enums by name, Vector2/3/4, Quaternion and
-// Color as "x,y,z[,w]", arrays and lists as items joined by ',', null as null. A reference to another asset is @NAME; when
+// Color as "x,y,z[,w]", arrays and lists as items joined by ',' (by ';' when the items are such vectors: a Mesh's
+// vertices "x,y,z;x,y,z;..."), null as null. A reference to another asset is @NAME; when
 // that asset is a GameObject, @NAME/a/b is its child at that path, and a component-typed member takes that object's component.
 using System;
 using System.Collections;
@@ -244,7 +245,8 @@ namespace UnityEngine
             if (type.IsArray || list)
             {
                 var element = list ? type.GetGenericArguments()[0] : type.GetElementType();
-                string[] items = text.Length == 0 ? new string[0] : text.Split(',');
+                bool vectors = element == typeof(Vector2) || element == typeof(Vector3) || element == typeof(Vector4) || element == typeof(Quaternion) || element == typeof(Color);
+                string[] items = text.Length == 0 ? new string[0] : text.Split(vectors ? ';' : ',');
                 var array = Array.CreateInstance(element, items.Length);
                 for (int i = 0; i < items.Length; i++) array.SetValue(Parse(element, items[i].Trim()), i);
                 if (!list) return array;

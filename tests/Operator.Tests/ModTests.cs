@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -68,6 +69,22 @@ public class ModTests
     }
 
     [Fact]
+    public void LethalSpongeSimplifiesOtherItemsButNotTheCamcorder()
+    {
+        Assert.Contains(Printed.Value, line => line.EndsWith("Decimated BoomboxMesh of BoomboxItem(Clone): 4 to 2 vertices"));
+        Assert.DoesNotContain(Printed.Value, line => line.Contains("Decimated CameraBodyMesh"));
+    }
+
+    [Fact]
+    public void LithiumBatteriesMakeTheCamcordersBatteryDrainSlower()
+    {
+        Assert.Contains("Lithium Batteries upgraded to level 1.", Printed.Value);
+        float[] battery = Lines("battery of the Camcorder: ").Select(line => float.Parse(line.Split(": ")[1].TrimEnd('%'), CultureInfo.InvariantCulture)).ToArray();
+        Assert.Equal(3, battery.Length);
+        Assert.InRange((battery[1] - battery[2]) / (battery[0] - battery[1]), 0.75f, 0.85f);
+    }
+
+    [Fact]
     public void WithoutTheModsTheShipHasTheGamesOwnMonitorAndNoMenu()
     {
         Host.Fresh();
@@ -80,9 +97,10 @@ public class ModTests
 
     private static List<string> After(string marker) => Printed.Value.SkipWhile(line => !line.Contains(marker)).ToList();
 
-    // A game folder of its own with Host's recorder settings and two blanks; the player buys a camcorder, records a take and
-    // ejects it, records again and stores the camcorder in the Smart Cupboard mid-take, takes it back and ejects that
-    // take, then plays the first tape at the terminal, transfers it to the monitors and stops it.
+    // A game folder of its own with Host's recorder settings and two blanks; the player buys a camcorder, spawns a boombox,
+    // reads the camcorder's battery over ten seconds before and after buying Lithium Batteries at the terminal, records a
+    // take and ejects it, records again and stores the camcorder in the Smart Cupboard mid-take, takes it back and ejects
+    // that take, then plays the first tape at the terminal, transfers it to the monitors and stops it.
     private static List<string> RunWithEveryMod()
     {
         string root = Path.Combine(Path.GetTempPath(), "operator-tests", Guid.NewGuid().ToString("N"));
@@ -123,6 +141,7 @@ public class ModTests
         {
             Type("config", "buy camcorder", "grab camcorder");
             Until("Using FFmpeg");
+            Type("spawn boombox", "battery", "frames 600", "battery", "terminal lithium", "frames 600", "battery");
             Type("key lmb", "wait 1.5", "key x", "grab cassette");
             GrabCassette();
             string id = Regex.Match(printed.Last(line => line.Contains("Terminal: 'play ")), "'play (\\w+)'").Groups[1].Value;

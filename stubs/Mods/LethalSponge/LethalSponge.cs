@@ -1,6 +1,7 @@
-// Stand-in for LethalSponge (Scoops): simplifies the meshes of the items that appear in the world by vertex clustering (vertices within one grid cell merged into their average), each mesh once.
+// Stand-in for LethalSponge (Scoops): simplifies the meshes of the items that appear in the world by vertex clustering (vertices within one grid cell merged into their average), each mesh once, and logs each mesh it simplified.
 using System.Collections.Generic;
 using BepInEx;
+using BepInEx.Logging;
 using Scoops.service;
 using UnityEngine;
 
@@ -9,7 +10,10 @@ namespace Scoops
     [BepInPlugin("LethalSponge", "LethalSponge", "1.2.0")]
     public sealed class LethalSpongePlugin : BaseUnityPlugin
     {
+        internal static ManualLogSource Log;
         private readonly HashSet<GrabbableObject> seen = new HashSet<GrabbableObject>();
+
+        private void Awake() => Log = Logger;
 
         private void Update()
         {
@@ -34,11 +38,11 @@ namespace Scoops.service
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void DecimateAllMeshes(GameObject gameObject)
         {
-            foreach (MeshFilter filter in gameObject.GetComponentsInChildren<MeshFilter>(true)) Decimate(filter.sharedMesh);
-            foreach (SkinnedMeshRenderer skinned in gameObject.GetComponentsInChildren<SkinnedMeshRenderer>(true)) Decimate(skinned.sharedMesh);
+            foreach (MeshFilter filter in gameObject.GetComponentsInChildren<MeshFilter>(true)) Decimate(gameObject, filter.sharedMesh);
+            foreach (SkinnedMeshRenderer skinned in gameObject.GetComponentsInChildren<SkinnedMeshRenderer>(true)) Decimate(gameObject, skinned.sharedMesh);
         }
 
-        private static void Decimate(Mesh mesh)
+        private static void Decimate(GameObject gameObject, Mesh mesh)
         {
             if (mesh == null || !done.Add(mesh)) return;
             var cells = new Dictionary<(int, int, int), (Vector3 Sum, int Count)>();
@@ -52,6 +56,7 @@ namespace Scoops.service
             if (order.Count == mesh.vertexCount) return;
             var kept = new Vector3[order.Count];
             for (int i = 0; i < kept.Length; i++) kept[i] = cells[order[i]].Sum / cells[order[i]].Count;
+            LethalSpongePlugin.Log?.LogInfo($"Decimated {mesh.name} of {gameObject.name}: {mesh.vertexCount} to {kept.Length} vertices");
             mesh.vertices = kept;
         }
     }

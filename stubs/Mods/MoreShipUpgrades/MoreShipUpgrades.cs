@@ -1,5 +1,7 @@
-// Stand-in for MoreShipUpgrades (malco): the Lithium Batteries upgrade, whose levels make batteries drain slower (20% at the first level, 10% more at each further one).
+// Stand-in for MoreShipUpgrades (malco): the Lithium Batteries upgrade, whose levels make batteries drain slower (20% at the first level, 10% more at each further one), sold at the terminal (the word "lithium" buys the next level).
+using System.Linq;
 using BepInEx;
+using MoreShipUpgrades.UpgradeComponents.TierUpgrades.Items;
 using UnityEngine;
 
 namespace MoreShipUpgrades
@@ -9,7 +11,31 @@ namespace MoreShipUpgrades
     {
         internal static MoreShipUpgradesPlugin Instance;
 
+        private Terminal builtFor;
+        private TerminalNode buy;
+
         private void Awake() => Instance = this;
+
+        // The store's word joins the terminal's keywords; the node it opens buys the next level and shows the result.
+        private void LateUpdate()
+        {
+            Terminal terminal = FindObjectOfType<Terminal>();
+            if (terminal == null || terminal.terminalNodes == null) return;
+            if (terminal != builtFor)
+            {
+                builtFor = terminal;
+                buy = ScriptableObject.CreateInstance<TerminalNode>();
+                var word = ScriptableObject.CreateInstance<TerminalKeyword>();
+                word.word = "lithium";
+                word.specialKeywordResult = buy;
+                terminal.terminalNodes.allKeywords = terminal.terminalNodes.allKeywords.Append(word).ToArray();
+            }
+            if (terminal.currentNode != buy) return;
+            var shown = ScriptableObject.CreateInstance<TerminalNode>();
+            shown.clearPreviousText = true;
+            shown.displayText = LithiumBatteries.Purchase() ? $"Lithium Batteries upgraded to level {LithiumBatteries.Level}.\n\n" : "Lithium Batteries are at their highest level.\n\n";
+            terminal.LoadNewNode(shown);
+        }
     }
 }
 
