@@ -167,6 +167,15 @@ namespace Example
             var ainstance = (EnemyAI)go.GetComponent(ai);
             ainstance.eye = Child(go.transform, "Eye").transform;
             ainstance.eye.localPosition = new Vector3(0f, 1.2f, 0.3f);
+            // the creature's noise: a looping hum, so that a take near it carries the game's sound
+            var noise = go.AddComponent<AudioSource>();
+            var hum = new float[48000];
+            for (int i = 0; i < hum.Length; i++) hum[i] = 0.3f * Mathf.Sin(2f * Mathf.PI * 220f * i / 48000f);
+            noise.clip = AudioClip.Create(name + "Hum", hum.Length, 1, 48000, false);
+            noise.clip.SetData(hum, 0);
+            noise.loop = true;
+            noise.playOnAwake = true;
+            noise.spatialBlend = 1f;
             var scan = Child(go.transform, "ScanNode", typeof(ScanNodeProperties));
             scan.GetComponent<ScanNodeProperties>().headerText = name;
             scan.GetComponent<ScanNodeProperties>().nodeType = 1;
