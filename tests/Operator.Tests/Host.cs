@@ -11,7 +11,7 @@ using Xunit;
 namespace Operator.Tests;
 
 // Boots the plug-in once, the way the example does, in a game folder of its own whose config points the recorder
-// at this machine's ffmpeg and a recordings folder; each test then gets a fresh lobby.
+// at this machine's ffmpeg and a recordings folder; each test then gets a fresh lobby with an empty ship.
 internal static class Host
 {
     internal static readonly List<string> Seen = new();
@@ -36,6 +36,8 @@ internal static class Host
         }
         else
         {
+            // an empty ship: the save an earlier test left (World.Leave saves the game) would bring its items back
+            if (File.Exists(World.Game.SaveFilePath)) File.Delete(World.Game.SaveFilePath);
             World.Reload();
         }
         lock (Seen) Seen.Clear();
