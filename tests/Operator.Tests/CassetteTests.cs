@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Example;
 using Operator.Cassette;
@@ -42,82 +41,61 @@ public class CassetteTests
     public void OneBlankPerOrbitThenNoCassettesUntilTheShipIsBackInOrbit()
     {
         Host.Fresh();
-        try
-        {
-            World.Land("Experimentation");
-            var cam = InHand();
-            World.Key("lmb");
-            World.Wait(0.6f);
-            string file = Field<Recorder>(cam, "_recorder").OutputFileName;
-            World.Key("x");
-            Assert.True(Until(() => Tape(file) is { IsEncoding: false }, 10f));
-            World.Key("lmb");
-            Assert.True(Host.Saw("No cassettes"));
-            Assert.False(Var(cam, "_recordingState"));
-            World.Leave();
-            World.Key("lmb");
-            Assert.True(Var(cam, "_recordingState"));
-        }
-        finally
-        {
-            File.Delete(World.Game.SaveFilePath);
-        }
+        World.Land("Experimentation");
+        var cam = InHand();
+        World.Key("lmb");
+        World.Wait(0.6f);
+        string file = Field<Recorder>(cam, "_recorder").OutputFileName;
+        World.Key("x");
+        Assert.True(Until(() => Tape(file) is { IsEncoding: false }, 10f));
+        World.Key("lmb");
+        Assert.True(Host.Saw("No cassettes"));
+        Assert.False(Var(cam, "_recordingState"));
+        World.Leave();
+        World.Key("lmb");
+        Assert.True(Var(cam, "_recordingState"));
     }
 
     [Fact]
     public void EjectedCassettesAreSavedAndLoadedBack()
     {
         Host.Fresh();
-        try
-        {
-            var cam = InHand();
-            World.Key("lmb");
-            World.Wait(1f);
-            string file = Field<Recorder>(cam, "_recorder").OutputFileName;
-            World.Key("x");
-            Assert.True(Until(() => Tape(file) is { IsEncoding: false }, 10f));
-            CassetteItem tape = Tape(file)!;
-            World.Save();
-            World.Reload();
-            CassetteItem loaded = Tape(file)!;
-            Assert.NotSame(tape, loaded);
-            Assert.Equal((tape.CassetteId, tape.scrapValue, tape.Duration), (loaded.CassetteId, loaded.scrapValue, loaded.Duration));
-        }
-        finally
-        {
-            File.Delete(World.Game.SaveFilePath);
-        }
+        var cam = InHand();
+        World.Key("lmb");
+        World.Wait(1f);
+        string file = Field<Recorder>(cam, "_recorder").OutputFileName;
+        World.Key("x");
+        Assert.True(Until(() => Tape(file) is { IsEncoding: false }, 10f));
+        CassetteItem tape = Tape(file)!;
+        World.Save();
+        World.Reload();
+        CassetteItem loaded = Tape(file)!;
+        Assert.NotSame(tape, loaded);
+        Assert.Equal((tape.CassetteId, tape.scrapValue, tape.Duration), (loaded.CassetteId, loaded.scrapValue, loaded.Duration));
     }
 
     [Fact]
     public void ATakeFinishedByADeadBatteryStaysInTheCameraThroughSaveAndLoad()
     {
         Host.Fresh();
-        try
-        {
-            var cam = InHand();
-            World.Key("lmb");
-            World.Wait(1f);
-            string file = Field<Recorder>(cam, "_recorder").OutputFileName;
-            cam.insertedBattery.charge = 0.0001f;
-            Assert.True(Until(() => Var(cam, "_hasPendingCassette"), 10f));
-            Assert.Null(Tape(file));
-            World.Drop();
-            World.Save();
-            int handle = cam.SaveHandle;
-            World.Reload();
+        var cam = InHand();
+        World.Key("lmb");
+        World.Wait(1f);
+        string file = Field<Recorder>(cam, "_recorder").OutputFileName;
+        cam.insertedBattery.charge = 0.0001f;
+        Assert.True(Until(() => Var(cam, "_hasPendingCassette"), 10f));
+        Assert.Null(Tape(file));
+        World.Drop();
+        World.Save();
+        int handle = cam.SaveHandle;
+        World.Reload();
 
-            var loaded = UnityEngine.Object.FindObjectsOfType<VideoCameraItem>().Single(c => c.SaveHandle == handle);
-            Assert.True(loaded.insertedBattery.empty);
-            Assert.True(Var(loaded, "_hasPendingCassette"));
-            AimAt(loaded);
-            World.Key("x");
-            Assert.True(Until(() => Tape(file) != null, 5f));
-            Assert.Equal(CassetteIdGenerator.GenerateId(file), Tape(file)!.CassetteId);
-        }
-        finally
-        {
-            File.Delete(World.Game.SaveFilePath);
-        }
+        var loaded = UnityEngine.Object.FindObjectsOfType<VideoCameraItem>().Single(c => c.SaveHandle == handle);
+        Assert.True(loaded.insertedBattery.empty);
+        Assert.True(Var(loaded, "_hasPendingCassette"));
+        AimAt(loaded);
+        World.Key("x");
+        Assert.True(Until(() => Tape(file) != null, 5f));
+        Assert.Equal(CassetteIdGenerator.GenerateId(file), Tape(file)!.CassetteId);
     }
 }
