@@ -160,6 +160,13 @@ namespace Example
                 case "monitors":
                     Monitors();
                     break;
+                case "enter":
+                    if (!World.Round.inShipPhase) player.isInsideFactory = true;
+                    Console.WriteLine(player.isInsideFactory ? "inside the facility" : "you cannot enter from orbit");
+                    break;
+                case "cameras":
+                    Cameras();
+                    break;
                 default: Console.WriteLine($"unknown command: {command}"); break;
             }
         }
@@ -176,6 +183,23 @@ namespace Example
                 Texture picture = shown != null ? shown.mainTexture : null;
                 Console.WriteLine($"{name}{(renderer == bodyCam ? " (body cam)" : "")}: {(shown != null ? shown.name : "nothing")}{(picture != null && picture.name.Length > 0 ? $" ({picture.name})" : "")}");
             }
+        }
+
+        // What each camera draws with in the next fifth of a second: BetterScanVision's light and how far the rain cloud is.
+        static void Cameras()
+        {
+            var seen = new List<string>();
+            Action<UnityEngine.Rendering.ScriptableRenderContext, Camera> look = (_, camera) =>
+            {
+                Light scan = UnityEngine.Object.FindObjectsOfType<Light>().FirstOrDefault(l => l.name == "BetterScanVisionLight");
+                var dimmer = scan != null ? scan.GetComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>() : null;
+                seen.Add($"camera {camera.name}:{(scan != null ? $" scan light {(scan.enabled ? $"dimmer {dimmer.lightDimmer:0.0}" : "off")}" : "")}"
+                    + (World.RainCloud != null ? $", rain cloud {Vector3.Distance(World.RainCloud.transform.position, camera.transform.position):0.0} m away" : ""));
+            };
+            UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering += look;
+            World.Wait(0.2f);
+            UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering -= look;
+            foreach (string line in seen.Distinct()) Console.WriteLine(line);
         }
 
         // Touches the mods' stand-ins, so only once they are loaded.

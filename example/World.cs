@@ -40,6 +40,7 @@ namespace Example
         public static StartOfRound Round { get; private set; }
         public static RoundManager Rounds { get; private set; }
         public static TimeOfDay Time { get; private set; }
+        public static GameObject RainCloud { get; private set; }
         public static HUDManager Hud { get; private set; }
         public static SoundManager Sound { get; private set; }
         public static Terminal Terminal { get; private set; }
@@ -317,6 +318,7 @@ namespace Example
                 Time.effects[i] = new WeatherEffect { name = weathers[i], effectObject = effect };
             }
             Add<AudioSource>(weather, "RainParticleContainer/RainAmbience").loop = true;
+            if (ModsLoaded) RainCloud = JllRainCloud(Time.effects[1], weather);
             var comms = Child(systems, "DissonanceSetup");
             Comms = comms.AddComponent<DissonanceComms>();
             var voicePrefab = new GameObject("VoicePlayback");
@@ -497,6 +499,16 @@ namespace Example
             }
             if (storeNode != null) storeNode.displayText = page + "\n";
             if (Terminal != null) Terminal.buyableItemsList = store.Select(s => s.item).ToArray();
+        }
+
+        // With the mods, the rain carries a JLL piece: a cloud that JLL keeps on the local player.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static GameObject JllRainCloud(WeatherEffect rain, Transform weather)
+        {
+            rain.effectPermanentObject = Child(weather, "RainPermanent");
+            var cloud = Child(weather, "RainCloud");
+            Add<JLL.Components.JClientAttatchedObject>(rain.effectPermanentObject.transform, "FollowPlayer").target = cloud;
+            return cloud;
         }
 
         static TVScript BuildTv(Transform ship)

@@ -85,6 +85,15 @@ public class ModTests
     }
 
     [Fact]
+    public void CullFactoryBetterScanVisionAndJllTreatTheCamcordersCameraForItsFeed()
+    {
+        Assert.Contains(Printed.Value, line => line.EndsWith("Culling for camera Camera"));
+        List<string> inside = After("inside the facility");
+        Assert.Contains("camera MainCamera: scan light dimmer 1.0, rain cloud 1.6 m away", inside);
+        Assert.Contains("camera Camera: scan light dimmer 0.0, rain cloud 0.0 m away", inside);
+    }
+
+    [Fact]
     public void WithoutTheModsTheShipHasTheGamesOwnMonitorAndNoMenu()
     {
         Host.Fresh();
@@ -99,8 +108,9 @@ public class ModTests
 
     // A game folder of its own with Host's recorder settings and two blanks; the player buys a camcorder, spawns a boombox,
     // reads the camcorder's battery over ten seconds before and after buying Lithium Batteries at the terminal, records a
-    // take and ejects it, records again and stores the camcorder in the Smart Cupboard mid-take, takes it back and ejects
-    // that take, then plays the first tape at the terminal, transfers it to the monitors and stops it.
+    // take and ejects it, lands, enters the facility and looks at what each camera draws with, records again and stores the
+    // camcorder in the Smart Cupboard mid-take, takes it back and ejects that take, then plays the first tape at the
+    // terminal, transfers it to the monitors and stops it.
     private static List<string> RunWithEveryMod()
     {
         string root = Path.Combine(Path.GetTempPath(), "operator-tests", Guid.NewGuid().ToString("N"));
@@ -146,6 +156,7 @@ public class ModTests
             GrabCassette();
             string id = Regex.Match(printed.Last(line => line.Contains("Terminal: 'play ")), "'play (\\w+)'").Groups[1].Value;
             if (!printed.Any(line => line.Contains("Recording finalized"))) Until("Recording finalized");
+            Type("land Experimentation", "enter", "slot 1", "wait 0.5", "cameras");
             Type("slot 1", "key lmb", "wait 1.5", "interact SmartCupboard", "interact SmartCupboardTake", "grab camcorder", "key x", "grab cassette");
             GrabCassette();
             Type($"terminal play {id}");

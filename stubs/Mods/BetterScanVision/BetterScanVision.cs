@@ -33,7 +33,9 @@ namespace BetterScanVision
                 nightVision.intensity = 900f;
                 go.AddComponent<HDAdditionalLightData>();
             }
-            nightVision.enabled = player.isInsideFactory && !player.isPlayerDead;
+            bool on = player.isInsideFactory && !player.isPlayerDead;
+            if (on != nightVision.enabled) BepInEx.Logging.Logger.CreateLogSource("BetterScanVision").LogInfo($"Night vision light {(on ? "on" : "off")}");
+            nightVision.enabled = on;
         }
     }
 }

@@ -10,7 +10,14 @@ namespace CullFactory
     [BepInPlugin("com.fumiko.CullFactory", "CullFactory", "1.5.0")]
     public sealed class CullFactoryPlugin : BaseUnityPlugin
     {
-        private void Awake() => RenderPipelineManager.beginCameraRendering += Cull;
+        private static BepInEx.Logging.ManualLogSource log;
+        private static readonly System.Collections.Generic.HashSet<Camera> culling = new System.Collections.Generic.HashSet<Camera>();
+
+        private void Awake()
+        {
+            log = Logger;
+            RenderPipelineManager.beginCameraRendering += Cull;
+        }
 
         private void OnDestroy() => RenderPipelineManager.beginCameraRendering -= Cull;
 
@@ -20,6 +27,7 @@ namespace CullFactory
             Camera playerCamera = player != null ? player.gameplayCamera : null;
             var options = camera.GetComponent<Behaviours.API.CameraCullingOptions>();
             if (camera != playerCamera && (options == null || options.SkipCulling)) return;
+            if (culling.Add(camera)) log.LogInfo($"Culling for camera {camera.name}");
             bool all = options != null && options.DisableCulling;
             foreach (Dungeon dungeon in FindObjectsOfType<Dungeon>())
             {
