@@ -1,6 +1,6 @@
 // The host example: boots BepInEx and the ship world (World), then reads one player action per line from standard input
 // and prints what the player sees. Usage: Example [GAME_FOLDER] [--port N | --join ADDRESS:PORT [--nostamp]] [MOD...]
-// (mods by stand-in plug-in name or GUID). It hosts a lobby on 127.0.0.1:7777 (--port 0: alone) or joins one as a client.
+// (the other mods by plug-in name, LethalConfig also by GUID). It hosts a lobby on 127.0.0.1:7777 (--port 0: alone) or joins one as a client.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -176,7 +176,8 @@ namespace Example
         static void Monitors()
         {
             var screens = new List<(string name, Renderer renderer, int slot)> { ("map screen", World.MapScreen.mesh, 1) };
-            Renderer bodyCam = World.ModsLoaded ? ModScreens(screens) : null;
+            if (World.Has("GeneralImprovements")) GeneralImprovementsMonitors(screens);
+            Renderer bodyCam = World.Has("OpenBodyCams") ? BodyCamScreen(screens) : null;
             foreach (var (name, renderer, slot) in screens)
             {
                 Material shown = slot < renderer.sharedMaterials.Length ? renderer.sharedMaterials[slot] : null;
@@ -202,12 +203,17 @@ namespace Example
             foreach (string line in seen.Distinct()) Console.WriteLine(line);
         }
 
-        // Touches the mods' stand-ins, so only once they are loaded.
+        // These two touch a mod's stand-in, so only when that mod is installed.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static Renderer ModScreens(List<(string name, Renderer renderer, int slot)> screens)
+        static void GeneralImprovementsMonitors(List<(string name, Renderer renderer, int slot)> screens)
         {
             for (int i = 0; i < MonitorsAPI.NumMonitorsActive; i++)
                 screens.Add(($"monitor {i + 1}", MonitorsAPI.GetMonitorAtIndex(i).MeshRenderer, MonitorsAPI.GetMonitorAtIndex(i).ScreenMaterialIndex));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static Renderer BodyCamScreen(List<(string name, Renderer renderer, int slot)> screens)
+        {
             Renderer bodyCam = BodyCam.MainBodyCam != null ? BodyCam.MainBodyCam.MonitorRenderer : null;
             if (bodyCam != null && !screens.Any(s => s.renderer == bodyCam)) screens.Add(("body cam screen", bodyCam, 0));
             return bodyCam;

@@ -28,7 +28,6 @@ namespace Example
         // Where the world prints what the player sees (HUD tips, control tips); tests may collect it instead.
         public static Action<string> Output = Console.WriteLine;
         public static int StartCredits = 1000;
-        public static bool ModsLoaded { get; private set; }
         // The lobby's address and port: the host listens there (no port: a lobby of one), a client (Joining) joins there;
         // NoStamp joins with the game's connection data alone, as a client without the plug-in's netcode stamp.
         public static string Address = "127.0.0.1";
@@ -76,17 +75,19 @@ namespace Example
             Host();
         }
 
-        // The stand-in plug-ins to load beside the folder's: the required libraries and the named mods.
+        // The stand-in plug-ins to load beside the folder's: the required libraries and the named mods, each of the other
+        // mods from its own assembly in mods/, named after it.
         static Type[] Installed(string[] mods)
         {
             var wanted = new List<string> { "com.github.teamxiaolan.dawnlib", "com.rune580.LethalCompanyInputUtils" };
             wanted.AddRange(mods);
             var found = new List<Type>();
             var assemblies = new List<Assembly> { typeof(BaseUnityPlugin).Assembly };
-            if (mods.Length > 0)
+            string folder = Path.Combine(Path.GetDirectoryName(typeof(World).Assembly.Location), "mods");
+            foreach (string m in mods)
             {
-                assemblies.Add(Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(typeof(World).Assembly.Location), "mods", "Mods.dll")));
-                ModsLoaded = true;
+                string dll = Directory.GetFiles(folder, "*.dll").FirstOrDefault(f => Path.GetFileNameWithoutExtension(f).Equals(m, StringComparison.OrdinalIgnoreCase));
+                if (dll != null) assemblies.Add(Assembly.LoadFrom(dll));
             }
             foreach (Type t in assemblies.SelectMany(Types))
                 if (!t.IsAbstract && wanted.Any(w => Named(t, w))) found.Add(t);
@@ -94,6 +95,9 @@ namespace Example
                 if (!found.Any(t => Named(t, m))) Output($"no stand-in for the mod '{m}'");
             return found.ToArray();
         }
+
+        // Whether the mod of this plug-in name is installed.
+        public static bool Has(string mod) => Chainloader.PluginInfos.Values.Any(p => p.Metadata.Name == mod);
 
         static bool Named(Type plugin, string name)
         {
@@ -318,7 +322,7 @@ namespace Example
                 Time.effects[i] = new WeatherEffect { name = weathers[i], effectObject = effect };
             }
             Add<AudioSource>(weather, "RainParticleContainer/RainAmbience").loop = true;
-            if (ModsLoaded) RainCloud = JllRainCloud(Time.effects[1], weather);
+            if (Has("JLL")) RainCloud = JllRainCloud(Time.effects[1], weather);
             var comms = Child(systems, "DissonanceSetup");
             Comms = comms.AddComponent<DissonanceComms>();
             var voicePrefab = new GameObject("VoicePlayback");
@@ -501,7 +505,7 @@ namespace Example
             if (Terminal != null) Terminal.buyableItemsList = store.Select(s => s.item).ToArray();
         }
 
-        // With the mods, the rain carries a JLL piece: a cloud that JLL keeps on the local player.
+        // With JLL installed, the rain carries a JLL piece: a cloud that JLL keeps on the local player.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         static GameObject JllRainCloud(WeatherEffect rain, Transform weather)
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity.Netcode.Components' NetworkTransform (Netcode for GameObjects): a plain holder; with one process there is no transform to sync.
+// Stand-in for Unity.Netcode.Components' NetworkTransform (Netcode for GameObjects): a plain holder; objects stay local to each process, so there is no transform to sync.
 namespace Unity.Netcode.Components
 {
     public class NetworkTransform : NetworkBehaviour

@@ -10,8 +10,9 @@ using Xunit;
 
 namespace Operator.Tests;
 
-// Boots the plug-in once, the way the example does, in a game folder of its own whose config points the recorder
-// at this machine's ffmpeg and a recordings folder; each test then gets a fresh lobby with an empty ship.
+// Boots the plug-in once, the way the example does, with LethalConfig the one other mod installed, in a game folder of
+// its own whose config points the recorder at this machine's ffmpeg and a recordings folder; each test then gets a fresh
+// lobby with an empty ship.
 internal static class Host
 {
     internal static readonly List<string> Seen = new();
@@ -20,7 +21,7 @@ internal static class Host
     internal static string Root => _root ?? throw new InvalidOperationException("not booted");
     internal static string Recordings => Path.Combine(Root, "Recordings");
 
-    internal static void Fresh(params string[] mods)
+    internal static void Fresh()
     {
         if (_root == null)
         {
@@ -31,7 +32,7 @@ internal static class Host
                 $"[5. Recording]\nFfmpegExePath = {Ffmpeg}\nOutputDirectoryOverride = {Path.Combine(_root, "Recordings")}\n");
             World.Output = line => { lock (Seen) Seen.Add(line); };
             Logger.LogWritten += (level, source, line) => { lock (Seen) Seen.Add($"[{level}] {line}"); };
-            World.Boot(_root, mods);
+            World.Boot(_root, "LethalConfig");
             Recording.FfmpegLocator.InitAsync().Wait();
         }
         else

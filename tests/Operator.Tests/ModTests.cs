@@ -13,8 +13,8 @@ using Xunit;
 
 namespace Operator.Tests;
 
-// The other mods are installed at boot and this process's world has none (Host), so the mod tests run the example with
-// every mod in a child process, once: one player's script, and each test checks its mod's part of what was printed.
+// The other mods are installed at boot and this process's world has LethalConfig alone (Host), so the mod tests run the
+// example with every mod in a child process, once: one player's script, and each test checks its mod's part of what was printed.
 public class ModTests
 {
     private static readonly string[] Mods =
@@ -94,12 +94,20 @@ public class ModTests
     }
 
     [Fact]
-    public void WithoutTheModsTheShipHasTheGamesOwnMonitorAndNoMenu()
+    public void WithLethalConfigAloneNoOtherModIsFoundAndATransferGoesToTheGamesMapScreen()
     {
         Host.Fresh();
+        Assert.NotEmpty(LethalConfigManager.Items);
+        foreach (string type in new[] { "GeneralImprovements.API.MonitorsAPI", "OpenBodyCams.API.BodyCam", "SelfSortingStorage.Cupboard.SmartCupboard",
+                     "Scoops.service.MeshService", "MoreShipUpgrades.UpgradeComponents.TierUpgrades.Items.LithiumBatteries", "Mirage.Domain.Setting",
+                     "loaforcsSoundAPI.Core.AudioSourceAdditionalData", "JLL.Components.JClientAttatchedObject",
+                     "CullFactory.Behaviours.API.CameraCullingOptions", "BetterScanVision.PlayerControllerBPatches" })
+            Assert.Null(Compat.SoftDependency.FindType("", type));
         Assert.Equal(1, ShipMonitors.MonitorCount);
-        Assert.Same(World.MapScreen.mesh.transform, ShipMonitors.GetMonitorTransform(0));
-        Assert.Empty(LethalConfigManager.Items);
+        TerminalTests.SavedTape("m90", 3);
+        TerminalTests.Type("play m90", 5);
+        Assert.Contains("TRANSFERRED TO SHIP MONITOR", TerminalTests.Type("transfer", 5));
+        Assert.Equal(ScreenMaterial.Name, World.MapScreen.mesh.sharedMaterials[1].name);
     }
 
     private static List<string> Lines(string start) => Printed.Value.Where(line => line.StartsWith(start)).ToList();

@@ -8,15 +8,12 @@ namespace JLL
     [BepInPlugin("JacobG5.JLL", "JLL", "1.9.7")]
     public sealed class JLLPlugin : BaseUnityPlugin
     {
-        internal static JLLPlugin Instance;
-
-        private void Awake() => Instance = this;
     }
 }
 
 namespace JLL.Components
 {
-    // Puts its target under the local player (again when the local player changes); does nothing while JLL is not loaded.
+    // Puts its target under the local player (again when the local player changes).
     public class JClientAttatchedObject : MonoBehaviour
     {
         public GameObject target;
@@ -24,7 +21,7 @@ namespace JLL.Components
         private void LateUpdate()
         {
             PlayerControllerB player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-            if (JLLPlugin.Instance == null || target == null || player == null || target.transform.parent == player.transform) return;
+            if (target == null || player == null || target.transform.parent == player.transform) return;
             target.transform.SetParent(player.transform, false);
             target.transform.localPosition = Vector3.zero;
         }

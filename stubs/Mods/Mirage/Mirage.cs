@@ -50,10 +50,10 @@ namespace Mirage.Unity
         private float[] voice;
         private int written;
 
-        // Host-facing: the mimic (an enemy) speaks the recording; null while Mirage is not loaded.
+        // Host-facing: the mimic (an enemy) speaks the recording.
         public static VoiceStream Mimic(EnemyAI enemy, AudioClip recording)
         {
-            if (MiragePlugin.Instance == null || enemy == null || recording == null) return null;
+            if (enemy == null || recording == null) return null;
             var stream = (VoiceStream)enemy.GetComponentInChildren(MiragePlugin.StreamType);
             if (stream == null)
             {
@@ -108,7 +108,7 @@ namespace Mirage.Domain
 {
     public sealed class Settings
     {
-        public bool muteVoiceMimic => MiragePlugin.Instance != null && MiragePlugin.Instance.MuteVoiceMimic.Value;
+        public bool muteVoiceMimic => MiragePlugin.Instance.MuteVoiceMimic.Value;
     }
 
     public static class Setting

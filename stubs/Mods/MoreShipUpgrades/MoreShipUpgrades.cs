@@ -9,12 +9,8 @@ namespace MoreShipUpgrades
     [BepInPlugin("com.malco.lethalcompany.moreshipupgrades", "MoreShipUpgrades", "3.12.0")]
     public sealed class MoreShipUpgradesPlugin : BaseUnityPlugin
     {
-        internal static MoreShipUpgradesPlugin Instance;
-
         private Terminal builtFor;
         private TerminalNode buy;
-
-        private void Awake() => Instance = this;
 
         // The store's word joins the terminal's keywords; the node it opens buys the next level and shows the result.
         private void LateUpdate()
@@ -50,17 +46,17 @@ namespace MoreShipUpgrades.UpgradeComponents.TierUpgrades.Items
 
         public static int Level { get; private set; }
 
-        // Host-facing: the next level bought in the mod's store; nothing while the mod is not loaded.
+        // The next level bought in the mod's store.
         public static bool Purchase()
         {
-            if (MoreShipUpgradesPlugin.Instance == null || Level >= MaxLevel) return false;
+            if (Level >= MaxLevel) return false;
             Level++;
             return true;
         }
 
         public static float GetChargeRateMultiplier(float defaultChargeRate)
         {
-            if (MoreShipUpgradesPlugin.Instance == null || Level == 0) return defaultChargeRate;
+            if (Level == 0) return defaultChargeRate;
             return defaultChargeRate * (1f - Mathf.Clamp01(InitialDecrease + (Level - 1) * IncrementalDecrease));
         }
     }

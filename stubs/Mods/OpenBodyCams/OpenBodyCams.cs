@@ -2,6 +2,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using GeneralImprovements.API;
@@ -42,7 +43,8 @@ namespace OpenBodyCams
         internal Material MonitorOnMaterial;
         internal Material MonitorOffMaterial;
         private int monitorSlot;
-        private MonitorsAPI.MonitorInfo giMonitor;
+        // GeneralImprovements' monitor (a MonitorsAPI.MonitorInfo), typed loosely: that mod may not be installed.
+        private object giMonitor;
         private Camera camera;
         private bool? shownOn;
 
@@ -103,13 +105,8 @@ namespace OpenBodyCams
         // with the target's name sits next to it.
         private void FindMonitor()
         {
-            giMonitor = MonitorsAPI.NumMonitorsActive >= 2 ? MonitorsAPI.GetMonitorAtIndex(1) : null;
-            if (giMonitor != null)
-            {
-                MonitorRenderer = giMonitor.MeshRenderer;
-                monitorSlot = giMonitor.ScreenMaterialIndex;
-            }
-            else
+            if (Chainloader.PluginInfos.ContainsKey("ShaosilGaming.GeneralImprovements")) TakeGiMonitor();
+            if (giMonitor == null)
             {
                 var holder = new GameObject("BodyCamMonitor").transform;
                 holder.SetParent(transform.parent, false);
@@ -125,6 +122,20 @@ namespace OpenBodyCams
             overlay.transform.SetParent(MonitorRenderer.transform.parent, false);
             overlay.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Unlit")) { name = "BodyCamOverlayMeshMaterial" };
         }
+
+        // These two touch GeneralImprovements, so they run only when it is installed.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void TakeGiMonitor()
+        {
+            MonitorsAPI.MonitorInfo monitor = MonitorsAPI.NumMonitorsActive >= 2 ? MonitorsAPI.GetMonitorAtIndex(1) : null;
+            if (monitor == null) return;
+            giMonitor = monitor;
+            MonitorRenderer = monitor.MeshRenderer;
+            monitorSlot = monitor.ScreenMaterialIndex;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OverwriteGiMonitor(Material material) => ((MonitorsAPI.MonitorInfo)giMonitor).OverwrittenMaterial = material;
 
         // The camera rides on the target's head; the screen changes when the target lives or dies.
         private void LateUpdate()
@@ -148,7 +159,7 @@ namespace OpenBodyCams
         public void SetMonitorMaterial(Material material)
         {
             if (MonitorRenderer == null) return;
-            if (giMonitor != null) giMonitor.OverwrittenMaterial = material;
+            if (giMonitor != null) OverwriteGiMonitor(material);
             Material[] materials = MonitorRenderer.sharedMaterials;
             if (monitorSlot >= materials.Length) return;
             materials[monitorSlot] = material;
