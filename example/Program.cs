@@ -125,6 +125,14 @@ namespace Example
                     EnemyType type = World.FindEnemy(rest);
                     Console.WriteLine(type == null ? $"no enemy '{rest}'" : $"{World.SpawnEnemy(type).enemyType.enemyName} appears in front of you");
                     break;
+                case "build":
+                    float[] to = rest.Split(' ').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    Console.WriteLine("ghost: " + World.MoveTv(new Vector3(to[0], to[1], to[2])));
+                    Console.WriteLine($"placed the TV at {World.Ship.InverseTransformPoint(World.Tv.transform.position)}, the deck at {World.Ship.InverseTransformPoint(GameObject.Find("CassetteTakerDeck").transform.position)}");
+                    break;
+                case "speak":
+                    Console.WriteLine($"{World.Speak(float.Parse(rest, CultureInfo.InvariantCulture)).playerUsername} speaks {rest} m in front of you");
+                    break;
                 case "kill":
                     EnemyAI killed = World.KillNearestEnemy();
                     Console.WriteLine(killed == null ? "no enemy to kill" : $"killed {killed.enemyType.enemyName}");
@@ -161,8 +169,7 @@ namespace Example
                     Monitors();
                     break;
                 case "enter":
-                    if (!World.Round.inShipPhase) player.isInsideFactory = true;
-                    Console.WriteLine(player.isInsideFactory ? "inside the facility" : "you cannot enter from orbit");
+                    Console.WriteLine(World.Enter() ? "inside the facility" : "you cannot enter from orbit");
                     break;
                 case "cameras":
                     Cameras();
@@ -186,16 +193,19 @@ namespace Example
             }
         }
 
-        // What each camera draws with in the next fifth of a second: BetterScanVision's light and how far the rain cloud is.
+        // What each camera draws with in the next fifth of a second: BetterScanVision's light, how far the rain cloud is and
+        // how many of the facility's tiles are left on (CullFactory culls the others).
         static void Cameras()
         {
             var seen = new List<string>();
+            Renderer[] tiles = World.Facility.GetComponentsInChildren<Renderer>();
             Action<UnityEngine.Rendering.ScriptableRenderContext, Camera> look = (_, camera) =>
             {
                 Light scan = UnityEngine.Object.FindObjectsOfType<Light>().FirstOrDefault(l => l.name == "BetterScanVisionLight");
                 var dimmer = scan != null ? scan.GetComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalLightData>() : null;
                 seen.Add($"camera {camera.name}:{(scan != null ? $" scan light {(scan.enabled ? $"dimmer {dimmer.lightDimmer:0.0}" : "off")}" : "")}"
-                    + (World.RainCloud != null ? $", rain cloud {Vector3.Distance(World.RainCloud.transform.position, camera.transform.position):0.0} m away" : ""));
+                    + (World.RainCloud != null ? $", rain cloud {Vector3.Distance(World.RainCloud.transform.position, camera.transform.position):0.0} m away" : "")
+                    + $", {tiles.Count(t => !t.forceRenderingOff)} of {tiles.Length} tiles on");
             };
             UnityEngine.Rendering.RenderPipelineManager.beginCameraRendering += look;
             World.Wait(0.2f);

@@ -40,12 +40,15 @@ namespace Example
         public static RoundManager Rounds { get; private set; }
         public static TimeOfDay Time { get; private set; }
         public static GameObject RainCloud { get; private set; }
+        public static DunGen.Dungeon Facility { get; private set; }
         public static HUDManager Hud { get; private set; }
         public static SoundManager Sound { get; private set; }
         public static Terminal Terminal { get; private set; }
         public static TVScript Tv { get; private set; }
         public static ManualCameraRenderer MapScreen { get; private set; }
         public static PlayerControllerB Player { get; private set; }
+        // Another player of the lobby, made when first needed.
+        public static PlayerControllerB Crewmate => crewmate != null ? crewmate : (crewmate = BuildCrewmate());
         public static DissonanceComms Comms { get; private set; }
         public static Transform Ship { get; private set; }
         public static NetworkObject Table { get; private set; }
@@ -59,6 +62,7 @@ namespace Example
         static readonly Dictionary<EnemyType, string> enemyKeys = new Dictionary<EnemyType, string>();
         static TerminalNode storeNode;
         static string shownTips = "";
+        static PlayerControllerB crewmate;
 
         // BepInEx's part, then the game's: the plug-ins load (DawnLib and InputUtils always, the mods named if their
         // stand-ins exist), the vanilla content registers and freezes, the ship world is built and hosted.
@@ -71,9 +75,14 @@ namespace Example
             EngineLoop.Tick();
             Chainloader.Start(Path.GetDirectoryName(typeof(World).Assembly.Location), Installed(mods));
             RegisterVanillaContent();
+            if (Has("loaforcsSoundAPI")) SoundPack();
             Build();
             Host();
         }
+
+        // The sound pack that comes with loaforcsSoundAPI here: the thumper's hum sounds as a 2.5 kHz tone.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void SoundPack() => loaforcsSoundAPI.SoundAPIPlugin.AddReplacement("CrawlerHum", Tone("PackHum", 2500f, 1f));
 
         // The stand-in plug-ins to load beside the folder's: the required libraries and the named mods, each of the other
         // mods from its own assembly in mods/, named after it.
@@ -174,10 +183,7 @@ namespace Example
             ainstance.eye.localPosition = new Vector3(0f, 1.2f, 0.3f);
             // the creature's noise: a looping hum, so that a take near it carries the game's sound
             var noise = go.AddComponent<AudioSource>();
-            var hum = new float[48000];
-            for (int i = 0; i < hum.Length; i++) hum[i] = 0.3f * Mathf.Sin(2f * Mathf.PI * 220f * i / 48000f);
-            noise.clip = AudioClip.Create(name + "Hum", hum.Length, 1, 48000, false);
-            noise.clip.SetData(hum, 0);
+            noise.clip = Tone(name + "Hum", 220f, 1f);
             noise.loop = true;
             noise.playOnAwake = true;
             noise.spatialBlend = 1f;
@@ -212,6 +218,16 @@ namespace Example
         }
 
         static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 48000), 1, 48000, false);
+
+        // A plain tone at 0.3 of full scale: the sound's art here.
+        static AudioClip Tone(string name, float hz, float seconds)
+        {
+            var samples = new float[(int)(seconds * 48000)];
+            for (int i = 0; i < samples.Length; i++) samples[i] = 0.3f * Mathf.Sin(2f * Mathf.PI * hz * i / 48000f);
+            var clip = AudioClip.Create(name, samples.Length, 1, 48000, false);
+            clip.SetData(samples, 0);
+            return clip;
+        }
 
         static GameObject Root(string name)
         {
@@ -327,7 +343,11 @@ namespace Example
             Comms = comms.AddComponent<DissonanceComms>();
             var voicePrefab = new GameObject("VoicePlayback");
             EngineLoop.MarkPrefab(voicePrefab);
-            voicePrefab.AddComponent<AudioSource>();
+            // a voice is heard in 3D, to 50 m as in the game
+            var voiceSource = voicePrefab.AddComponent<AudioSource>();
+            voiceSource.spatialBlend = 1f;
+            voiceSource.rolloffMode = AudioRolloffMode.Linear;
+            voiceSource.maxDistance = 50f;
             voicePrefab.AddComponent<SamplePlaybackComponent>();
             voicePrefab.AddComponent<VoicePlayback>();
             Comms.PlaybackPrefab = voicePrefab;
@@ -376,8 +396,16 @@ namespace Example
             table.GetComponent<BoxCollider>().size = new Vector3(1.2f, 0.8f, 0.8f);
             Table = table.GetComponent<NetworkObject>();
 
+            // ---- the facility below the moon: DunGen's dungeon, four tiles in a row; you come in 0.3 m before the door
+            // between the entrance and the hall ----
+            Facility = Root("Facility").AddComponent<DunGen.Dungeon>();
+            Facility.transform.position = new Vector3(0f, -200f, 0f);
+            foreach (var (name, from, to) in new[] { ("Stairwell", -15f, -5f), ("Entrance", -5f, 0.3f), ("Hall", 0.3f, 10.3f), ("Room", 10.3f, 20.3f) })
+                Add<MeshRenderer>(Facility.transform, name, new Vector3(0f, 2f, (from + to) / 2f)).localBounds = new Bounds(Vector3.zero, new Vector3(6f, 4f, to - from));
+
             // ---- the local player ----
             Player = BuildPlayer(Ship);
+            crewmate = null;
             Round.allPlayerScripts = new[] { Player };
             Round.localPlayerController = Player;
             Round.activeCamera = Player.gameplayCamera;
@@ -546,12 +574,12 @@ namespace Example
             return tv;
         }
 
-        static PlayerControllerB BuildPlayer(Transform ship)
+        static PlayerControllerB BuildPlayer(Transform ship, string name = "Player")
         {
-            var go = Child(ship, "Player", typeof(NetworkObject), typeof(CharacterController), typeof(Animator));
+            var go = Child(ship, name, typeof(NetworkObject), typeof(CharacterController), typeof(Animator));
             go.layer = LayerMask.NameToLayer("Player");
             var player = go.AddComponent<PlayerControllerB>();
-            player.playerUsername = "Player";
+            player.playerUsername = name;
             player.isInHangarShipRoom = player.isInElevator = true;
             player.isInsideFactory = false;
             player.thisController = go.GetComponent<CharacterController>();
@@ -579,6 +607,25 @@ namespace Example
             player.nightVision = Lamp(camera.transform, "NightVision", LightType.Point, 0.5f);
             player.nightVisionRadar = Lamp(camera.transform, "NightVisionRadar", LightType.Point, 0.5f);
             player.quickMenuManager = Child(go.transform, "QuickMenu").AddComponent<QuickMenuManager>();
+            return player;
+        }
+
+        // Another player of the lobby (client 1), whose game runs elsewhere: the body stands in the ship with its camera and
+        // ears off here, and Dissonance plays the voice that reaches this machine.
+        static PlayerControllerB BuildCrewmate()
+        {
+            var crew = Child(Ship, "Crew");
+            crew.SetActive(false);
+            PlayerControllerB player = BuildPlayer(crew.transform, "Crewmate");
+            player.gameplayCamera.enabled = false;
+            player.gameplayCamera.GetComponent<AudioListener>().enabled = false;
+            crew.SetActive(true);
+            player.NetworkObject.ChangeOwnership(1);
+            player.playerClientId = player.actualClientId = 1;
+            Round.allPlayerScripts = new[] { Player, player };
+            Comms.AddRemotePlayer(player.playerUsername);
+            Round.RefreshPlayerVoicePlaybackObjects();
+            player.currentVoiceChatAudioSource.transform.SetParent(player.playerEye, false);
             return player;
         }
 
@@ -806,6 +853,20 @@ namespace Example
             Tick();
         }
 
+        // Build mode: you pick up the TV, the game's ghost shows it (and what joins the ghost), and you set it down at `to` in
+        // the ship. Returns the ghost's meshes that showed.
+        public static string MoveTv(Vector3 to)
+        {
+            var placeable = Tv.GetComponentInParent<PlaceableShipObject>();
+            ShipBuildModeManager.Instance.EnterBuildMode(placeable);
+            Tick();
+            string ghost = string.Join(", ", ShipBuildModeManager.Instance.ghostObjectRenderer.GetComponentsInChildren<MeshRenderer>()
+                .Where(r => r.enabled).Select(r => $"{r.name} ({r.GetComponent<MeshFilter>().sharedMesh.name})"));
+            ShipBuildModeManager.Instance.PlaceShipObject(Ship.TransformPoint(to), Vector3.zero, placeable);
+            Tick();
+            return ghost;
+        }
+
         // By the game's enemy name or the common one ("Flowerman" or "bracken"), whole or a part.
         public static EnemyType FindEnemy(string name) =>
             EnemyTypes.FirstOrDefault(e => e.enemyName.Equals(name, StringComparison.OrdinalIgnoreCase) || enemyKeys[e].Equals(name, StringComparison.OrdinalIgnoreCase))
@@ -822,8 +883,31 @@ namespace Example
             enemy.transform.rotation = Quaternion.LookRotation(-ahead.normalized);
             enemy.isOutside = type.isOutsideEnemy;
             if (enemy.NetworkObject != null && !enemy.NetworkObject.IsSpawned) enemy.NetworkObject.Spawn();
+            if (Has("Mirage")) Mimic(enemy);
             Tick();
             return enemy;
+        }
+
+        // With Mirage installed the enemy mimics a player: Mirage streams the crewmate's recorded voice from it.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void Mimic(EnemyAI enemy) => Mirage.Unity.VoiceStream.Mimic(enemy, Voice());
+
+        // A player's voice here: a plain 1 kHz tone of three seconds.
+        static AudioClip Voice() => Tone("Voice", 1000f, 3f);
+
+        // The crewmate stands `metres` in front of you, facing you, and speaks for three seconds: their voice, a plain 1 kHz
+        // tone, arrives as Dissonance's speech session, which their voice playback plays.
+        public static PlayerControllerB Speak(float metres)
+        {
+            Vector3 ahead = Player.gameplayCamera.transform.forward;
+            ahead.y = 0f;
+            Crewmate.transform.SetPositionAndRotation(Player.transform.position + ahead.normalized * metres, Quaternion.LookRotation(-ahead.normalized));
+            Crewmate.isInsideFactory = Player.isInsideFactory;
+            var voice = new float[3 * 48000];
+            Voice().GetData(voice, 0);
+            ((VoicePlayback)Crewmate.voicePlayerState.Playback).Session.Write(voice, voice.Length);
+            Tick();
+            return Crewmate;
         }
 
         public static EnemyAI KillNearestEnemy()
@@ -834,6 +918,17 @@ namespace Example
             enemy.KillEnemy(false);
             Tick();
             return enemy;
+        }
+
+        // After landing, into the facility: you stand at its entrance, facing the hall.
+        public static bool Enter()
+        {
+            if (Round.inShipPhase) return false;
+            Player.transform.SetPositionAndRotation(Facility.transform.position, Facility.transform.rotation);
+            Player.isInsideFactory = true;
+            Player.isInHangarShipRoom = Player.isInElevator = false;
+            Tick();
+            return true;
         }
 
         public static void Damage(int amount)

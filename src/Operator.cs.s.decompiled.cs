@@ -553,6 +553,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		CancelShellDelay();
 		if (held)
 		{
+			bool fromDeadHolder = _lastHolder != null && _lastHolder.isPlayerDead;
 			_lastHolder = playerHeldBy;
 			if (_deadManActive)
 			{
@@ -561,6 +562,11 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			if (IsHeldLocally())
 			{
 				SubscribeInput();
+				// The new holder's machine carries on the dead holder's take as its continuation.
+				if (fromDeadHolder && _recordingState.Value)
+				{
+					TryStartRecording(continuation: true);
+				}
 			}
 			else
 			{

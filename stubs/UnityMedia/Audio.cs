@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's audio (Unity engine): AudioClip with real samples, AudioSource playback, AudioListener, the filter components, AudioSettings, and a mixer thread that runs OnAudioFilterRead.
+// Stand-in for UnityEngine's audio (Unity engine): AudioClip with real samples, AudioSource playback (3D sources fading with their distance to the listener), AudioListener, the filter components, AudioSettings, and a mixer thread that runs OnAudioFilterRead.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -117,6 +117,8 @@ namespace UnityEngine
         {
             internal double pos;
             internal bool playing, paused;
+            // How loud the listener hears it where it stands (3D rolloff), taken on the main thread.
+            internal float heard = 1f;
             internal readonly List<Shot> shots = new List<Shot>();
             internal Action<float[], int>[] filters = AudioOutput.None;
         }
@@ -246,7 +248,21 @@ namespace UnityEngine
         void Started()
         {
             V.filters = AudioOutput.FiltersOf(gameObject);
+            V.heard = Heard();
             AudioOutput.Start();
+        }
+
+        // A 3D source fades with its distance to the listener by its rolloff, blended in by spatialBlend.
+        float Heard()
+        {
+            var listener = AudioOutput.Listener;
+            if (_spatialBlend <= 0f || listener == null) return 1f;
+            float d = Vector3.Distance(transform.position, listener.transform.position), rolloff;
+            if (rolloffMode == AudioRolloffMode.Custom) rolloff = GetCustomCurve(AudioSourceCurveType.CustomRolloff).Evaluate(maxDistance > 0f ? d / maxDistance : 1f);
+            else if (d <= minDistance) rolloff = 1f;
+            else if (rolloffMode == AudioRolloffMode.Linear) rolloff = Mathf.Clamp01((maxDistance - d) / (maxDistance - minDistance));
+            else rolloff = minDistance / Mathf.Min(d, maxDistance);
+            return Mathf.Lerp(1f, Mathf.Clamp01(rolloff), _spatialBlend);
         }
 
         void OnEnable()
@@ -261,7 +277,9 @@ namespace UnityEngine
 
         void Update()
         {
-            if (isPlaying) V.filters = AudioOutput.FiltersOf(gameObject);
+            if (!isPlaying) return;
+            V.filters = AudioOutput.FiltersOf(gameObject);
+            V.heard = Heard();
         }
 
         // Renders this block of the clip and the one-shots into buf (stereo); false when nothing plays.
@@ -275,7 +293,7 @@ namespace UnityEngine
                 if (v.paused || (!main && v.shots.Count == 0)) return false;
                 Array.Clear(buf, 0, frames * 2);
                 if (AudioListener.pause && !ignoreListenerPause) return true;
-                float gain = mute ? 0f : volume, rate = Math.Max(0f, pitch) / AudioOutput.Rate;
+                float gain = mute ? 0f : volume * v.heard, rate = Math.Max(0f, pitch) / AudioOutput.Rate;
                 if (main && !c.Mix(ref v.pos, rate * c.frequency, loop, gain, buf, frames))
                 {
                     v.playing = false;
@@ -353,8 +371,8 @@ namespace UnityEngine
     }
 
     // The mixer thread: every ~10 ms of real time it mixes the due 48 kHz stereo blocks. Each enabled, playing source
-    // renders into its own buffer, its object's OnAudioFilterRead behaviours run in component order, and the buffer
-    // joins the plain sum; then the listener object's behaviours run on the sum.
+    // renders into its own buffer at the level the listener hears it (a 3D source fades with distance), its object's
+    // OnAudioFilterRead behaviours run in component order, and the buffer joins the plain sum; then the listener object's behaviours run on the sum.
     internal static class AudioOutput
     {
         internal const int Rate = 48000, Block = 512;
@@ -364,6 +382,7 @@ namespace UnityEngine
         static readonly Dictionary<Type, MethodInfo> methods = new Dictionary<Type, MethodInfo>();
         static readonly ConditionalWeakTable<MonoBehaviour, Action<float[], int>> bound = new ConditionalWeakTable<MonoBehaviour, Action<float[], int>>();
         static AudioListener listener;
+        internal static AudioListener Listener => listener;
         static Action<float[], int>[] listenerFilters = None;
         static int generation;
         static bool running;

@@ -108,4 +108,16 @@ public class DeckTests
         Assert.Equal(0.9f, TelevisionPlayback.LocalVolume, 3);
         Assert.Equal(0.9f, GameObject.Find("OperatorTelevisionPlaybackAudio").GetComponent<AudioSource>().volume, 3);
     }
+
+    [Fact]
+    public void BuildModeGhostShowsTheDeckWithTheTvAndTheDeckMovesWithIt()
+    {
+        Host.Fresh();
+        Transform deck = GameObject.Find("CassetteTakerDeck").transform;
+        Vector3 offset = deck.position - World.Tv.transform.position;
+        Assert.Equal("GhostObject (TelevisionMesh), DeckGhost (DeckGhostMesh)", World.MoveTv(new Vector3(-2f, 1f, 4f)));
+        Assert.False(GameObject.Find("DeckGhost").GetComponent<MeshRenderer>().enabled);
+        Assert.Equal(World.Ship.TransformPoint(new Vector3(-2f, 1f, 4f)), World.Tv.transform.position);
+        Assert.Equal(offset, deck.position - World.Tv.transform.position);
+    }
 }

@@ -14,7 +14,8 @@ using Xunit;
 namespace Operator.Tests;
 
 // The other mods are installed at boot and this process's world has LethalConfig alone (Host), so the mod tests run the
-// example with every mod in a child process, once: one player's script, and each test checks its mod's part of what was printed.
+// example with every mod in a child process, once: one player's script, and each test checks its mod's part of what was
+// printed (with the levels of a take measured on the tape). Mirage with its mimicry muted runs in a child of its own.
 public class ModTests
 {
     private static readonly string[] Mods =
@@ -61,11 +62,22 @@ public class ModTests
     }
 
     [Fact]
-    public void MirageAndSoundApiAreReadOnceTheCamcorderRecords()
+    public void MiragesMimicVoiceReachesTheTapeUnlessVoiceMimicryIsMuted()
     {
-        List<string> recording = After("Recording started");
-        Assert.Contains(recording, line => line.EndsWith("Mirage found."));
-        Assert.Contains(recording, line => line.EndsWith("Reading replaced sounds through loaforcSoundAPI."));
+        Assert.InRange(Level(Printed.Value, 1000), -45, 0);
+        using var muted = new Child(true, "Mirage");
+        muted.Type("buy camcorder", "grab camcorder");
+        muted.Until("Using FFmpeg");
+        muted.Type("land Vow", "enter");
+        muted.FilmThumper();
+        Assert.True(Level(muted.Quit(), 1000) < -60);
+    }
+
+    [Fact]
+    public void SoundApisPackReachesTheTapeInPlaceOfTheThumpersHum()
+    {
+        Assert.InRange(Level(Printed.Value, 2500), -45, 0);
+        Assert.True(Level(Printed.Value, 220) < -55);
     }
 
     [Fact]
@@ -87,10 +99,9 @@ public class ModTests
     [Fact]
     public void CullFactoryBetterScanVisionAndJllTreatTheCamcordersCameraForItsFeed()
     {
-        Assert.Contains(Printed.Value, line => line.EndsWith("Culling for camera Camera"));
         List<string> inside = After("inside the facility");
-        Assert.Contains("camera MainCamera: scan light dimmer 1.0, rain cloud 1.6 m away", inside);
-        Assert.Contains("camera Camera: scan light dimmer 0.0, rain cloud 0.0 m away", inside);
+        Assert.Contains("camera MainCamera: scan light dimmer 1.0, rain cloud 1.6 m away, 3 of 4 tiles on", inside);
+        Assert.Contains("camera Camera: scan light dimmer 0.0, rain cloud 0.0 m away, 2 of 4 tiles on", inside);
     }
 
     [Fact]
@@ -114,69 +125,111 @@ public class ModTests
 
     private static List<string> After(string marker) => Printed.Value.SkipWhile(line => !line.Contains(marker)).ToList();
 
-    // A game folder of its own with Host's recorder settings and two blanks; the player buys a camcorder, spawns a boombox,
-    // reads the camcorder's battery over ten seconds before and after buying Lithium Batteries at the terminal, records a
-    // take and ejects it, lands, enters the facility and looks at what each camera draws with, records again and stores the
-    // camcorder in the Smart Cupboard mid-take, takes it back and ejects that take, then plays the first tape at the
-    // terminal, transfers it to the monitors and stops it.
+    private static double Level(List<string> printed, int hz) =>
+        double.Parse(printed.Last(line => line.StartsWith($"tape at {hz} Hz: ")).Split(' ')[4], CultureInfo.InvariantCulture);
+
+    // The player buys a camcorder, spawns a boombox, reads the camcorder's battery over ten seconds before and after buying
+    // Lithium Batteries at the terminal, records a take and ejects it, lands, enters the facility and looks at what each
+    // camera draws with, films a thumper there, records again and stores the camcorder in the Smart Cupboard mid-take,
+    // takes it back and ejects that take, then plays the first tape at the terminal, transfers it to the monitors and
+    // stops it.
     private static List<string> RunWithEveryMod()
     {
-        string root = Path.Combine(Path.GetTempPath(), "operator-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.ralnotra.operator.cfg"),
-            $"[5. Recording]\nFfmpegExePath = {Host.Ffmpeg}\nOutputDirectoryOverride = {Path.Combine(root, "Recordings")}\n[8. Economy]\nBlankCassettesPerOrbit = 2\n");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (string arg in new[] { typeof(World).Assembly.Location, root, "--port", "0" }.Concat(Mods)) start.ArgumentList.Add(arg);
-        var printed = new List<string>();
-        var lines = new BlockingCollection<string>();
-        using var example = Process.Start(start)!;
-        example.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); else lines.CompleteAdding(); };
-        example.ErrorDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
-        example.BeginOutputReadLine();
-        example.BeginErrorReadLine();
-        var deadline = DateTime.UtcNow.AddSeconds(90);
-        TimeSpan Left() => deadline > DateTime.UtcNow ? deadline - DateTime.UtcNow : TimeSpan.Zero;
-        string Until(params string[] texts)
+        using var example = new Child(false, Mods);
+        example.Type("config", "buy camcorder", "grab camcorder");
+        example.Until("Using FFmpeg");
+        example.Type("spawn boombox", "battery", "frames 600", "battery", "terminal lithium", "frames 600", "battery");
+        example.Type("key lmb", "wait 1.5", "key x", "grab cassette");
+        example.GrabCassette();
+        string id = Regex.Match(example.Printed.Last(line => line.Contains("Terminal: 'play ")), "'play (\\w+)'").Groups[1].Value;
+        if (!example.Printed.Any(line => line.Contains("Recording finalized"))) example.Until("Recording finalized");
+        example.Type("land Experimentation", "enter", "slot 1", "wait 0.5", "cameras");
+        example.FilmThumper();
+        example.Type("slot 1", "key lmb", "wait 1.5", "interact SmartCupboard", "interact SmartCupboardTake", "grab camcorder", "key x", "grab cassette");
+        example.GrabCassette();
+        example.Type($"terminal play {id}");
+        example.Until("PLAYING [");
+        example.Type("terminal transfer", "frames 5", "monitors", "terminal stop", "frames 2", "monitors");
+        return example.Quit();
+    }
+
+    // The example in a child process, in a game folder of its own with Host's recorder settings, three blanks and Mirage's
+    // "Mute voice mimic" as given, with these mods installed.
+    private sealed class Child : IDisposable
+    {
+        internal readonly List<string> Printed = new();
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "operator-tests", Guid.NewGuid().ToString("N"));
+        private readonly BlockingCollection<string> _lines = new();
+        private readonly DateTime _deadline = DateTime.UtcNow.AddSeconds(90);
+        private readonly Process _example;
+
+        internal Child(bool muteMimic, params string[] mods)
         {
-            while (lines.TryTake(out string? line, Left()))
+            string config = Directory.CreateDirectory(Path.Combine(_root, "BepInEx", "config")).FullName;
+            File.WriteAllText(Path.Combine(config, "com.ralnotra.operator.cfg"),
+                $"[5. Recording]\nFfmpegExePath = {Host.Ffmpeg}\nOutputDirectoryOverride = {Path.Combine(_root, "Recordings")}\n[8. Economy]\nBlankCassettesPerOrbit = 3\n");
+            File.WriteAllText(Path.Combine(config, "qwbarch.Mirage.cfg"), $"[General]\nMute voice mimic = {muteMimic.ToString().ToLowerInvariant()}\n");
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string arg in new[] { typeof(World).Assembly.Location, _root, "--port", "0" }.Concat(mods)) start.ArgumentList.Add(arg);
+            _example = Process.Start(start)!;
+            _example.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); else _lines.CompleteAdding(); };
+            _example.ErrorDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
+            _example.BeginOutputReadLine();
+            _example.BeginErrorReadLine();
+        }
+
+        private TimeSpan Left() => _deadline > DateTime.UtcNow ? _deadline - DateTime.UtcNow : TimeSpan.Zero;
+
+        internal string Until(params string[] texts)
+        {
+            while (_lines.TryTake(out string? line, Left()))
             {
-                printed.Add(line);
+                Printed.Add(line);
                 if (texts.Any(line.Contains)) return line;
             }
-            throw new Exception($"the example never printed '{texts[0]}':\n" + string.Join("\n", printed));
+            throw new Exception($"the example never printed '{texts[0]}':\n" + string.Join("\n", Printed));
         }
-        void Type(params string[] commands)
+
+        internal void Type(params string[] commands)
         {
-            foreach (string command in commands) example.StandardInput.WriteLine(command);
-            example.StandardInput.Flush();
+            foreach (string command in commands) _example.StandardInput.WriteLine(command);
+            _example.StandardInput.Flush();
         }
+
         // The ejected tape comes out a moment later: the player reaches for it until it is there.
-        void GrabCassette()
+        internal void GrabCassette()
         {
             for (int i = 0; i < 10 && !Until("holding Cassette", "nothing to grab").StartsWith("holding"); i++) Type("frames 30", "grab cassette");
         }
-        try
+
+        // Inside the facility, with the camcorder in hand, a take while a thumper appears (it hums; with Mirage it mimics
+        // the crewmate's 1 kHz voice, with loaforcsSoundAPI's pack its hum is a 2.5 kHz tone). Printed: the take's level
+        // in dB around 220 Hz, 1 kHz and 2.5 kHz, by ffmpeg.
+        internal void FilmThumper()
         {
-            Type("config", "buy camcorder", "grab camcorder");
-            Until("Using FFmpeg");
-            Type("spawn boombox", "battery", "frames 600", "battery", "terminal lithium", "frames 600", "battery");
-            Type("key lmb", "wait 1.5", "key x", "grab cassette");
-            GrabCassette();
-            string id = Regex.Match(printed.Last(line => line.Contains("Terminal: 'play ")), "'play (\\w+)'").Groups[1].Value;
-            if (!printed.Any(line => line.Contains("Recording finalized"))) Until("Recording finalized");
-            Type("land Experimentation", "enter", "slot 1", "wait 0.5", "cameras");
-            Type("slot 1", "key lmb", "wait 1.5", "interact SmartCupboard", "interact SmartCupboardTake", "grab camcorder", "key x", "grab cassette");
-            GrabCassette();
-            Type($"terminal play {id}");
-            Until("PLAYING [");
-            Type("terminal transfer", "frames 5", "monitors", "terminal stop", "frames 2", "monitors", "quit");
-            while (lines.TryTake(out string? line, Left())) printed.Add(line);
+            Type("slot 1", "key lmb", "wait 1", "enemy thumper", "wait 3", "key x");
+            string take = Regex.Match(Until("Recording finalized"), "'(.+?)'").Groups[1].Value;
+            string file = Directory.GetFiles(Path.Combine(_root, "Recordings"), take, SearchOption.AllDirectories).Single();
+            foreach (int hz in new[] { 220, 1000, 2500 })
+            {
+                var ffmpeg = Process.Start(new ProcessStartInfo(Host.Ffmpeg, $"-nostdin -i \"{file}\" -af bandpass=f={hz}:w=10,bandpass=f={hz}:w=10,volumedetect -f null -") { RedirectStandardError = true })!;
+                string level = Regex.Match(ffmpeg.StandardError.ReadToEnd(), "mean_volume: (\\S+) dB").Groups[1].Value;
+                ffmpeg.WaitForExit();
+                Printed.Add($"tape at {hz} Hz: {level} dB");
+            }
         }
-        finally
+
+        internal List<string> Quit()
         {
-            if (!example.WaitForExit(10000)) example.Kill(entireProcessTree: true);
-            try { Directory.Delete(root, true); } catch (IOException) { }
+            Type("quit");
+            while (_lines.TryTake(out string? line, Left())) Printed.Add(line);
+            return Printed;
         }
-        return printed;
+
+        public void Dispose()
+        {
+            if (!_example.WaitForExit(10000)) _example.Kill(entireProcessTree: true);
+            try { Directory.Delete(_root, true); } catch (IOException) { }
+        }
     }
 }

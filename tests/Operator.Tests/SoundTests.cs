@@ -85,6 +85,29 @@ public class SoundTests
     }
 
     [Fact]
+    public void AnotherPlayersVoiceReachesTheTapeNearTheCameraAndNotFromFarAway()
+    {
+        Host.Fresh();
+        try
+        {
+            StartRecording();
+            World.Speak(2f);
+            World.Wait(0.3f);
+            AudioCapture.RecordedPeak01 = 0f;
+            World.Wait(0.5f);
+            float near = AudioCapture.RecordedPeak01;
+            World.Speak(80f);
+            World.Wait(0.3f);
+            AudioCapture.RecordedPeak01 = 0f;
+            World.Wait(0.5f);
+            float far = AudioCapture.RecordedPeak01;
+            Assert.True(near > 0.1f, $"near {near}");
+            Assert.True(far < 0.01f, $"far {far}");
+        }
+        finally { Restore(); }
+    }
+
+    [Fact]
     public void HoldersVoiceOnTapeIsMuffledByAFleaAndUnderwater()
     {
         Host.Fresh();
