@@ -74,9 +74,7 @@ namespace Dawn
         }
 
         public NamespacedKey Key { get; }
-        public IEnumerable<NamespacedKey> AllTags => _tags;
         public bool HasTag(NamespacedKey tag) => _tags.Contains(tag);
-        public void AddTag(NamespacedKey tag) => _tags.Add(tag);
     }
 
     public sealed class DawnItemInfo : DawnBaseInfo

@@ -7,24 +7,12 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using BepInEx;
-using UnityEngine;
 
 namespace Dawn
 {
     public static partial class DawnLib
     {
         private static readonly Dictionary<string, PersistentDataContainer> Containers = new Dictionary<string, PersistentDataContainer>();
-
-        static DawnLib()
-        {
-            EngineLoop.Resetting += () =>
-            {
-                lock (Containers)
-                {
-                    Containers.Clear();
-                }
-            };
-        }
 
         // Where the files go: <PersistentDataPath>/<plug-in guid>.json, saves/<save>.json, saves/<save>.contract.json.
         public static string PersistentDataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "DawnData");

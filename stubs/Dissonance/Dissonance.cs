@@ -1,7 +1,6 @@
 // Stand-in for Dissonance Voice (Placeholder Software): the comms component with its players and playback prefab, and the microphone, a device that hands its subscribers silent 20 ms frames of 48 kHz mono paced in real time.
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Diagnostics;
 using Dissonance.Audio.Capture;
 using Dissonance.Audio.Playback;
@@ -31,7 +30,6 @@ namespace Dissonance
         public GameObject PlaybackPrefab { get; set; }
         public bool IsMuted { get; set; }
         public string LocalPlayerName { get => _local.Name; set => _local.Name = value; }
-        public ReadOnlyCollection<VoicePlayerState> Players => _players.AsReadOnly();
 
         public VoicePlayerState FindPlayer(string playerId) => _players.Find(p => p.Name == playerId);
 
@@ -58,17 +56,6 @@ namespace Dissonance
             var state = new VoicePlayerState(name, false, playback);
             _players.Add(state);
             return state;
-        }
-
-        public void RemoveRemotePlayer(string name)
-        {
-            VoicePlayerState state = FindPlayer(name);
-            if (state == null || state.IsLocalPlayer)
-            {
-                return;
-            }
-            _players.Remove(state);
-            Destroy(((VoicePlayback)state.Playback).gameObject);
         }
 
         private void Update()
@@ -164,8 +151,6 @@ namespace Dissonance.Audio.Playback
     public sealed class SpeechSession
     {
         private readonly Queue<float> _samples = new Queue<float>();
-
-        public WaveFormat OutputWaveFormat { get; } = new WaveFormat(DissonanceComms.MicrophoneRate, 1);
 
         public bool HasVoice
         {

@@ -17,7 +17,6 @@ public class GameNetworkManager : MonoBehaviour
     public string saveFolder = "Saves";
     public int gameVersionNum = 72;
     public int maxAllowedPlayers = 4;
-    public bool disableSteam = true;
     public bool isHostingGame;
     public string disconnectionReasonMessage;
 

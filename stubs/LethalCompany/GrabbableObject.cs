@@ -19,7 +19,6 @@ public class Battery
 public class Item : ScriptableObject
 {
     public string itemName;
-    public int itemId;
     public GameObject spawnPrefab;
     public int creditsWorth;
     public float weight = 1f;
@@ -28,13 +27,9 @@ public class Item : ScriptableObject
     public int maxValue;
     public bool twoHanded;
     public bool twoHandedAnimation;
-    public string grabAnim;
-    public bool isConductiveMetal;
     public bool canBeGrabbedBeforeGameStart;
     public bool requiresBattery;
     public float batteryUsage;
-    public bool holdButtonUse;
-    public bool syncUseFunction;
     public bool saveItemVariable;
     public bool itemSpawnsOnGround = true;
     public string[] toolTips;
@@ -56,7 +51,6 @@ public class GrabbableObject : NetworkBehaviour
     public Transform radarIcon;
     public Renderer mainObjectRenderer;
     public Collider[] propColliders;
-    public string customGrabTooltip;
     public bool grabbable = true;
     public bool grabbableToEnemies = true;
     public bool deactivated;
@@ -69,9 +63,7 @@ public class GrabbableObject : NetworkBehaviour
     public bool isInShipRoom;
     public bool isInElevator;
     public bool isInFactory = true;
-    public bool itemUsedUp;
     public bool isBeingUsed;
-    public float useCooldown;
     public float currentUseCooldown;
     public int scrapValue;
     public int floorYRot = -1;

@@ -104,7 +104,6 @@ public class SoundManager : MonoBehaviour
     public AudioSource tempAudio1;
     public AudioSource tempAudio2;
     public float[] playerVoicePitches = { 1f, 1f, 1f, 1f };
-    public float[] playerVoiceVolumes = { 1f, 1f, 1f, 1f };
 
     public void Awake() => Instance = this;
 }

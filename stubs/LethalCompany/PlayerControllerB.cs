@@ -79,14 +79,12 @@ namespace GameNetcodeStuff
         public bool inSpecialInteractAnimation;
         public bool inVehicleAnimation;
         public bool isClimbingLadder;
-        public bool isCrouching;
         public bool isWalking;
         public bool performingEmote;
         public bool isTypingChat;
         public bool speakingToWalkieTalkie;
         public bool voiceMuffledByEnemy;
         public bool IsInspectingItem;
-        public float sinkingValue;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Start()

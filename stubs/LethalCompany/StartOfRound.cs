@@ -25,7 +25,6 @@ public class SelectableLevel : ScriptableObject
     public string PlanetName;
     public string sceneName;
     public int levelID;
-    public string riskLevel;
     public bool spawnEnemiesAndScrap = true;
     public LevelWeatherType currentWeather = LevelWeatherType.None;
 }
@@ -34,8 +33,6 @@ public class SelectableLevel : ScriptableObject
 public class EndOfGameStats
 {
     public int daysSpent;
-    public int scrapValueCollected;
-    public int deaths;
 }
 
 public class AllItemsList : ScriptableObject
@@ -50,7 +47,6 @@ public class UnlockableItem
     public GameObject prefabObject;
     public int unlockableType;
     public bool alreadyUnlocked;
-    public bool hasBeenUnlockedByPlayer;
 }
 
 public class UnlockablesList : ScriptableObject
@@ -425,8 +421,6 @@ public class RoundManager : NetworkBehaviour
     public StartOfRound playersManager;
     public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
     public List<GrabbableObject> scrapCollectedThisRound = new List<GrabbableObject>();
-    public float totalScrapValueInLevel;
-    public int valueOfFoundScrapItems;
     public Transform spawnedScrapContainer;
     public LocalVolumetricFog indoorFog;
     public AudioClip PressButtonSFX1;

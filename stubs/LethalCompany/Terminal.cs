@@ -28,9 +28,7 @@ public class TerminalNode : ScriptableObject
     public string displayText = string.Empty;
     public bool clearPreviousText;
     public string terminalEvent = string.Empty;
-    public int maxCharactersToType = 25;
     public Texture displayTexture;
-    public bool loadImageSlowly;
     public bool persistentImage;
     public int itemCost;
     public int buyItemIndex = -1;

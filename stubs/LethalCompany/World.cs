@@ -67,27 +67,15 @@ public class QuicksandTrigger : MonoBehaviour
     public bool isWater;
 }
 
-public class EntranceTeleport : NetworkBehaviour
-{
-    public bool isEntranceToBuilding;
-}
+public class EntranceTeleport : NetworkBehaviour { }
 
-public class AnimatedObjectTrigger : NetworkBehaviour
-{
-    public bool boolValue;
-}
+public class AnimatedObjectTrigger : NetworkBehaviour { }
 
 public class VehicleController : NetworkBehaviour { }
 
-public class DoorLock : NetworkBehaviour
-{
-    public bool isLocked;
-}
+public class DoorLock : NetworkBehaviour { }
 
-public class TriggerPointToDoor : MonoBehaviour
-{
-    public DoorLock pointToDoor;
-}
+public class TriggerPointToDoor : MonoBehaviour { }
 
 // Keeps an object (a weather effect) on the local player's position.
 public class MatchLocalPlayerPosition : MonoBehaviour
@@ -133,7 +121,6 @@ public class PlaceableShipObject : MonoBehaviour
 {
     public AutoParentToShip parentObject;
     public MeshFilter mainMesh;
-    public int unlockableID;
 }
 
 public class ShipBuildModeManager : NetworkBehaviour

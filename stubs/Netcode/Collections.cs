@@ -32,12 +32,6 @@ namespace Unity.Collections
             Array.Copy(items, array, Length);
         }
 
-        public void CopyFrom(T[] array)
-        {
-            if (array.Length != Length) throw new ArgumentException("source and destination length must be the same");
-            Array.Copy(array, items, Length);
-        }
-
         public void Dispose() => items = null;
     }
 }

@@ -24,7 +24,6 @@ namespace Unity.Netcode
 
         public int Position => store.Position;
         public int Length => store.Length;
-        public int Capacity => store.Data.Length;
         public int MaxCapacity => store.MaxCapacity;
 
         public static int GetWriteSize(string s, bool oneByteChars = false) => sizeof(uint) + s.Length * (oneByteChars ? sizeof(byte) : sizeof(char));

@@ -185,7 +185,6 @@ namespace Unity.Netcode
     {
         public uint TickRate { get; }
         public double Time { get; }
-        public float TimeAsFloat => (float)Time;
         public int Tick => (int)(Time * TickRate);
 
         public NetworkTime(uint tickRate, double timeSec)

@@ -51,8 +51,6 @@ namespace Unity.Netcode
 
         public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
 
-        public void RemoveOwnership() => OwnerClientId = NetworkManager.ServerClientId;
-
         // Destroying a spawned object despawns it.
         void OnDestroy() => Despawn(false);
     }

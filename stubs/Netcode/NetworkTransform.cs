@@ -5,7 +5,5 @@ namespace Unity.Netcode.Components
     {
         // Server authority by default; an owner-driven subclass returns false.
         protected virtual bool OnIsServerAuthoritative() => true;
-
-        public bool IsServerAuthoritative() => OnIsServerAuthoritative();
     }
 }

@@ -23,7 +23,6 @@ namespace Unity.Netcode
 
         internal void Initialize(NetworkBehaviour behaviour) => Behaviour = behaviour;
 
-        public bool IsDirty() => dirty;
         public virtual void SetDirty(bool isDirty) => dirty = isDirty;
 
         public bool CanClientWrite(ulong clientId)

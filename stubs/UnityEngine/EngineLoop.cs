@@ -22,10 +22,7 @@ namespace UnityEngine
 
         // Where enabled cameras render, after LateUpdate.
         public static event Action Render;
-        // Raised by Reset after every object is destroyed, so that other stand-ins clear their statics.
-        public static event Action Resetting;
 
-        public static SynchronizationContext MainThreadContext => context;
         public static bool IsMainThread => Environment.CurrentManagedThreadId == mainThread;
 
         // Makes the calling thread the frame thread and installs the main-thread SynchronizationContext on it.
@@ -55,21 +52,6 @@ namespace UnityEngine
             RunDestroys();
             routines.RemoveAll(r => r.done);
             updaters.RemoveAll(c => c.destroyed);
-        }
-
-        // Destroys every object (OnDisable/OnDestroy run), drops coroutines and posts, rewinds Time, then raises Resetting.
-        public static void Reset()
-        {
-            foreach (var go in objects.ToArray())
-                if (!go.destroyed && go.transform.parentValue == null) DestroyNow(go);
-            foreach (var o in Object.Assets()) o.destroyed = true;
-            objects.Clear(); starting.Clear(); updaters.Clear(); routines.Clear(); doomed.Clear();
-            while (posts.TryDequeue(out var p)) p.done?.Set(null);
-            Time.Rewind();
-            fixedAccum = 0;
-            Application.Clear();
-            mainThread = 0;
-            Resetting?.Invoke();
         }
 
         // Makes a GameObject a prefab asset: it and its children are outside the scene (no messages, not found by

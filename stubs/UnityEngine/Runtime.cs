@@ -19,13 +19,6 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
-
-        internal static void Rewind()
-        {
-            timeAsDouble = unscaledTimeAsDouble = 0;
-            frameCount = 0;
-            timeScale = 1f;
-        }
     }
 
     public static class Debug
@@ -45,8 +38,6 @@ namespace UnityEngine
 
         // The host quits through here: raises quitting.
         public static void Quit() => quitting?.Invoke();
-
-        internal static void Clear() => quitting = null;
     }
 
     public static class Random

@@ -49,8 +49,6 @@ namespace UnityEngine
             if (this.clip == null) this.clip = clip;
         }
 
-        public AnimationClip GetClip(string name) => this[name]?.clip;
-        public int GetClipCount() => _states.Count;
         public bool IsPlaying(string name) => this[name]?.enabled == true;
 
         public bool Play() => clip != null && Play(clip.name);
@@ -137,8 +135,6 @@ namespace UnityEngine
         public float GetFloat(int id) => _values.TryGetValue(id, out var v) ? v : 0f;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public void SetBool(string name, bool value) => SetFloat(name, value ? 1f : 0f);
-        public bool GetBool(string name) => GetFloat(name) != 0f;
-        public void SetTrigger(string name) => SetFloat(name, 1f);
 
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity)
             => _playing[Math.Max(0, layer)] = StringToHash(stateName);
@@ -203,7 +199,6 @@ namespace UnityEngine.Animations
         internal AnimationClip clip;
 
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { graph = graph, clip = clip };
-        public AnimationClip GetAnimationClip() => clip;
     }
 
     public struct AnimationPlayableOutput
@@ -225,11 +220,9 @@ namespace UnityEngine.Animations
             => new AnimationPlayableOutput { data = new Data { graph = graph, name = name, target = target } };
 
         public bool IsOutputValid() => data != null && data.graph.IsValid();
-        public Animator GetTarget() => data?.target;
         public void SetSourcePlayable(AnimationClipPlayable value) => data.source = value;
         public void SetAnimationStreamSource(AnimationStreamSource streamSource) => data.streamSource = streamSource;
         public void SetSortingOrder(ushort order) => data.order = order;
         public void SetWeight(float value) => data.weight = value;
-        public float GetWeight() => data?.weight ?? 0f;
     }
 }

@@ -362,7 +362,6 @@ namespace UnityEngine
     {
         public static int outputSampleRate => AudioOutput.Rate;
         public static AudioSpeakerMode speakerMode => AudioSpeakerMode.Stereo;
-        public static double dspTime => AudioOutput.DspTime;
 
         public static AudioConfiguration GetConfiguration() => new AudioConfiguration
         {
@@ -386,11 +385,6 @@ namespace UnityEngine
         static Action<float[], int>[] listenerFilters = None;
         static int generation;
         static bool running;
-        static long produced;
-
-        internal static double DspTime => Interlocked.Read(ref produced) / (double)Rate;
-
-        static AudioOutput() => EngineLoop.Resetting += Shutdown;
 
         internal static void Start()
         {
@@ -399,18 +393,6 @@ namespace UnityEngine
                 if (running) return;
                 running = true;
                 new Thread(Run) { IsBackground = true, Name = "Audio mixer" }.Start(generation);
-            }
-        }
-
-        static void Shutdown()
-        {
-            lock (Gate)
-            {
-                running = false;
-                generation++;
-                sources.Clear();
-                listener = null;
-                listenerFilters = None;
             }
         }
 
@@ -474,7 +456,6 @@ namespace UnityEngine
                 for (; due - done >= Block && Volatile.Read(ref generation) == gen; done += Block)
                 {
                     MixBlock(mix, buf, playing);
-                    Interlocked.Add(ref produced, Block);
                 }
                 Thread.Sleep(10);
             }
@@ -509,16 +490,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixerGroup : Object
-    {
-        public AudioMixer audioMixer { get; set; }
-    }
-
-    public class AudioMixer : Object
-    {
-        readonly Dictionary<string, float> values = new Dictionary<string, float>();
-
-        public bool SetFloat(string name, float value) { values[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => values.TryGetValue(name, out value);
-    }
+    public class AudioMixerGroup : Object { }
 }

@@ -11,24 +11,22 @@ namespace UnityEngine.InputSystem
     public enum Key { None, Space, Enter, Tab, Escape, LeftShift, LeftCtrl, A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z }
 
     // What the player does: press and release a control by path ("<Keyboard>/x", "<Mouse>/leftButton"), scroll the
-    // wheel. The "this frame" answers hold until the end of the frame in which the press happened.
+    // wheel.
     public static class InputHost
     {
-        static readonly HashSet<string> down = new HashSet<string>(), pressedNow = new HashSet<string>(), releasedNow = new HashSet<string>();
+        static readonly HashSet<string> down = new HashSet<string>();
         internal static readonly List<InputAction> actions = new List<InputAction>();
         static Vector2 scroll;
 
         static InputHost()
         {
             EngineLoop.Render += EndFrame;
-            EngineLoop.Resetting += () => { actions.Clear(); down.Clear(); EndFrame(); };
         }
 
         public static void Press(string path)
         {
             path = Norm(path);
             if (!down.Add(path)) return;
-            pressedNow.Add(path);
             foreach (var a in actions.ToArray()) if (a.enabled && a.BoundTo(path)) a.Press(path);
         }
 
@@ -36,7 +34,6 @@ namespace UnityEngine.InputSystem
         {
             path = Norm(path);
             if (!down.Remove(path)) return;
-            releasedNow.Add(path);
             foreach (var a in actions.ToArray()) if (a.enabled && a.BoundTo(path)) a.Release(path);
         }
 
@@ -45,16 +42,11 @@ namespace UnityEngine.InputSystem
 
         internal static string Norm(string path) => (path ?? "").Trim().ToLowerInvariant();
         internal static bool IsDown(string path) => down.Contains(path);
-        internal static bool PressedNow(string path) => pressedNow.Contains(path);
-        internal static bool ReleasedNow(string path) => releasedNow.Contains(path);
         internal static Vector2 ScrollDelta => scroll;
 
         static void EndFrame()
         {
-            pressedNow.Clear();
-            releasedNow.Clear();
             scroll = Vector2.zero;
-            foreach (var a in actions) a.EndFrame();
         }
     }
 
@@ -85,7 +77,6 @@ namespace UnityEngine.InputSystem
 
         readonly List<InputBinding> _bindings = new List<InputBinding>();
         int _held;
-        bool _pressedNow, _releasedNow;
 
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null)
         {
@@ -100,7 +91,6 @@ namespace UnityEngine.InputSystem
         public bool enabled { get; private set; }
         public InputActionPhase phase { get; private set; }
         public IReadOnlyList<InputBinding> bindings => _bindings;
-        public bool triggered => _pressedNow;
 
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
@@ -113,23 +103,7 @@ namespace UnityEngine.InputSystem
             phase = InputActionPhase.Waiting;
         }
 
-        public void Disable()
-        {
-            if (!enabled) return;
-            if (_held > 0) Raise(canceled, InputActionPhase.Canceled, null);
-            _held = 0;
-            enabled = false;
-            phase = InputActionPhase.Disabled;
-        }
-
-        public void ApplyBindingOverride(string newPath)
-        {
-            for (int i = 0; i < _bindings.Count; i++) _bindings[i] = new InputBinding { path = _bindings[i].path, overridePath = newPath };
-        }
-
         public bool IsPressed() => _held > 0;
-        public bool WasPressedThisFrame() => _pressedNow;
-        public bool WasReleasedThisFrame() => _releasedNow;
         public bool ReadValueAsButton() => _held > 0;
 
         public TValue ReadValue<TValue>() where TValue : struct
@@ -164,7 +138,6 @@ namespace UnityEngine.InputSystem
         internal void Press(string path)
         {
             if (_held++ > 0) return;
-            _pressedNow = true;
             var control = new ButtonControl(path);
             Raise(started, InputActionPhase.Started, control);
             Raise(performed, InputActionPhase.Performed, control);
@@ -173,12 +146,9 @@ namespace UnityEngine.InputSystem
         internal void Release(string path)
         {
             if (_held == 0 || --_held > 0) return;
-            _releasedNow = true;
             Raise(canceled, InputActionPhase.Canceled, new ButtonControl(path));
             phase = InputActionPhase.Waiting;
         }
-
-        internal void EndFrame() => _pressedNow = _releasedNow = false;
 
         void Raise(Action<CallbackContext> handlers, InputActionPhase p, InputControl control)
         {
@@ -233,7 +203,6 @@ namespace UnityEngine.InputSystem
 
         public ButtonControl leftButton { get; } = new ButtonControl("<mouse>/leftbutton");
         public ButtonControl rightButton { get; } = new ButtonControl("<mouse>/rightbutton");
-        public ButtonControl middleButton { get; } = new ButtonControl("<mouse>/middlebutton");
         public Vector2Control scroll { get; } = new Vector2Control("<mouse>/scroll");
     }
 }
@@ -245,8 +214,6 @@ namespace UnityEngine.InputSystem.Controls
         internal ButtonControl(string path) : base(path) { }
 
         public bool isPressed => InputHost.IsDown(path);
-        public bool wasPressedThisFrame => InputHost.PressedNow(path);
-        public bool wasReleasedThisFrame => InputHost.ReleasedNow(path);
         public override float ReadValue() => isPressed ? 1f : 0f;
     }
 

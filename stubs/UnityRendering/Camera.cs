@@ -31,10 +31,8 @@ namespace UnityEngine
         public int pixelWidth => targetTexture != null ? targetTexture.width : 1920;
         public int pixelHeight => targetTexture != null ? targetTexture.height : 1080;
         public float aspect { get => aspectOverride ?? (float)pixelWidth / Math.Max(1, pixelHeight); set => aspectOverride = value; }
-        public void ResetAspect() => aspectOverride = null;
 
         public static int allCamerasCount => RenderLoop.Active().Count;
-        public static Camera[] allCameras => RenderLoop.Active().ToArray();
         public static int GetAllCameras(Camera[] cameras)
         {
             var all = RenderLoop.Active();
@@ -51,13 +49,6 @@ namespace UnityEngine
             var p = Quaternion.Inverse(transform.rotation) * (position - transform.position);
             float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), z = p.z == 0f ? 1e-6f : p.z;
             return new Vector3(0.5f + p.x / (z * tan * aspect) * 0.5f, 0.5f + p.y / (z * tan) * 0.5f, p.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var local = new Vector3((position.x * 2f - 1f) * tan * aspect * position.z, (position.y * 2f - 1f) * tan * position.z, position.z);
-            return transform.position + transform.rotation * local;
         }
 
         public Ray ViewportPointToRay(Vector3 pos)
@@ -97,7 +88,6 @@ namespace UnityEngine.Rendering
             if (hooked) return;
             hooked = true;
             EngineLoop.Render += OnRender;
-            EngineLoop.Resetting += () => { lock (pending) pending.Clear(); };
         }
 
         static void OnRender()

@@ -113,7 +113,6 @@ namespace UnityEngine.Rendering
         public int height => job?.height ?? 0;
         public int depth => 1;
         public int layerCount => 1;
-        public int layerDataSize => job?.data?.Length ?? 0;
 
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
             => new NativeArray<T>(hasError || job.data == null ? new T[0] : MemoryMarshal.Cast<byte, T>(job.data).ToArray(), Allocator.None);

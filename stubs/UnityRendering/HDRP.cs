@@ -179,7 +179,6 @@ namespace UnityEngine.Rendering.HighDefinition
     public sealed class HDCamera
     {
         static readonly Dictionary<Camera, HDCamera> cameras = new Dictionary<Camera, HDCamera>();
-        static HDCamera() => EngineLoop.Resetting += () => cameras.Clear();
 
         public readonly Camera camera;
         public bool volumetricHistoryIsValid = true;

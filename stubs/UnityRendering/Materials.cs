@@ -13,8 +13,6 @@ namespace UnityEngine
         internal int passes = 1;
         internal readonly Dictionary<int, object> properties = new Dictionary<int, object>();
 
-        static Shader() => EngineLoop.Resetting += () => { lock (loaded) loaded.Clear(); };
-
         internal Shader(string name, params string[] declared)
         {
             this.name = name;
@@ -51,7 +49,6 @@ namespace UnityEngine
     public class Material : Object
     {
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
-        readonly HashSet<string> keywords = new HashSet<string>();
         static readonly int MainTex = Shader.PropertyToID("_MainTex"), MainTexSt = Shader.PropertyToID("_MainTex_ST"), ColorId = Shader.PropertyToID("_Color");
 
         public Shader shader { get; set; }
@@ -74,7 +71,6 @@ namespace UnityEngine
         public void CopyPropertiesFromMaterial(Material mat)
         {
             foreach (var p in mat.values) values[p.Key] = p.Value is Array a ? a.Clone() : p.Value;
-            keywords.UnionWith(mat.keywords);
         }
 
         public bool HasProperty(int nameID) => values.ContainsKey(nameID);
@@ -88,7 +84,6 @@ namespace UnityEngine
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetInt(int nameID, int value) => SetFloat(nameID, value);
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(int nameID, Color value) => values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => values.TryGetValue(nameID, out var v) && v is Vector4 q ? (Color)q : Get(nameID, default(Color));
@@ -116,10 +111,6 @@ namespace UnityEngine
             get { var st = values.TryGetValue(MainTexSt, out var v) && v is Vector4 q ? q : new Vector4(1f, 1f, 0f, 0f); return new Vector2(st.z, st.w); }
             set { var st = values.TryGetValue(MainTexSt, out var v) && v is Vector4 q ? q : new Vector4(1f, 1f, 0f, 0f); values[MainTexSt] = new Vector4(st.x, st.y, value.x, value.y); }
         }
-
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
         // There is no GPU: a pass exists when the shader has it, and drawing with it draws nothing.
         public bool SetPass(int pass) => pass >= 0 && pass < passCount;

@@ -80,7 +80,7 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        static Texture2D white, black;
+        static Texture2D black;
 
         public TextureFormat format { get; }
         public int mipmapCount { get; }
@@ -93,7 +93,6 @@ namespace UnityEngine
             mipmapCount = mipChain ? (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(width, height)), 2)) + 1 : 1;
         }
 
-        public static Texture2D whiteTexture => white ? white : white = Solid("UnityWhite", new Color32(255, 255, 255, 255));
         public static Texture2D blackTexture => black ? black : black = Solid("UnityBlack", new Color32(0, 0, 0, 255));
 
         static Texture2D Solid(string name, Color32 c)
@@ -103,7 +102,6 @@ namespace UnityEngine
             return t;
         }
 
-        public Color GetPixel(int x, int y) => Read(x, y);
         public void SetPixel(int x, int y, Color color) => Write(x, y, color);
 
         public Color32[] GetPixels32()
@@ -116,19 +114,6 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors)
         {
             for (int i = 0; i < colors.Length && i < w * h; i++) Write(i % w, i / w, colors[i]);
-        }
-
-        public byte[] GetRawTextureData() => (byte[])Pixels.Clone();
-        public void LoadRawTextureData(byte[] data) => Buffer.BlockCopy(data, 0, Pixels, 0, Math.Min(data.Length, Pixels.Length));
-
-        // Copies from RenderTexture.active; source is in pixels from the bottom left.
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
-        {
-            var from = RenderTexture.active;
-            if (from == null) return;
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                    Write(destX + x, destY + y, from.Read((int)source.x + x, (int)source.y + y));
         }
 
         // The pixels live in memory already, so there is nothing to upload.
@@ -159,8 +144,6 @@ namespace UnityEngine
         static RenderTexture current;
         bool created, temporary;
 
-        static RenderTexture() => EngineLoop.Resetting += () => { pool.Clear(); current = null; };
-
         public static RenderTexture active { get => current; set => current = value; }
 
         public RenderTextureFormat format { get; set; }
@@ -169,7 +152,6 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public bool useDynamicScale { get; set; }
-        public bool enableRandomWrite { get; set; }
         public bool sRGB { get; }
         public int mipmapCount => useMipMap ? (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(w, h)), 2)) + 1 : 1;
 

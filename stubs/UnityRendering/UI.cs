@@ -14,7 +14,6 @@ namespace UnityEngine
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public Camera worldCamera { get; set; }
     }
 
     // The rect hangs off the parent's rect: its anchors pick a reference point there, anchoredPosition is the offset from it.
@@ -90,7 +89,6 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     public class Image : MaskableGraphic
@@ -99,7 +97,6 @@ namespace UnityEngine.UI
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public float fillAmount { get; set; } = 1f;
     }
 
     public class Selectable : MonoBehaviour
@@ -153,17 +150,7 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public bool enableWordWrapping { get; set; } = true;
         public TextOverflowModes overflowMode { get; set; }
-        public bool richText { get; set; } = true;
         public Vector4 margin { get; set; }
-
-        // A plain measure: each character half the font size wide, each line one font size high.
-        public float preferredWidth
-        {
-            get { float w = 0f; foreach (var line in (text ?? "").Split('\n')) w = Mathf.Max(w, line.Length * fontSize * 0.5f); return w; }
-        }
-        public float preferredHeight => (text ?? "").Split('\n').Length * fontSize;
-
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -32,8 +32,6 @@ namespace GeneralImprovements.API
         internal const int Count = 4;
         private static readonly List<MonitorInfo> monitors = new List<MonitorInfo>();
 
-        static MonitorsAPI() => EngineLoop.Resetting += monitors.Clear;
-
         public static int NumMonitorsActive => Live().Count;
 
         public static MonitorInfo GetMonitorAtIndex(int index)

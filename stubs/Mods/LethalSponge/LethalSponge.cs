@@ -33,8 +33,6 @@ namespace Scoops.service
         internal const float Cell = 0.1f;
         private static readonly HashSet<Mesh> done = new HashSet<Mesh>();
 
-        static MeshService() => EngineLoop.Resetting += done.Clear;
-
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void DecimateAllMeshes(GameObject gameObject)
         {

@@ -42,8 +42,6 @@ namespace MoreShipUpgrades.UpgradeComponents.TierUpgrades.Items
         public const int MaxLevel = 4;
         internal const float InitialDecrease = 0.2f, IncrementalDecrease = 0.1f;
 
-        static LithiumBatteries() => EngineLoop.Resetting += () => Level = 0;
-
         public static int Level { get; private set; }
 
         // The next level bought in the mod's store.

@@ -12,8 +12,6 @@ namespace loaforcsSoundAPI
     {
         private static readonly Dictionary<string, AudioClip> replacements = new Dictionary<string, AudioClip>();
 
-        static SoundAPIPlugin() => EngineLoop.Resetting += replacements.Clear;
-
         // Host-facing: a sound pack's rule, the game's clip of this name sounds as the replacement.
         public static void AddReplacement(string clipName, AudioClip replacement) => replacements[clipName] = replacement;
 
