@@ -903,8 +903,9 @@ namespace Example
             ahead.y = 0f;
             Crewmate.transform.SetPositionAndRotation(Player.transform.position + ahead.normalized * metres, Quaternion.LookRotation(-ahead.normalized));
             Crewmate.isInsideFactory = Player.isInsideFactory;
-            var voice = new float[3 * 48000];
-            Voice().GetData(voice, 0);
+            AudioClip said = Voice();
+            var voice = new float[said.samples];
+            said.GetData(voice, 0);
             ((VoicePlayback)Crewmate.voicePlayerState.Playback).Session.Write(voice, voice.Length);
             Tick();
             return Crewmate;

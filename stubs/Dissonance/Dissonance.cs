@@ -1,4 +1,4 @@
-// Stand-in for Dissonance Voice (Placeholder Software): the comms component with its players and playback prefab, and the microphone, a device that hands its subscribers silent 20 ms frames of 48 kHz mono paced in real time.
+// Stand-in for Dissonance Voice (Placeholder Software): the comms component with its players and playback prefab (a remote player who joins gets a voice playback that plays what the host writes into their speech session), and the microphone, a device that hands its subscribers silent 20 ms frames of 48 kHz mono paced in real time.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -16,7 +16,7 @@ namespace Dissonance
 
         private readonly List<IMicrophoneSubscriber> _subscribers = new List<IMicrophoneSubscriber>();
         private readonly List<VoicePlayerState> _players = new List<VoicePlayerState>();
-        private readonly VoicePlayerState _local = new VoicePlayerState("Player", true, null);
+        private readonly VoicePlayerState _local = new VoicePlayerState("Player", null);
         private readonly float[] _frame = new float[FrameSize];
         private readonly WaveFormat _format = new WaveFormat(MicrophoneRate, 1);
         private readonly Stopwatch _clock = new Stopwatch();
@@ -53,7 +53,7 @@ namespace Dissonance
                 playback = go.AddComponent<VoicePlayback>();
             }
             playback.Begin(name);
-            var state = new VoicePlayerState(name, false, playback);
+            var state = new VoicePlayerState(name, playback);
             _players.Add(state);
             return state;
         }
@@ -100,15 +100,13 @@ namespace Dissonance
     {
         private bool _speaking;
 
-        public VoicePlayerState(string name, bool isLocalPlayer, IVoicePlayback playback)
+        public VoicePlayerState(string name, IVoicePlayback playback)
         {
             Name = name;
-            IsLocalPlayer = isLocalPlayer;
             Playback = playback;
         }
 
         public string Name { get; internal set; }
-        public bool IsLocalPlayer { get; }
         public IVoicePlayback Playback { get; }
         public float Volume { get; set; } = 1f;
 

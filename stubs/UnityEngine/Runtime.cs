@@ -132,11 +132,8 @@ namespace UnityEngine.Serialization
 
 namespace UnityEngine.Profiling
 {
-    public static class Profiler
-    {
-        public static void BeginSample(string name) { }
-        public static void EndSample() { }
-    }
+    // src/ only imports the namespace.
+    public static class Profiler { }
 }
 
 namespace Unity.Profiling

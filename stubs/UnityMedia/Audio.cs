@@ -383,7 +383,6 @@ namespace UnityEngine
         static AudioListener listener;
         internal static AudioListener Listener => listener;
         static Action<float[], int>[] listenerFilters = None;
-        static int generation;
         static bool running;
 
         internal static void Start()
@@ -392,7 +391,7 @@ namespace UnityEngine
             {
                 if (running) return;
                 running = true;
-                new Thread(Run) { IsBackground = true, Name = "Audio mixer" }.Start(generation);
+                new Thread(Run) { IsBackground = true, Name = "Audio mixer" }.Start();
             }
         }
 
@@ -441,19 +440,18 @@ namespace UnityEngine
             }
         }
 
-        static void Run(object token)
+        static void Run()
         {
-            int gen = (int)token;
             var clock = Stopwatch.StartNew();
             var mix = new float[Block * 2];
             var buf = new float[Block * 2];
             var playing = new List<AudioSource>();
             long done = 0;
-            while (Volatile.Read(ref generation) == gen)
+            while (true)
             {
                 long due = (long)(clock.Elapsed.TotalSeconds * Rate);
                 if (due - done > Rate / 4) done = due - Block;
-                for (; due - done >= Block && Volatile.Read(ref generation) == gen; done += Block)
+                for (; due - done >= Block; done += Block)
                 {
                     MixBlock(mix, buf, playing);
                 }
