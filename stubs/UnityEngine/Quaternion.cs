@@ -148,8 +148,10 @@ namespace UnityEngine
 
     public struct Matrix4x4
     {
-        // Row-major storage: m[row * 4 + column].
+        // Row-major storage: m[row * 4 + column] (m30 and m31 only through the indexer).
+#pragma warning disable CS0169
         float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
+#pragma warning restore CS0169
 
         public float this[int row, int column]
         {
