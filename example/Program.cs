@@ -1,6 +1,7 @@
 // The host example: boots BepInEx and the ship world (World), then reads one player action per line from standard input
 // and prints what the player sees. Usage: Example [GAME_FOLDER] [--port N | --join ADDRESS:PORT [--nostamp]] [MOD...]
-// (the other mods by plug-in name, LethalConfig also by GUID). It hosts a lobby on 127.0.0.1:7777 (--port 0: alone) or joins one as a client.
+// (the other mods by plug-in name, LethalConfig also by GUID). It hosts a lobby on 127.0.0.1:7777 (--port 0: alone) or
+// joins one as a client.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

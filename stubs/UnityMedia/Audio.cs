@@ -371,7 +371,8 @@ namespace UnityEngine
 
     // The mixer thread: every ~10 ms of real time it mixes the due 48 kHz stereo blocks. Each enabled, playing source
     // renders into its own buffer at the level the listener hears it (a 3D source fades with distance), its object's
-    // OnAudioFilterRead behaviours run in component order, and the buffer joins the plain sum; then the listener object's behaviours run on the sum.
+    // OnAudioFilterRead behaviours run in component order, and the buffer joins the plain sum; then the listener object's
+    // behaviours run on the sum.
     internal static class AudioOutput
     {
         internal const int Rate = 48000, Block = 512;
