@@ -92,10 +92,10 @@ namespace Example
             wanted.AddRange(mods);
             var found = new List<Type>();
             var assemblies = new List<Assembly> { typeof(BaseUnityPlugin).Assembly };
-            string folder = Path.Combine(Path.GetDirectoryName(typeof(World).Assembly.Location), "mods");
+            string[] dlls = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(typeof(World).Assembly.Location), "mods"), "*.dll");
             foreach (string m in mods)
             {
-                string dll = Directory.GetFiles(folder, "*.dll").FirstOrDefault(f => Path.GetFileNameWithoutExtension(f).Equals(m, StringComparison.OrdinalIgnoreCase));
+                string dll = dlls.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f).Equals(m, StringComparison.OrdinalIgnoreCase));
                 if (dll != null) assemblies.Add(Assembly.LoadFrom(dll));
             }
             foreach (Type t in assemblies.SelectMany(Types))
