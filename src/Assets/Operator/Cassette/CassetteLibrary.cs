@@ -403,7 +403,7 @@ internal static class CassetteLibrary
     public static string FindLocalPath(Entry entry)
     {
         if (entry == null || string.IsNullOrWhiteSpace(entry.FileName)) return null;
-        foreach (string candidate in GetCandidatePaths(entry.FileName))
+        foreach (string candidate in GetCandidatePaths(GetMergedName(entry.FileName)))
         {
             if (File.Exists(candidate)) return candidate;
         }
@@ -550,6 +550,7 @@ internal static class CassetteLibrary
             foreach (KeyValuePair<string, Entry> pair in _entries)
             {
                 if (!string.IsNullOrWhiteSpace(pair.Value.FileName)) referenced.Add(pair.Value.FileName);
+                if (!string.IsNullOrWhiteSpace(pair.Value.FileName)) referenced.Add(GetMergedName(pair.Value.FileName));
             }
         }
 
