@@ -34,7 +34,7 @@ namespace Operator.Cassette
             {
                 var dawn = BepInEx.Bootstrap.Chainloader.PluginInfos["com.github.teamxiaolan.dawnlib"].Instance.Config;
                 // A hard-disabled config option is overwritten with its default on load, so the entry may not exist yet
-                return !dawn.TryGetEntry("Dawn Save System", "Item Saving", out ConfigEntry<bool> saving) || !saving.Value;
+                return !dawn.TryGetEntry("Dawn Save System", "Item Saving", out ConfigEntry<bool> saving) || saving.Value;
             }
             catch (Exception e)
             {

@@ -97,5 +97,12 @@ public class CassetteTests
         World.Key("x");
         Assert.True(Until(() => Tape(file) != null, 5f));
         Assert.Equal(CassetteIdGenerator.GenerateId(file), Tape(file)!.CassetteId);
+
+        // DawnLib's own setting decides whether the camcorder is saved with its tape
+        var itemSaving = BepInEx.Bootstrap.Chainloader.PluginInfos["com.github.teamxiaolan.dawnlib"].Instance.Config.Bind("Dawn Save System", "Item Saving", true);
+        Assert.True(CameraPersistence.IsDawnItemSaving());
+        itemSaving.Value = false;
+        Assert.False(CameraPersistence.IsDawnItemSaving());
+        itemSaving.Value = true;
     }
 }
