@@ -143,7 +143,7 @@ internal static class GeneralImprovementsCompat
             idx = Mathf.Clamp(idx, 0, mats.Length - 1);
 
             var assigned = _assignedMaterialProp?.GetValue(info) as Material;
-            _restoreTo[index1Based] = assigned != null ? assigned : mats[idx];
+            _restoreTo[index1Based] = assigned != null ? assigned : (_clones.TryGetValue(index1Based, out var shown) && shown != null && shown == mats[idx] && _restoreTo.TryGetValue(index1Based, out var kept) ? kept : mats[idx]);
 
             var original = mats[idx];
             var clone = ScreenMaterial.CreateScreen(original, rt);
