@@ -821,7 +821,7 @@ namespace Operator
                 {
                     if (behaviours[j] != null)
                     {
-                        UnityEngine.Object.Destroy(behaviours[j]);
+                        UnityEngine.Object.DestroyImmediate(behaviours[j]);
                     }
                 }
 
