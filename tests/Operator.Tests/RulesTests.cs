@@ -44,6 +44,8 @@ public class RulesTests
 
         var legacy = Assert.Single(EnemyBountyTracker.Parse("e=Crawler=3=1=1", trusted: true));
         Assert.Equal((0, 1f), (legacy.Flags, legacy.Frame));
+        var oldest = Assert.Single(EnemyBountyTracker.Parse("e=Crawler=3=3", trusted: true));
+        Assert.Equal((2, 1f), (oldest.Flags, oldest.Frame));
         Assert.Empty(EnemyBountyTracker.Parse(null!, trusted: true));
     }
 }
