@@ -285,7 +285,7 @@ namespace Operator.Recording
                 }
 
                 var blockedSince = Time.realtimeSinceStartup;
-                while (i - GetSendFloor(fileName) >= FlowWindowChunks)
+                while (!stallReported && i - GetSendFloor(fileName) >= FlowWindowChunks)
                 {
                     if (Time.realtimeSinceStartup - blockedSince > FlowStallTimeout)
                     {
@@ -338,7 +338,8 @@ namespace Operator.Recording
             // If recipients are still behind when the cache goes, recovery itself is broken and
             // holding on would only leak, so let them go at a longer timeout instead.
             var extraWaits = 0;
-            while (IsServer && _recipients.ContainsKey(fileName) && extraWaits < 3)
+            while (IsServer && _recipients.TryGetValue(fileName, out var left) && left != null && left.Count > 0
+                   && extraWaits < 3)
             {
                 yield return new WaitForSeconds(SenderCacheTime);
                 extraWaits++;
@@ -664,6 +665,7 @@ namespace Operator.Recording
             }
             if (!byReceiver.TryGetValue(receiverId, out var previous) || count > previous)
                 byReceiver[receiverId] = count;
+            if (count >= 65536) DropRecipient(fileName, receiverId);
             RefreshFloor(fileName);
         }
 
