@@ -104,6 +104,8 @@ internal sealed class VideoPipe
 
             if (_completed)
             {
+                if (!_queue.IsEmpty)
+                    continue;
                 await FillAsync(outputStream, cancellationToken).ConfigureAwait(false);
                 await outputStream.FlushAsync(cancellationToken).ConfigureAwait(false);
                 if (_last != null)
