@@ -202,9 +202,9 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 	}
 
 	[ServerRpc(RequireOwnership = false)]
-	private void ReportRecordingSegmentServerRpc(ulong ownerClientId, string? fileName, bool endedByHandoff, float duration, string? breakdown, float ageSeconds)
+	private void ReportRecordingSegmentServerRpc(ulong ownerClientId, string? fileName, bool endedByHandoff, float duration, string? breakdown, float ageSeconds, ServerRpcParams rpcParams = default)
 	{
-		ServerAddSegment(ownerClientId, fileName, endedByHandoff, duration, breakdown, ageSeconds);
+		ServerAddSegment(rpcParams.Receive.SenderClientId, fileName, endedByHandoff, duration, breakdown, ageSeconds);
 	}
 
 	private void ServerAddSegment(ulong ownerClientId, string? fileName, bool endedByHandoff, float duration, string? breakdown, float ageSeconds)
