@@ -46,6 +46,7 @@ namespace Operator.Cassette
             ActiveTv = null;
             if (_instance != null)
             {
+                _instance.Detach();
                 Destroy(_instance.gameObject);
                 _instance = null;
             }
