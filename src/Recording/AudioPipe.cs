@@ -154,6 +154,11 @@ internal sealed class AudioPipe
 
                 if (_completed)
                 {
+                    if (!_queue.IsEmpty)
+                    {
+                        continue;
+                    }
+
                     double rate = Math.Max(1L, (long)_sampleRate * _channels);
 
                     await FillAsync(outputStream, cancellationToken).ConfigureAwait(false);
