@@ -175,17 +175,17 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		UpdateFilmingVisuals();
 		UpdateParts();
 		UpdateNearBlur();
-		bool flag = playerHeldBy != null;
-		if (flag != _wasHeldLastFrame)
+		bool held = playerHeldBy != null;
+		if (held != _wasHeldLastFrame)
 		{
-			OnHeldChanged(flag);
-			_wasHeldLastFrame = flag;
+			OnHeldChanged(held);
+			_wasHeldLastFrame = held;
 		}
-		bool flag2;
-		bool flag3;
-		bool flag4;
-		bool flag5;
-		if (flag)
+		bool equipped;
+		bool capturing;
+		bool screenLive;
+		bool feedWanted;
+		if (held)
 		{
 			if (isPocketed != _wasPocketedLastFrame)
 			{
@@ -194,17 +194,17 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 				ApplyLedVisuals();
 				_wasPocketedLastFrame = isPocketed;
 			}
-			bool flag6 = playerHeldBy != null && !isPocketed && IsInCruiser(playerHeldBy);
-			if (flag6 != _wasSeatedLastFrame)
+			bool seated = playerHeldBy != null && !isPocketed && IsInCruiser(playerHeldBy);
+			if (seated != _wasSeatedLastFrame)
 			{
-				PauseOnSeat(flag6);
-				if (flag6)
+				PauseOnSeat(seated);
+				if (seated)
 				{
 					Stow();
 				}
-				CloseOnPocket(flag6);
+				CloseOnPocket(seated);
 				ApplyLedVisuals();
-				_wasSeatedLastFrame = flag6;
+				_wasSeatedLastFrame = seated;
 			}
 		}
 		else
@@ -212,29 +212,29 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			_wasPocketedLastFrame = false;
 			_wasSeatedLastFrame = false;
 		}
-		flag2 = flag && !isPocketed && !_wasSeatedLastFrame;
-		flag3 = _recorder != null && _recorder.IsActive && _recorder.IsCaptureEnabled && _recorder.CurrentFinalePhase == Recorder.FinalePhase.None;
+		equipped = held && !isPocketed && !_wasSeatedLastFrame;
+		capturing = _recorder != null && _recorder.IsActive && _recorder.IsCaptureEnabled && _recorder.CurrentFinalePhase == Recorder.FinalePhase.None;
 		ApplyScreenPhase(GetScreenPhase());
-		flag4 = _screenPhase == ScreenPhase.Live && !isPocketed && !_wasSeatedLastFrame && IsPanelLit && IsScreenVisible();
-		flag5 = flag3 || flag4;
-		bool flag7 = _screenPhase != default(ScreenPhase);
-		FrameCapture frameCapture = (flag3 ? GetDrivingCapture() : null);
-		bool flag8 = flag5 && ((frameCapture != null) ? ShouldRenderCapture(frameCapture) : ShouldRenderFeed(!flag3 && _screenFar));
-		UpdateWeatherHold(flag5);
+		screenLive = _screenPhase == ScreenPhase.Live && !isPocketed && !_wasSeatedLastFrame && IsPanelLit && IsScreenVisible();
+		feedWanted = capturing || screenLive;
+		bool screenOn = _screenPhase != default(ScreenPhase);
+		FrameCapture drivingCapture = (capturing ? GetDrivingCapture() : null);
+		bool renderFeed = feedWanted && ((drivingCapture != null) ? ShouldRenderCapture(drivingCapture) : ShouldRenderFeed(!capturing && _screenFar));
+		UpdateWeatherHold(feedWanted);
 		if (_camera != null && _camera.enabled)
 		{
 			_camera.enabled = false;
 		}
-		bool flag9 = flag7 && !isPocketed && !_wasSeatedLastFrame && ScreenOpenAmount > 0.6f;
-		if (_screenGlowLight != null && _screenGlowLight.enabled != flag9)
+		bool glowOn = screenOn && !isPocketed && !_wasSeatedLastFrame && ScreenOpenAmount > Constants.Visual.ScreenGlowOpenStart;
+		if (_screenGlowLight != null && _screenGlowLight.enabled != glowOn)
 		{
-			_screenGlowLight.enabled = flag9;
+			_screenGlowLight.enabled = glowOn;
 		}
-		if (flag9)
+		if (glowOn)
 		{
 			UpdateScreenGlow();
 		}
-		if (flag2)
+		if (equipped)
 		{
 			UpdateZoom();
 			UpdateHints();
@@ -242,8 +242,8 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			AlignBackCamera();
 			UpdateCameraBob();
 			ApplyRemoteFeedViewpoint();
-			UpdateCameraOcclusion(flag8);
-			UpdateAutoFocus(flag8);
+			UpdateCameraOcclusion(renderFeed);
+			UpdateAutoFocus(renderFeed);
 			UpdateExposureAdaptation();
 		}
 		else
@@ -253,17 +253,17 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			_afAreaError = 0f;
 			_afBreath = 0f;
 			ResetExposure();
-			if (!flag)
+			if (!held)
 			{
-				UpdateCameraOcclusion(flag8);
+				UpdateCameraOcclusion(renderFeed);
 				UpdateHoverState();
 			}
 		}
-		if (flag8)
+		if (renderFeed)
 		{
 			FeedRenderer.Request(this);
 		}
-		UpdateHandlingSfx(flag2);
+		UpdateHandlingSfx(equipped);
 		UpdateRecordingRunSfx();
 		UpdateSfx();
 		if (_recordingState.Value && _bountyTracker != null && _recorder != null && _recorder.IsActive)
@@ -355,17 +355,17 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			return;
 		}
 		bool recording = _recordingState.Value;
-		bool value = _cameraMode.Value;
-		bool flag = IsPaused() || (!recording && _hasPendingCassette.Value);
-		Material ledPauseLightMaterial = AssetsLoader.LedPauseLightMaterial;
-		bool flag2 = flag && ledPauseLightMaterial != null;
-		Color pauseColor = GetPauseColor(ledPauseLightMaterial);
+		bool back = _cameraMode.Value;
+		bool paused = IsPaused() || (!recording && _hasPendingCassette.Value);
+		Material pauseMaterial = AssetsLoader.LedPauseLightMaterial;
+		bool showPauseLight = paused && pauseMaterial != null;
+		Color pauseColor = GetPauseColor(pauseMaterial);
 		if (_redLight != null)
 		{
-			_redLight.enabled = recording || flag2;
+			_redLight.enabled = recording || showPauseLight;
 			if (_redLightCaptured)
 			{
-				if (flag2)
+				if (showPauseLight)
 				{
 					_redLight.useColorTemperature = false;
 					_redLight.color = pauseColor;
@@ -380,24 +380,23 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		}
 		if (_redLight2 != null)
 		{
-			_redLight2.enabled = recording && value;
+			_redLight2.enabled = recording && back;
 		}
-		Material ledRedLightMaterial = AssetsLoader.LedRedLightMaterial;
-		Material ledBlackLightMaterial2 = AssetsLoader.LedBlackLightMaterial;
-		if (!(ledRedLightMaterial == null) && !(ledBlackLightMaterial2 == null))
+		Material redMaterial = AssetsLoader.LedRedLightMaterial;
+		Material blackMaterial = AssetsLoader.LedBlackLightMaterial;
+		if (!(redMaterial == null) && !(blackMaterial == null))
 		{
-			if (flag)
+			if (paused)
 			{
-				Material desired = ledPauseLightMaterial ?? ledBlackLightMaterial2;
-				ApplyLedMaterial(_redLightRenderer, desired);
-				ApplyLedMaterial(_redLight2Renderer, ledBlackLightMaterial2);
-				ApplyLedMaterial(_tallyRenderer, ledBlackLightMaterial2);
+				ApplyLedMaterial(_redLightRenderer, pauseMaterial ?? blackMaterial);
+				ApplyLedMaterial(_redLight2Renderer, blackMaterial);
+				ApplyLedMaterial(_tallyRenderer, blackMaterial);
 			}
 			else
 			{
-				ApplyLedMaterial(_redLightRenderer, recording ? ledRedLightMaterial : ledBlackLightMaterial2);
-				ApplyLedMaterial(_redLight2Renderer, (recording && value) ? ledRedLightMaterial : ledBlackLightMaterial2);
-				ApplyLedMaterial(_tallyRenderer, recording ? ledRedLightMaterial : ledBlackLightMaterial2);
+				ApplyLedMaterial(_redLightRenderer, recording ? redMaterial : blackMaterial);
+				ApplyLedMaterial(_redLight2Renderer, (recording && back) ? redMaterial : blackMaterial);
+				ApplyLedMaterial(_tallyRenderer, recording ? redMaterial : blackMaterial);
 			}
 		}
 	}
@@ -414,43 +413,42 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 	{
 		if (!(itemProperties == null))
 		{
-			bool dead = !HasUsableBattery();
-			string[] array = BuildHints(dead, CanEject());
-			itemProperties.toolTips = array;
+			string[] hints = BuildHints(!HasUsableBattery(), CanEject());
+			itemProperties.toolTips = hints;
 			if (IsHintHolder() && !isPocketed && !IsHintBlocked(playerHeldBy))
 			{
-				HUDManager.Instance.ChangeControlTipMultiple(array, true, itemProperties);
+				HUDManager.Instance.ChangeControlTipMultiple(hints, true, itemProperties);
 			}
 		}
 	}
 
 	private string[] BuildHints(bool dead, bool eject)
 	{
-		string text = BindLabel(Plugin.Inputs?.EjectCassette);
+		string ejectKey = BindLabel(Plugin.Inputs?.EjectCassette);
 		if (dead)
 		{
 			return new string[3]
 			{
 				GetRecordHint(dead),
-				eject ? ("Eject : [" + text + "]") : string.Empty,
+				eject ? ("Eject : [" + ejectKey + "]") : string.Empty,
 				string.Empty
 			};
 		}
-		string text2 = BindLabel(Plugin.Inputs?.ToggleNightVision);
+		string nightVisionKey = BindLabel(Plugin.Inputs?.ToggleNightVision);
 		return new string[3]
 		{
 			GetRecordHint(dead),
 			"Zoom [" + BindLabel(Plugin.Inputs?.ZoomOut) + "/" + BindLabel(Plugin.Inputs?.ZoomIn) + "]  Flip [" + BindLabel(Plugin.Inputs?.FlipCamera) + "]",
-			eject ? ("Night Vision [" + text2 + "]  Eject [" + text + "]") : ("Night Vision : [" + text2 + "]")
+			eject ? ("Night Vision [" + nightVisionKey + "]  Eject [" + ejectKey + "]") : ("Night Vision : [" + nightVisionKey + "]")
 		};
 	}
 
 	private string GetRecordHint(bool dead)
 	{
-		string text = BindLabel(Plugin.Inputs?.ToggleRecording);
+		string recordKey = BindLabel(Plugin.Inputs?.ToggleRecording);
 		if (_recordingState.Value)
 		{
-			return "Pause Recording : [" + text + "]";
+			return "Pause Recording : [" + recordKey + "]";
 		}
 		if (dead)
 		{
@@ -467,26 +465,26 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		}
 		if (!IsPaused())
 		{
-			return "Start Recording : [" + text + "]";
+			return "Start Recording : [" + recordKey + "]";
 		}
-		return "Resume Recording : [" + text + "]";
+		return "Resume Recording : [" + recordKey + "]";
 	}
 
 	private void HideHints()
 	{
-		HUDManager instance = HUDManager.Instance;
-		if (!(itemProperties == null) && instance.controlTipLines.Length != 0 && instance.controlTipLines[0].text == "Drop " + itemProperties.itemName + " : [G]")
+		HUDManager hud = HUDManager.Instance;
+		if (!(itemProperties == null) && hud.controlTipLines.Length != 0 && hud.controlTipLines[0].text == "Drop " + itemProperties.itemName + " : [G]")
 		{
-			instance.ClearControlTips();
+			hud.ClearControlTips();
 		}
 	}
 
 	private bool IsHintHolder()
 	{
-		PlayerControllerB localPlayerController = StartOfRound.Instance.localPlayerController;
-		if (playerHeldBy != null && localPlayerController != null)
+		PlayerControllerB localPlayer = StartOfRound.Instance.localPlayerController;
+		if (playerHeldBy != null && localPlayer != null)
 		{
-			return playerHeldBy == localPlayerController;
+			return playerHeldBy == localPlayer;
 		}
 		return false;
 	}
@@ -499,12 +497,12 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		}
 		try
 		{
-			string text = action.GetBindingDisplayString() ?? string.Empty;
-			if (string.IsNullOrWhiteSpace(text))
+			string display = action.GetBindingDisplayString() ?? string.Empty;
+			if (string.IsNullOrWhiteSpace(display))
 			{
 				return "[unbound]";
 			}
-			return text.Split(' ')[0];
+			return display.Split(' ')[0];
 		}
 		catch (Exception)
 		{
@@ -518,7 +516,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		{
 			if (_screenHinge != null)
 			{
-				return Mathf.Clamp01(Quaternion.Angle(Quaternion.identity, _screenHinge.localRotation) / 110f);
+				return Mathf.Clamp01(Quaternion.Angle(Quaternion.identity, _screenHinge.localRotation) / Constants.Camera.ScreenOpenAngle);
 			}
 			return _shellOpen ? 1f : 0f;
 		}
@@ -542,7 +540,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		{
 			_shellOpen = false;
 			StowWebcam();
-			_shellCloseCutTime = Time.unscaledTimeAsDouble + GetClipLength(_shellAnimation, "ScreenClosing") * 0.63f;
+			_shellCloseCutTime = Time.unscaledTimeAsDouble + GetClipLength(_shellAnimation, "ScreenClosing") * Constants.Camera.ShellCloseCut;
 			PlayShellAnimation(opening: false);
 			ApplyLensCover(open: false, animate: true);
 		}
@@ -651,20 +649,20 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 
 	private void PlayCirclesAnimation(bool playing)
 	{
-		AnimationState animationState = ((_circlesAnimation != null) ? _circlesAnimation["FilmSpin"] : null);
-		if (!(animationState == null))
+		AnimationState spinState = ((_circlesAnimation != null) ? _circlesAnimation["FilmSpin"] : null);
+		if (!(spinState == null))
 		{
 			if (!playing)
 			{
-				animationState.speed = 0f;
+				spinState.speed = 0f;
 				return;
 			}
-			animationState.speed = 1f;
-			if (!animationState.enabled)
+			spinState.speed = 1f;
+			if (!spinState.enabled)
 			{
-				animationState.wrapMode = WrapMode.Loop;
-				animationState.weight = 1f;
-				_circlesAnimation.Play(animationState.name);
+				spinState.wrapMode = WrapMode.Loop;
+				spinState.weight = 1f;
+				_circlesAnimation.Play(spinState.name);
 			}
 		}
 	}
@@ -678,16 +676,16 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			{
 				_walletOpenedAt = Time.unscaledTimeAsDouble;
 			}
-			string text = (opening ? "PocketOpen" : (eject ? "PocketEject" : "PocketClose"));
+			string clipName = (opening ? "PocketOpen" : (eject ? "PocketEject" : "PocketClose"));
 			if (eject)
 			{
-				CrossFadeClip(_walletAnimation, text, 0.06f);
-				_walletBusyUntil = Time.unscaledTimeAsDouble + GetClipLength(_walletAnimation, text);
+				CrossFadeClip(_walletAnimation, clipName, Constants.Camera.EjectCrossfade);
+				_walletBusyUntil = Time.unscaledTimeAsDouble + GetClipLength(_walletAnimation, clipName);
 				StartDecorLift();
 			}
 			else
 			{
-				PlayClip(_walletAnimation, text);
+				PlayClip(_walletAnimation, clipName);
 			}
 		}
 	}
@@ -711,12 +709,12 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 	{
 		if (!(_liftStart < 0.0) && !(_walletDecor == null))
 		{
-			Transform transform = _walletDecor.transform;
-			double num = Time.unscaledTimeAsDouble;
-			if (num >= _walletBusyUntil)
+			Transform decor = _walletDecor.transform;
+			double now = Time.unscaledTimeAsDouble;
+			if (now >= _walletBusyUntil)
 			{
 				_liftStart = -1.0;
-				transform.localPosition = _decorBase;
+				decor.localPosition = _decorBase;
 				if (_decorHidden)
 				{
 					_decorHidden = false;
@@ -725,11 +723,11 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			}
 			else
 			{
-				float num2 = Mathf.Clamp01((float)((num - _liftStart) / 0.10000000149011612));
-				float num3 = 0.06f * (1f - (1f - num2) * (1f - num2));
-				Transform parent = transform.parent;
-				Vector3 val = ((parent != null) ? parent.InverseTransformVector(parent.up * num3) : (Vector3.up * num3));
-				transform.localPosition = _decorBase + val;
+				float progress = Mathf.Clamp01((float)((now - _liftStart) / Constants.Camera.EjectLiftTime));
+				float lift = Constants.Camera.EjectLift * (1f - (1f - progress) * (1f - progress));
+				Transform parent = decor.parent;
+				Vector3 offset = ((parent != null) ? parent.InverseTransformVector(parent.up * lift) : (Vector3.up * lift));
+				decor.localPosition = _decorBase + offset;
 			}
 		}
 	}
@@ -743,9 +741,9 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			rotation = Quaternion.identity;
 			return false;
 		}
-		Transform transform = _walletDecor.transform;
-		position = transform.position;
-		rotation = transform.rotation * Quaternion.Euler(Constants.Camera.DecorTurn);
+		Transform decor = _walletDecor.transform;
+		position = decor.position;
+		rotation = decor.rotation * Quaternion.Euler(Constants.Camera.DecorTurn);
 		return true;
 	}
 
@@ -760,12 +758,12 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 
 	private static void CrossFadeClip(Animation animation, string clipName, float fade)
 	{
-		AnimationState animationState = ((animation != null) ? animation[clipName] : null);
-		if (!(animationState == null))
+		AnimationState state = ((animation != null) ? animation[clipName] : null);
+		if (!(state == null))
 		{
-			animationState.wrapMode = WrapMode.ClampForever;
-			animationState.speed = 1f;
-			animationState.time = 0f;
+			state.wrapMode = WrapMode.ClampForever;
+			state.speed = 1f;
+			state.time = 0f;
 			animation.CrossFade(clipName, fade);
 		}
 	}
@@ -845,10 +843,10 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 	private void PlayButtonClip(CameraButton button, string suffix)
 	{
 		Animation animation = _buttonAnimations[(int)button];
-		string text = FindClip(animation, suffix);
-		if (text != null)
+		string clipName = FindClip(animation, suffix);
+		if (clipName != null)
 		{
-			PlayClip(animation, text);
+			PlayClip(animation, clipName);
 		}
 	}
 
@@ -858,11 +856,11 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		{
 			return null;
 		}
-		foreach (AnimationState animationState in animation)
+		foreach (AnimationState state in animation)
 		{
-			if (animationState.name.EndsWith(suffix, StringComparison.Ordinal))
+			if (state.name.EndsWith(suffix, StringComparison.Ordinal))
 			{
-				return animationState.name;
+				return state.name;
 			}
 		}
 		return null;
@@ -870,96 +868,96 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 
 	private static void PlayClip(Animation animation, string clipName, bool reverseOfCurrent = false)
 	{
-		AnimationState animationState = ((animation != null) ? animation[clipName] : null);
-		if (animationState == null)
+		AnimationState state = ((animation != null) ? animation[clipName] : null);
+		if (state == null)
 		{
 			return;
 		}
-		Transform transform = animation.transform;
-		bool flag = false;
-		Vector3 val = default(Vector3);
-		Quaternion val2 = default(Quaternion);
-		Transform[] array = null;
-		Vector3[] array2 = null;
-		Quaternion[] array3 = null;
-		if (reverseOfCurrent && animationState.length > 0f)
+		Transform root = animation.transform;
+		bool midPlay = false;
+		Vector3 rootPosition = default(Vector3);
+		Quaternion rootRotation = default(Quaternion);
+		Transform[] parts = null;
+		Vector3[] poses = null;
+		Quaternion[] twists = null;
+		if (reverseOfCurrent && state.length > 0f)
 		{
-			foreach (AnimationState item in animation)
+			foreach (AnimationState other in animation)
 			{
-				if (!(item.length <= 0f) && animation.IsPlaying(item.name) && !(item.time >= item.length))
+				if (!(other.length <= 0f) && animation.IsPlaying(other.name) && !(other.time >= other.length))
 				{
-					flag = true;
+					midPlay = true;
 					break;
 				}
 			}
-			if (flag)
+			if (midPlay)
 			{
-				val = transform.localPosition;
-				val2 = transform.localRotation;
-				array = animation.GetComponentsInChildren<Transform>(true);
-				array2 = new Vector3[array.Length];
-				array3 = new Quaternion[array.Length];
-				for (int i = 0; i < array.Length; i++)
+				rootPosition = root.localPosition;
+				rootRotation = root.localRotation;
+				parts = animation.GetComponentsInChildren<Transform>(true);
+				poses = new Vector3[parts.Length];
+				twists = new Quaternion[parts.Length];
+				for (int i = 0; i < parts.Length; i++)
 				{
-					array2[i] = array[i].localPosition;
-					array3[i] = array[i].localRotation;
+					poses[i] = parts[i].localPosition;
+					twists[i] = parts[i].localRotation;
 				}
 			}
 		}
 		animation.Stop();
-		animationState.wrapMode = WrapMode.ClampForever;
-		animationState.speed = 1f;
-		animationState.weight = 1f;
-		animationState.time = 0f;
+		state.wrapMode = WrapMode.ClampForever;
+		state.speed = 1f;
+		state.weight = 1f;
+		state.time = 0f;
 		animation.Play(clipName);
-		animationState.time = ((flag && array != null) ? MatchClipTime(animation, animationState, array, array2, array3) : 0f);
+		state.time = ((midPlay && parts != null) ? MatchClipTime(animation, state, parts, poses, twists) : 0f);
 	}
 
 	private static float MatchClipTime(Animation animation, AnimationState state, Transform[] parts, Vector3[] poses, Quaternion[] twists)
 	{
 		state.enabled = true;
 		state.weight = 1f;
-		float time = 0f;
-		float num = float.MaxValue;
-		float num2 = 0f;
-		float num3 = state.length;
-		for (int i = 0; i < 3; i++)
+		float bestTime = 0f;
+		float bestError = float.MaxValue;
+		float start = 0f;
+		float end = state.length;
+		for (int i = 0; i < Constants.Camera.ClipMatchPasses; i++)
 		{
-			for (int j = 0; j <= 12; j++)
+			for (int j = 0; j <= Constants.Camera.ClipMatchSteps; j++)
 			{
-				float num4 = Mathf.Lerp(num2, num3, j / 12f);
-				state.time = num4;
+				float sampleTime = Mathf.Lerp(start, end, j / (float)Constants.Camera.ClipMatchSteps);
+				state.time = sampleTime;
 				animation.Sample();
-				float num5 = 0f;
+				float error = 0f;
 				for (int k = 0; k < parts.Length; k++)
 				{
-					num5 += (parts[k].localPosition - poses[k]).sqrMagnitude + Quaternion.Angle(parts[k].localRotation, twists[k]) * 0.0002f;
+					error += (parts[k].localPosition - poses[k]).sqrMagnitude + Quaternion.Angle(parts[k].localRotation, twists[k]) * Constants.Camera.ClipMatchAngleWeight;
 				}
-				if (num5 < num)
+				if (error < bestError)
 				{
-					num = num5;
-					time = num4;
+					bestError = error;
+					bestTime = sampleTime;
 				}
 			}
-			float num6 = (num3 - num2) / 12f;
-			num2 = Mathf.Max(0f, time - num6);
-			num3 = Mathf.Min(state.length, time + num6);
+			float step = (end - start) / Constants.Camera.ClipMatchSteps;
+			start = Mathf.Max(0f, bestTime - step);
+			end = Mathf.Min(state.length, bestTime + step);
 		}
-		state.time = time;
-		return time;
+		state.time = bestTime;
+		return bestTime;
 	}
 
 	private static void SampleClipEnd(Animation animation, string clipName)
 	{
-		AnimationState animationState = ((animation != null) ? animation[clipName] : null);
-		if (!(animationState == null))
+		AnimationState state = ((animation != null) ? animation[clipName] : null);
+		if (!(state == null))
 		{
 			animation.Stop();
-			animationState.wrapMode = WrapMode.ClampForever;
-			animationState.time = animationState.length;
-			animationState.speed = 0f;
-			animationState.weight = 1f;
-			animationState.enabled = true;
+			state.wrapMode = WrapMode.ClampForever;
+			state.time = state.length;
+			state.speed = 0f;
+			state.weight = 1f;
+			state.enabled = true;
 			animation.Sample();
 		}
 	}
