@@ -234,7 +234,7 @@ namespace Operator.Recording
             }
 
             var chunkCount = (bytes.Length + ChunkSize - 1) / ChunkSize;
-            if (chunkCount <= 0 || chunkCount > 65536)
+            if (chunkCount <= 0 || chunkCount > Constants.ClipTransfer.MaxChunks)
             {
                 Log.LogWarning($"Could not send '{fileName}', {bytes.Length} bytes is out of range.");
                 return;
@@ -339,7 +339,7 @@ namespace Operator.Recording
             // holding on would only leak, so let them go at a longer timeout instead.
             var extraWaits = 0;
             while (IsServer && _recipients.TryGetValue(fileName, out var left) && left != null && left.Count > 0
-                   && extraWaits < 3)
+                   && extraWaits < Constants.ClipTransfer.MaxEvictWaits)
             {
                 yield return new WaitForSeconds(SenderCacheTime);
                 extraWaits++;
@@ -448,7 +448,7 @@ namespace Operator.Recording
                 return;
             }
 
-            if (chunkCount <= 0 || chunkCount > 65536) return;
+            if (chunkCount <= 0 || chunkCount > Constants.ClipTransfer.MaxChunks) return;
 
             if (IsServer && from != NetworkManager.ServerClientId)
             {
@@ -520,7 +520,7 @@ namespace Operator.Recording
         private bool IsOwner(string fileName, ulong clientId)
         {
             if (_senderByFile.TryGetValue(fileName, out var owner)) return owner == clientId;
-            return _senderByFile.Count < 16;
+            return _senderByFile.Count < Constants.ClipTransfer.MaxActiveClips;
         }
 
         private void ApplyBegin(string fileName, int chunkCount, ulong senderClientId)
@@ -529,13 +529,13 @@ namespace Operator.Recording
             // A clip already being received under the same name carries on, and the new
             // announcement is ignored.
             if (_incoming.ContainsKey(fileName)) return;
-            if (_incoming.Count >= 16)
+            if (_incoming.Count >= Constants.ClipTransfer.MaxActiveClips)
             {
                 Log.LogDebug($"Ignored '{fileName}', already receiving {_incoming.Count} clips.");
                 return;
             }
 
-            if (chunkCount <= 0 || chunkCount > 65536)
+            if (chunkCount <= 0 || chunkCount > Constants.ClipTransfer.MaxChunks)
             {
                 Log.LogWarning($"Refused '{fileName}', {chunkCount} chunks is out of range.");
                 AnnounceSkipped(fileName);
@@ -665,7 +665,7 @@ namespace Operator.Recording
             }
             if (!byReceiver.TryGetValue(receiverId, out var previous) || count > previous)
                 byReceiver[receiverId] = count;
-            if (count >= 65536) DropRecipient(fileName, receiverId);
+            if (count >= Constants.ClipTransfer.MaxChunks) DropRecipient(fileName, receiverId);
             RefreshFloor(fileName);
         }
 
@@ -689,7 +689,7 @@ namespace Operator.Recording
             var size = FastBufferWriter.GetWriteSize(fileName, false) + 4;
             using var writer = new FastBufferWriter(size, Allocator.Temp);
             writer.WriteValueSafe(fileName, false);
-            writer.WriteValueSafe(65536);
+            writer.WriteValueSafe(Constants.ClipTransfer.MaxChunks);
             SendToServer(MsgAck, writer, NetworkDelivery.Reliable);
         }
 
@@ -828,7 +828,7 @@ namespace Operator.Recording
                     }
 
                     // A larger clip gets more time to finish, a third of a second per chunk.
-                    var allowance = clip.ExpectedChunks / 3f;
+                    var allowance = clip.ExpectedChunks / Constants.ClipTransfer.MinRecoveryRate;
                     var silent = Time.realtimeSinceStartup - clip.LastActivity > RecoveryTimeout;
                     var tooSlow = Time.realtimeSinceStartup - startTime > RecoveryTimeout + allowance;
                     if (silent || tooSlow)
