@@ -120,14 +120,14 @@ internal static class VideoCameraConfig {
 
     public static int GetAudioBitrate() {
         int bitrate = (int)AudioBitrateKbps.Value;
-        return Mathf.Clamp(bitrate, 16, 320);
+        return Mathf.Clamp(bitrate, Constants.ConfigRanges.AudioBitrateMin, Constants.ConfigRanges.AudioBitrateMax);
     }
 
     public static float GetEffect(ConfigEntry<float> slider) {
         return Mathf.Max(0f, slider.Value) * Mathf.Clamp01(EffectStrength.Value);
     }
 
-    public static int GetRecordingFps() => Mathf.Clamp(RecordingFps.Value, 12, 60);
+    public static int GetRecordingFps() => Mathf.Clamp(RecordingFps.Value, Constants.ConfigRanges.FpsMin, Constants.ConfigRanges.FpsMax);
 
     public static void Initialize(ConfigFile config) {
         // Save once after binding everything instead of writing file per ConfigEntry
@@ -136,7 +136,7 @@ internal static class VideoCameraConfig {
         // ---- General ----
         StoreCost = config.Bind(
             "1. General", "StoreCost", 260,
-            new ConfigDescription("Camcorder price in store.", new AcceptableValueRange<int>(20, 9999))
+            new ConfigDescription("Camcorder price in store.", new AcceptableValueRange<int>(Constants.ConfigRanges.StoreCostMin, Constants.ConfigRanges.StoreCostMax))
         );
         TerminalHelpKeyword = config.Bind(
             "1. General", "TerminalHelpKeyword", "ohelp",
@@ -146,33 +146,33 @@ internal static class VideoCameraConfig {
         // ---- Behavior ----
         MinFov = config.Bind<float>(
             "2. Camera", "MinFov", 25f,
-            new ConfigDescription("How far camera can zoom in.", new AcceptableValueRange<float>(10f, 70f))
+            new ConfigDescription("How far camera can zoom in.", new AcceptableValueRange<float>(Constants.ConfigRanges.CameraMinFovMin, Constants.ConfigRanges.CameraMinFovMax))
         );
         MaxFov = config.Bind<float>(
             "2. Camera", "MaxFov", 75f,
-            new ConfigDescription("How far camera can zoom out.", new AcceptableValueRange<float>(10f, 90f))
+            new ConfigDescription("How far camera can zoom out.", new AcceptableValueRange<float>(Constants.ConfigRanges.CameraMaxFovMin, Constants.ConfigRanges.CameraMaxFovMax))
         );
         ZoomSpeed = config.Bind<float>(
             "2. Camera", "ZoomSpeed", 40f,
-            new ConfigDescription("Zooming speed.", new AcceptableValueRange<float>(5f, 120f))
+            new ConfigDescription("Zooming speed.", new AcceptableValueRange<float>(Constants.ConfigRanges.CameraZoomSpeedMin, Constants.ConfigRanges.CameraZoomSpeedMax))
         );
         IdleBatteryDrain = config.Bind<float>(
-            "2. Camera", "IdleBatteryDrain", 0.4f,
+            "2. Camera", "IdleBatteryDrain", Constants.Battery.IdleDrainMultiplier,
             new ConfigDescription(
                 "Battery drain while Camcorder is on but not recording.",
-                new AcceptableValueRange<float>(0f, 2f)
+                new AcceptableValueRange<float>(Constants.ConfigRanges.IdleBatteryDrainMin, Constants.ConfigRanges.IdleBatteryDrainMax)
             )
         );
         BobIntensity = config.Bind<float>(
             "2. Camera", "BobIntensity", 1.25f,
             new ConfigDescription(
                 "How much camera sways as player with camera walks.",
-                new AcceptableValueRange<float>(0f, 3f)
+                new AcceptableValueRange<float>(Constants.ConfigRanges.CameraBobIntensityMin, Constants.ConfigRanges.CameraBobIntensityMax)
             )
         );
         ScreenEmissionIntensity = config.Bind<float>(
             "2. Camera", "ScreenEmissionIntensity", 3f,
-            new ConfigDescription("How brightly camera screen emits.", new AcceptableValueRange<float>(0f, 10f))
+            new ConfigDescription("How brightly camera screen emits.", new AcceptableValueRange<float>(Constants.ConfigRanges.ScreenEmissionMin, Constants.ConfigRanges.ScreenEmissionMax))
         );
 
         RenderResolution = config.Bind(
@@ -184,10 +184,10 @@ internal static class VideoCameraConfig {
             "How camera image is sampled onto screen. 'Point' is pixelated and matches an old tape. 'Bilinear' is smooth."
         );
         RenderFps = config.Bind(
-            "3. Feed", "RenderFps", 30,
+            "3. Feed", "RenderFps", Constants.Visual.FeedRenderFps,
             new ConfigDescription(
                 "How many times per second camera screen rerenders, lower saves CPU. Recordings are unaffected.",
-                new AcceptableValueRange<int>(24, 60)
+                new AcceptableValueRange<int>(Constants.ConfigRanges.FeedRenderFpsMin, Constants.ConfigRanges.FeedRenderFpsMax)
             )
         );
         RenderQuality = config.Bind(
@@ -353,21 +353,21 @@ internal static class VideoCameraConfig {
             "5. Recording", "Fps", 24,
             new ConfigDescription(
                 "Framerate of recorded MP4. 60 is smooth and increases the size.",
-                new AcceptableValueRange<int>(12, 60)
+                new AcceptableValueRange<int>(Constants.ConfigRanges.FpsMin, Constants.ConfigRanges.FpsMax)
             )
         );
         RecordingCrf = config.Bind(
             "5. Recording", "Crf", 23,
             new ConfigDescription(
                 "Recording quality. Lower is better quality and bigger file. 16 is near lossless, 32 is visibly blocky.",
-                new AcceptableValueRange<int>(16, 32)
+                new AcceptableValueRange<int>(Constants.ConfigRanges.CrfMin, Constants.ConfigRanges.CrfMax)
             )
         );
         MaxMinutes = config.Bind(
             "5. Recording", "MaxMinutes", 10,
             new ConfigDescription(
                 "Recording stops on its own after this many minutes of filming.",
-                new AcceptableValueRange<int>(1, 60)
+                new AcceptableValueRange<int>(Constants.ConfigRanges.MaxMinutesMin, Constants.ConfigRanges.MaxMinutesMax)
             )
         );
         MaxQueuedVideoFrames = config.Bind(
@@ -378,7 +378,7 @@ internal static class VideoCameraConfig {
                 "Maximum video frames buffered between capture pump and ffmpeg. ffmpeg takes few seconds to start " +
                 "reading and anything captured past this buffer is replaced by repeated frame, so lowering it brings " +
                 "back stutter at start of every recording. Raising it trades RAM for headroom on slower machines.",
-                new AcceptableValueRange<int>(48, 600)
+                new AcceptableValueRange<int>(Constants.ConfigRanges.MaxQueuedFramesMin, Constants.ConfigRanges.MaxQueuedFramesMax)
             )
         );
         DeathBehavior = config.Bind(
@@ -450,7 +450,7 @@ internal static class VideoCameraConfig {
             )
         );
         VoiceRange = config.Bind(
-            "6. Audio", "VoiceRange", 50f,
+            "6. Audio", "VoiceRange", Constants.Audio.VoiceRange,
             new ConfigDescription(
                 "Meters at which recorded voices fade out, yours too when camera is set down. 50 is game's own range.",
                 new AcceptableValueRange<float>(10f, 150f)
@@ -487,11 +487,11 @@ internal static class VideoCameraConfig {
         );
         TelevisionScreenLightIntensity = config.Bind(
             "7. Sharing", "TelevisionScreenLightIntensity", 1.6f,
-            new ConfigDescription("How hard playing recording drives Television light.", new AcceptableValueRange<float>(0f, 5f))
+            new ConfigDescription("How hard playing recording drives Television light.", new AcceptableValueRange<float>(Constants.ConfigRanges.TelevisionLightMin, Constants.ConfigRanges.TelevisionLightMax))
         );
         MonitorScreenLightIntensity = config.Bind(
             "7. Sharing", "MonitorScreenLightIntensity", 1.6f,
-            new ConfigDescription("How hard transferred recording drives ship monitor light.", new AcceptableValueRange<float>(0f, 5f))
+            new ConfigDescription("How hard transferred recording drives ship monitor light.", new AcceptableValueRange<float>(Constants.ConfigRanges.MonitorLightMin, Constants.ConfigRanges.MonitorLightMax))
         );
 
         // ---- Economy ----
@@ -499,7 +499,7 @@ internal static class VideoCameraConfig {
             "8. Economy", "BlankCassettesPerOrbit", 1,
             new ConfigDescription(
                 "Blank cassettes restocked each time the ship reaches orbit. Counts for the whole ship when 'BlanksPerShip' is true, otherwise each camera gets this many.",
-                new AcceptableValueRange<int>(1, 10)
+                new AcceptableValueRange<int>(Constants.ConfigRanges.CassettesPerOrbitMin, Constants.ConfigRanges.CassettesPerOrbitMax)
             )
         );
         BlanksPerShip = config.Bind(
@@ -512,7 +512,7 @@ internal static class VideoCameraConfig {
             "8. Economy", "FlatBaseValue", 5,
             new ConfigDescription(
                 "Scrap value added to every cassette regardless of what is on it.",
-                new AcceptableValueRange<int>(0, 100)
+                new AcceptableValueRange<int>(Constants.ConfigRanges.FlatBaseValueMin, Constants.ConfigRanges.FlatBaseValueMax)
             )
         );
         DeadBodyPenalty = config.Bind(
@@ -521,14 +521,14 @@ internal static class VideoCameraConfig {
                 "Percent taken off the earned part of a tape for each dead crewmate filmed long enough to count (see " +
                 "'MinSecondsForBounty'). Bodies already in the ship or being carried don't count. 'FlatBaseValue' is never " +
                 "reduced. 0 turns it off.",
-                new AcceptableValueRange<int>(0, 100)
+                new AcceptableValueRange<int>(Constants.ConfigRanges.DeadBodyPenaltyMin, Constants.ConfigRanges.DeadBodyPenaltyMax)
             )
         );
         MinSecondsForBounty = config.Bind(
             "8. Economy", "MinSecondsForBounty", 2f,
             new ConfigDescription(
                 "How long an individual enemy or dead body must spend on camera before any value is added for it.",
-                new AcceptableValueRange<float>(0f, 15f)
+                new AcceptableValueRange<float>(Constants.ConfigRanges.MinBountyTimeMin, Constants.ConfigRanges.MinBountyTimeMax)
             )
         );
         WorthlessMoonsForced = config.Bind(
@@ -562,7 +562,7 @@ internal static class VideoCameraConfig {
     private static int RemoveOrphans(Dictionary<ConfigDefinition, string> orphanedEntries, bool bountySection) {
         List<ConfigDefinition> stale = new();
         foreach (var definition in orphanedEntries.Keys) {
-            if ((definition.Section == "9. Bounties") == bountySection) stale.Add(definition);
+            if ((definition.Section == Constants.Bounty.ConfigSection) == bountySection) stale.Add(definition);
         }
         foreach (var definition in stale) orphanedEntries.Remove(definition);
         return stale.Count;
