@@ -511,11 +511,11 @@ namespace Operator
             for (int i = 0; i < _statics.Count; i++) _wetR2 += _statics[i].Size * _statics[i].Size;
             for (int i = 0; i < _beads.Count; i++) _wetR2 += _beads[i].Size * _beads[i].Size;
 
-            int out_ = 0;
-            out_ = PackList(_statics, out_);
-            out_ = PackList(_beads, out_);
-            out_ = PackList(_sliders, out_);
-            DropCount = out_;
+            int packed = 0;
+            packed = PackList(_statics, packed);
+            packed = PackList(_beads, packed);
+            packed = PackList(_sliders, packed);
+            DropCount = packed;
         }
 
         private int PackList(List<Drop> list, int n)
