@@ -48,22 +48,22 @@ namespace Operator.Cassette
             _height = height;
             _pixels = new Color32[width * height];
             _texture = new Texture2D(width, height, TextureFormat.RGBA32, true, true) { name = "DeckDisplay", wrapMode = TextureWrapMode.Clamp, filterMode = FilterMode.Trilinear };
-            _material.SetTexture("_EmissiveColorMap", _texture);
+            _material.SetTexture(Constants.Television.DisplayEmissiveMap, _texture);
         }
 
         private int BarInner => _width - 25 - 12;
 
         internal static DeckDisplay Create(Transform deck)
         {
-            Transform display = deck.Find("display");
+            Transform display = deck.Find(Constants.Television.DisplayObjectName);
             MeshRenderer renderer = display != null ? display.GetComponent<MeshRenderer>() : null;
             if (renderer == null || renderer.sharedMaterial == null
-                || !renderer.sharedMaterial.HasProperty("_EmissiveColorMap"))
+                || !renderer.sharedMaterial.HasProperty(Constants.Television.DisplayEmissiveMap))
             {
                 return null;
             }
 
-            return new DeckDisplay(renderer.material, 840, 160);
+            return new DeckDisplay(renderer.material, Constants.Television.DisplayWidth, Constants.Television.DisplayHeight);
         }
 
         internal void Show(DeckMode mode, float speed, int elapsed, int total, float fraction, string clock)
@@ -88,7 +88,7 @@ namespace Operator.Cassette
             _total = total;
             _bar = bar;
             _clock = clock;
-            _nextDraw = Time.unscaledTime + 0.25f;
+            _nextDraw = Time.unscaledTime + Constants.Television.DisplayRedrawInterval;
 
             Draw();
             _texture.SetPixels32(_pixels);
