@@ -70,7 +70,7 @@ namespace Operator.Cassette
             }
 
             Vector3 target = anchor.TransformPoint(Constants.Monitor.ScreenLightLocalPosition);
-            if (Vector3.Distance(target, screenCenter) > 0.5f)
+            if (Vector3.Distance(target, screenCenter) > Constants.Monitor.ScreenLightMaxOffset)
             {
                 Plugin.Log.LogWarning($"Monitor {monitorIndex} is not where screen light was placed, it gets no glow.");
                 return;
@@ -108,7 +108,7 @@ namespace Operator.Cassette
         {
             for (Transform? t = from; t != null; t = t.parent)
             {
-                if (t.name == "MonitorWall")
+                if (t.name == Constants.Monitor.ScreenLightAnchorName)
                 {
                     return t;
                 }
@@ -159,7 +159,7 @@ namespace Operator.Cassette
         private static Color ToLightTint(Color c)
         {
             Color.RGBToHSV(c, out float h, out float s, out _);
-            Color tint = Color.HSVToRGB(h, Mathf.Min(s, 0.3f), 1f);
+            Color tint = Color.HSVToRGB(h, Mathf.Min(s, Constants.Monitor.LightMaxSaturation), 1f);
             tint.a = 1f;
             return tint;
         }
@@ -212,12 +212,12 @@ namespace Operator.Cassette
 
             ApplyPose();
 
-            float blackness = Mathf.Clamp01(_luma / 0.05f);
+            float blackness = Mathf.Clamp01(_luma / Constants.Monitor.LightDarkLumaThreshold);
             Color light = Color.Lerp(_backlight, ToLightTint(_ambient), blackness);
 
             // A slight noise so the glow is never perfectly steady.
-            float wobble = (Mathf.PerlinNoise(_noiseSeed, Time.time * 10f) - 0.5f) * 2f;
-            float intensity = _baseIntensity * factor * (1f + wobble * 0.04f);
+            float wobble = (Mathf.PerlinNoise(_noiseSeed, Time.time * Constants.Monitor.LightFlickerSpeed) - 0.5f) * 2f;
+            float intensity = _baseIntensity * factor * (1f + wobble * Constants.Monitor.LightFlickerAmount);
 
             _screenHd.color = light;
             _screenHd.intensity = intensity;
