@@ -39,21 +39,21 @@ internal sealed class CamcorderMic
     )
     {
         _sampleRate = sampleRate > 0 ? sampleRate : 48000f;
-        SetHighPass(_highPass, 120f, 0.70710677f);
-        SetPeaking(_presence, 3200f, 1.1f, 4f);
-        SetLowPass(_bandOne, 15000f, 0.5411961f);
-        SetLowPass(_bandTwo, 15000f, 1.3065629f);
+        SetHighPass(_highPass, Constants.Audio.MicHighPass, 0.70710677f);
+        SetPeaking(_presence, Constants.Audio.MicPresence, 1.1f, Constants.Audio.MicPresenceGain);
+        SetLowPass(_bandOne, Constants.Audio.MicLowPass, 0.5411961f);
+        SetLowPass(_bandTwo, Constants.Audio.MicLowPass, 1.3065629f);
 
         _maxGain = Decibels(maxGainDecibels);
-        _attackStep = 1f - Mathf.Exp(-1f / (0.0011f * _sampleRate));
+        _attackStep = 1f - Mathf.Exp(-1f / (Constants.Audio.MicAttackTime * _sampleRate));
         _releaseStep = Mathf.Pow(
             10f,
             releaseDecibelsPerSecond / (20f * _sampleRate)
         );
-        _holdSamples = (int)(0.25f * _sampleRate);
-        _limitAttack = 1f - Mathf.Exp(-1f / (0.001f * _sampleRate));
-        _limitRelease = 1f - Mathf.Exp(-1f / (0.15f * _sampleRate));
-        _limitHoldSamples = (int)(0.03f * _sampleRate);
+        _holdSamples = (int)(Constants.Audio.MicHoldTime * _sampleRate);
+        _limitAttack = 1f - Mathf.Exp(-1f / (Constants.Audio.MicLimitAttackTime * _sampleRate));
+        _limitRelease = 1f - Mathf.Exp(-1f / (Constants.Audio.MicLimitReleaseTime * _sampleRate));
+        _limitHoldSamples = (int)(Constants.Audio.MicLimitHoldTime * _sampleRate);
         _sideStep = 1f - Mathf.Exp(-35914.688f / _sampleRate);
     }
 
@@ -101,7 +101,7 @@ internal sealed class CamcorderMic
         }
 
         const float AudibilityFloor = 0.000251f;
-        float noise = 0.0006f;
+        float noise = Constants.Audio.MicNoiseAmplitude;
         float attackStep = _attackStep;
         float releaseStep = _releaseStep;
         for (int frame = 0, sample = 0; frame < frames; frame++)
@@ -166,7 +166,7 @@ internal sealed class CamcorderMic
                 float mid = 0.5f * (left + right);
                 float side = 0.5f * (left - right);
                 _sideHistory += _sideStep * (side - _sideHistory);
-                float preserved = (side - _sideHistory) * 1f;
+                float preserved = (side - _sideHistory) * Constants.Audio.MicStereoWidth;
                 left = mid + preserved;
                 right = mid - preserved;
             }
@@ -189,7 +189,7 @@ internal sealed class CamcorderMic
     private static float SoftClip(float sample)
     {
         const float Knee = 3f;
-        float value = Mathf.Clamp(sample * 1.05f, -Knee, Knee);
+        float value = Mathf.Clamp(sample * Constants.Audio.MicClipDrive, -Knee, Knee);
         return value * (27f + value * value) / (27f + 9f * value * value);
     }
 
