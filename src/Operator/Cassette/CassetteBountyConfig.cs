@@ -88,24 +88,24 @@ namespace Operator.Cassette
             else
             {
                 if (type.PowerLevel <= 1f)
-                    return 15;
-                rate = 1f * Mathf.Max(0.1f, 1f + 0.5f * (type.PowerLevel - 1f));
+                    return Constants.Bounty.LowPowerCredits;
+                rate = Constants.Bounty.DefaultRate * Mathf.Max(0.1f, 1f + Constants.Bounty.PowerLevelScale * (type.PowerLevel - 1f));
             }
-            return Mathf.RoundToInt(rate * 30f);
+            return Mathf.RoundToInt(rate * Constants.Bounty.RateToCredits);
         }
 
         private static void BindAndCache(
             string sanitizedKey, string displayName, int defaultValue)
         {
-            int seed = Mathf.Clamp(defaultValue, 0, 500);
+            int seed = Mathf.Clamp(defaultValue, Constants.Bounty.MinBounty, Constants.Bounty.MaxBounty);
             ConfigEntry<int> entry = Plugin.Instance.Config.Bind(
-                "9. Bounties",
+                Constants.Bounty.ConfigSection,
                 sanitizedKey,
                 seed,
                 new ConfigDescription(
                     "Credits a tape earns once for " + displayName
                     + " on camera, before danger pay and bonuses. 0 means it pays nothing.",
-                    new AcceptableValueRange<int>(0, 500)));
+                    new AcceptableValueRange<int>(Constants.Bounty.MinBounty, Constants.Bounty.MaxBounty)));
             _cache[sanitizedKey] = entry.Value;
         }
 
