@@ -17,9 +17,9 @@ internal static class CassetteLimits
     {
         float bountySum = Mathf.Max(0, CassetteBountyConfig.SumBounties());
         float mulMax = 3.4f;
-        float expected = VideoCameraConfig.FlatBaseValue.Value + bountySum * 2f * mulMax;
-        int ceiling = Mathf.CeilToInt(expected * 2f);
-        return Mathf.Clamp(ceiling, 1, 250_000);
+        float expected = VideoCameraConfig.FlatBaseValue.Value + bountySum * Constants.Bounty.MaxDanger * mulMax;
+        int ceiling = Mathf.CeilToInt(expected * Constants.Bounty.ValueCeilingHeadroom);
+        return Mathf.Clamp(ceiling, 1, Constants.Bounty.MaxValue);
     }
 
     /// <summary>
@@ -57,7 +57,7 @@ internal static class CassetteLimits
     /// </summary>
     internal static int ClampStoredValue(int value)
     {
-        return Mathf.Clamp(value, 0, 250_000);
+        return Mathf.Clamp(value, 0, Constants.Bounty.MaxValue);
     }
 
     /// <summary>Ceiling on recorded length: an hour plus a few seconds.</summary>
@@ -84,6 +84,6 @@ internal static class CassetteLimits
     {
         if (float.IsNaN(position.x) || float.IsNaN(position.y) || float.IsNaN(position.z)) return false;
         if (float.IsInfinity(position.x) || float.IsInfinity(position.y) || float.IsInfinity(position.z)) return false;
-        return (position - origin).sqrMagnitude <= 8f * 8f;
+        return (position - origin).sqrMagnitude <= Constants.Camera.MaxEjectDistance * Constants.Camera.MaxEjectDistance;
     }
 }
