@@ -7,7 +7,7 @@ namespace Operator.Cassette;
 /// <summary>Enemy types the save has already filmed at least once.</summary>
 internal static class FirstFootage
 {
-    static readonly NamespacedKey FilmedKey = NamespacedKey.From("ralnotra", "filmed_enemy_types");
+    static readonly NamespacedKey FilmedKey = NamespacedKey.From(Constants.PluginMetadata.ContentNamespace, "filmed_enemy_types");
 
     static HashSet<string> Load(out PersistentDataContainer save)
     {
