@@ -20,8 +20,8 @@ internal sealed class CassetteShimmer : MonoBehaviour
     {
         if (_renderer == null || !_renderer.isVisible) return;
 
-        var hue = Mathf.Repeat(_phase + Time.time * 0.08f, 1f);
-        var color = Color.HSVToRGB(hue, 0.25f, 1f);
+        var hue = Mathf.Repeat(_phase + Time.time * Constants.Cassette.HoloShimmerSpeed, 1f);
+        var color = Color.HSVToRGB(hue, Constants.Cassette.HoloShimmerSaturation, 1f);
         CassetteShellColor.SetBand(_renderer, CassetteTier.Holo, _misprint, color);
     }
 }
