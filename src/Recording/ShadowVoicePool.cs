@@ -21,7 +21,7 @@ internal sealed class ShadowVoicePool
 
 		public volatile int SyncWrites;
 
-		public volatile float Cutoff = 22000f;
+		public volatile float Cutoff = Constants.Audio.ShadowOccludeBypassCutoff;
 
 		public volatile int Generation;
 
@@ -66,7 +66,7 @@ internal sealed class ShadowVoicePool
 	internal void Open()
 	{
 		int outputSampleRate = AudioSettings.outputSampleRate;
-		_outputRate = ((outputSampleRate > 0) ? ((float)outputSampleRate) : 48000f);
+		_outputRate = ((outputSampleRate > 0) ? outputSampleRate : 48000f);
 		CreatePool();
 		Active = true;
 	}
@@ -92,13 +92,13 @@ internal sealed class ShadowVoicePool
 		{
 			return;
 		}
-		int num = 96;
-		Voice[] array = new Voice[num];
-		for (int i = 0; i < num; i++)
+		int count = Constants.Audio.ShadowVoiceCount;
+		Voice[] pool = new Voice[count];
+		for (int i = 0; i < count; i++)
 		{
-			array[i] = new Voice();
+			pool[i] = new Voice();
 		}
-		_pool = array;
+		_pool = pool;
 	}
 
 	internal long Claim(ShadowClipCache.Pcm pcm, bool loop, double startFrame, float rate)
@@ -121,7 +121,7 @@ internal sealed class ShadowVoicePool
 				voice.GainFlat = 0f;
 				voice.GainLeft = 0f;
 				voice.GainRight = 0f;
-				voice.Cutoff = 22000f;
+				voice.Cutoff = Constants.Audio.ShadowOccludeBypassCutoff;
 				voice.BandAt = 0f;
 				voice.BandOne.Reset();
 				voice.BandTwo.Reset();
@@ -203,12 +203,12 @@ internal sealed class ShadowVoicePool
 		{
 			return null;
 		}
-		int num = (int)(handle & 0xFFFFFFFFu);
-		if (num < 0 || num >= pool.Length)
+		int index = (int)(handle & 0xFFFFFFFFu);
+		if (index < 0 || index >= pool.Length)
 		{
 			return null;
 		}
-		Voice voice = pool[num];
+		Voice voice = pool[index];
 		if (!voice.Active || voice.Generation != (int)(handle >> 32))
 		{
 			return null;
@@ -223,13 +223,13 @@ internal sealed class ShadowVoicePool
 		{
 			return;
 		}
-		int num = ((channels > 0) ? channels : 1);
-		int num2 = count / num;
-		if (num2 <= 0)
+		int outChannels = ((channels > 0) ? channels : 1);
+		int frames = count / outChannels;
+		if (frames <= 0)
 		{
 			return;
 		}
-		bool flag = destination != null && scale > 0f;
+		bool mixing = destination != null && scale > 0f;
 		for (int i = 0; i < pool.Length; i++)
 		{
 			Voice voice = pool[i];
@@ -237,13 +237,13 @@ internal sealed class ShadowVoicePool
 			{
 				continue;
 			}
-			if (flag)
+			if (mixing)
 			{
-				MixVoice(voice, destination, num2, num, scale, _outputRate);
+				MixVoice(voice, destination, frames, outChannels, scale, _outputRate);
 				continue;
 			}
 			// With nothing to mix into, the voices still advance so they stay in time.
-			Advance(voice, num2, _outputRate);
+			Advance(voice, frames, _outputRate);
 		}
 	}
 
@@ -256,9 +256,9 @@ internal sealed class ShadowVoicePool
 			return;
 		}
 		double position = voice.Position;
-		if (Follow(voice, generation, pcm.Frames, (float)frames / outputRate, ref position))
+		if (Follow(voice, generation, pcm.Frames, frames / outputRate, ref position))
 		{
-			position += (double)voice.Rate * (double)frames;
+			position += (double)voice.Rate * frames;
 		}
 		Step(voice, generation, pcm.Frames, position);
 	}
@@ -271,7 +271,7 @@ internal sealed class ShadowVoicePool
 			{
 				position %= sourceFrames;
 			}
-			else if (position >= (double)sourceFrames)
+			else if (position >= sourceFrames)
 			{
 				Retire(voice, generation);
 				return;
@@ -312,11 +312,11 @@ internal sealed class ShadowVoicePool
 			voice.SyncAge = 0f;
 			voice.Frozen = false;
 		}
-		bool flag = syncFrame >= 0 && syncFrame < sourceFrames;
-		bool flag2 = syncFrame != voice.SeenSync;
-		if (flag2)
+		bool syncInRange = syncFrame >= 0 && syncFrame < sourceFrames;
+		bool syncMoved = syncFrame != voice.SeenSync;
+		if (syncMoved)
 		{
-			if (voice.Frozen && flag)
+			if (voice.Frozen && syncInRange)
 			{
 				// New sync after a freeze: jump to it instead of catching up.
 				position = syncFrame;
@@ -325,7 +325,7 @@ internal sealed class ShadowVoicePool
 			voice.SyncAge = 0f;
 			voice.Frozen = false;
 		}
-		else if (flag && syncWrites != voice.SeenWrites && voice.SyncAge >= 0.075f)
+		else if (syncInRange && syncWrites != voice.SeenWrites && voice.SyncAge >= Constants.Audio.ShadowFreezeDelay)
 		{
 			voice.Frozen = true;
 		}
@@ -336,19 +336,19 @@ internal sealed class ShadowVoicePool
 			position = syncFrame;
 			return false;
 		}
-		if (flag2 && flag)
+		if (syncMoved && syncInRange)
 		{
 			// Snap to the game's frame when it is more than 4800 frames away instead of catching up from the old place.
-			double num = position - syncFrame;
+			double drift = position - syncFrame;
 			if (voice.Loop)
 			{
-				num -= (double)sourceFrames * Math.Round(num / (double)sourceFrames);
+				drift -= sourceFrames * Math.Round(drift / sourceFrames);
 			}
-			if (num < 0.0)
+			if (drift < 0.0)
 			{
-				num = 0.0 - num;
+				drift = 0.0 - drift;
 			}
-			if (num > 4800.0)
+			if (drift > Constants.Audio.ShadowResyncFrames)
 			{
 				position = syncFrame;
 			}
@@ -364,96 +364,96 @@ internal sealed class ShadowVoicePool
 			Retire(voice, generation);
 			return;
 		}
-		int frames2 = pcm.Frames;
-		if (frames2 <= 0)
+		int sourceFrames = pcm.Frames;
+		if (sourceFrames <= 0)
 		{
 			Retire(voice, generation);
 			return;
 		}
 		bool loop = voice.Loop;
-		float num = voice.GainFlat * scale;
-		float num2 = voice.GainLeft * scale;
-		float num3 = voice.GainRight * scale;
-		double num4 = voice.Rate;
+		float gainFlat = voice.GainFlat * scale;
+		float gainLeft = voice.GainLeft * scale;
+		float gainRight = voice.GainRight * scale;
+		double rate = voice.Rate;
 		double position = voice.Position;
 		int channels = pcm.Channels;
 		float[] samples = pcm.Samples;
-		float num5 = voice.Cutoff;
-		bool flag = num5 < 22000f;
-		if (flag && voice.BandAt != num5)
+		float cutoff = voice.Cutoff;
+		bool filtering = cutoff < Constants.Audio.ShadowOccludeBypassCutoff;
+		if (filtering && voice.BandAt != cutoff)
 		{
-			voice.BandOne.Set(num5, outputRate, 0.5411961f);
-			voice.BandTwo.Set(num5, outputRate, 1.3065629f);
-			voice.BandAt = num5;
+			voice.BandOne.Set(cutoff, outputRate, 0.5411961f);
+			voice.BandTwo.Set(cutoff, outputRate, 1.3065629f);
+			voice.BandAt = cutoff;
 		}
-		if (!Follow(voice, generation, frames2, (float)frames / outputRate, ref position))
+		if (!Follow(voice, generation, sourceFrames, frames / outputRate, ref position))
 		{
 			Commit(voice, generation, position);
 			return;
 		}
-		if (num <= 0f && num2 <= 0f && num3 <= 0f)
+		if (gainFlat <= 0f && gainLeft <= 0f && gainRight <= 0f)
 		{
-			Step(voice, generation, frames2, position + num4 * (double)frames);
+			Step(voice, generation, sourceFrames, position + rate * frames);
 			return;
 		}
 		for (int i = 0; i < frames; i++)
 		{
-			if (position >= (double)frames2)
+			if (position >= sourceFrames)
 			{
 				if (!loop)
 				{
 					Retire(voice, generation);
 					return;
 				}
-				position %= frames2;
+				position %= sourceFrames;
 			}
-			int num6 = (int)position;
-			if (num6 < 0)
+			int frame = (int)position;
+			if (frame < 0)
 			{
-				num6 = 0;
+				frame = 0;
 			}
-			int num7 = num6 + 1;
-			if (num7 >= frames2)
+			int nextFrame = frame + 1;
+			if (nextFrame >= sourceFrames)
 			{
-				num7 = (loop ? 0 : num6);
+				nextFrame = (loop ? 0 : frame);
 			}
-			float num8 = (float)(position - num6);
+			float fraction = (float)(position - frame);
 			float left;
 			float right;
-			float num9;
+			float sum;
 			if (channels >= 2)
 			{
-				int num10 = num6 * channels;
-				int num11 = num7 * channels;
-				left = samples[num10] + (samples[num11] - samples[num10]) * num8;
-				right = samples[num10 + 1] + (samples[num11 + 1] - samples[num10 + 1]) * num8;
-				num9 = left + right;
+				int at = frame * channels;
+				int nextAt = nextFrame * channels;
+				left = samples[at] + (samples[nextAt] - samples[at]) * fraction;
+				right = samples[at + 1] + (samples[nextAt + 1] - samples[at + 1]) * fraction;
+				sum = left + right;
 			}
 			else
 			{
-				float num12 = samples[num6] + (samples[num7] - samples[num6]) * num8;
-				left = num12;
-				right = num12;
-				num9 = num12;
+				float sample = samples[frame] + (samples[nextFrame] - samples[frame]) * fraction;
+				left = sample;
+				right = sample;
+				sum = sample;
 			}
-			int num13 = i * outChannels;
-			float num14 = left * num + num9 * num2;
-			float num15 = right * num + num9 * num3;
-			if (flag)
+			int outAt = i * outChannels;
+			float outLeft = left * gainFlat + sum * gainLeft;
+			float outRight = right * gainFlat + sum * gainRight;
+			if (filtering)
 			{
-				num14 = voice.BandTwo.Left(voice.BandOne.Left(num14));
-				num15 = voice.BandTwo.Right(voice.BandOne.Right(num15));
+				outLeft = voice.BandTwo.Left(voice.BandOne.Left(outLeft));
+				outRight = voice.BandTwo.Right(voice.BandOne.Right(outRight));
 			}
 			if (outChannels >= 2)
 			{
-				destination[num13] += num14;
-				destination[num13 + 1] += num15;
+				destination[outAt] += outLeft;
+				destination[outAt + 1] += outRight;
 			}
 			else
 			{
-				destination[num13] += (num14 + num15) * 0.5f;
+				destination[outAt] += (outLeft + outRight) * 0.5f;
 			}
-			position += num4;
+			position += rate;
 		}
 		Commit(voice, generation, position);
 	}
