@@ -94,33 +94,33 @@ internal static class VideoEncoder
 		{
 			return;
 		}
-		var (cause, text) = Classify(errors);
+		var (cause, detail) = Classify(errors);
 		if (cause == Cause.Other && !HasEncoderLine(errors, codec))
 		{
 			return;
 		}
-		bool flag;
+		bool drop;
 		lock (Gate)
 		{
-			Strikes.TryGetValue(codec, out var value);
-			Strikes[codec] = ++value;
-			flag = value >= 2;
+			Strikes.TryGetValue(codec, out var count);
+			Strikes[codec] = ++count;
+			drop = count >= 2;
 		}
-		if (!flag)
+		if (!drop)
 		{
-			Plugin.Log.LogWarning("Recording with " + codec + " failed, trying it again on the next take. " + text);
+			Plugin.Log.LogWarning("Recording with " + codec + " failed, trying it again on the next take. " + detail);
 		}
 		else
 		{
-			Plugin.Log.LogWarning("Recording with " + codec + " failed twice, switching to the next encoder. " + text);
+			Plugin.Log.LogWarning("Recording with " + codec + " failed twice, switching to the next encoder. " + detail);
 			Drop(codec);
 		}
 	}
 
 	public static string ExtraArgs(string codec, int quality, int width, int height, int fps)
 	{
-		int num = ((codec == _videoCodec) ? _variant : 0);
-		return Args(codec, num, quality, width, height, fps);
+		int variant = ((codec == _videoCodec) ? _variant : 0);
+		return Args(codec, variant, quality, width, height, fps);
 	}
 
 	public static Task RewarmAsync()
@@ -142,23 +142,23 @@ internal static class VideoEncoder
 				}
 				Stopwatch timer = Stopwatch.StartNew();
 				List<string> errors = new List<string>();
-				int num = await WarmPipeEncodeAsync(exePath, videoCodec, errors).ConfigureAwait(continueOnCapturedContext: false);
-				if (num != 0)
+				int exitCode = await WarmPipeEncodeAsync(exePath, videoCodec, errors).ConfigureAwait(continueOnCapturedContext: false);
+				if (exitCode != 0)
 				{
-					await Task.Delay(2000).ConfigureAwait(continueOnCapturedContext: false);
+					await Task.Delay(Constants.Recording.EncoderRetryDelay).ConfigureAwait(continueOnCapturedContext: false);
 					errors.Clear();
-					num = await WarmPipeEncodeAsync(exePath, videoCodec, errors).ConfigureAwait(continueOnCapturedContext: false);
+					exitCode = await WarmPipeEncodeAsync(exePath, videoCodec, errors).ConfigureAwait(continueOnCapturedContext: false);
 				}
-				if (num != 0)
+				if (exitCode != 0)
 				{
-					var (cause, text) = Classify(errors);
+					var (cause, detail) = Classify(errors);
 					if (cause == Cause.Other && !HasEncoderLine(errors, videoCodec))
 					{
-						Plugin.Log.LogDebug($"The {videoCodec} warm-up encode exited with {num}, not an encoder failure. {text}");
+						Plugin.Log.LogDebug($"The {videoCodec} warm-up encode exited with {exitCode}, not an encoder failure. {detail}");
 					}
 					else
 					{
-						Plugin.Log.LogWarning("The " + videoCodec + " warm-up encode failed twice, switching to the next encoder. " + text);
+						Plugin.Log.LogWarning("The " + videoCodec + " warm-up encode failed twice, switching to the next encoder. " + detail);
 						Drop(videoCodec);
 					}
 				}
@@ -176,26 +176,25 @@ internal static class VideoEncoder
 
 	private static async Task<int> WarmPipeEncodeAsync(string exePath, string codec, List<string> errors)
 	{
-		var (num, num2) = VideoCameraConfig.GetRecordingSize();
+		var (width, height) = VideoCameraConfig.GetRecordingSize();
 		int recordingFps = VideoCameraConfig.GetRecordingFps();
-		VideoPipe pipe = new VideoPipe(num, num2, recordingFps);
-		int num3 = num * num2 * 4;
-		for (int i = 0; i < 3; i++)
+		VideoPipe pipe = new VideoPipe(width, height, recordingFps);
+		int frameSize = width * height * 4;
+		for (int i = 0; i < Constants.Recording.WarmupFrameCount; i++)
 		{
-			pipe.Enqueue(new byte[num3], 1);
+			pipe.Enqueue(new byte[frameSize], 1);
 		}
 		pipe.Complete(0.0);
-		string filterArgs = $"-c:v {codec} -movflags +faststart -vf scale={num}:{num2},vflip " + ExtraArgs(codec, VideoCameraConfig.RecordingCrf.Value, num, num2, recordingFps) + " -fps_mode cfr";
-		List<FfmpegPipeInput> list = new List<FfmpegPipeInput> { new FfmpegPipeInput(pipe.GetStreamArguments(), pipe.WriteAsync) };
-		List<FfmpegPipeInput> inputs = list;
+		string filterArgs = $"-c:v {codec} -movflags +faststart -vf scale={width}:{height},vflip " + ExtraArgs(codec, VideoCameraConfig.RecordingCrf.Value, width, height, recordingFps) + " -fps_mode cfr";
+		List<FfmpegPipeInput> inputs = new List<FfmpegPipeInput> { new FfmpegPipeInput(pipe.GetStreamArguments(), pipe.WriteAsync) };
 		string outputPath = Path.Combine(Path.GetTempPath(), $"operator_warmup_{Guid.NewGuid():N}.mp4");
 		try
 		{
-			using CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(8000);
+			using CancellationTokenSource timeout = new CancellationTokenSource(8000);
 			return await FfmpegProcess.RunWithPipesAsync(exePath, inputs, filterArgs, outputPath, delegate(string line)
 			{
 				Keep(errors, line);
-			}, null, cancellationTokenSource.Token).ConfigureAwait(continueOnCapturedContext: false);
+			}, null, timeout.Token).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		finally
 		{
@@ -257,22 +256,22 @@ internal static class VideoEncoder
 			{
 				Plugin.Log.LogInfo("Using FFmpeg " + FfmpegLocator.Version + ".");
 			}
-			bool flag = TestShortestBuffer(exePath);
-			if (!flag && FirstReport("shortest"))
+			bool hasShortestBuffer = TestShortestBuffer(exePath);
+			if (!hasShortestBuffer && FirstReport("shortest"))
 			{
 				Plugin.Log.LogInfo("This ffmpeg has no shortest buffer option, recordings will take longer to finish.");
 			}
-			EncoderChoice value = VideoCameraConfig.Encoder.Value;
-			if (value == EncoderChoice.Auto && Wine.IsRunning)
+			EncoderChoice choice = VideoCameraConfig.Encoder.Value;
+			if (choice == EncoderChoice.Auto && Wine.IsRunning)
 			{
 				if (FirstReport("wine"))
 				{
 					Plugin.Log.LogInfo("Running under Wine " + Wine.Version + ", recording on the CPU. Set Encoder to try a graphics card anyway.");
 				}
-				Publish(generation, "libx264", 0, flag);
+				Publish(generation, "libx264", 0, hasShortestBuffer);
 				return;
 			}
-			foreach (string probe in Candidates(value))
+			foreach (string probe in Candidates(choice))
 			{
 				lock (Gate)
 				{
@@ -282,24 +281,24 @@ internal static class VideoEncoder
 					}
 				}
 				IReadOnlyList<string> errors = Array.Empty<string>();
-				int num = ((probe == "h264_amf") ? 3 : 1);
-				for (int i = 0; i < num; i++)
+				int variants = ((probe == "h264_amf") ? 3 : 1);
+				for (int i = 0; i < variants; i++)
 				{
-					var (flag2, list) = TestEncode(exePath, probe, i);
-					if (flag2)
+					var (ok, attemptErrors) = TestEncode(exePath, probe, i);
+					if (ok)
 					{
-						Publish(generation, probe, i, flag);
+						Publish(generation, probe, i, hasShortestBuffer);
 						return;
 					}
-					errors = list;
-					if (Classify(list).Item1 == Cause.Missing)
+					errors = attemptErrors;
+					if (Classify(attemptErrors).Item1 == Cause.Missing)
 					{
 						break;
 					}
 				}
-				Report(probe, value, errors);
+				Report(probe, choice, errors);
 			}
-			Publish(generation, "libx264", 0, flag);
+			Publish(generation, "libx264", 0, hasShortestBuffer);
 		}
 		catch (Exception ex)
 		{
@@ -338,37 +337,37 @@ internal static class VideoEncoder
 
 	private static void Report(string codec, EncoderChoice choice, IReadOnlyList<string> errors)
 	{
-		string value = codec switch
+		string vendor = codec switch
 		{
 			"h264_nvenc" => "NVIDIA", 
 			"h264_qsv" => "Intel", 
 			_ => "AMD", 
 		};
-		var (num, arg) = Classify(errors);
-		if (!FirstReport($"{codec}:{num}"))
+		var (cause, detail) = Classify(errors);
+		if (!FirstReport($"{codec}:{cause}"))
 		{
 			return;
 		}
-		switch (num)
+		switch (cause)
 		{
 		case Cause.Missing:
 			if (choice == EncoderChoice.Auto)
 			{
-				Plugin.Log.LogDebug("No " + value + " encoder here. " + arg);
+				Plugin.Log.LogDebug("No " + vendor + " encoder here. " + detail);
 			}
 			else
 			{
-				Plugin.Log.LogWarning("Could not use the " + value + " encoder picked in Encoder, recording on the CPU. " + arg);
+				Plugin.Log.LogWarning("Could not use the " + vendor + " encoder picked in Encoder, recording on the CPU. " + detail);
 			}
 			break;
 		case Cause.OldDriver:
-			Plugin.Log.LogInfo("Could not use the NVIDIA encoder, the driver is too old for this ffmpeg. " + arg);
+			Plugin.Log.LogInfo("Could not use the NVIDIA encoder, the driver is too old for this ffmpeg. " + detail);
 			break;
 		case Cause.Busy:
-			Plugin.Log.LogWarning("The " + value + " encoder is busy, other apps are using all its sessions. " + arg);
+			Plugin.Log.LogWarning("The " + vendor + " encoder is busy, other apps are using all its sessions. " + detail);
 			break;
 		default:
-			Plugin.Log.LogInfo("Could not use the " + value + " encoder. " + arg);
+			Plugin.Log.LogInfo("Could not use the " + vendor + " encoder. " + detail);
 			break;
 		}
 	}
@@ -386,18 +385,18 @@ internal static class VideoEncoder
 				return (Cause.Busy, error);
 			}
 		}
-		foreach (string error2 in errors)
+		foreach (string error in errors)
 		{
-			if (error2.Contains("Cannot load nvcuda") || error2.Contains("Cannot load nvEncodeAPI") || error2.Contains("Could not dynamically load CUDA") || error2.Contains("No CUDA capable") || error2.Contains("unsupported device (2)") || error2.Contains("amfrt64.dll") || error2.Contains("Error creating a MFX session"))
+			if (error.Contains("Cannot load nvcuda") || error.Contains("Cannot load nvEncodeAPI") || error.Contains("Could not dynamically load CUDA") || error.Contains("No CUDA capable") || error.Contains("unsupported device (2)") || error.Contains("amfrt64.dll") || error.Contains("Error creating a MFX session"))
 			{
-				return (Cause.Missing, error2);
+				return (Cause.Missing, error);
 			}
 		}
-		foreach (string error3 in errors)
+		foreach (string error in errors)
 		{
-			if (error3.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0 || error3.IndexOf("failed", StringComparison.OrdinalIgnoreCase) >= 0)
+			if (error.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0 || error.IndexOf("failed", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
-				return (Cause.Other, error3);
+				return (Cause.Other, error);
 			}
 		}
 		return (Cause.Other, (errors.Count > 0) ? errors[0] : "No error output.");
@@ -405,10 +404,10 @@ internal static class VideoEncoder
 
 	private static bool HasEncoderLine(IReadOnlyList<string> errors, string codec)
 	{
-		string value = "[" + codec + " @";
+		string tag = "[" + codec + " @";
 		foreach (string error in errors)
 		{
-			if (error.IndexOf(value, StringComparison.Ordinal) >= 0 || error.IndexOf("opening encoder", StringComparison.OrdinalIgnoreCase) >= 0)
+			if (error.IndexOf(tag, StringComparison.Ordinal) >= 0 || error.IndexOf("opening encoder", StringComparison.OrdinalIgnoreCase) >= 0)
 			{
 				return true;
 			}
@@ -426,27 +425,27 @@ internal static class VideoEncoder
 
 	private static string Args(string codec, int variant, int quality, int width, int height, int fps)
 	{
-		int num = Math.Clamp(quality, 16, 32);
-		long num2 = (long)(700000.0 * Math.Pow((double)(width * height) / 102240.0, 0.85) * Math.Sqrt((double)fps / 24.0) * Math.Pow(2.0, (23 - num) / 6.0));
-		int num3 = Math.Min(num + 5, 51);
+		int crf = Math.Clamp(quality, Constants.ConfigRanges.CrfMin, Constants.ConfigRanges.CrfMax);
+		long bitrate = (long)(Constants.Recording.AmfBaseRate * Math.Pow(width * height / Constants.Recording.AmfBaseArea, Constants.Recording.AmfAreaPower) * Math.Sqrt(fps / 24.0) * Math.Pow(2.0, (23 - crf) / 6.0));
+		int qp = Math.Min(crf + Constants.Recording.AmfQpOffset, Constants.Recording.MaxQp);
 		return codec switch
 		{
-			"h264_nvenc" => $"-preset p4 -tune hq -rc vbr -cq {num} -b:v 0 -pix_fmt yuv420p", 
-			"h264_qsv" => $"-preset veryfast -global_quality {num} -look_ahead 0 -pix_fmt yuv420p", 
+			"h264_nvenc" => $"-preset p4 -tune hq -rc vbr -cq {crf} -b:v 0 -pix_fmt yuv420p", 
+			"h264_qsv" => $"-preset veryfast -global_quality {crf} -look_ahead 0 -pix_fmt yuv420p", 
 			"h264_amf" => variant switch
 			{
-				0 => $"-usage transcoding -quality quality -rc vbr_peak -b:v {num2} -maxrate {num2 * 3 / 2} -bufsize {num2 * 2} -max_b_frames 0 -bf 0 -pix_fmt yuv420p", 
-				1 => $"-usage transcoding -quality quality -rc cbr -b:v {num2} -maxrate {num2} -bufsize {num2 * 2} -max_b_frames 0 -bf 0 -pix_fmt yuv420p", 
-				_ => $"-quality speed -rc cqp -qp_i {num3} -qp_p {num3} -qp_b {num3} -pix_fmt yuv420p", 
+				0 => $"-usage transcoding -quality quality -rc vbr_peak -b:v {bitrate} -maxrate {bitrate * 3 / 2} -bufsize {bitrate * 2} -max_b_frames 0 -bf 0 -pix_fmt yuv420p", 
+				1 => $"-usage transcoding -quality quality -rc cbr -b:v {bitrate} -maxrate {bitrate} -bufsize {bitrate * 2} -max_b_frames 0 -bf 0 -pix_fmt yuv420p", 
+				_ => $"-quality speed -rc cqp -qp_i {qp} -qp_p {qp} -qp_b {qp} -pix_fmt yuv420p", 
 			}, 
-			_ => $"-preset veryfast -crf {num} -threads 2 -pix_fmt yuv420p", 
+			_ => $"-preset veryfast -crf {crf} -threads 2 -pix_fmt yuv420p", 
 		};
 	}
 
 	private static (int Width, int Height) GetProbeSize()
 	{
-		var (val, val2) = VideoCameraConfig.GetRecordingSize();
-		return (Math.Max(256, val), Math.Max(144, val2));
+		var (width, height) = VideoCameraConfig.GetRecordingSize();
+		return (Math.Max(Constants.Recording.EncoderProbeMinWidth, width), Math.Max(Constants.Recording.EncoderProbeMinHeight, height));
 	}
 
 	private static bool TestShortestBuffer(string exePath)
@@ -454,7 +453,7 @@ internal static class VideoEncoder
 		string args = "-hide_banner -nostdin -loglevel error -f lavfi -i anullsrc=r=48000:cl=stereo -t 0.05 -shortest -shortest_buf_duration 0.5 -f null -";
 		try
 		{
-			return RunExitCode(exePath, args, 8000, new List<string>()) == 0;
+			return RunExitCode(exePath, args, Constants.Recording.EncoderProbeTimeout, new List<string>()) == 0;
 		}
 		catch (Exception ex)
 		{
@@ -465,32 +464,32 @@ internal static class VideoEncoder
 
 	private static (bool Ok, List<string> Errors) TestEncode(string exePath, string codec, int variant)
 	{
-		var (num, num2) = GetProbeSize();
+		var (width, height) = GetProbeSize();
 		int recordingFps = VideoCameraConfig.GetRecordingFps();
-		string text = Args(codec, variant, VideoCameraConfig.RecordingCrf.Value, num, num2, recordingFps);
-		string args = $"-hide_banner -nostdin -loglevel error -f lavfi -i testsrc=size={num}x{num2}:rate={recordingFps},format=rgba -t 0.5 " + "-c:v " + codec + " -vf vflip " + text + " -fps_mode cfr -f null -";
-		List<string> list = new List<string>();
+		string encoderArgs = Args(codec, variant, VideoCameraConfig.RecordingCrf.Value, width, height, recordingFps);
+		string args = $"-hide_banner -nostdin -loglevel error -f lavfi -i testsrc=size={width}x{height}:rate={recordingFps},format=rgba -t 0.5 " + "-c:v " + codec + " -vf vflip " + encoderArgs + " -fps_mode cfr -f null -";
+		List<string> errors = new List<string>();
 		try
 		{
-			return (RunExitCode(exePath, args, 8000, list) == 0, list);
+			return (RunExitCode(exePath, args, Constants.Recording.EncoderProbeTimeout, errors) == 0, errors);
 		}
 		catch (Exception ex)
 		{
-			Keep(list, ex.Message);
-			return (Ok: false, Errors: list);
+			Keep(errors, ex.Message);
+			return (Ok: false, Errors: errors);
 		}
 	}
 
 	private static int RunExitCode(string exePath, string args, int timeoutMs, List<string> errors)
 	{
-		ProcessStartInfo processStartInfo = new ProcessStartInfo(exePath, args)
+		ProcessStartInfo startInfo = new ProcessStartInfo(exePath, args)
 		{
 			UseShellExecute = false,
 			RedirectStandardOutput = true,
 			RedirectStandardError = true,
 			CreateNoWindow = true
 		};
-		using Process process = Process.Start(processStartInfo) ?? throw new InvalidOperationException("Failed to start ffmpeg probe.");
+		using Process process = Process.Start(startInfo) ?? throw new InvalidOperationException("Failed to start ffmpeg probe.");
 		process.OutputDataReceived += delegate
 		{
 		};
@@ -523,7 +522,7 @@ internal static class VideoEncoder
 		}
 		lock (errors)
 		{
-			if (errors.Count < 20)
+			if (errors.Count < Constants.Recording.EncoderErrorLines)
 			{
 				errors.Add((line.Length > 300) ? line.Substring(0, 300) : line);
 			}
