@@ -14,14 +14,14 @@ internal sealed class UnderwaterFilter
 	// Sets the cutoff at once, without the slide.
 	public void Reset(bool submerged)
 	{
-		_cutoff = (submerged ? 700f : 20000f);
+		_cutoff = (submerged ? Constants.Audio.UnderwaterCutoff : 20000f);
 	}
 
 	public void Apply(float[] buffer, int frames, int channels, int rate, bool submerged)
 	{
-		float num = (submerged ? 700f : 20000f);
-		float num2 = (float)frames / (float)rate * 10f;
-		_cutoff = Mathf.Lerp(_cutoff, num, Mathf.Clamp01(num2));
+		float target = (submerged ? Constants.Audio.UnderwaterCutoff : 20000f);
+		float blend = (float)frames / rate * Constants.Audio.UnderwaterGlideRate;
+		_cutoff = Mathf.Lerp(_cutoff, target, Mathf.Clamp01(blend));
 		if (_cutoff >= 19000f)
 		{
 			if (_at != 0f)
@@ -40,14 +40,14 @@ internal sealed class UnderwaterFilter
 		}
 		if (channels >= 2)
 		{
-			int num3 = 0;
-			int num4 = 0;
-			while (num3 < frames)
+			int frame = 0;
+			int at = 0;
+			while (frame < frames)
 			{
-				buffer[num4] = _two.Left(_one.Left(buffer[num4]));
-				buffer[num4 + 1] = _two.Right(_one.Right(buffer[num4 + 1]));
-				num3++;
-				num4 += channels;
+				buffer[at] = _two.Left(_one.Left(buffer[at]));
+				buffer[at + 1] = _two.Right(_one.Right(buffer[at + 1]));
+				frame++;
+				at += channels;
 			}
 			return;
 		}
