@@ -170,23 +170,23 @@ namespace Operator.Cassette
                 string helpKeyword = GetHelpKeyword();
                 List<(string word, string evt)> toCreate = new List<(string, string)>
                 {
-                    ("play", EvtPlay),
-                    ("stop", EvtStop),
-                    ("save", EvtSave),
-                    ("delete", EvtDelete),
-                    ("cassettes", EvtList),
+                    (Constants.Terminal.KeywordPlay, EvtPlay),
+                    (Constants.Terminal.KeywordStop, EvtStop),
+                    (Constants.Terminal.KeywordSave, EvtSave),
+                    (Constants.Terminal.KeywordDelete, EvtDelete),
+                    (Constants.Terminal.KeywordList, EvtList),
                     (helpKeyword, EvtHelp),
-                    ("slow", EvtSlow),
-                    ("normal", EvtNormal),
-                    ("fast", EvtFast),
-                    ("turbo", EvtTurbo),
-                    ("pause", EvtPause),
-                    ("resume", EvtResume),
-                    ("volume", EvtVolume)
+                    (Constants.Terminal.KeywordSlow, EvtSlow),
+                    (Constants.Terminal.KeywordNormal, EvtNormal),
+                    (Constants.Terminal.KeywordFast, EvtFast),
+                    (Constants.Terminal.KeywordTurbo, EvtTurbo),
+                    (Constants.Terminal.KeywordPause, EvtPause),
+                    (Constants.Terminal.KeywordResume, EvtResume),
+                    (Constants.Terminal.KeywordVolume, EvtVolume)
                 };
                 if (ShipMonitors.Available)
                 {
-                    toCreate.Add(("transfer", EvtTransfer));
+                    toCreate.Add((Constants.Terminal.KeywordTransfer, EvtTransfer));
                 }
 
                 TerminalKeyword[] existing = terminal.terminalNodes.allKeywords;
@@ -215,9 +215,9 @@ namespace Operator.Cassette
                         bool ourLeftover = (collidingKw.name ?? string.Empty).StartsWith("VideoCamCassetteKeyword_", StringComparison.Ordinal) && collidingKw.specialKeywordResult != null;
                         if (ourLeftover)
                         {
-                            TerminalNode tn = collidingKw.specialKeywordResult;
-                            tn.terminalEvent = evt;
-                            _ourNodes[evt] = tn;
+                            TerminalNode leftoverNode = collidingKw.specialKeywordResult;
+                            leftoverNode.terminalEvent = evt;
+                            _ourNodes[evt] = leftoverNode;
                             if (evt == EvtPlay)
                             {
                                 _playVerbKw = collidingKw;
@@ -242,7 +242,7 @@ namespace Operator.Cassette
                             continue;
                         }
 
-                        Plugin.Log.LogWarning((object)("Terminal keyword '" + word + "' belongs to another mod, that cassette command is unavailable."));
+                        Plugin.Log.LogWarning("Terminal keyword '" + word + "' belongs to another mod, that cassette command is unavailable.");
                         continue;
                     }
 
@@ -253,46 +253,46 @@ namespace Operator.Cassette
                     node.clearPreviousText = true;
                     node.terminalEvent = evt;
                     bool isVerb = isPlay || evt == EvtSave || evt == EvtDelete || evt == EvtVolume || evt == EvtTransfer;
-                    TerminalKeyword kw2 = ScriptableObject.CreateInstance<TerminalKeyword>();
-                    kw2.name = "VideoCamCassetteKeyword_" + word;
-                    kw2.word = word;
-                    kw2.isVerb = isVerb;
-                    kw2.accessTerminalObjects = false;
-                    kw2.compatibleNouns = Array.Empty<CompatibleNoun>();
+                    TerminalKeyword newKw = ScriptableObject.CreateInstance<TerminalKeyword>();
+                    newKw.name = "VideoCamCassetteKeyword_" + word;
+                    newKw.word = word;
+                    newKw.isVerb = isVerb;
+                    newKw.accessTerminalObjects = false;
+                    newKw.compatibleNouns = Array.Empty<CompatibleNoun>();
                     if (isVerb)
                     {
-                        kw2.defaultVerb = kw2;
-                        kw2.specialKeywordResult = node;
+                        newKw.defaultVerb = newKw;
+                        newKw.specialKeywordResult = node;
                     }
                     else
                     {
-                        kw2.defaultVerb = null;
-                        kw2.specialKeywordResult = node;
+                        newKw.defaultVerb = null;
+                        newKw.specialKeywordResult = node;
                     }
 
                     if (isPlay)
                     {
-                        _playVerbKw = kw2;
+                        _playVerbKw = newKw;
                     }
 
                     if (evt == EvtSave)
                     {
-                        _saveVerbKw = kw2;
+                        _saveVerbKw = newKw;
                     }
 
                     if (evt == EvtDelete)
                     {
-                        _deleteVerbKw = kw2;
+                        _deleteVerbKw = newKw;
                     }
 
                     if (evt == EvtVolume)
                     {
-                        _volumeVerbKw = kw2;
+                        _volumeVerbKw = newKw;
                     }
 
-                    added.Add(kw2);
+                    added.Add(newKw);
                     _ourNodes[evt] = node;
-                    byWord[word] = kw2;
+                    byWord[word] = newKw;
                 }
 
                 if (added.Count > 0)
@@ -308,12 +308,12 @@ namespace Operator.Cassette
 
                 if (reused > 0)
                 {
-                    Plugin.Log.LogDebug((object)string.Format("Reused {0} cassette terminal keywords from previous session.", reused));
+                    Plugin.Log.LogDebug(string.Format("Reused {0} cassette terminal keywords from previous session.", reused));
                 }
 
                 if (_ourNodes.Count == 0)
                 {
-                    Plugin.Log.LogError((object)"Could not register any cassette terminal commands.");
+                    Plugin.Log.LogError("Could not register any cassette terminal commands.");
                     return;
                 }
 
@@ -343,7 +343,7 @@ namespace Operator.Cassette
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogError((object)string.Format("Failed to register cassette terminal commands: {0}", ex));
+                Plugin.Log.LogError(string.Format("Failed to register cassette terminal commands: {0}", ex));
             }
         }
 
@@ -437,7 +437,7 @@ namespace Operator.Cassette
             }
             catch (Exception e)
             {
-                Plugin.Log.LogWarning((object)string.Format("Failed to register cassette terminal keyword: {0}", e));
+                Plugin.Log.LogWarning(string.Format("Failed to register cassette terminal keyword: {0}", e));
             }
         }
 
@@ -667,7 +667,7 @@ namespace Operator.Cassette
             _overlayCanvas = canvasObject.AddComponent<Canvas>();
             _overlayCanvas.renderMode = RenderMode.WorldSpace;
             _overlayCanvas.sortingLayerID = pose.SortingLayerId;
-            _overlayCanvas.sortingOrder = pose.SortingOrder + 10;
+            _overlayCanvas.sortingOrder = pose.SortingOrder + Constants.Terminal.OverlaySortingBoost;
             _overlayCanvas.additionalShaderChannels = pose.ShaderChannels;
 
             RectTransform canvasRect = (RectTransform)canvasObject.transform;
@@ -679,8 +679,8 @@ namespace Operator.Cassette
             canvasRect.localRotation = pose.Rotation;
             canvasRect.localScale = pose.Scale;
 
-            Vector2 boxSize = new Vector2(470.5f, 404.2f);
-            Vector3 boxPosition = new Vector3(Constants.Terminal.ScreenCenter.x, Constants.Terminal.ScreenCenter.y, -4f);
+            Vector2 boxSize = new Vector2(Constants.Terminal.ScreenWidth, Constants.Terminal.ScreenHeight);
+            Vector3 boxPosition = new Vector3(Constants.Terminal.ScreenCenter.x, Constants.Terminal.ScreenCenter.y, Constants.Terminal.OverlayDepth);
             _overlayBox = CreateImage(OverlayBoxName, canvasRect, boxSize, boxPosition);
             _overlayBox.color = Color.black;
             _overlayImage = CreateImage(OverlayImageName, _overlayBox.rectTransform, boxSize, Vector3.zero);
@@ -691,9 +691,9 @@ namespace Operator.Cassette
 
         private static RawImage CreateImage(string name, Transform parent, Vector2 size, Vector3 position)
         {
-            GameObject obj = new GameObject(name, typeof(RectTransform));
-            obj.transform.SetParent(parent, false);
-            RawImage image = obj.AddComponent<RawImage>();
+            GameObject imageObject = new GameObject(name, typeof(RectTransform));
+            imageObject.transform.SetParent(parent, false);
+            RawImage image = imageObject.AddComponent<RawImage>();
             image.raycastTarget = false;
             RectTransform rect = image.rectTransform;
             rect.anchorMin = new Vector2(0.5f, 0.5f);
@@ -723,11 +723,11 @@ namespace Operator.Cassette
                 _overlayStatus.color = terminalText.color;
                 _overlayStatus.fontStyle = terminalText.fontStyle;
                 _overlayStatus.characterSpacing = terminalText.characterSpacing;
-                _overlayStatus.fontSize = terminalText.fontSize * 1.6f;
+                _overlayStatus.fontSize = terminalText.fontSize * Constants.Terminal.StatusFontScale;
             }
             else
             {
-                _overlayStatus.fontSize = 28f;
+                _overlayStatus.fontSize = Constants.Terminal.StatusFallbackFontSize;
             }
 
             _overlayStatus.alignment = TextAlignmentOptions.Center;
@@ -862,8 +862,8 @@ namespace Operator.Cassette
                 return;
             }
 
-            float boxWidth = 470.5f;
-            float boxHeight = 404.2f;
+            float boxWidth = Constants.Terminal.ScreenWidth;
+            float boxHeight = Constants.Terminal.ScreenHeight;
             Vector2 center = Constants.Terminal.ScreenCenter;
             RectTransform boxRect = _overlayBox.rectTransform;
             if (!atTerminal)
@@ -875,13 +875,13 @@ namespace Operator.Cassette
                 return;
             }
 
-            float viewHeight = boxHeight - 115f;
+            float viewHeight = boxHeight - Constants.Terminal.TextSpace;
             (float drawWidth, float drawHeight) = Letterbox.Fit(_videoSize.x, _videoSize.y, boxWidth, viewHeight);
             float top = center.y + (boxHeight / 2f);
             boxRect.sizeDelta = new Vector2(boxWidth, drawHeight);
             boxRect.anchoredPosition = new Vector2(center.x, top - (drawHeight / 2f));
             _overlayImage.rectTransform.sizeDelta = new Vector2(drawWidth, drawHeight);
-            float viewBottom = (top - drawHeight) + (3f * GetRowHeight()) + 7f;
+            float viewBottom = (top - drawHeight) + (3f * GetRowHeight()) + Constants.Terminal.TextMargin;
             _textView.offsetMax = new Vector2(_textTop.x, viewBottom);
             _textMoved = true;
         }
@@ -924,7 +924,7 @@ namespace Operator.Cassette
                 return;
             }
 
-            (int textureWidth, int textureHeight) = Letterbox.PickSize((int)vp.width, (int)vp.height, 1280, 720, 640, 360);
+            (int textureWidth, int textureHeight) = Letterbox.PickSize((int)vp.width, (int)vp.height, Constants.Terminal.OverlayMaxWidth, Constants.Terminal.OverlayMaxHeight, Constants.Terminal.OverlayFallbackWidth, Constants.Terminal.OverlayFallbackHeight);
             UseTexture(textureWidth, textureHeight);
             FitVideo(textureWidth, textureHeight);
             if (_pendingSeekSeconds >= 0d)
@@ -1085,7 +1085,7 @@ namespace Operator.Cassette
         /// Reply for "transfer", copying the playing recording onto the ship.
         private static string DescribeTransfer()
         {
-            string word = "transfer";
+            string word = Constants.Terminal.KeywordTransfer;
             if (!IsPlaying || string.IsNullOrEmpty(PlayingFileName))
             {
                 return "\nNOTHING PLAYING TO TRANSFER.\nType 'play <ID>' first, then '" + word + "'.\n\n";
@@ -1184,33 +1184,33 @@ namespace Operator.Cassette
             sb.Append("\nSAVED CASSETTES ------------------------------\n");
             foreach (KeyValuePair<string, CassetteLibrary.Entry> pair in entries.OrderByDescending((KeyValuePair<string, CassetteLibrary.Entry> e) => e.Value.SavedAt))
             {
-                CassetteLibrary.Entry e2 = pair.Value;
-                sb.Append(' ').Append(e2.Id.ToUpperInvariant().PadRight(16)).Append('$').Append(e2.ScrapValue.ToString().PadRight(5)).Append(' ').Append(e2.Timestamp.PadRight(18)).Append(' ').Append(e2.Duration.ToString("F0")).Append('s')
+                CassetteLibrary.Entry entry = pair.Value;
+                sb.Append(' ').Append(entry.Id.ToUpperInvariant().PadRight(16)).Append('$').Append(entry.ScrapValue.ToString().PadRight(5)).Append(' ').Append(entry.Timestamp.PadRight(18)).Append(' ').Append(entry.Duration.ToString("F0")).Append('s')
                     .Append('\n');
             }
 
             sb.Append(" ----------------------------------------------\n");
             sb.Append(" (").Append(entries.Count).Append(" saved; '")
-                .Append("play")
+                .Append(Constants.Terminal.KeywordPlay)
                 .Append(" <id>' to play)\n\n");
             return sb.ToString();
         }
 
         private static string DescribeHelp()
         {
-            string play = "play";
-            string stop = "stop";
-            string save = "save";
-            string delete = "delete";
-            string list = "cassettes";
+            string play = Constants.Terminal.KeywordPlay;
+            string stop = Constants.Terminal.KeywordStop;
+            string save = Constants.Terminal.KeywordSave;
+            string delete = Constants.Terminal.KeywordDelete;
+            string list = Constants.Terminal.KeywordList;
             string help = GetHelpKeyword();
-            string slow = "slow";
-            string normal = "normal";
-            string fast = "fast";
-            string turbo = "turbo";
-            string pause = "pause";
-            string resume = "resume";
-            string volume = "volume";
+            string slow = Constants.Terminal.KeywordSlow;
+            string normal = Constants.Terminal.KeywordNormal;
+            string fast = Constants.Terminal.KeywordFast;
+            string turbo = Constants.Terminal.KeywordTurbo;
+            string pause = Constants.Terminal.KeywordPause;
+            string resume = Constants.Terminal.KeywordResume;
+            string volume = Constants.Terminal.KeywordVolume;
             StringBuilder sb = new StringBuilder();
             sb.Append('>').Append(play.ToUpperInvariant()).Append(" <ID>\n");
             sb.Append("To play cassette.\n\n");
@@ -1234,7 +1234,7 @@ namespace Operator.Cassette
             sb.Append("To set playback volume.\n\n");
             if (ShipMonitors.Available)
             {
-                sb.Append('>').Append("transfer".ToUpperInvariant()).Append('\n');
+                sb.Append('>').Append(Constants.Terminal.KeywordTransfer.ToUpperInvariant()).Append('\n');
                 sb.Append("To move playing recording onto the ship monitor.\n\n");
             }
 
@@ -1243,7 +1243,7 @@ namespace Operator.Cassette
 
         private static string DescribeVolume()
         {
-            string volume = "volume";
+            string volume = Constants.Terminal.KeywordVolume;
             string typed = ArgAfterVerb();
             int currentPct = GetVolumePercent();
             if (string.IsNullOrEmpty(typed))
@@ -1276,15 +1276,15 @@ namespace Operator.Cassette
                     return;
                 }
 
-                string text = terminal.screenText.text ?? string.Empty;
-                int typedLength = Mathf.Clamp(terminal.textAdded, 0, text.Length);
+                string screenContent = terminal.screenText.text ?? string.Empty;
+                int typedLength = Mathf.Clamp(terminal.textAdded, 0, screenContent.Length);
                 if (typedLength <= 0)
                 {
                     _lastTokens = Array.Empty<string>();
                     return;
                 }
 
-                string line = text.Substring(text.Length - typedLength).Trim().ToLowerInvariant();
+                string line = screenContent.Substring(screenContent.Length - typedLength).Trim().ToLowerInvariant();
                 if (string.IsNullOrEmpty(line))
                 {
                     _lastTokens = Array.Empty<string>();
@@ -1299,7 +1299,7 @@ namespace Operator.Cassette
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogDebug((object)("Failed to read typed terminal line: " + ex.Message));
+                Plugin.Log.LogDebug("Failed to read typed terminal line: " + ex.Message);
                 _lastTokens = Array.Empty<string>();
             }
         }
@@ -1321,7 +1321,7 @@ namespace Operator.Cassette
             player.Stop();
             AudioSource audio = GetPlaybackAudio(terminal);
             audio?.Stop();
-            UseTexture(640, 360);
+            UseTexture(Constants.Terminal.OverlayFallbackWidth, Constants.Terminal.OverlayFallbackHeight);
             FitVideo(640f, 360f);
             player.renderMode = VideoRenderMode.RenderTexture;
             player.targetTexture = _overlayTexture;
@@ -1390,7 +1390,7 @@ namespace Operator.Cassette
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogWarning((object)string.Format("Failed to restore terminal video image: {0}", ex));
+                Plugin.Log.LogWarning(string.Format("Failed to restore terminal video image: {0}", ex));
             }
 
             _pendingPlay = false;
@@ -1469,7 +1469,7 @@ namespace Operator.Cassette
 
         private static void OnVideoError(VideoPlayer vp, string message)
         {
-            Plugin.Log.LogError((object)("Cassette playback failed: " + message));
+            Plugin.Log.LogError("Cassette playback failed: " + message);
             if (!vp.isPlaying)
             {
                 ApplyStopLocally();
@@ -1515,7 +1515,7 @@ namespace Operator.Cassette
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogDebug((object)("Failed to stop cassette playback: " + ex.Message));
+                Plugin.Log.LogDebug("Failed to stop cassette playback: " + ex.Message);
             }
             finally
             {
@@ -1719,7 +1719,7 @@ namespace Operator.Cassette
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogError((object)string.Format("Cassette terminal command '{0}' failed: {1}", evt, ex));
+                Plugin.Log.LogError(string.Format("Cassette terminal command '{0}' failed: {1}", evt, ex));
             }
         }
 
@@ -1799,13 +1799,13 @@ namespace Operator.Cassette
                 }
 
                 // There is no point in copying a playback back onto the monitors it is on already.
-                if (MonitorPlayback.ActiveMonitorIndex == 0)
+                if (MonitorPlayback.ActiveMonitorIndex == Constants.Monitor.TransferIndex)
                 {
                     return;
                 }
             }
 
-            TerminalMonitorTransfer.RequestPlay(fileName, 0);
+            TerminalMonitorTransfer.RequestPlay(fileName, Constants.Monitor.TransferIndex);
         }
 
         internal static void ApplyPlayLocally(string fileName)
@@ -1932,8 +1932,8 @@ namespace Operator.Cassette
 
         internal static void UpdatePrepareStatus(bool hasFile, int waiting)
         {
-            string text = PrepareText.For(hasFile, waiting);
-            if (text == _lastStatusText)
+            string statusText = PrepareText.For(hasFile, waiting);
+            if (statusText == _lastStatusText)
             {
                 return;
             }
@@ -1944,7 +1944,7 @@ namespace Operator.Cassette
                 return;
             }
 
-            ShowPrepareStatus(terminal, text);
+            ShowPrepareStatus(terminal, statusText);
         }
 
         internal static void ApplyAbortLocally()
@@ -1961,7 +1961,7 @@ namespace Operator.Cassette
             _pendingReceiveFileName = fileName;
             _pendingWait.Start();
             SetupHandler(terminal);
-            Plugin.Log.LogDebug((object)("'" + fileName + "' hasnt finished transferring to this machine yet, waiting for it."));
+            Plugin.Log.LogDebug("'" + fileName + "' hasnt finished transferring to this machine yet, waiting for it.");
         }
 
         /// Checking whether a file being waited on has arrived, or there is no longer hope that it will.
@@ -1978,7 +1978,7 @@ namespace Operator.Cassette
             {
                 _pendingReceiveFileName = string.Empty;
                 _pendingWait.Clear();
-                Plugin.Log.LogDebug((object)("'" + wanted + "' finished transferring, starting playback."));
+                Plugin.Log.LogDebug("'" + wanted + "' finished transferring, starting playback.");
                 _playingFileName = wanted;
                 StartPlaybackLocal(terminal, path);
                 return;
@@ -1992,11 +1992,11 @@ namespace Operator.Cassette
 
             if (stalled)
             {
-                Plugin.Log.LogWarning((object)("'" + wanted + "' stopped arriving, so it will not play here."));
+                Plugin.Log.LogWarning("'" + wanted + "' stopped arriving, so it will not play here.");
             }
             else
             {
-                Plugin.Log.LogInfo((object)("'" + wanted + "' is not coming to this machine, so it will not play here."));
+                Plugin.Log.LogInfo("'" + wanted + "' is not coming to this machine, so it will not play here.");
             }
 
             _pendingReceiveFileName = string.Empty;
@@ -2183,16 +2183,16 @@ namespace Operator.Cassette
                     bool moved = CassetteLibrary.TryMoveToSaved(cassette.FileName);
                     if (!moved)
                     {
-                        Plugin.Log.LogWarning((object)("Recording '" + cassette.FileName + "' for cassette '" + cassette.CassetteId + "' was not in 'Unsaved'."));
+                        Plugin.Log.LogWarning("Recording '" + cassette.FileName + "' for cassette '" + cassette.CassetteId + "' was not in 'Unsaved'.");
                     }
                 }
                 catch (Exception ex)
                 {
-                    Plugin.Log.LogError((object)("Failed to save cassette '" + cassette.CassetteId + "': " + ex.Message));
+                    Plugin.Log.LogError("Failed to save cassette '" + cassette.CassetteId + "': " + ex.Message);
                 }
             }
 
-            Plugin.Log.LogInfo((object)string.Format("Saved cassette '{0}' to library, recording '{1}', worth ${2}.", cassette.CassetteId, cassette.FileName, cassette.scrapValue));
+            Plugin.Log.LogInfo(string.Format("Saved cassette '{0}' to library, recording '{1}', worth ${2}.", cassette.CassetteId, cassette.FileName, cassette.scrapValue));
         }
 
         private static void ExecDelete()
@@ -2219,7 +2219,7 @@ namespace Operator.Cassette
                 removedFiles = CassetteLibrary.DeleteRecordingFiles(entry.FileName);
             }
 
-            Plugin.Log.LogInfo((object)("Deleted cassette '" + entry.Id + "' from library." + (removedFiles > 0 ? string.Format(" Removed {0} recording files.", removedFiles) : string.Empty)));
+            Plugin.Log.LogInfo("Deleted cassette '" + entry.Id + "' from library." + (removedFiles > 0 ? string.Format(" Removed {0} recording files.", removedFiles) : string.Empty));
         }
 
         private static void SetSpeed(Terminal terminal, float speed)
@@ -2424,7 +2424,7 @@ namespace Operator.Cassette
                 target.spatialBlend = 1f;
                 target.rolloffMode = AudioRolloffMode.Linear;
                 target.minDistance = 1f;
-                target.maxDistance = 18f;
+                target.maxDistance = Constants.Terminal.PlaybackAudioMaxDistance;
                 target.dopplerLevel = 0f;
                 target.spread = 0f;
             }
