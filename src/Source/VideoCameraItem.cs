@@ -290,7 +290,7 @@ namespace Operator
             {
                 if (_excludeMaskParsed) return _excludeMask;
                 _excludeMaskParsed = true;
-                string[] names = "ScanNode,LineOfSight,MapRadar,HelmetVisor,UI".Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] names = Constants.Visual.PreviewExcludeLayerNames.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < names.Length; i++) names[i] = names[i].Trim();
                 _excludeMask = names.Length > 0 ? LayerMask.GetMask(names) : 0;
                 return _excludeMask;
@@ -468,8 +468,8 @@ namespace Operator
         private Vector3 GetLensPosition(Transform eyeTransform)
         {
             // Fallback: a fixed offset from the eye.
-            Vector3 fallback = eyeTransform.position + (eyeTransform.forward * 1.02f)
-                + (eyeTransform.right * 0.467f) - (eyeTransform.up * 0.185f);
+            Vector3 fallback = eyeTransform.position + (eyeTransform.forward * Constants.Visual.RemoteLensForward)
+                + (eyeTransform.right * Constants.Visual.RemoteLensRight) - (eyeTransform.up * Constants.Visual.RemoteLensDown);
 
             Transform holder = playerHeldBy.localItemHolder;
             if (holder == null || itemProperties == null) return fallback;
@@ -480,7 +480,7 @@ namespace Operator
             Vector3 restLensPos = holder.position + (holder.rotation * itemProperties.positionOffset)
                 + poseRotation * _frontCameraLocalPos;
 
-            float plausibility = 3f;
+            float plausibility = Constants.Visual.RemoteLensReach;
             if ((restLensPos - eyeTransform.position).sqrMagnitude <= plausibility * plausibility)
                 return restLensPos;
             return fallback;
@@ -557,7 +557,7 @@ namespace Operator
         private static Vector4 GetScreenCrop(Texture texture)
         {
             if (texture.width <= 0 || texture.height <= 0) return new Vector4(1f, 1f, 0f, 0f);
-            float ratio = ((float)texture.width / texture.height) / (16f / 9f);
+            float ratio = ((float)texture.width / texture.height) / Constants.Camera.ScreenAspect;
             if (ratio > 1f)
             {
                 float scale = 1f / ratio;
