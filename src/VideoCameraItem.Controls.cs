@@ -238,7 +238,7 @@ namespace Operator
 
             _nearBlurShort = true;
 
-            if (_nearBlur.nearFocusEnd.value > 0.2f)
+            if (_nearBlur.nearFocusEnd.value > Constants.Camera.HeldNearBlurEnd)
                 hud.SetNearDepthOfFieldEnabled(false);
         }
 
@@ -542,8 +542,8 @@ namespace Operator
             CreateSfxSources();
             if (_nvClickAudioSource == null) return;
             if (_nvClickAudioSource.clip != clip) _nvClickAudioSource.clip = clip;
-            _nvClickAudioSource.volume = 0.8f;
-            _nvClickAudioSource.time = Mathf.Min(0.15f, Mathf.Max(0f, clip.length - 0.01f));
+            _nvClickAudioSource.volume = Constants.NightVision.OffClickVolume;
+            _nvClickAudioSource.time = Mathf.Min(Constants.NightVision.OffClickStart, Mathf.Max(0f, clip.length - 0.01f));
             _nvClickAudioSource.Play();
         }
 
@@ -558,10 +558,10 @@ namespace Operator
                 _nvOffClickPending = !target;
             }
 
-            float onClip = Mathf.Max(0.001f, 0.05f);
-            float jitterOn = Mathf.Max(0f, 0.3f);
-            float offClip = Mathf.Max(0.001f, 0.6f);
-            float offHold = Mathf.Max(0f, 0.12f);
+            float onClip = Mathf.Max(0.001f, Constants.NightVision.SwitchTime);
+            float jitterOn = Mathf.Max(0f, Constants.NightVision.HoldTime);
+            float offClip = Mathf.Max(0.001f, Constants.NightVision.SettleTime);
+            float offHold = Mathf.Max(0f, Constants.NightVision.DisableDelay);
 
             if (_nvAnimating)
             {
@@ -614,7 +614,7 @@ namespace Operator
                     }
                 }
 
-                _nvShake = Mathf.Sin(Time.time * 55f) * 0.006f * Mathf.Clamp01(_nvBloom);
+                _nvShake = Mathf.Sin(Time.time * Constants.NightVision.ShakeFrequency) * Constants.NightVision.ShakeAmplitude * Mathf.Clamp01(_nvBloom);
             }
             else
             {
@@ -633,7 +633,7 @@ namespace Operator
             if (!Constants.NightVision.AutoGain || _nvAmount <= 0.01f)
             {
                 _nvAdaptedLuma = -1f;
-                _nvRawSceneLuma = 0.2f;
+                _nvRawSceneLuma = Constants.NightVision.AgcTargetLuma;
                 return;
             }
 
@@ -641,7 +641,7 @@ namespace Operator
             float raw = _nvRawSceneLuma;
             if (_nvAdaptedLuma < 0f) _nvAdaptedLuma = raw;
 
-            float speed = raw > _nvAdaptedLuma ? 0.1f : 1.6f;
+            float speed = raw > _nvAdaptedLuma ? Constants.NightVision.AgcAttackTime : Constants.NightVision.AgcReleaseTime;
             float k = 1f - Mathf.Exp(-dt / Mathf.Max(0.02f, speed));
             _nvAdaptedLuma = Mathf.Lerp(_nvAdaptedLuma, raw, k);
         }
@@ -707,7 +707,7 @@ namespace Operator
             if (layer < 0)
             {
                 ReleaseNightVisionVolume();
-                _nvLayerRetryAt = Time.time + 2f;
+                _nvLayerRetryAt = Time.time + Constants.NightVision.LayerRetryInterval;
                 return;
             }
 
@@ -741,7 +741,7 @@ namespace Operator
             int layer = FindVolumeLayer();
             if (layer < 0)
             {
-                _nvLayerRetryAt = Time.time + 2f;
+                _nvLayerRetryAt = Time.time + Constants.NightVision.LayerRetryInterval;
                 return;
             }
 
@@ -755,7 +755,7 @@ namespace Operator
             exposure.mode.overrideState = true;
             exposure.mode.value = ExposureMode.Fixed;
             exposure.fixedExposure.overrideState = true;
-            exposure.fixedExposure.value = 1.0f;
+            exposure.fixedExposure.value = Constants.NightVision.FixedExposure;
             exposure.compensation.overrideState = true;
             exposure.compensation.value = 0f;
 
@@ -766,7 +766,7 @@ namespace Operator
             _nvVolume = _nvVolumeGo.AddComponent<Volume>();
             _nvVolume.isGlobal = true;
             _nvVolume.blendDistance = 0f;
-            _nvVolume.priority = 10000f;
+            _nvVolume.priority = Constants.NightVision.VolumePriority;
             _nvVolume.sharedProfile = _nvVolumeProfile;
             _nvVolume.weight = 0f;
 
