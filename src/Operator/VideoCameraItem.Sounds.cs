@@ -113,12 +113,12 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         _lastHandlingPos = pos;
         _lastHandlingPosValid = true;
 
-        var moving = speed > 0.6f;
+        var moving = speed > Constants.Sfx.HandlingMoveSpeedThreshold;
 
         if (moving)
         {
             if (_handlingAudioSource.clip != clip) _handlingAudioSource.clip = clip;
-            _handlingAudioSource.volume = GetSfxVolume(0.35f, 0.25f);
+            _handlingAudioSource.volume = GetSfxVolume(Constants.Sfx.HandlingOwnVolume, Constants.Sfx.HandlingBystanderVolume);
             if (!_handlingAudioSource.isPlaying) _handlingAudioSource.Play();
         }
         else if (_handlingAudioSource.isPlaying)
@@ -157,7 +157,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         if (clip == null) return;
 
         _zoomAudioSource.clip = clip;
-        _zoomAudioSource.volume = GetSfxVolume(0.2f, 0.25f);
+        _zoomAudioSource.volume = GetSfxVolume(Constants.Sfx.ZoomOwnVolume, Constants.Sfx.ZoomBystanderVolume);
         _zoomAudioSource.Play();
     }
 
@@ -173,8 +173,8 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         if (_recordingRunAudioSource == null || clip == null) return;
 
         _recordingRunAudioSource.clip = clip;
-        _recordingRunAudioSource.volume = GetSfxVolume(0.3f, 0.2f);
-        _recordingRunAudioSource.time = 1f;
+        _recordingRunAudioSource.volume = GetSfxVolume(Constants.Sfx.RecordingRunOwnVolume, Constants.Sfx.RecordingRunBystanderVolume);
+        _recordingRunAudioSource.time = Constants.Sfx.RecordingRunStart;
         _recordingRunAudioSource.pitch = 1f;
         if (!_recordingRunAudioSource.isPlaying) _recordingRunAudioSource.Play();
 
@@ -193,7 +193,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         {
             elapsed += Time.unscaledDeltaTime;
             var progress = Mathf.Clamp01(elapsed / span);
-            _recordingRunAudioSource.pitch = Mathf.Lerp(1f, 0.25f, progress);
+            _recordingRunAudioSource.pitch = Mathf.Lerp(1f, Constants.Sfx.BatteryDeathEndPitch, progress);
             _recordingRunAudioSource.volume = startVolume * (1f - progress);
             yield return null;
         }
@@ -227,16 +227,16 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 
         if (_recordingRunAudioSource.clip != clip) _recordingRunAudioSource.clip = clip;
         _recordingRunAudioSource.pitch = 1f;
-        _recordingRunAudioSource.volume = GetSfxVolume(0.3f, 0.2f);
+        _recordingRunAudioSource.volume = GetSfxVolume(Constants.Sfx.RecordingRunOwnVolume, Constants.Sfx.RecordingRunBystanderVolume);
 
         if (!_recordingRunAudioSource.isPlaying)
         {
-            _recordingRunAudioSource.time = 1f;
+            _recordingRunAudioSource.time = Constants.Sfx.RecordingRunStart;
             _recordingRunAudioSource.Play();
         }
-        else if (_recordingRunAudioSource.time >= 40f)
+        else if (_recordingRunAudioSource.time >= Constants.Sfx.RecordingRunEnd)
         {
-            _recordingRunAudioSource.time = 1f;
+            _recordingRunAudioSource.time = Constants.Sfx.RecordingRunStart;
         }
     }
 
@@ -263,7 +263,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         if (_buttonPressAudioSource == null || clip == null) return;
 
         if (_buttonPressAudioSource.clip != clip) _buttonPressAudioSource.clip = clip;
-        _buttonPressAudioSource.volume = GetSfxVolume(0.3f, 0.15f);
+        _buttonPressAudioSource.volume = GetSfxVolume(Constants.Sfx.ButtonPressOwnVolume, Constants.Sfx.ButtonPressBystanderVolume);
         _buttonPressAudioSource.time = 0f;
         _buttonPressAudioSource.Play();
     }
@@ -281,7 +281,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         if (_buttonHoldAudioSource == null || clip == null) return;
 
         if (_buttonHoldAudioSource.clip != clip) _buttonHoldAudioSource.clip = clip;
-        _buttonHoldAudioSource.volume = GetSfxVolume(0.2f, 0.1f);
+        _buttonHoldAudioSource.volume = GetSfxVolume(Constants.Sfx.ButtonHoldOwnVolume, Constants.Sfx.ButtonHoldBystanderVolume);
         _buttonHoldAudioSource.time = 0f;
         _buttonHoldAudioSource.Play();
         _buttonHoldPhase = ButtonHoldPhase.Press;
@@ -294,8 +294,8 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         if (_buttonHoldAudioSource == null || clip == null) return;
 
         if (_buttonHoldAudioSource.clip != clip) _buttonHoldAudioSource.clip = clip;
-        _buttonHoldAudioSource.volume = GetSfxVolume(0.2f, 0.1f);
-        _buttonHoldAudioSource.time = 0.15f;
+        _buttonHoldAudioSource.volume = GetSfxVolume(Constants.Sfx.ButtonHoldOwnVolume, Constants.Sfx.ButtonHoldBystanderVolume);
+        _buttonHoldAudioSource.time = Constants.Sfx.ButtonHoldPressEnd;
         _buttonHoldAudioSource.Play();
         _buttonHoldPhase = ButtonHoldPhase.Release;
     }
@@ -308,7 +308,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         if (clip != null && _cassetteEjectAudioSource != null)
         {
             if (_cassetteEjectAudioSource.clip != clip) _cassetteEjectAudioSource.clip = clip;
-            _cassetteEjectAudioSource.volume = GetSfxVolume(0.5f, 0.4f);
+            _cassetteEjectAudioSource.volume = GetSfxVolume(Constants.Sfx.CassetteEjectOwnVolume, Constants.Sfx.CassetteEjectBystanderVolume);
             _cassetteEjectAudioSource.time = 0f;
             _cassetteEjectAudioSource.Play();
             return;
@@ -332,26 +332,26 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         var clip = AssetsLoader.GetLensBreakClip();
         if (_crackAudioSource == null || clip == null) return;
 
-        _crackAudioSource.volume = GetSfxVolume(0.7f, 0.55f);
+        _crackAudioSource.volume = GetSfxVolume(Constants.Sfx.LensBreakOwnVolume, Constants.Sfx.LensBreakBystanderVolume);
         _crackAudioSource.PlayOneShot(clip);
     }
 
     private void UpdateSfx()
     {
-        if (_buttonPressAudioSource != null && _buttonPressAudioSource.isPlaying && _buttonPressAudioSource.time >= 0.35f)
+        if (_buttonPressAudioSource != null && _buttonPressAudioSource.isPlaying && _buttonPressAudioSource.time >= Constants.Sfx.ButtonPressEnd)
             _buttonPressAudioSource.Stop();
 
-        if (_cassetteEjectAudioSource != null && _cassetteEjectAudioSource.isPlaying && _cassetteEjectAudioSource.time >= 0.8f)
+        if (_cassetteEjectAudioSource != null && _cassetteEjectAudioSource.isPlaying && _cassetteEjectAudioSource.time >= Constants.Sfx.CassetteEjectEnd)
             _cassetteEjectAudioSource.Stop();
 
         if (_buttonHoldAudioSource != null)
         {
-            if (_buttonHoldPhase == ButtonHoldPhase.Press && _buttonHoldAudioSource.time >= 0.15f)
+            if (_buttonHoldPhase == ButtonHoldPhase.Press && _buttonHoldAudioSource.time >= Constants.Sfx.ButtonHoldPressEnd)
             {
                 _buttonHoldAudioSource.Pause();
                 _buttonHoldPhase = ButtonHoldPhase.HeldPaused;
             }
-            else if (_buttonHoldPhase == ButtonHoldPhase.Release && _buttonHoldAudioSource.time >= 0.5f)
+            else if (_buttonHoldPhase == ButtonHoldPhase.Release && _buttonHoldAudioSource.time >= Constants.Sfx.ButtonHoldReleaseEnd)
             {
                 _buttonHoldAudioSource.Stop();
                 _buttonHoldPhase = ButtonHoldPhase.Idle;
@@ -381,7 +381,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         _steadyFrame = Time.frameCount;
 
         var canSteady = CanSteady(player);
-        _steadyWeight = Mathf.MoveTowards(_steadyWeight, canSteady ? 1f : 0f, Time.deltaTime / 0.15f);
+        _steadyWeight = Mathf.MoveTowards(_steadyWeight, canSteady ? 1f : 0f, Time.deltaTime / Constants.Camera.HoldSteadyFade);
         _restTime = canSteady && _steadyWeight >= 1f && IsResting(player)
             ? _restTime + Time.deltaTime
             : 0f;
@@ -395,10 +395,10 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         var handPose = new Vector2(hand.y, hand.z);
 
         const float Blend = 0.8f;
-        if (_restTime >= 0.5f)
+        if (_restTime >= Constants.Camera.HoldRestDelay)
             _restHand = Vector2.MoveTowards(_restHand, handPose, Blend / 4f * Time.deltaTime);
 
-        var maxCorrection = 0.35f;
+        var maxCorrection = Constants.Camera.HoldSteadyReach;
         var corrected = Vector2.ClampMagnitude(_restHand - handPose, maxCorrection) * (Blend * _steadyWeight);
         leftArm.position += frame * new Vector3(0f, corrected.x, corrected.y);
 
@@ -439,7 +439,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
             return false;
 
         var velocity = controller.velocity;
-        var speed = 0.3f;
+        var speed = Constants.Camera.HoldRestSpeed;
         return velocity.x * velocity.x + velocity.z * velocity.z < speed * speed;
     }
 
@@ -461,16 +461,16 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         if (feedTexture == null) return;
 
         var mod = VideoCameraConfig.GetEffect(VideoCameraConfig.VeilingGlare);
-        if (mod <= 0.02f) return;
+        if (mod <= Constants.Visual.GlareSkipBelow) return;
         if (!LoadVeilMaterial() || _veilMat == null) return;
 
         var fear = _fear;
-        _veilMat.SetFloat("_Thresh", Mathf.Lerp(0.9f, 0.9f, fear));
-        _veilMat.SetFloat("_Knee", 0.1f);
-        _veilMat.SetFloat("_OverRange", 0f);
-        _veilMat.SetFloat("_Halo", Mathf.Lerp(0.2f, 0.3f, fear) * mod);
-        _veilMat.SetFloat("_Veil", Mathf.Lerp(0.01f, 0.03f, fear) * mod);
-        _veilMat.SetFloat("_Smear", Mathf.Lerp(0.05f, 0.1f, fear) * mod);
+        _veilMat.SetFloat("_Thresh", Mathf.Lerp(Constants.Visual.GlareThresholdCalm, Constants.Visual.GlareThresholdAfraid, fear));
+        _veilMat.SetFloat("_Knee", Constants.Visual.GlareKnee);
+        _veilMat.SetFloat("_OverRange", Constants.Visual.GlareOverRange);
+        _veilMat.SetFloat("_Halo", Mathf.Lerp(Constants.Visual.GlareHaloCalm, Constants.Visual.GlareHaloAfraid, fear) * mod);
+        _veilMat.SetFloat("_Veil", Mathf.Lerp(Constants.Visual.GlareVeilCalm, Constants.Visual.GlareVeilAfraid, fear) * mod);
+        _veilMat.SetFloat("_Smear", Mathf.Lerp(Constants.Visual.GlareSmearCalm, Constants.Visual.GlareSmearAfraid, fear) * mod);
 
         var w = feedTexture.width;
         var h = feedTexture.height;
@@ -489,24 +489,24 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         var copyTex = Temp(w, h, feedTexture.format);
 
         Graphics.Blit(feedTexture, hA, _veilMat, 0);
-        _veilMat.SetVector("_BlurDir", new Vector4(0.6f, 0f, 0f, 0f));
+        _veilMat.SetVector("_BlurDir", new Vector4(Constants.Visual.GlareNearStep, 0f, 0f, 0f));
         Graphics.Blit(hA, hB, _veilMat, 1);
-        _veilMat.SetVector("_BlurDir", new Vector4(0f, 0.6f, 0f, 0f));
+        _veilMat.SetVector("_BlurDir", new Vector4(0f, Constants.Visual.GlareNearStep, 0f, 0f));
         Graphics.Blit(hB, hA, _veilMat, 1);
 
         Graphics.Blit(hA, qA);
-        _veilMat.SetVector("_BlurDir", new Vector4(1f, 0f, 0f, 0f));
+        _veilMat.SetVector("_BlurDir", new Vector4(Constants.Visual.GlareMidStep, 0f, 0f, 0f));
         Graphics.Blit(qA, qB, _veilMat, 1);
-        _veilMat.SetVector("_BlurDir", new Vector4(0f, 1f, 0f, 0f));
+        _veilMat.SetVector("_BlurDir", new Vector4(0f, Constants.Visual.GlareMidStep, 0f, 0f));
         Graphics.Blit(qB, qA, _veilMat, 1);
 
         Graphics.Blit(qA, eA);
-        _veilMat.SetVector("_BlurDir", new Vector4(1f, 0f, 0f, 0f));
+        _veilMat.SetVector("_BlurDir", new Vector4(Constants.Visual.GlareFarStep, 0f, 0f, 0f));
         Graphics.Blit(eA, eB, _veilMat, 1);
-        _veilMat.SetVector("_BlurDir", new Vector4(0f, 1f, 0f, 0f));
+        _veilMat.SetVector("_BlurDir", new Vector4(0f, Constants.Visual.GlareFarStep, 0f, 0f));
         Graphics.Blit(eB, eA, _veilMat, 1);
 
-        _veilMat.SetVector("_BlurDir", new Vector4(0f, 1f, 0f, 0f));
+        _veilMat.SetVector("_BlurDir", new Vector4(0f, Constants.Visual.GlareSmearStep, 0f, 0f));
         Graphics.Blit(eB, eC, _veilMat, 1);
         Graphics.Blit(eC, eB, _veilMat, 1);
 
