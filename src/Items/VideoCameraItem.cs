@@ -46,7 +46,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
     private Quaternion _focusWheelRest = Quaternion.identity;
     private Quaternion _zoomRingRest = Quaternion.identity;
     private Quaternion _needleRest = Quaternion.identity;
-    private float _needleAngle = 50f;  // smoothed needle rotation about local z
+    private float _needleAngle = Constants.Parts.NeedleEmptyAngle;  // smoothed needle rotation about local z
     private readonly FeedRainSim _rainSim = new();
     private float _rainRampLastTime = -1f;
     // Fall-rate multiplier on the tape rain.
@@ -69,7 +69,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
     private readonly Dictionary<string, (int Value, float Duration, string Breakdown)> _serverClosingByJob = new();
 
     // Resting hand point, as a unit-square uv point.
-    private Vector2 _restHand = new(-0.294f, 0.585f);
+    private Vector2 _restHand = new(Constants.Camera.HoldRestHeight, Constants.Camera.HoldRestDepth);
     private int _steadyFrame = -1;
 
     // ===== Networked state =====
@@ -115,7 +115,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
 
     // Zoom field of view, synced so held cameras zoom together.
-    private readonly NetworkVariable<float> _zoomFov = new(65f,
+    private readonly NetworkVariable<float> _zoomFov = new(Constants.Camera.DefaultFov,
         NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Owner);
 
     private readonly NetworkVariable<float> _operatorFear = new(0f,
@@ -141,7 +141,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
     private Color _rawAmbient = Color.black;
 
     // Camera rig.
-    private float _currentFov = 65f;
+    private float _currentFov = Constants.Camera.DefaultFov;
     private Quaternion _cameraRestLocalRot = Quaternion.identity;
     private bool _wasGroundedLastFrame = true;
 
@@ -359,7 +359,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         else if (fog.enabled)
         {
             // Outside, thin the indoor fog out so it does not show in the feed.
-            SetFogMeanFreePath(fog, 1e6f);
+            SetFogMeanFreePath(fog, Constants.Visual.HiddenFogMeanFreePath);
         }
 
         return state;
@@ -418,7 +418,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 
             Vector3 toMeteor = meteor.meteorObject.transform.position - cameraPosition;
             if (toMeteor.sqrMagnitude > 0.0001f)
-                sprite.position = new Ray(cameraPosition, toMeteor).GetPoint(380f);
+                sprite.position = new Ray(cameraPosition, toMeteor).GetPoint(Constants.Visual.MeteorSpriteDistance);
             sprite.LookAt(cameraPosition, Vector3.up);
         }
 
