@@ -108,7 +108,7 @@ public class Plugin : BaseUnityPlugin
         {
             var (renderW, renderH) = VideoCameraConfig.GetRenderSize();
             (poolW, poolH) = VideoCameraConfig.GetReadbackSize(renderW, renderH);
-            VideoPipe.PrewarmPool(poolW, poolH, 24);
+            VideoPipe.PrewarmPool(poolW, poolH, Constants.Recording.PrewarmedFrameBuffers);
         }
         catch (Exception e) { Log.LogDebug($"Could not prewarm frame pool: {e.Message}"); }
 
@@ -159,7 +159,7 @@ public class Plugin : BaseUnityPlugin
             }
 
             RenderTexture rt = c.targetTexture;
-            if (rt != null && rt.name == "CamScreenTexture")
+            if (rt != null && rt.name == Constants.Assets.PrefabScreenTextureName)
             {
                 c.targetTexture = null;
             }
@@ -172,7 +172,7 @@ public class Plugin : BaseUnityPlugin
 /// </summary>
 internal static class VideoCameraRegistrar
 {
-    private static readonly NamespacedKey<DawnItemInfo> ItemKey = NamespacedKey<DawnItemInfo>.From("ralnotra", "video_camera");
+    private static readonly NamespacedKey<DawnItemInfo> ItemKey = NamespacedKey<DawnItemInfo>.From(Constants.PluginMetadata.ContentNamespace, Constants.PluginMetadata.ItemKey);
 
     public static void Register()
     {
@@ -180,7 +180,7 @@ internal static class VideoCameraRegistrar
         var item = AssetsLoader.CameraItem;
         if (item == null) return;
 
-        item.floorYOffset = -90;
+        item.floorYOffset = Constants.Camera.FloorYOffset;
         item.saveItemVariable = CameraPersistence.IsDawnItemSaving();
         if (!item.saveItemVariable)
         {
@@ -303,7 +303,7 @@ internal static class StoreCostSync
     private static void OnCost(ulong from, FastBufferReader reader)
     {
         if (from != NetworkManager.ServerClientId) return; // only honor the host
-        try { reader.ReadValueSafe(out int v); _hostValue = UnityEngine.Mathf.Clamp(v, 20, 9999); _hasHostValue = true; }
+        try { reader.ReadValueSafe(out int v); _hostValue = UnityEngine.Mathf.Clamp(v, Constants.ConfigRanges.StoreCostMin, Constants.ConfigRanges.StoreCostMax); _hasHostValue = true; }
         catch (Exception e) { Plugin.Log.LogWarning($"Could not read store cost from host: {e.Message}"); return; }
         Plugin.Log.LogDebug($"Store cost set by host to {_hostValue}.");
     }
