@@ -69,7 +69,7 @@ namespace Operator.Recording
             // A clip that keeps refusing to hand over its samples is given up on after a few tries.
             _attempts.TryGetValue(clip, out int attempts);
             _attempts[clip] = attempts + 1;
-            if (attempts + 1 >= 8)
+            if (attempts + 1 >= Constants.Audio.ShadowClipReadAttempts)
                 _unusable.Add(clip);
             return null;
         }
@@ -227,7 +227,7 @@ namespace Operator.Recording
         /// Curves rarely change and each read hands back a fresh copy, so they are re-read every five to
         /// ten seconds, staggered so the sources do not all refresh together.
         private static float NextInterval() =>
-            5f * UnityEngine.Random.Range(1f, 2f);
+            Constants.Audio.ShadowCurveRefreshInterval * UnityEngine.Random.Range(1f, 2f);
 
         internal static Entry For(AudioSource source)
         {
