@@ -21,11 +21,11 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 {
     private static readonly string[] ButtonObjectNames =
     [
-        "playbutton",
-        "flipbutton",
-        "nvbutton",
-        "zoombuttonplus",
-        "zoombuttonminus"
+        Constants.Assets.RecordButtonObjectName,
+        Constants.Assets.FlipButtonObjectName,
+        Constants.Assets.NightVisionButtonObjectName,
+        Constants.Assets.ZoomInButtonObjectName,
+        Constants.Assets.ZoomOutButtonObjectName
     ];
 
     private static readonly int CamAspectId = Shader.PropertyToID("_Aspect");
