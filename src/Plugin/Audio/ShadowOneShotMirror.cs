@@ -19,7 +19,7 @@ namespace Operator.Recording
             public bool FollowsObserver;
             public OccludeAudio Occluder;
             public bool Occluded;
-            public float Cutoff = 22000f;
+            public float Cutoff = Constants.Audio.ShadowOccludeBypassCutoff;
             public float OccludeCheckAt;
             public float ExpiresAt;
         }
@@ -82,16 +82,16 @@ namespace Operator.Recording
 
         internal int TakeMirrored()
         {
-            int v = _mirrored;
+            int count = _mirrored;
             _mirrored = 0;
-            return v;
+            return count;
         }
 
         internal int TakeOutOfRange()
         {
-            int v = _outOfRange;
+            int count = _outOfRange;
             _outOfRange = 0;
-            return v;
+            return count;
         }
 
         internal void Clear()
@@ -115,7 +115,7 @@ namespace Operator.Recording
             bool spatial = ShadowAudio.SpatialBlendAt(host, cameraDistance) > 0f;
             if (!spatial && !followsObserver)
                 return;
-            if (!followsObserver && spatial && (cameraDistance > 45f || cameraDistance > host.maxDistance))
+            if (!followsObserver && spatial && (cameraDistance > Constants.Audio.ShadowRadius || cameraDistance > host.maxDistance))
             {
                 _outOfRange++;
                 return;
@@ -142,7 +142,7 @@ namespace Operator.Recording
                 Channels = pcm.Channels,
                 FollowsObserver = followsObserver,
                 Occluder = host.GetComponent<OccludeAudio>(),
-                OccludeCheckAt = Time.realtimeSinceStartup + Random.value * 0.5f,
+                OccludeCheckAt = Time.realtimeSinceStartup + Random.value * Constants.Audio.ShadowOccludeCheckInterval,
                 ExpiresAt = Time.realtimeSinceStartup + (clip.length - Mathf.Clamp(elapsed, 0f, clip.length)) / effectivePitch
                     + 1f
             };
@@ -155,7 +155,7 @@ namespace Operator.Recording
         {
             OccludeAudio occlude = mirrored.Occluder;
             if (occlude == null)
-                return 22000f;
+                return Constants.Audio.ShadowOccludeBypassCutoff;
             // An override set on the source's OccludeAudio wins.
             if (occlude.overridingLowPass)
                 return occlude.lowPassOverride;
@@ -163,21 +163,21 @@ namespace Operator.Recording
             float now = Time.realtimeSinceStartup;
             if (now >= mirrored.OccludeCheckAt)
             {
-                mirrored.OccludeCheckAt = now + 0.5f;
+                mirrored.OccludeCheckAt = now + Constants.Audio.ShadowOccludeCheckInterval;
                 mirrored.Occluded = Physics.Linecast(sourcePosition, _cameraPosition,
                     256, QueryTriggerInteraction.Ignore);
             }
 
-            float target = 10000f;
+            float target = Constants.Audio.ShadowOccludeOpenCutoff;
             if (mirrored.Occluded)
             {
                 float range = Mathf.Max(1f, origin.maxDistance);
                 float distance = Mathf.Max(0.01f, Vector3.Distance(sourcePosition, _cameraPosition));
-                target = Mathf.Clamp(2500f / (distance / (range * 0.5f)),
-                    900f, 4000f);
+                target = Mathf.Clamp(Constants.Audio.ShadowOccludeScale / (distance / (range * 0.5f)),
+                    Constants.Audio.ShadowOccludeMinCutoff, Constants.Audio.ShadowOccludeMaxCutoff);
             }
-            mirrored.Cutoff = mirrored.Cutoff >= 22000f
-                ? target : Mathf.Lerp(mirrored.Cutoff, target, Time.deltaTime * 8f);
+            mirrored.Cutoff = mirrored.Cutoff >= Constants.Audio.ShadowOccludeBypassCutoff
+                ? target : Mathf.Lerp(mirrored.Cutoff, target, Time.deltaTime * Constants.Audio.ShadowOccludeGlide);
             return mirrored.Cutoff;
         }
 
