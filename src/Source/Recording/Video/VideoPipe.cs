@@ -77,7 +77,7 @@ internal sealed class VideoPipe
     /// wait for frames before writing anything.
     /// </summary>
     public string GetStreamArguments() =>
-        $"{"-analyzeduration 0 -probesize 32"} -f rawvideo -pix_fmt rgba -s {_width}x{_height} -framerate {_fps}";
+        $"{Constants.Recording.InputProbeArgs} -f rawvideo -pix_fmt rgba -s {_width}x{_height} -framerate {_fps}";
 
     public async Task WriteAsync(Stream outputStream, CancellationToken cancellationToken)
     {
@@ -143,7 +143,7 @@ internal sealed class VideoPipe
             Plugin.Log.LogDebug($"Filled the last {fill} missing frames of the take with the last picture.");
     }
 
-    private static readonly BufferPool<byte> SharedPool = new(48);
+    private static readonly BufferPool<byte> SharedPool = new(Constants.Recording.RetainedFrameBuffers);
 
     /// <summary>Allocates the buffers the first frames will need before
     /// recording starts.</summary>
