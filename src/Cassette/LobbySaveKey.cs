@@ -84,16 +84,16 @@ internal static class LobbySaveKey
 
 			byte[] bytes = new byte[byteCount];
 			reader.ReadBytesSafe(ref bytes, byteCount);
-			string n = System.Text.Encoding.UTF8.GetString(bytes);
+			string saveName = System.Text.Encoding.UTF8.GetString(bytes);
 			// The host is trusted, but this string lands in a folder path, so it passes
 			// the same guard as a locally picked save.
-			if (!IsSafe(n))
+			if (!IsSafe(saveName))
 			{
 				Plugin.Log.LogWarning("Refused an unsafe save name from the host.");
 				return;
 			}
-			_hostSaveName = n;
-			Plugin.Log.LogInfo($"Lobby footage will be filed under the host save '{n}'.");
+			_hostSaveName = saveName;
+			Plugin.Log.LogInfo($"Lobby footage will be filed under the host save '{saveName}'.");
 		}
 		catch (Exception e)
 		{
@@ -105,7 +105,7 @@ internal static class LobbySaveKey
 	// has to stop here rather than reach the filesystem, where it would fail every write.
 	private static bool IsSafe(string name)
 	{
-		if (string.IsNullOrEmpty(name) || name.Length > 64) return false;
+		if (string.IsNullOrEmpty(name) || name.Length > Constants.Cassette.MaxSaveNameLength) return false;
 		if (char.IsWhiteSpace(name[0])) return false;
 		char last = name[name.Length - 1];
 		if (last == '.' || char.IsWhiteSpace(last)) return false;
@@ -123,7 +123,7 @@ internal static class LobbySaveKey
 		int start = 0;
 		while (start < name.Length && char.IsWhiteSpace(name[start])) start++;
 		int end = name.Length;
-		if (end - start > 64) end = start + 64;
+		if (end - start > Constants.Cassette.MaxSaveNameLength) end = start + Constants.Cassette.MaxSaveNameLength;
 		while (end > start && (name[end - 1] == '.' || char.IsWhiteSpace(name[end - 1]))) end--;
 		if (end <= start) return string.Empty;
 
