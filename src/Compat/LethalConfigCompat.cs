@@ -29,11 +29,11 @@ internal static class LethalConfigCompat
     [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
     private static void RegisterEntries(ConfigFile config)
     {
-        LethalConfig.LethalConfigManager.SetModDescription("Camcorder to record, rewatch and sell cassettes.");
+        LethalConfig.LethalConfigManager.SetModDescription(Constants.PluginMetadata.Description);
 
         foreach (var item in config)
         {
-            if (item.Key.Section == "9. Bounties") continue;
+            if (item.Key.Section == Constants.Bounty.ConfigSection) continue;
 
             try
             {
