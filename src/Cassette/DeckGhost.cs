@@ -51,7 +51,7 @@ namespace Operator.Cassette
             CassetteTakerDeck deck = placing.parentObject != null
                 ? placing.parentObject.GetComponentInChildren<CassetteTakerDeck>() : null;
 
-            Transform meshHolder = deck != null ? deck.transform.Find("ghost") : null;
+            Transform meshHolder = deck != null ? deck.transform.Find(Constants.Television.GhostObjectName) : null;
             MeshFilter filter = meshHolder != null ? meshHolder.GetComponent<MeshFilter>() : null;
             if (deck == null || filter == null || filter.sharedMesh == null || placing.mainMesh == null)
             {
@@ -60,10 +60,10 @@ namespace Operator.Cassette
 
             Transform main = placing.mainMesh.transform;
             Transform deckTransform = deck.transform;
-            _ghost = Place(_ghost, manager.ghostObjectMesh.transform, "DeckGhost",
+            _ghost = Place(_ghost, manager.ghostObjectMesh.transform, Constants.Television.GhostRendererName,
                 filter.sharedMesh, main, deckTransform, 1f);
             _outline = Place(_outline, manager.selectionOutlineMesh.transform,
-                "DeckOutline", filter.sharedMesh, main, deckTransform, 1.04f);
+                Constants.Television.OutlineRendererName, filter.sharedMesh, main, deckTransform, Constants.Television.OutlineScale);
             return true;
         }
 
