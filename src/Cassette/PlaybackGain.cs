@@ -13,7 +13,7 @@ namespace Operator.Cassette
 
         private void Awake()
         {
-            _release = Mathf.Exp(-1f / (0.15f * AudioSettings.outputSampleRate));
+            _release = Mathf.Exp(-1f / (Constants.Television.LimiterRelease * AudioSettings.outputSampleRate));
         }
 
         private void OnAudioFilterRead(float[] data, int channels)
