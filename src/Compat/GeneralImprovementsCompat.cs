@@ -90,7 +90,7 @@ internal static class GeneralImprovementsCompat
     {
         if (_getMonitorAtIndex == null) return -1;
         var last = -1;
-        for (var i = 0; i < 64; i++)
+        for (var i = 0; i < Constants.Monitor.ScanLimit; i++)
         {
             object info;
             try { info = _getMonitorAtIndex.Invoke(null, new object[] { i }); }
