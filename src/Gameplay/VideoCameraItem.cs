@@ -350,13 +350,13 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		away.Normalize();
 		Vector3 side = Vector3.Cross(Vector3.up, away);
 		const float spread = 0.08f;
-		Vector3 direction = (away * 0.45f) + (side * UnityEngine.Random.Range(-spread, spread));
+		Vector3 direction = (away * Constants.Camera.EjectDistance) + (side * UnityEngine.Random.Range(-spread, spread));
 		float distance = direction.magnitude;
 		Vector3 heading = direction / distance;
-		if (Physics.SphereCast(release, 0.08f, heading, out var groundHit, distance,
-				268437760, QueryTriggerInteraction.Ignore))
+		if (Physics.SphereCast(release, Constants.Camera.EjectProbeRadius, heading, out var groundHit, distance,
+				Constants.Cassette.FloorRaycastMask, QueryTriggerInteraction.Ignore))
 		{
-			distance = Mathf.Max(0.1f, groundHit.distance - 0.1f);
+			distance = Mathf.Max(0.1f, groundHit.distance - Constants.Camera.EjectWallGap);
 		}
 
 		Vector3 landing = release + (heading * distance);
@@ -371,23 +371,23 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		}
 
 		float offset = cassette.itemProperties != null ? cassette.itemProperties.verticalOffset : 0f;
-		landing.y = floorY + offset + 0.016f;
+		landing.y = floorY + offset + Constants.Cassette.RestHeight;
 		Vector3 flat = Vector3.ProjectOnPlane(rotation * Vector3.right, Vector3.up);
 		if (flat.sqrMagnitude < 0.0001f)
 		{
 			flat = away;
 		}
 
-		float twirl = ChainCloseTimeout;
-		float endYaw = (Mathf.Atan2(flat.x, flat.z) * Mathf.Rad2Deg) + 90f + UnityEngine.Random.Range(-twirl, twirl);
-		return cassette.ServerStartArc(this, landing, endYaw, 2.4f);
+		float twirl = Constants.Camera.EjectSpinJitter;
+		float endYaw = (Mathf.Atan2(flat.x, flat.z) * Mathf.Rad2Deg) + Constants.Camera.EjectSpin + UnityEngine.Random.Range(-twirl, twirl);
+		return cassette.ServerStartArc(this, landing, endYaw, Constants.Camera.EjectUpSpeed);
 	}
 
 	private static bool TryFindFloor(Vector3 at, float fromY, out float floorY)
 	{
 		Vector3 origin = new(at.x, fromY, at.z);
 		if (Physics.Raycast(origin, Vector3.down, out var hit, fromY - at.y + 80f,
-				268437760, QueryTriggerInteraction.Ignore))
+				Constants.Cassette.FloorRaycastMask, QueryTriggerInteraction.Ignore))
 		{
 			floorY = hit.point.y;
 			return true;
@@ -424,7 +424,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			return _walletTransform;
 		}
 
-		_walletTransform = FindDeepChild(transform, "PocketHinge");
+		_walletTransform = FindDeepChild(transform, Constants.Assets.PocketObjectName);
 		return _walletTransform;
 	}
 
@@ -436,7 +436,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			return _ejectAnchor;
 		}
 
-		_ejectAnchor = FindDeepChild(transform, "EjectAnchor");
+		_ejectAnchor = FindDeepChild(transform, Constants.Assets.EjectAnchorObjectName);
 		return _ejectAnchor;
 	}
 
@@ -599,8 +599,8 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		scanNode.subText = subText;
 		scanNode.nodeType = 2;
 		scanNode.requiresLineOfSight = true;
-		scanNode.minRange = 1;
-		scanNode.maxRange = 13;
+		scanNode.minRange = Constants.Cassette.MinScanRange;
+		scanNode.maxRange = Constants.Cassette.MaxScanRange;
 	}
 
 	/// <summary>Builds sub line for cassette scan node with id and value.</summary>
@@ -790,7 +790,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		if (grounded && !_crackWasOnGround)
 		{
 			float drop = startFallingPosition.y - targetFloorPosition.y;
-			if (drop >= 5f)
+			if (drop >= Constants.Cracks.MinFallHeight)
 			{
 				BumpCrackStage(false, true);
 			}
@@ -854,14 +854,14 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 
 		var holder = playerHeldBy;
 		bool current = holder != null && holder.actualClientId == sender;
-		bool recent = holder == null && _lastHolderId == sender && Time.time - _lastHeldAt <= 1.5f;
+		bool recent = holder == null && _lastHolderId == sender && Time.time - _lastHeldAt <= Constants.Cracks.DropGrace;
 		if (!current && !recent)
 		{
 			return;
 		}
 
 		float now = Time.time;
-		if (now - _crackHitAt < 0.2f)
+		if (now - _crackHitAt < Constants.Cracks.HitCooldown)
 		{
 			return;
 		}
@@ -870,7 +870,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		bool back = _cameraMode.Value;
 		var variable = back ? _crackStageBack : _crackStageFront;
 		int before = variable.Value;
-		BumpCrackStage(back, damage >= 45);
+		BumpCrackStage(back, damage >= Constants.Cracks.HeavyDamage);
 		if (variable.Value != before)
 		{
 			Plugin.Log.LogDebug($"Camera {NetworkObjectId} cracked by a {damage} damage hit.");
@@ -961,8 +961,8 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		}
 
 		_glassShadersChecked = true;
-		Shader bake = AssetsLoader.LoadOptionalAsset<Shader>("CrackBake");
-		Shader apply = AssetsLoader.LoadOptionalAsset<Shader>("CrackApply");
+		Shader bake = AssetsLoader.LoadOptionalAsset<Shader>(Constants.Cracks.BakeShaderAssetName);
+		Shader apply = AssetsLoader.LoadOptionalAsset<Shader>(Constants.Cracks.ApplyShaderAssetName);
 		if (bake == null || apply == null)
 		{
 			Plugin.Log.LogWarning("Glass damage shaders are missing from bundle, cracked lenses are disabled.");
@@ -971,8 +971,8 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 
 		_crackBakeMat = new Material(bake) { name = "VC_CrackBake" };
 		_glassApplyMat = new Material(apply) { name = "VC_GlassApply" };
-		LogIfShaderStale(_crackBakeMat, "CrackBake");
-		LogIfShaderStale(_glassApplyMat, "CrackApply");
+		LogIfShaderStale(_crackBakeMat, Constants.Cracks.BakeShaderAssetName);
+		LogIfShaderStale(_glassApplyMat, Constants.Cracks.ApplyShaderAssetName);
 		if (_crackBakeMat.passCount <= 1)
 		{
 			Plugin.Log.LogWarning("Glass damage bake shader in bundle has no face pass, cracked lenses are disabled.");
@@ -1164,12 +1164,12 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 	private static void LogIfShaderStale(Material mat, string label)
 	{
 		int revision = mat.HasProperty(ShaderRevId) ? Mathf.RoundToInt(mat.GetFloat(ShaderRevId)) : 0;
-		if (revision >= 4)
+		if (revision >= Constants.Cracks.ShaderRevision)
 		{
 			return;
 		}
 
-		Plugin.Log.LogWarning($"Shader {label} in bundle is revision {revision} but mod needs {4}.");
+		Plugin.Log.LogWarning($"Shader {label} in bundle is revision {revision} but mod needs {Constants.Cracks.ShaderRevision}.");
 	}
 
 	static VideoCameraItem()
