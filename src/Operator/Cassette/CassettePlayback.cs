@@ -142,7 +142,7 @@ internal static class TelevisionPlayback
 
     internal static void SetLocalVolume(float volume)
     {
-        _volume = Mathf.Clamp(volume, 0.1f, 1f);
+        _volume = Mathf.Clamp(volume, Constants.Television.VolumeMin, 1f);
         if (_audio != null)
         {
             _audio.volume = _volume;
@@ -178,7 +178,7 @@ internal static class TelevisionPlayback
         }
 
         if (_clockRunning && !_endRaised && _loadedData.Duration > 0f
-                && (_clockBase + (Now - _clockStamp) * _speed) >= (_loadedData.Duration + 0.75f))
+                && (_clockBase + (Now - _clockStamp) * _speed) >= (_loadedData.Duration + Constants.Television.EndGrace))
         {
             _endRaised = true;
             LocalPlaybackFinished?.Invoke();
@@ -353,7 +353,7 @@ internal static class TelevisionPlayback
     {
         if (_cardAtlas == null)
         {
-            _cardAtlas = AssetsLoader.LoadOptionalAsset<Texture2D>("OsdFont");
+            _cardAtlas = AssetsLoader.LoadOptionalAsset<Texture2D>(Constants.Visual.OsdFontAsset);
         }
 
         return _cardAtlas;
@@ -376,7 +376,7 @@ internal static class TelevisionPlayback
         string[] lines  = _cardText.Split('\n');
         float width  = _screenRt.width;
         float height = _screenRt.height;
-        int   scale  = CardLayout.FitScale(lines, _screenRt.width, _screenRt.height, 0.9f, 0.5f);
+        int   scale  = CardLayout.FitScale(lines, _screenRt.width, _screenRt.height, Constants.Television.CardWidthShare, Constants.Television.CardHeightShare);
         RenderTexture prev = RenderTexture.active;
         RenderTexture.active = _screenRt;
         GL.PushMatrix();
@@ -449,7 +449,7 @@ internal static class TelevisionPlayback
                 if (desiredScreen != null)
                 {
                     Material[] mats = screen.sharedMaterials;
-                    int        idx  = 1;
+                    int        idx  = Constants.Television.ScreenMaterialIndex;
                     if (idx >= 0 && idx < mats.Length)
                     {
                         mats[idx] = desiredScreen;
@@ -557,7 +557,7 @@ internal static class TelevisionPlayback
     {
         MeshRenderer screen = tv.tvMesh;
         Material[] mats = screen.sharedMaterials;
-        int        idx  = 1;
+        int        idx  = Constants.Television.ScreenMaterialIndex;
         if (idx >= 0 && idx < mats.Length)
         {
             _origScreenMat = mats[idx];
@@ -578,14 +578,14 @@ internal static class TelevisionPlayback
         }
         _screenMat      = new Material(vanilla) { name = vanilla.name + " (cassette)" };
 
-        if (_screenMat.HasProperty("_BaseColor"))
+        if (_screenMat.HasProperty(Constants.Television.ScreenBaseColor))
         {
-            _screenMat.SetColor("_BaseColor", Color.black);
+            _screenMat.SetColor(Constants.Television.ScreenBaseColor, Color.black);
         }
 
-        if (_screenMat.HasProperty("_EmissiveColor"))
+        if (_screenMat.HasProperty(Constants.Television.ScreenEmissiveColor))
         {
-            _screenMat.SetColor("_EmissiveColor", vanilla.GetColor("_EmissiveColor") * 4f);
+            _screenMat.SetColor(Constants.Television.ScreenEmissiveColor, vanilla.GetColor(Constants.Television.ScreenEmissiveColor) * Constants.Television.ScreenGlow);
         }
 
         return _screenMat;
@@ -661,15 +661,15 @@ internal static class TelevisionPlayback
         }
 
         SampleScreenAmbient();
-        float smooth = 1f - Mathf.Exp(-12f * Mathf.Max(0f, Time.deltaTime));
+        float smooth = 1f - Mathf.Exp(-Constants.Television.LightResponseSpeed * Mathf.Max(0f, Time.deltaTime));
         _ambient               = Color.Lerp(_ambient, _ambientTarget, smooth);
         _ambientLuma           = Mathf.Lerp(_ambientLuma, _ambientLumaTarget, smooth);
         Color target           = ToLightTint(_ambient);
-        float w                = Mathf.Clamp01(_ambientLuma / 0.05f);
+        float w                = Mathf.Clamp01(_ambientLuma / Constants.Television.LightDarkLumaThreshold);
         Color col              = Color.Lerp(Constants.Television.BacklightColor, target, w);
-        float gain             = Mathf.Clamp(Mathf.Pow(_ambientLuma / 0.22f, 0.75f), 0.25f, 3.0f);
-        float n                = (Mathf.PerlinNoise(_noiseSeed, Time.time * 10f) - 0.5f) * 2f;
-        float i                = _tvLightBaseIntensity * baseIntensity * gain * (1f + (n * 0.04f));
+        float gain             = Mathf.Clamp(Mathf.Pow(_ambientLuma / Constants.Television.LightMidLuma, Constants.Television.LightContrast), Constants.Television.LightMin, Constants.Television.LightMax);
+        float n                = (Mathf.PerlinNoise(_noiseSeed, Time.time * Constants.Television.LightFlickerSpeed) - 0.5f) * 2f;
+        float i                = _tvLightBaseIntensity * baseIntensity * gain * (1f + (n * Constants.Television.LightFlickerAmount));
 
         _tvLight.color = col;
         if (_tvLightHd != null)
@@ -743,7 +743,7 @@ internal static class TelevisionPlayback
     private static Color ToLightTint(Color c)
     {
         Color.RGBToHSV(c, out float h, out float s, out _);
-        Color          t = Color.HSVToRGB(h, Mathf.Min(s, 0.3f), 1f);
+        Color          t = Color.HSVToRGB(h, Mathf.Min(s, Constants.Television.LightMaxSaturation), 1f);
         t.a    = 1f;
         return t;
     }
@@ -799,7 +799,7 @@ internal static class TelevisionPlayback
         _audio.spatialBlend = 1f;
         _audio.rolloffMode  = AudioRolloffMode.Linear;
         _audio.minDistance  = 1f;
-        _audio.maxDistance  = 22f;
+        _audio.maxDistance  = Constants.Television.PlaybackAudioMaxDistance;
         _audio.dopplerLevel = 0f;
         _audio.spread       = 0f;
         _audio.volume       = _volume;
