@@ -64,7 +64,7 @@ namespace Operator.Recording
             bool immediate = weight <= 0f;
             if (!immediate && Time.realtimeSinceStartup >= _nextScan)
             {
-                _nextScan = Time.realtimeSinceStartup + 0.25f;
+                _nextScan = Time.realtimeSinceStartup + Constants.Audio.ShadowScanInterval;
                 RebuildShadows(camera);
             }
 
@@ -81,7 +81,7 @@ namespace Operator.Recording
             }
 
             _reportedCount = _shadows.Count;
-            _nextReport = Time.realtimeSinceStartup + 5f;
+            _nextReport = Time.realtimeSinceStartup + Constants.Audio.ShadowReportInterval;
             int mirrored = _mirror.TakeMirrored();
             int outOfRange = _mirror.TakeOutOfRange();
             int starved = Pool.TakeStarved();
@@ -178,7 +178,7 @@ namespace Operator.Recording
                     // A loop the game switched off is kept on the camera for a
                     // while. Finished sounds are never held and go away below.
                     shadow.Orphaned = true;
-                    shadow.OrphanUntil = Time.realtimeSinceStartup + 12f;
+                    shadow.OrphanUntil = Time.realtimeSinceStartup + Constants.Audio.ShadowOrphanTime;
                     Pool.SetSyncFrame(shadow.Handle, -1);
                     // Write the held level itself, because once Orphaned the
                     // gain pass stops touching it.
@@ -262,9 +262,9 @@ namespace Operator.Recording
         {
             CollectCandidates(camera, _observerPosition);
             int attached = 0;
-            for (int i = 0; i < _candidates.Count && _shadows.Count < 64; i++)
+            for (int i = 0; i < _candidates.Count && _shadows.Count < Constants.Audio.ShadowMaxSources; i++)
             {
-                if (attached >= 4)
+                if (attached >= Constants.Audio.ShadowAdmitPerScan)
                 {
                     break;
                 }
@@ -282,7 +282,7 @@ namespace Operator.Recording
             _candidates.Clear();
             _decisions.Clear();
             Vector3 origin = camera.position;
-            float radius = 45f;
+            float radius = Constants.Audio.ShadowRadius;
 
             foreach (AudioSource source in UnityEngine.Object.FindObjectsOfType<AudioSource>())
             {
@@ -354,7 +354,7 @@ namespace Operator.Recording
                 return "already recorded";
             }
 
-            if (!source.loop && clip.length < 0.8f)
+            if (!source.loop && clip.length < Constants.Audio.ShadowMinClipLength)
             {
                 return "skipped, too short to catch";
             }
@@ -555,7 +555,7 @@ namespace Operator.Recording
                 // are on different sides.
                 shadow.PeakVolume = source.volume > shadow.PeakVolume
                     ? source.volume
-                    : Mathf.Lerp(shadow.PeakVolume, source.volume, Time.deltaTime * 0.5f);
+                    : Mathf.Lerp(shadow.PeakVolume, source.volume, Time.deltaTime * Constants.Audio.ShadowPeakDecay);
                 float liveVolume = _cameraInside != _observerInside
                     ? Mathf.Max(source.volume, shadow.PeakVolume)
                     : source.volume;
@@ -563,17 +563,17 @@ namespace Operator.Recording
                     liveVolume, shadow.Pcm.Channels, -1, out float flat, out float left, out float rightGain);
                 if (shadow.IsOwnSound)
                 {
-                    flat *= 0.5f;
-                    left *= 0.5f;
-                    rightGain *= 0.5f;
+                    flat *= Constants.Audio.ShadowOwnCameraGain;
+                    left *= Constants.Audio.ShadowOwnCameraGain;
+                    rightGain *= Constants.Audio.ShadowOwnCameraGain;
                 }
 
                 // Weather heard from an indoor camera is kept far down.
                 if (shadow.IsWeather && _cameraInside)
                 {
-                    flat *= 0.1f;
-                    left *= 0.1f;
-                    rightGain *= 0.1f;
+                    flat *= Constants.Audio.ShadowWeatherIndoorGain;
+                    left *= Constants.Audio.ShadowWeatherIndoorGain;
+                    rightGain *= Constants.Audio.ShadowWeatherIndoorGain;
                 }
 
                 // Recorded before the occlusion envelope, so what is kept when the
@@ -583,7 +583,7 @@ namespace Operator.Recording
                 shadow.HeldRight = rightGain;
 
                 // Occlusion lowers the level down to half as the openness falls.
-                float gapEnvelope = Mathf.Lerp(0.5f, 1f, shadow.Openness);
+                float gapEnvelope = Mathf.Lerp(Constants.Audio.ShadowOccludeGain, 1f, shadow.Openness);
 
                 flat *= gapEnvelope;
                 left *= gapEnvelope;
@@ -610,7 +610,7 @@ namespace Operator.Recording
             OccludeAudio occlude = shadow.Occluder;
             if (occlude == null)
             {
-                return 22000f;
+                return Constants.Audio.ShadowOccludeBypassCutoff;
             }
 
             if (occlude.overridingLowPass)
@@ -644,7 +644,7 @@ namespace Operator.Recording
 
             int hits = Physics.OverlapSphereNonAlloc(
                 emitter,
-                0.1f,
+                Constants.Audio.ShadowOccludeSelfRadius,
                 _selfColliders,
                 256,
                 QueryTriggerInteraction.Ignore);
@@ -697,28 +697,28 @@ namespace Operator.Recording
             if (now >= checkAt)
             {
                 // At most twice a second per sound.
-                checkAt = now + 0.5f;
-                if ((emitter - camera).sqrMagnitude < Mathf.Min(distance * distance, 12100f))
+                checkAt = now + Constants.Audio.ShadowOccludeCheckInterval;
+                if ((emitter - camera).sqrMagnitude < Mathf.Min(distance * distance, Constants.Audio.ShadowOccludeRangeSqr))
                 {
                     occluded = LineOccluded(emitter, camera);
                 }
             }
 
-            float duration = occluded ? 0.1f : 1f;
+            float duration = occluded ? Constants.Audio.ShadowOccludeCloseTime : Constants.Audio.ShadowOccludeClearTime;
             float target = occluded ? 0f : 1f;
             openness = Mathf.MoveTowards(openness, target, Time.deltaTime / Mathf.Max(0.01f, duration));
 
-            float wanted = 10000f;
+            float wanted = Constants.Audio.ShadowOccludeOpenCutoff;
             if (occluded)
             {
                 float clear = Mathf.Max(0.01f, Vector3.Distance(emitter, camera));
                 wanted = Mathf.Clamp(
-                    2500f / (clear / (distance * 0.5f)),
-                    900f,
-                    4000f);
+                    Constants.Audio.ShadowOccludeScale / (clear / (distance * 0.5f)),
+                    Constants.Audio.ShadowOccludeMinCutoff,
+                    Constants.Audio.ShadowOccludeMaxCutoff);
             }
 
-            return Mathf.Lerp(cutoff >= 22000f ? wanted : cutoff, wanted, Time.deltaTime * 8f);
+            return Mathf.Lerp(cutoff >= Constants.Audio.ShadowOccludeBypassCutoff ? wanted : cutoff, wanted, Time.deltaTime * Constants.Audio.ShadowOccludeGlide);
         }
 
         // Splits a source into a centred part and a left and right pair, from
@@ -764,7 +764,7 @@ namespace Operator.Recording
             {
                 // Centred and unattenuated, as the game itself plays music and
                 // other flat tracks.
-                float bed = channels >= 2 ? 1f : (pan > 0f ? 0.5f : 0.70710677f);
+                float bed = channels >= 2 ? 1f : (pan > 0f ? Constants.Audio.ShadowSpreadFlatGain : Constants.Audio.ShadowCentreGain);
                 flat = cameraVolume * (1f - spatialBlend) * bed;
             }
 
@@ -798,8 +798,8 @@ namespace Operator.Recording
             }
             else
             {
-                leftPan = 0.70710677f;
-                rightPan = 0.70710677f;
+                leftPan = Constants.Audio.ShadowCentreGain;
+                rightPan = Constants.Audio.ShadowCentreGain;
             }
 
             left = pair * leftPan;
@@ -847,12 +847,12 @@ namespace Operator.Recording
             string name = group.name;
             if (string.Equals(name, "SFX", StringComparison.Ordinal))
             {
-                return 1.2589f;
+                return Constants.Audio.ShadowSfxGroupGain;
             }
 
             if (name.StartsWith("VoicePlayer", StringComparison.Ordinal))
             {
-                return 1.5849f;
+                return Constants.Audio.ShadowVoiceGroupGain;
             }
 
             return 1f;
@@ -928,7 +928,7 @@ namespace Operator.Recording
             public OccludeAudio Occluder;
             public bool Occluded;
             public float OccludeCheckAt;
-            public float Cutoff = 22000f;
+            public float Cutoff = Constants.Audio.ShadowOccludeBypassCutoff;
             public float Openness = 1f;
 
             // The playing position last reported by the game.
