@@ -314,7 +314,7 @@ internal static class ReconcilePatch
 
     private static IEnumerator ReconcileAfterItemsSettle()
     {
-        yield return new WaitForSeconds(3f);
+        yield return new WaitForSeconds(Constants.Cassette.ReconcileDelay);
         CassetteLibrary.ReconcileLobbyFolder();
     }
 }
