@@ -13,7 +13,7 @@ using Vector3 = UnityEngine.Vector3;
 
 namespace Operator {
   sealed partial class VideoCameraItem : GrabbableObject {
-    static int BlankMax => Mathf.Clamp(VideoCameraConfig.BlankCassettesPerOrbit.Value, 1, 10);
+    static int BlankMax => Mathf.Clamp(VideoCameraConfig.BlankCassettesPerOrbit.Value, Constants.ConfigRanges.CassettesPerOrbitMin, Constants.ConfigRanges.CassettesPerOrbitMax);
 
     static int GetShipBlanks() {
       var round = StartOfRound.Instance;
@@ -442,8 +442,8 @@ namespace Operator {
     }
 
     IEnumerator EjectAfterOpen() {
-      var openOverlap = 0.25f;
-      _walletBusyUntil = Time.unscaledTimeAsDouble + openOverlap + GetClipLength(_walletAnimation, "PocketEject");
+      var openOverlap = Constants.Camera.PocketOpenSettle;
+      _walletBusyUntil = Time.unscaledTimeAsDouble + openOverlap + GetClipLength(_walletAnimation, Constants.Assets.PocketEjectAnimationName);
       if (!_walletOpen) {
         PlayWalletAnimation(true, false);
       }
@@ -631,7 +631,7 @@ namespace Operator {
         // Inactive camera has nothing to animate.
         ServerTryEjectCassette(spawnPosition);
       } else {
-        var ejectDelay = 0.1f + (skipOpen ? 0f : 0.25f);
+        var ejectDelay = 0.1f + (skipOpen ? 0f : Constants.Camera.PocketOpenSettle);
         _serverEjectCoroutine = StartCoroutine(
           SpawnAfterOpen(spawnPosition, ejectDelay));
       }
