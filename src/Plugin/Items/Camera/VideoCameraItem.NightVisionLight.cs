@@ -64,7 +64,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         if (_nvMat != null) return true;
         if (_nvShaderChecked) return false;
         _nvShaderChecked = true;
-        var nightVisionShader = AssetsLoader.LoadOptionalAsset<Shader>("NightVision");
+        var nightVisionShader = AssetsLoader.LoadOptionalAsset<Shader>(Constants.Assets.NightVisionShaderName);
         if (nightVisionShader == null)
         {
             Plugin.Log.LogWarning("Night vision shader 'NightVision' is not found in bundle.");
@@ -106,8 +106,8 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         const float flickerThreshold = 0.25f;
         if (charge >= flickerThreshold) return 1f;
         float chargeT = flickerThreshold > 0.0001f ? Mathf.Clamp01(charge / flickerThreshold) : 1f;
-        float scale = Mathf.Lerp(0.35f, 1f, chargeT);
-        float flickerStrength = 0.12f * (1f - chargeT);
+        float scale = Mathf.Lerp(Constants.NightVision.LowBatteryFloor, 1f, chargeT);
+        float flickerStrength = Constants.NightVision.LowBatteryFlicker * (1f - chargeT);
         float noise = Mathf.PerlinNoise(Time.time * 5.5f, 0.37f);
         scale *= 1f - ((1f - noise) * flickerStrength);
         return Mathf.Clamp01(scale);
@@ -117,23 +117,23 @@ internal sealed partial class VideoCameraItem : GrabbableObject
     private static void ConfigureSlabLight(Light light)
     {
         light.type = LightType.Spot;
-        light.range = 52f;
+        light.range = Constants.NightVision.SlabRange;
         var additional = light.GetComponent<HDAdditionalLightData>();
         if (additional == null) return;
         try { additional.type = HDLightType.Spot; } catch { }
         try { additional.spotLightShape = SpotLightShape.Box; } catch { }
-        try { additional.shapeWidth = 160f; } catch { }
-        try { additional.shapeHeight = 160f; } catch { }
+        try { additional.shapeWidth = Constants.NightVision.SlabCrossSection; } catch { }
+        try { additional.shapeHeight = Constants.NightVision.SlabCrossSection; } catch { }
         try { additional.shapeRadius = 0f; } catch { }
         try { additional.applyRangeAttenuation = true; } catch { }
-        try { additional.range = 52f; } catch { }
+        try { additional.range = Constants.NightVision.SlabRange; } catch { }
         try { additional.fadeDistance = float.MaxValue; } catch { }
         try { additional.affectsVolumetric = false; } catch { }
         try { additional.affectDiffuse = true; } catch { }
         try { additional.affectSpecular = true; } catch { }
         try { additional.EnableShadows(false); } catch { }
         // The dimmer is set per frame in SetNightVisionLights.
-        try { additional.SetIntensity(0.68f, LightUnit.Lux); } catch { }
+        try { additional.SetIntensity(Constants.NightVision.SlabIntensity, LightUnit.Lux); } catch { }
         try { additional.lightDimmer = 0f; } catch { }
     }
 
@@ -142,23 +142,23 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         const float nearTaper = 0.15f;
         const float fillRange = 52f;
         const float d = 0.5f;
-        float reach = (d + 22f) / fillRange;
+        float reach = (d + Constants.NightVision.SlabBackset) / fillRange;
         float weight = Mathf.Max(0f, 1f - (reach * reach * reach * reach));
         float fall = 0.99824005f * weight * weight;
-        float innerCone = Mathf.Pow(2f, 1.6f) - 1f;
+        float innerCone = Mathf.Pow(2f, Constants.NightVision.NearLift) - 1f;
         return innerCone * fall * ((d * d) + (nearTaper * nearTaper));
     }
 
     private static void ConfigureNearLight(Light light)
     {
         light.type = LightType.Point;
-        light.range = 6f;
+        light.range = Constants.NightVision.NearRange;
         var additional = light.GetComponent<HDAdditionalLightData>();
         if (additional == null) return;
         try { additional.type = HDLightType.Point; } catch { }
-        try { additional.shapeRadius = 0.15f; } catch { }
+        try { additional.shapeRadius = Constants.NightVision.NearShapeRadius; } catch { }
         try { additional.applyRangeAttenuation = true; } catch { }
-        try { additional.range = 6f; } catch { }
+        try { additional.range = Constants.NightVision.NearRange; } catch { }
         try { additional.fadeDistance = float.MaxValue; } catch { }
         try { additional.affectsVolumetric = false; } catch { }
         try { additional.affectDiffuse = true; } catch { }
@@ -218,14 +218,14 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         var tf = _camera.transform;
         Vector3 forward = tf.forward;
         Vector3 pos = tf.position;
-        float downY = Mathf.Clamp(0.42f - forward.y * 0.55f, -0.3f, 0.78f);
+        float downY = Mathf.Clamp(Constants.NightVision.SlabBaseDownY - forward.y * Constants.NightVision.SlabPitchFollow, Constants.NightVision.SlabMinDownY, Constants.NightVision.SlabMaxDownY);
         float[] yaws = Constants.NightVision.SlabYaws;
         for (int i = 0; i < _nvSlabs.Count && i < yaws.Length; i++)
         {
             var slab = _nvSlabs[i];
             if (slab == null) continue;
             Vector3 dir = SlabDirection(forward, yaws[i], downY);
-            slab.transform.SetPositionAndRotation(pos - dir * 22f,
+            slab.transform.SetPositionAndRotation(pos - dir * Constants.NightVision.SlabBackset,
                 Quaternion.LookRotation(dir, Vector3.up));
         }
         if (_nvNear != null)
@@ -293,7 +293,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
             SuppressPlayerLights();
             CreateNightVisionEmitter();
             UpdateEmitterPose();
-            float modeScale = _cameraMode.Value ? 0.85f : 1f;
+            float modeScale = _cameraMode.Value ? Constants.NightVision.SelfieGainMultiplier : 1f;
             float level = Mathf.Clamp01(modeScale * _nvAmount * GetBatteryScale());
             for (int i = 0; i < _nvSlabs.Count; i++)
             {
@@ -357,34 +357,34 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         RequestNvSceneLuma();
 
         // Noise seed steps this many times per second.
-        float eventRate = Mathf.Max(1f, 12f);
+        float eventRate = Mathf.Max(1f, Constants.NightVision.GrainFps);
         float eventSeed = Mathf.Floor(Time.time * eventRate) * 1.7f;
         _nvMat.SetTexture(NvHistoryTexId, _nvHistory);
         _nvMat.SetColor(NvTintId, Constants.NightVision.Tint);
-        _nvMat.SetFloat(NvChannelHeadroomId, 1.6f);
-        _nvMat.SetFloat(NvDsnuId, 0.22f);
-        _nvMat.SetFloat(NvHotPixelRateId, 0.0006f);
-        _nvMat.SetFloat(NvSmearLodId, 4f);
-        _nvMat.SetFloat(NvDarkLiftId, 0.58f);
-        _nvMat.SetFloat(NvToneKneeId, 0.35f);
-        _nvMat.SetFloat(NvToneScaleId, 1.12f);
-        _nvMat.SetFloat(NvGrainAmountId, 0.17f);
-        _nvMat.SetFloat(NvNoiseFloorId, 0.03f);
-        _nvMat.SetFloat(NvHaloStrengthId, 0.35f);
-        _nvMat.SetFloat(NvHaloThresholdId, 0.62f);
-        _nvMat.SetFloat(NvHaloMipId, 2f);
-        _nvMat.SetFloat(NvSmearThresholdId, 0.97f);
-        _nvMat.SetFloat(NvSmearStrengthId, 1.2f);
-        float luma = _nvAdaptedLuma >= 0f ? _nvAdaptedLuma : 0.2f;
-        float luminanceTaper = Mathf.Sqrt(Mathf.Clamp01(luma / 0.2f));
-        _nvMat.SetFloat(NvGrainGainId, Mathf.Lerp(1.8f, 0.3f, luminanceTaper));
-        _nvMat.SetFloat(NvPersistId, firstDrawFrame ? 0f : 0.35f);
+        _nvMat.SetFloat(NvChannelHeadroomId, Constants.NightVision.ChannelHeadroom);
+        _nvMat.SetFloat(NvDsnuId, Constants.NightVision.Dsnu);
+        _nvMat.SetFloat(NvHotPixelRateId, Constants.NightVision.HotPixelRate);
+        _nvMat.SetFloat(NvSmearLodId, Constants.NightVision.SmearLod);
+        _nvMat.SetFloat(NvDarkLiftId, Constants.NightVision.DarkLift);
+        _nvMat.SetFloat(NvToneKneeId, Constants.NightVision.ToneKnee);
+        _nvMat.SetFloat(NvToneScaleId, Constants.NightVision.ToneScale);
+        _nvMat.SetFloat(NvGrainAmountId, Constants.NightVision.GrainAmount);
+        _nvMat.SetFloat(NvNoiseFloorId, Constants.NightVision.NoiseFloor);
+        _nvMat.SetFloat(NvHaloStrengthId, Constants.NightVision.HaloStrength);
+        _nvMat.SetFloat(NvHaloThresholdId, Constants.NightVision.HaloThreshold);
+        _nvMat.SetFloat(NvHaloMipId, Constants.NightVision.HaloMip);
+        _nvMat.SetFloat(NvSmearThresholdId, Constants.NightVision.SmearThreshold);
+        _nvMat.SetFloat(NvSmearStrengthId, Constants.NightVision.SmearStrength);
+        float luma = _nvAdaptedLuma >= 0f ? _nvAdaptedLuma : Constants.NightVision.AgcTargetLuma;
+        float luminanceTaper = Mathf.Sqrt(Mathf.Clamp01(luma / Constants.NightVision.AgcTargetLuma));
+        _nvMat.SetFloat(NvGrainGainId, Mathf.Lerp(Constants.NightVision.GrainGainStraining, Constants.NightVision.GrainGainQuiet, luminanceTaper));
+        _nvMat.SetFloat(NvPersistId, firstDrawFrame ? 0f : Constants.NightVision.Persistence);
         _nvMat.SetFloat(NvAmountId, _nvAmount);
         _nvMat.SetFloat(NvBloomEdgeId, _nvEdge);
         _nvMat.SetFloat(NvBloomAmountId, Mathf.Clamp01(_nvBloom));
-        _nvMat.SetFloat(NvBloomStrengthId, 0.5f);
-        _nvMat.SetFloat(NvBandWidthId, 0.3f);
-        _nvMat.SetFloat(NvBandDarkId, 0.05f);
+        _nvMat.SetFloat(NvBloomStrengthId, Constants.NightVision.BloomStrength);
+        _nvMat.SetFloat(NvBandWidthId, Constants.NightVision.BandWidth);
+        _nvMat.SetFloat(NvBandDarkId, Constants.NightVision.BandDarkness);
         _nvMat.SetFloat(NvShakeId, _nvShake);
         _nvMat.SetFloat(NvSeedId, eventSeed);
         Graphics.Blit(_nvSceneCopy, _feedTexture, _nvMat);
@@ -437,7 +437,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         if (_nvLumaReadbackPending) return;
         double now = Time.unscaledTimeAsDouble;
         if (now < _nvNextLumaTime) return;
-        _nvNextLumaTime = now + 0.04f;
+        _nvNextLumaTime = now + Constants.NightVision.AgcSampleInterval;
         _nvLumaReadbackPending = true;
         AsyncGPUReadback.Request(_nvSceneCopy, Mathf.Max(0, _nvSceneTopMip - 3), TextureFormat.RGBA32, OnNvLumaReadback);
     }
@@ -492,7 +492,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         {
             if (_occlusionMaskParsed) return _occlusionMask;
             _occlusionMaskParsed = true;
-            string layerNames = "Default,Room,Terrain,Colliders,InteractableObject,DecalStickableSurface";
+            string layerNames = Constants.Visual.OcclusionLayerNames;
             string[] names = layerNames
                 .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             for (int i = 0; i < names.Length; i++) names[i] = names[i].Trim();
@@ -517,7 +517,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
         var heldCamera = playerHeldBy != null ? playerHeldBy.gameplayCamera : null;
         int mask = OcclusionMask;
         float camAmount = Mathf.Clamp01(_nvAmount);
-        float slew = Mathf.Lerp(8f, 16f, camAmount) * Time.deltaTime;
+        float slew = Mathf.Lerp(8f, Constants.Visual.OcclusionNightVisionSlew, camAmount) * Time.deltaTime;
         if (camAmount <= 0f) _nearPlaneHeld = false;
 
         if (mask == 0)
@@ -548,7 +548,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
     // Without a holder, only a buried lens counts.
     private static float SampleLensBuried(Camera active, int mask)
     {
-        return IsBuried(active.transform.position, 0.05f, mask)
+        return IsBuried(active.transform.position, Constants.Visual.OcclusionProbeRadius, mask)
             ? 1f : 0f;
     }
 
@@ -605,7 +605,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
             best = hit.distance;
             nearest = hit;
         }
-        return best < float.MaxValue && best > 0.02f;
+        return best < float.MaxValue && best > Constants.Visual.OcclusionSelfHitEpsilon;
     }
 
     // Continuous proximity 0..1: a sphere cast from the holder's eye past the
@@ -615,8 +615,8 @@ internal sealed partial class VideoCameraItem : GrabbableObject
     {
         Vector3 pos = active.transform.position;
         float camAmount = Mathf.Clamp01(_nvAmount);
-        float proximityDist = Mathf.Lerp(1f, 0.5f, camAmount);
-        float castRadius = 0.05f;
+        float proximityDist = Mathf.Lerp(Constants.Visual.OcclusionFadeDistance, Constants.Visual.OcclusionNightVisionOnset, camAmount);
+        float castRadius = Constants.Visual.OcclusionProbeRadius;
         float nearClip = active.nearClipPlane;
         float raw = 0f;
         Vector3 laneDelta = pos - eye;
@@ -634,7 +634,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
                 if (camAmount > 0f)
                 {
                     float facing = Mathf.Clamp01(-Vector3.Dot(sweepHit.normal, active.transform.forward));
-                    clearDist *= Mathf.Lerp(1f, Mathf.Lerp(0.15f, 1f, facing), camAmount);
+                    clearDist *= Mathf.Lerp(1f, Mathf.Lerp(Constants.Visual.OcclusionGrazeFloor, 1f, facing), camAmount);
                     blockDist *= Mathf.Lerp(1f, Mathf.Abs(Vector3.Dot(sweepHit.normal, laneDir)),
                         camAmount * facing);
                 }
@@ -654,10 +654,10 @@ internal sealed partial class VideoCameraItem : GrabbableObject
             return true;
         if (IsLocalWebcam()) return false;
 
-        float nearDistance = active.nearClipPlane + (_nearPlaneHeld ? 0.04f : 0.01f);
+        float nearDistance = active.nearClipPlane + (_nearPlaneHeld ? Constants.Visual.OcclusionNearPlaneRelease : Constants.Visual.OcclusionNearPlaneEngage);
         if (HitsNearPlane(active, nearDistance, mask)) return true;
         if (!dropped || _cameraMode.Value) return false;
         var t = active.transform;
-        return IsLineBlocked(t.position - t.forward * 0.78f, t.position, mask);
+        return IsLineBlocked(t.position - t.forward * Constants.Visual.OcclusionDroppedReach, t.position, mask);
     }
 }
