@@ -19,7 +19,7 @@ namespace Operator.Recording.Voice
         private float _shelf;
         private float _panLeft = 1f;
         private float _panRight = 1f;
-        private float _occludeCutoff = 22000f;
+        private float _occludeCutoff = Constants.Audio.ShadowOccludeBypassCutoff;
         private float _openness = 1f;
         private float _occludeCheckAt;
         private bool _occluded;
@@ -58,7 +58,7 @@ namespace Operator.Recording.Voice
             _occluded = false;
             _occludeCheckAt = 0f;
             _openness = 1f;
-            _occludeCutoff = 22000f;
+            _occludeCutoff = Constants.Audio.ShadowOccludeBypassCutoff;
         }
 
         internal void Update()
@@ -80,7 +80,7 @@ namespace Operator.Recording.Voice
                 Vector3 origin = _camera.position;
                 float distance = Vector3.Distance(mouth, origin);
                 float directivityDb = _held ? 0f : ShadowVoiceChat.DirectivityWeight(local, mouth, origin);
-                float directivityGain = Mathf.Pow(10f, -4f * directivityDb / 20f);
+                float directivityGain = Mathf.Pow(10f, Constants.Audio.ShadowVoiceDirectivityLow * directivityDb / 20f);
                 shelfDb = -16f * directivityDb;
                 float projection = 1f;
 
@@ -91,9 +91,9 @@ namespace Operator.Recording.Voice
                 else
                 {
                     _occludeCutoff = ShadowAudio.GetOcclusionCutoff(mouth, origin,
-                        50f, _occludeCutoff, ref _occluded, ref _occludeCheckAt,
+                        Constants.Audio.VoiceRange, _occludeCutoff, ref _occluded, ref _occludeCheckAt,
                         ref _openness);
-                    projection = Mathf.Lerp(0.5f, 1f, _openness);
+                    projection = Mathf.Lerp(Constants.Audio.ShadowOccludeGain, 1f, _openness);
                     VoiceFalloff.GetPan(mouth, origin, _camera.right, _camera.forward, out panLeft, out panRightGain);
                 }
 
