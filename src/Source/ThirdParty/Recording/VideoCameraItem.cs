@@ -200,7 +200,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
             return;
         }
 
-        _occlusionVignetteTexture = AssetsLoader.LoadOptionalAsset<Texture2D>("OcclusionVignette");
+        _occlusionVignetteTexture = AssetsLoader.LoadOptionalAsset<Texture2D>(Constants.Visual.OcclusionVignetteAsset);
     }
 
     // half-res and quarter-res blur targets, reused across frames
@@ -241,13 +241,13 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
         if (_osdAtlas != null) {
             return;
         }
-        _osdAtlas = AssetsLoader.LoadOptionalAsset<Texture2D>("OsdFont");
+        _osdAtlas = AssetsLoader.LoadOptionalAsset<Texture2D>(Constants.Visual.OsdFontAsset);
         _osdAtlasW = _osdAtlas != null ? _osdAtlas.width : 0f;
     }
 
     // halves brightness and dims alpha for the overlay look
     private static Color OsdTint(Color c) {
-        return new Color(c.r * 0.5f, c.g * 0.5f, c.b * 0.5f, c.a * 0.92f * 0.5f);
+        return new Color(c.r * 0.5f, c.g * 0.5f, c.b * 0.5f, c.a * Constants.Osd.Alpha * 0.5f);
     }
 
     // Osd is gotta get drawn in GL-pixel coords matching the render texture res, so the same call looks right at any scale
@@ -339,7 +339,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
             return 0f;
         }
         var db = 20f * Mathf.Log10(peak);
-        return Mathf.Clamp01(1f + (db / 40f));
+        return Mathf.Clamp01(1f + (db / Constants.Osd.MeterFloor));
     }
 
 
@@ -384,35 +384,35 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
 
     // minutes left while recording or paused, otherwise blank tapes left; right-aligned to xRight
     private void OsdTapeInfo(float xRight, float y, float s, bool recOrPaused, double recSeconds, bool blinkOn) {
-        string text;
+        string label;
         Color c; // text color
         bool showsTapeIcon = true;
 
         if (recOrPaused) {
             var maxMinutes = VideoCameraConfig.MaxMinutes.Value;
             int minutes = Mathf.Max(0, Mathf.CeilToInt((float)(maxMinutes * 60d - recSeconds) / 60f));
-            text = $"{minutes}MIN";
-            c = minutes <= 1 ? Constants.Osd.Red : Constants.Osd.White;
+            label = $"{minutes}MIN";
+            c = minutes <= Constants.Osd.TapeLowMinutes ? Constants.Osd.Red : Constants.Osd.White;
         } else {
             var blanks = _blanksRemaining.Value;
             if (blanks <= 0) {
                 if (!blinkOn) {
                     return;
                 }
-                text = "TAPE END";
+                label = "TAPE END";
                 c = Constants.Osd.Red;
                 showsTapeIcon = false;
             } else {
-                text = $"X{blanks}";
+                label = $"X{blanks}";
                 c = Constants.Osd.White;
             }
         }
         float iconWidth = showsTapeIcon ? 12f * s + 3f * s : 0f;
-        float x = xRight - OsdTextWidth(text, s) - iconWidth;
+        float x = xRight - OsdTextWidth(label, s) - iconWidth;
         if (showsTapeIcon) {
             OsdCassette(x, y, s, c);
         }
-        OsdText(text, x + iconWidth, y, s, c);
+        OsdText(label, x + iconWidth, y, s, c);
     }
 
     // zoom readout: W <slider> T and the zoom ratio after it
@@ -449,14 +449,14 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
         float now = Time.unscaledTime;
         // Sharp-hold: over 4% blur goes soft at once; under 2% blur must hold for a quarter second
         // before it counts as sharp again
-        if (_afBlur > 0.04f) {
+        if (_afBlur > Constants.Osd.AfReticleThreshold) {
             _afSoft = true;
             _afSharpSince = -1f;
-        } else if (_afBlur < 0.02f) {
+        } else if (_afBlur < Constants.Osd.AfReticleRelease) {
             if (_afSharpSince < 0f) {
                 _afSharpSince = now;
             }
-            if (now - _afSharpSince >= 0.25f) {
+            if (now - _afSharpSince >= Constants.Osd.AfReticleHold) {
                 _afSoft = false;
             }
         } else {
@@ -470,7 +470,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
         bool locked = manual && !_afSoft;
         float cx = w * 0.5f;
         float cy = h * 0.5f;
-        float half = 14f * s;
+        float half = Constants.Osd.AfReticleHalf * s;
         float leg = 5f * s;
         float t = 1f * s;
 
@@ -491,7 +491,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
 
     // low battery notice: a blinking battery outline with a caption under it
     private void OsdLowBattery(float w, float h, float s, float charge, bool blinkOn) {
-        if (charge > 0.1f) {
+        if (charge > Constants.Osd.LowBatteryLevel) {
             return;
         }
         if (!blinkOn) {
@@ -542,7 +542,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
         float feedW = tex.width;
         float feedH = tex.height;
         _osdTargetH = feedH;
-        float s = Mathf.Max(1f, Mathf.Round(feedH / 180f));
+        float s = Mathf.Max(1f, Mathf.Round(feedH / Constants.Osd.ReferenceHeight));
 
         bool rec = _recordingState.Value;
         double now = Time.unscaledTimeAsDouble;
@@ -556,7 +556,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
             AudioCapture.RecordedPeak01 = 0f;
             var ch2 = MicCapture.RecordedPeak01;
             MicCapture.RecordedPeak01 = 0f;
-            float fall = dt * 2.2f;
+            float fall = dt * Constants.Osd.MeterFallSpeed;
             _osdCh1 = Mathf.Max(MeterLevel(ch1), _osdCh1 - fall);
             _osdCh2 = Mathf.Max(MeterLevel(ch2), _osdCh2 - fall);
         }
@@ -598,7 +598,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
                 float barY = style switch {
                     CameraOverlayStyle.Classic => feedH - 34f * s,
                     CameraOverlayStyle.Vhs => 12f * s,
-                    _ => feedH - ChainCloseTimeout * s
+                    _ => feedH - 30f * s
                 };
                 OsdZoomBar(feedW, s, barY);
             }
@@ -769,7 +769,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject {
         StartOfRound round = StartOfRound.Instance;
         int daysSpent = round.gameStats != null ? round.gameStats.daysSpent : 0;
         var date = new DateTime(1986, 1, 1).AddDays(daysSpent);
-        var text = date.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture).ToUpperInvariant() + string.Format(".{0:00} {1}", date.Day, date.Year);
-        return text;
+        var stamp = date.ToString("MMM", System.Globalization.CultureInfo.InvariantCulture).ToUpperInvariant() + string.Format(".{0:00} {1}", date.Day, date.Year);
+        return stamp;
     }
 }
