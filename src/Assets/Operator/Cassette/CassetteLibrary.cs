@@ -56,8 +56,8 @@ internal static class CassetteLibrary
     private static readonly HashSet<string> _droppedMerges
         = new(StringComparer.OrdinalIgnoreCase);
 
-    private static readonly NamespacedKey LibraryKey = NamespacedKey.From("ralnotra", "cassette_library");
-    private static readonly NamespacedKey RedirectsKey = NamespacedKey.From("ralnotra", "cassette_merged_redirects");
+    private static readonly NamespacedKey LibraryKey = NamespacedKey.From(Constants.PluginMetadata.ContentNamespace, "cassette_library");
+    private static readonly NamespacedKey RedirectsKey = NamespacedKey.From(Constants.PluginMetadata.ContentNamespace, "cassette_merged_redirects");
     private static bool _loaded;
 
     /// <summary>
@@ -829,7 +829,7 @@ internal static class CassetteLibrary
 
         // Every folder a recording may be written to, plus each lobby folder below.
         List<string> folders = [persistentDir,
-                                Path.Combine(persistentDir, "Unsaved"),
+                                Path.Combine(persistentDir, Constants.Recording.UnsavedFolderName),
                                 Path.Combine(persistentDir, "Received")];
 
         int deleted = 0;
