@@ -8,7 +8,7 @@ namespace Operator.Cassette;
 
 internal static class CassetteRegistrar
 {
-    private static readonly NamespacedKey<DawnItemInfo> ItemKey = NamespacedKey<DawnItemInfo>.From("ralnotra", "video_cassette");
+    private static readonly NamespacedKey<DawnItemInfo> ItemKey = NamespacedKey<DawnItemInfo>.From(Constants.PluginMetadata.ContentNamespace, Constants.Cassette.ItemKey);
     public static Item CassetteItemSO { get; private set; } = null!;
     public static GameObject CassettePrefab { get; private set; } = null!;
 
@@ -17,7 +17,7 @@ internal static class CassetteRegistrar
         if (!AssetsLoader.TryLoadBundle())
             return;
 
-        var itemInstance = AssetsLoader.LoadOptionalAsset<Item>("CassetteItem");
+        var itemInstance = AssetsLoader.LoadOptionalAsset<Item>(Constants.Cassette.ItemAssetName);
         if (itemInstance == null)
         {
             Plugin.Log.LogError("Cassette item 'CassetteItem' is missing from the bundle. Cassettes are disabled.");
@@ -27,7 +27,7 @@ internal static class CassetteRegistrar
         var spawnPrefab = itemInstance.spawnPrefab;
         if (spawnPrefab == null)
         {
-            spawnPrefab = AssetsLoader.LoadOptionalAsset<GameObject>("Cassette");
+            spawnPrefab = AssetsLoader.LoadOptionalAsset<GameObject>(Constants.Cassette.PrefabAssetName);
             if (spawnPrefab != null)
                 itemInstance.spawnPrefab = spawnPrefab;
         }
