@@ -46,15 +46,15 @@ internal static class CassetteShellColor
         const int bands = 8;
         const float eps = 0.04f;
         var shift = 0f;
-        if (misprint) shift = tier == CassetteTier.Common ? -0.3f : 0.3f;
+        if (misprint) shift = tier == CassetteTier.Common ? -Constants.Cassette.MisprintRowShift : Constants.Cassette.MisprintRowShift;
         var st = new Vector4(1f, (1f - 2f * eps) / bands, 0f, (bands - 1 - (int)tier + eps + shift) / bands);
 
         target.GetPropertyBlock(Block);
         Block.SetColor(BaseColorId, color);
         Block.SetColor(ColorId, color);
         Block.SetVector(BaseMapStId, st);
-        Block.SetFloat(MetallicId, tier == CassetteTier.Gold ? 0.45f : tier == CassetteTier.Holo ? 0.35f : 0f);
-        Block.SetFloat(SmoothnessId, tier == CassetteTier.Gold ? 0.65f : tier == CassetteTier.Holo ? 0.8f : 0.4f);
+        Block.SetFloat(MetallicId, tier == CassetteTier.Gold ? Constants.Cassette.GoldMetallic : tier == CassetteTier.Holo ? Constants.Cassette.HoloMetallic : 0f);
+        Block.SetFloat(SmoothnessId, tier == CassetteTier.Gold ? Constants.Cassette.GoldSmoothness : tier == CassetteTier.Holo ? Constants.Cassette.HoloSmoothness : Constants.Cassette.StripeSmoothness);
         target.SetPropertyBlock(Block);
     }
 
@@ -63,7 +63,7 @@ internal static class CassetteShellColor
         if (root == null) return null;
 
         foreach (var t in root.GetComponentsInChildren<Transform>(true))
-            if (t != null && string.Equals(t.name, "cassettecolor", StringComparison.OrdinalIgnoreCase))
+            if (t != null && string.Equals(t.name, Constants.Cassette.ColorObjectName, StringComparison.OrdinalIgnoreCase))
                 return t.GetComponent<Renderer>();
 
         return null;
@@ -71,7 +71,7 @@ internal static class CassetteShellColor
 
     private static int HueBucket(string cassetteId)
     {
-        return (int)(Fnv1a(cassetteId ?? string.Empty) % 12);
+        return (int)(Fnv1a(cassetteId ?? string.Empty) % Constants.Cassette.ColorHueBuckets);
     }
 
     public static bool IsMisprint(string cassetteId)
@@ -81,22 +81,22 @@ internal static class CassetteShellColor
 
     public static CassetteTier GetTier(int value)
     {
-        if (value >= 400) return CassetteTier.Holo;
-        if (value >= 250) return CassetteTier.Gold;
-        if (value >= 150) return CassetteTier.Legendary;
-        if (value >= 80) return CassetteTier.Rare;
-        if (value >= 30) return CassetteTier.Uncommon;
+        if (value >= Constants.Cassette.ColorHoloValue) return CassetteTier.Holo;
+        if (value >= Constants.Cassette.ColorGoldValue) return CassetteTier.Gold;
+        if (value >= Constants.Cassette.ColorLegendaryValue) return CassetteTier.Legendary;
+        if (value >= Constants.Cassette.ColorRareValue) return CassetteTier.Rare;
+        if (value >= Constants.Cassette.ColorUncommonValue) return CassetteTier.Uncommon;
         return CassetteTier.Common;
     }
 
     public static string GetVariantKey(string cassetteId, int value)
     {
-        if (IsMisprint(cassetteId)) return "x00";
+        if (IsMisprint(cassetteId)) return Constants.Cassette.IconMisprintKey;
 
         return GetTier(value) switch {
-            CassetteTier.Holo => "h00",
-            CassetteTier.Gold => "g00",
-            CassetteTier.Legendary => "l00",
+            CassetteTier.Holo => Constants.Cassette.IconHoloKey,
+            CassetteTier.Gold => Constants.Cassette.IconGoldKey,
+            CassetteTier.Legendary => Constants.Cassette.IconLegendaryKey,
             CassetteTier.Rare => $"r{HueBucket(cassetteId):00}",
             CassetteTier.Uncommon => $"u{HueBucket(cassetteId):00}",
             _ => $"c{HueBucket(cassetteId):00}"
