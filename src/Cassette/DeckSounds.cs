@@ -38,7 +38,7 @@ namespace Operator.Cassette
             {
                 foreach (UnlockableItem unlockable in start.unlockablesList.unlockables)
                 {
-                    if (unlockable is null || unlockable.unlockableName != "Microwave" || unlockable.prefabObject == null)
+                    if (unlockable is null || unlockable.unlockableName != Constants.Television.MicrowaveUnlockable || unlockable.prefabObject == null)
                     {
                         continue;
                     }
@@ -57,7 +57,7 @@ namespace Operator.Cassette
             {
                 foreach (Item item in start.allItemsList.itemsList)
                 {
-                    if (item == null || item.itemName != "Boombox" || item.spawnPrefab == null)
+                    if (item == null || item.itemName != Constants.Television.BoomboxItem || item.spawnPrefab == null)
                     {
                         continue;
                     }
@@ -116,17 +116,17 @@ namespace Operator.Cassette
 
             if (Load == null)
             {
-                Load = Lookup(byName, "MicrowaveClose");
+                Load = Lookup(byName, Constants.Television.LoadClip);
             }
 
             if (Eject == null)
             {
-                Eject = Lookup(byName, "BoomboxStop");
+                Eject = Lookup(byName, Constants.Television.EjectClip);
             }
 
             if (Motor == null)
             {
-                Motor = Lookup(byName, "MicrowaveWhir");
+                Motor = Lookup(byName, Constants.Television.MotorClip);
             }
         }
 
