@@ -103,7 +103,7 @@ internal sealed class EnemyBountyTracker
         if (string.IsNullOrEmpty(breakdown)) return rows;
 
         string[] entries = breakdown.Split(';');
-        for (int i = 0; i < entries.Length && rows.Count < 256; i++)
+        for (int i = 0; i < entries.Length && rows.Count < Constants.Bounty.MaxRows; i++)
         {
             string[] f = entries[i].Split('=');
             if (f.Length < 4 || f.Length > 6) continue;
@@ -129,11 +129,11 @@ internal sealed class EnemyBountyTracker
             rows.Add(new EnemyRow(
                 f[0] == "b",
                 f[1],
-                Mathf.Clamp(secs, 0f, 3600f),
+                Mathf.Clamp(secs, 0f, Constants.Bounty.MaxRowTime),
                 packed & (trusted
                     ? KillFlag | FirstFlag | SharedFlag
                     : ClientFlags),
-                Mathf.Clamp(danger, 0.75f, 2f),
+                Mathf.Clamp(danger, Constants.Bounty.MinDanger, Constants.Bounty.MaxDanger),
                 Mathf.Clamp01(frame)));
         }
         return rows;
@@ -175,14 +175,14 @@ internal sealed class EnemyBountyTracker
         foreach (KeyValuePair<string, TypeShot> kv in best)
         {
             CassetteBountyConfig.TryGetBounty(kv.Key, out int bounty);
-            float mult = 1f + 0.25f * kv.Value.Frame;
-            if ((kv.Value.Flags & KillFlag) != 0) mult += 1f;   // killed it
-            if ((kv.Value.Flags & FirstFlag) != 0) mult += 1f;   // first footage of this type
-            if ((kv.Value.Flags & SharedFlag) != 0) mult += 0.15f;  // 2+ types in one clip
+            float mult = 1f + Constants.Bounty.FramingBonus * kv.Value.Frame;
+            if ((kv.Value.Flags & KillFlag) != 0) mult += Constants.Bounty.KillBonus;   // killed it
+            if ((kv.Value.Flags & FirstFlag) != 0) mult += Constants.Bounty.FirstFootageBonus;   // first footage of this type
+            if ((kv.Value.Flags & SharedFlag) != 0) mult += Constants.Bounty.SharedShotBonus;  // 2+ types in one clip
             total += bounty * kv.Value.Danger * mult;
         }
 
-        float penaltyKeep = 1f - Mathf.Clamp(VideoCameraConfig.DeadBodyPenalty.Value, 0, 100) / 100f;
+        float penaltyKeep = 1f - Mathf.Clamp(VideoCameraConfig.DeadBodyPenalty.Value, Constants.ConfigRanges.DeadBodyPenaltyMin, Constants.ConfigRanges.DeadBodyPenaltyMax) / 100f;
         total *= Mathf.Pow(penaltyKeep, bodies);
 
         return VideoCameraConfig.FlatBaseValue.Value + Mathf.Max(0, Mathf.RoundToInt(total));
@@ -272,7 +272,7 @@ internal sealed class EnemyBountyTracker
     internal static float GetDanger()
     {
         if (_levelScrap <= 0f) return 1f;
-        return Mathf.Clamp(_levelScrap / 575f, 0.75f, 2f);
+        return Mathf.Clamp(_levelScrap / Constants.Bounty.DangerReference, Constants.Bounty.MinDanger, Constants.Bounty.MaxDanger);
     }
 
     readonly Dictionary<int, EnemyRecord> _records = new Dictionary<int, EnemyRecord>();
@@ -348,7 +348,7 @@ internal sealed class EnemyBountyTracker
                 // ragdoll's continued visibility does not spawn a separate entry or keep adding
                 // seconds.
                 if (record != null && !record.Killed &&
-                    now - record.LastSeenTime <= 2.5f)
+                    now - record.LastSeenTime <= Constants.Bounty.KillWindow)
                     record.Killed = true;
                 continue;
             }
@@ -358,7 +358,7 @@ internal sealed class EnemyBountyTracker
             Bounds bounds = boundsNullable.Value;
 
             float distToCenter = Vector3.Distance(camPos, bounds.center);
-            if (distToCenter > 45f) continue;
+            if (distToCenter > Constants.Bounty.MaxDistance) continue;
             if (losMask != 0 && Physics.Linecast(camPos, bounds.center, losMask, QueryTriggerInteraction.Ignore)) continue;
 
             if (record == null)
@@ -467,7 +467,7 @@ internal sealed class EnemyBountyTracker
             Bounds bounds = boundsNullable.Value;
 
             float distToCenter = Vector3.Distance(camPos, bounds.center);
-            if (distToCenter > 45f) continue;
+            if (distToCenter > Constants.Bounty.MaxDistance) continue;
             if (losMask != 0 && Physics.Linecast(camPos, bounds.center, losMask, QueryTriggerInteraction.Ignore)) continue;
 
             int id = body.GetInstanceID();
