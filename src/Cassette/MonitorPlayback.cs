@@ -161,7 +161,7 @@ namespace Operator.Cassette
             _reapplyCount++;
             if (now >= _nextReapplyLog)
             {
-                _nextReapplyLog = now + 5d;
+                _nextReapplyLog = now + Constants.Monitor.ReapplyLogCooldown;
                 Plugin.Log.LogDebug($"Reapplied the cassette feed to monitor {_monitorIndex} {_reapplyCount} times.");
             }
         }
@@ -174,7 +174,7 @@ namespace Operator.Cassette
                 return;
             }
 
-            if (now < _bindTime + 2d)
+            if (now < _bindTime + Constants.Monitor.StateReportDelay)
             {
                 return;
             }
@@ -195,7 +195,7 @@ namespace Operator.Cassette
 
         private static bool PrepareTimedOut(double now)
         {
-            return _player != null && !_player.isPrepared && now >= _bindTime + 8d;
+            return _player != null && !_player.isPrepared && now >= _bindTime + Constants.Monitor.PrepareTimeout;
         }
 
         private static void OnPrepared(VideoPlayer vp)
