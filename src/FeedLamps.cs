@@ -30,7 +30,7 @@ internal sealed class FeedLamps
     public void Update(Camera cam, Transform item, Transform holder, bool outside)
     {
         float time = Time.time;
-        if (time - _cacheAt > 2f)
+        if (time - _cacheAt > Constants.Cracks.LampRescan)
         {
             RefreshCache(time);
         }
@@ -40,7 +40,7 @@ internal sealed class FeedLamps
         int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
         _outside = outside;
 
-        if (time - _rankAt > 0.2f)
+        if (time - _rankAt > Constants.Cracks.LampRank)
         {
             Rank(pos, item, view, holder, mask, time);
         }
@@ -169,7 +169,7 @@ internal sealed class FeedLamps
     private void Publish(Transform view, Vector3 pos)
     {
         int n = 0;
-        float fade = Time.deltaTime * 4f;
+        float fade = Time.deltaTime * Constants.Cracks.LampFade;
         const float reinhardWhite = 1.5f;
 
         Array.Clear(_dirs, 0, Slots);
@@ -225,14 +225,14 @@ internal sealed class FeedLamps
                 return false;
             }
             dir = -light.transform.forward;
-            radius = 0.27f * Mathf.Deg2Rad;
-            response = (1f - Mathf.Exp(-light.intensity * dimmer / 2f)) * 1.2f;
+            radius = Constants.Cracks.SunRadius * Mathf.Deg2Rad;
+            response = (1f - Mathf.Exp(-light.intensity * dimmer / Constants.Cracks.SunRef)) * Constants.Cracks.SunGain;
         }
         else
         {
             Vector3 offset = light.transform.position - pos;
             float dist = offset.magnitude;
-            if (dist < 0.6f || dist >= light.range)
+            if (dist < Constants.Cracks.LampNear || dist >= light.range)
             {
                 return false;
             }
@@ -249,10 +249,10 @@ internal sealed class FeedLamps
             t *= t;
             t *= t;
             float falloff = (1f - t) * (1f - t) / Mathf.Max(dist * dist, 1f);
-            response = (1f - Mathf.Exp(-light.intensity * dimmer / 600f)) * falloff * 8f;
-            radius = Mathf.Clamp(Mathf.Atan(0.15f / dist), 0.5f * Mathf.Deg2Rad, 4f * Mathf.Deg2Rad);
+            response = (1f - Mathf.Exp(-light.intensity * dimmer / Constants.Cracks.LampRef)) * falloff * Constants.Cracks.LampGain;
+            radius = Mathf.Clamp(Mathf.Atan(Constants.Cracks.LampSize / dist), Constants.Cracks.LampMinRadius * Mathf.Deg2Rad, Constants.Cracks.LampMaxRadius * Mathf.Deg2Rad);
         }
-        if (response < 0.01f)
+        if (response < Constants.Cracks.LampFloor)
         {
             return false;
         }
