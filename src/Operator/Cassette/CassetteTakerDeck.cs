@@ -56,7 +56,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 
 	int _snapshotSeen = -1;
 
-	readonly int _reelSpeedHash = Animator.StringToHash("ReelSpeed");
+	readonly int _reelSpeedHash = Animator.StringToHash(Constants.Television.ReelSpeedParameter);
 
 	int _clockKey = int.MinValue;
 
@@ -94,17 +94,17 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 	{
 		_tv = tv;
 		_animator = GetComponent<Animator>();
-		_hasReelSpeed = HasParameter("ReelSpeed");
+		_hasReelSpeed = HasParameter(Constants.Television.ReelSpeedParameter);
 
-		_slot = WireTrigger("insert", OnSlot, "Insert cassette : [E]");
-		_startStop = WireTrigger("startstop", OnPlayStop, "Play : [E]");
-		_pauseResume = WireTrigger("pasres", OnPauseResume, "Pause : [E]");
-		WireTrigger("speedu", OnSpeedUp, "Speed up : [E]");
-		WireTrigger("speedd", OnSpeedDown, "Speed down : [E]");
+		_slot = WireTrigger(Constants.Television.TriggerInsert, OnSlot, "Insert cassette : [E]");
+		_startStop = WireTrigger(Constants.Television.TriggerStartStop, OnPlayStop, "Play : [E]");
+		_pauseResume = WireTrigger(Constants.Television.TriggerPauseResume, OnPauseResume, "Pause : [E]");
+		WireTrigger(Constants.Television.TriggerSpeedUp, OnSpeedUp, "Speed up : [E]");
+		WireTrigger(Constants.Television.TriggerSpeedDown, OnSpeedDown, "Speed down : [E]");
 
-		InteractTrigger volume = WireTrigger("volume", null, "Volume : [Scroll]");
-		_volumeTrigger = volume != null ? volume.transform : transform.Find("volume");
-		_volumeKnob = transform.Find("volumescroll");
+		InteractTrigger volume = WireTrigger(Constants.Television.TriggerVolume, null, "Volume : [Scroll]");
+		_volumeTrigger = volume != null ? volume.transform : transform.Find(Constants.Television.TriggerVolume);
+		_volumeKnob = transform.Find(Constants.Television.VolumeKnobObjectName);
 		if (_volumeKnob != null)
 		{
 			_knobRest = _volumeKnob.localRotation;
@@ -117,7 +117,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 			_knobPivotLocal = knobMesh != null && knobMesh.sharedMesh != null
 				? transform.InverseTransformPoint(_volumeKnob.TransformPoint(knobMesh.sharedMesh.bounds.center))
 				: _volumeKnob.localPosition;
-			_volumeArrow = transform.Find("arrow");
+			_volumeArrow = transform.Find(Constants.Television.VolumeArrowObjectName);
 			if (_volumeArrow != null)
 			{
 				_arrowRestPos = _volumeArrow.localPosition;
@@ -128,8 +128,8 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 			UpdateKnobRotation(TelevisionPlayback.LocalVolume);
 		}
 
-		_frame1 = transform.Find("frame1");
-		_frame2 = transform.Find("frame2");
+		_frame1 = transform.Find(Constants.Television.Frame1ObjectName);
+		_frame2 = transform.Find(Constants.Television.Frame2ObjectName);
 		_slotMidLocal = _frame1 != null && _frame2 != null
 			? transform.InverseTransformPoint((_frame1.position + _frame2.position) * 0.5f)
 			: Vector3.zero;
@@ -244,17 +244,17 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 			CreateVisual(TelevisionPlayback.LoadedData);
 			_slideT = 1f;
 			PositionVisual(1f);
-			PlayState("LoadIn", 1f);
+			PlayState(Constants.Television.StateLoadIn, 1f);
 		}
 		else
 		{
-			PlayState("LoadOut", 1f);
+			PlayState(Constants.Television.StateLoadOut, 1f);
 		}
 
 		_playKeyDown = TelevisionCoWatch.IsPlayRequested;
 		_pauseKeyDown = _playKeyDown && TelevisionCoWatch.IsPaused;
-		PlayState(_playKeyDown ? "stopb" : "stopbUp", 1f);
-		PlayState(_pauseKeyDown ? "resumeb" : "resumebUp", 1f);
+		PlayState(_playKeyDown ? Constants.Television.StateStop : Constants.Television.StateStopUp, 1f);
+		PlayState(_pauseKeyDown ? Constants.Television.StateResume : Constants.Television.StateResumeUp, 1f);
 		if (_animator != null)
 		{
 			_animator.Update(0f); // apply the key states now — next frame is LateUpdate
@@ -272,19 +272,19 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 		{
 			_lastLoaded = loaded;
 			_lastSpeed = speed;
-			Echo("ejectb");
+			Echo(Constants.Television.StateEject);
 			if (loaded)
 			{
 				CreateVisual(TelevisionPlayback.LoadedData);
 				_slideT = 0f;
-				KickFlaps(3.5f);
-				PlayState("LoadIn", 0f);
+				KickFlaps(Constants.Television.FlapInsertOpenSpeed);
+				PlayState(Constants.Television.StateLoadIn, 0f);
 			}
 			else
 			{
 				DestroyVisual();
-				KickFlaps(-8f);
-				PlayState("LoadOut", 0f);
+				KickFlaps(-Constants.Television.FlapEjectOpenSpeed);
+				PlayState(Constants.Television.StateLoadOut, 0f);
 			}
 
 			return;
@@ -295,7 +295,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 			return;
 		}
 
-		Echo(speed > _lastSpeed ? "speedup" : "speeddown");
+		Echo(speed > _lastSpeed ? Constants.Television.StateSpeedUp : Constants.Television.StateSpeedDown);
 		_lastSpeed = speed;
 	}
 
@@ -315,12 +315,12 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 	{
 		DeckSounds.Init();
 		AudioSource template = _tv != null ? _tv.tvSFX : null;
-		_keySound = CreateSound("DeckKeys", template);
-		_mechSound = CreateSound("DeckMech", template);
-		_motorSound = CreateSound("DeckMotor", template);
+		_keySound = CreateSound(Constants.Television.KeySoundObjectName, template);
+		_mechSound = CreateSound(Constants.Television.MechSoundObjectName, template);
+		_motorSound = CreateSound(Constants.Television.MotorSoundObjectName, template);
 		_motorSound.loop = true;
 		_motorSound.clip = DeckSounds.Motor;
-		_motorSound.volume = 0.24f;
+		_motorSound.volume = Constants.Television.MotorVolume;
 	}
 
 	AudioSource CreateSound(string name, AudioSource template)
@@ -334,8 +334,8 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 		source.dopplerLevel = 0f;
 		source.spread = 0f;
 		source.rolloffMode = AudioRolloffMode.Linear;
-		source.minDistance = 1f;
-		source.maxDistance = 14f;
+		source.minDistance = Constants.Television.SoundMinDistance;
+		source.maxDistance = Constants.Television.SoundMaxDistance;
 		if (template != null)
 		{
 			source.outputAudioMixerGroup = template.outputAudioMixerGroup;
@@ -348,19 +348,19 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 	{
 		switch (state)
 		{
-			case "LoadIn":
-				PlayOneShot(_mechSound, DeckSounds.Load, 0.9f);
+			case Constants.Television.StateLoadIn:
+				PlayOneShot(_mechSound, DeckSounds.Load, Constants.Television.LoadVolume);
 				break;
-			case "LoadOut":
-				PlayOneShot(_mechSound, DeckSounds.Eject, 0.9f);
+			case Constants.Television.StateLoadOut:
+				PlayOneShot(_mechSound, DeckSounds.Eject, Constants.Television.EjectVolume);
 				break;
-			case "ejectb":
-			case "stopbUp":
-			case "resumebUp":
-			case "speedup":
-			case "stopb":
-			case "resumeb":
-			case "speeddown":
+			case Constants.Television.StateEject:
+			case Constants.Television.StateStopUp:
+			case Constants.Television.StateResumeUp:
+			case Constants.Television.StateSpeedUp:
+			case Constants.Television.StateStop:
+			case Constants.Television.StateResume:
+			case Constants.Television.StateSpeedDown:
 				PlayKey();
 				break;
 		}
@@ -374,7 +374,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 			return;
 		}
 
-		PlayOneShot(_keySound, keys[UnityEngine.Random.Range(0, keys.Length)], 0.7f);
+		PlayOneShot(_keySound, keys[UnityEngine.Random.Range(0, keys.Length)], Constants.Television.KeyVolume);
 	}
 
 	static void PlayOneShot(AudioSource source, AudioClip clip, float volume)
@@ -459,7 +459,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 		}
 
 		_clockKey = key;
-		_clockText = key == -1 ? "12:00" : key == -2 ? string.Empty : FormatClock(key);
+		_clockText = key == -1 ? Constants.Television.IdleClock : key == -2 ? string.Empty : FormatClock(key);
 		return _clockText;
 	}
 
@@ -482,20 +482,20 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 
 	void CacheLamp()
 	{
-		Transform lens = transform.Find("lampLens");
+		Transform lens = transform.Find(Constants.Television.LampObjectName);
 		MeshRenderer renderer = lens != null ? lens.GetComponent<MeshRenderer>() : null;
 		if (renderer == null || renderer.sharedMaterial == null)
 		{
 			return;
 		}
 
-		if (!renderer.sharedMaterial.HasProperty("_EmissiveColor"))
+		if (!renderer.sharedMaterial.HasProperty(Constants.Television.LampEmissiveColor))
 		{
 			return;
 		}
 
 		_lampMaterial = renderer.material; // per-instance copy, destroyed with the deck
-		_lampColor = _lampMaterial.GetColor("_EmissiveColor");
+		_lampColor = _lampMaterial.GetColor(Constants.Television.LampEmissiveColor);
 	}
 
 	void SetLamp(bool lit)
@@ -506,7 +506,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 		}
 
 		_lampLit = lit;
-		_lampMaterial.SetColor("_EmissiveColor", lit ? _lampColor : Color.black);
+		_lampMaterial.SetColor(Constants.Television.LampEmissiveColor, lit ? _lampColor : Color.black);
 	}
 
 	void SyncKeys()
@@ -515,14 +515,14 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 		if (down != _playKeyDown)
 		{
 			_playKeyDown = down;
-			PlayState(down ? "stopb" : "stopbUp");
+			PlayState(down ? Constants.Television.StateStop : Constants.Television.StateStopUp);
 		}
 
 		bool paused = down && TelevisionCoWatch.IsPaused;
 		if (paused != _pauseKeyDown)
 		{
 			_pauseKeyDown = paused;
-			PlayState(paused ? "resumeb" : "resumebUp");
+			PlayState(paused ? Constants.Television.StateResume : Constants.Television.StateResumeUp);
 		}
 	}
 
@@ -551,7 +551,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 
 	void OnSlot(PlayerControllerB player)
 	{
-		Press("ejectb");
+		Press(Constants.Television.StateEject);
 		if (TelevisionCoWatch.HasLoaded)
 		{
 			TelevisionCoWatch.RequestEject();
@@ -626,13 +626,13 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 
 	void OnSpeedUp(PlayerControllerB player)
 	{
-		Press("speedup");
+		Press(Constants.Television.StateSpeedUp);
 		TelevisionCoWatch.RequestSpeed(StepSpeed(1));
 	}
 
 	void OnSpeedDown(PlayerControllerB player)
 	{
-		Press("speeddown");
+		Press(Constants.Television.StateSpeedDown);
 		TelevisionCoWatch.RequestSpeed(StepSpeed(-1));
 	}
 
@@ -688,7 +688,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 			return;
 		}
 
-		float next = Mathf.Clamp(TelevisionPlayback.LocalVolume + Mathf.Sign(scroll) * 0.1f, 0.1f, 1f);
+		float next = Mathf.Clamp(TelevisionPlayback.LocalVolume + Mathf.Sign(scroll) * Constants.Television.VolumeStep, Constants.Television.VolumeMin, 1f);
 		TelevisionPlayback.SetLocalVolume(next);
 		UpdateKnobRotation(next);
 	}
@@ -709,8 +709,8 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 			return;
 		}
 
-		float normalized = (Mathf.Clamp(volume, 0.1f, 1f) - 0.1f) / 0.1f; // one detent per 0.1 volume
-		float target = 144f - 32f * normalized;
+		float normalized = (Mathf.Clamp(volume, Constants.Television.VolumeMin, 1f) - Constants.Television.VolumeMin) / Constants.Television.VolumeStep; // one detent per 0.1 volume
+		float target = Constants.Television.VolumeMinAngle - Constants.Television.VolumeStepAngle * normalized;
 		float dial = _dialRestAngle - target;
 		Quaternion q = Quaternion.AngleAxis(dial, _knobAxisLocal);
 		_volumeKnob.localRotation = q * _knobRest;
@@ -729,7 +729,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 			return;
 		}
 
-		_slideT = Mathf.MoveTowards(_slideT, 1f, Time.deltaTime / Mathf.Max(0.05f, 1.3f));
+		_slideT = Mathf.MoveTowards(_slideT, 1f, Time.deltaTime / Mathf.Max(0.05f, Constants.Television.InsertSlideTime));
 		PositionVisual(_slideT);
 	}
 
@@ -806,18 +806,18 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 
 		GetSlotGeometry(out Vector3 mid, out Vector3 outward, out Quaternion rot);
 
-		Vector3 start = mid + outward * 0.22f;
-		Vector3 end = mid - outward * 0.119f;
+		Vector3 start = mid + outward * Constants.Television.SlotOutsideOffset;
+		Vector3 end = mid - outward * Constants.Television.SlotInsideDepth;
 
-		float inPart = Settle(t, 0.08f, 0.57f);
-		float seat = Settle(t, 0.45f, 0.77f);
+		float inPart = Settle(t, Constants.Television.InsertDrawStart, Constants.Television.InsertDrawEnd);
+		float seat = Settle(t, Constants.Television.InsertDropStart, Constants.Television.InsertDropEnd);
 
 		Vector3 pos = Vector3.LerpUnclamped(start, end, inPart);
-		pos -= transform.up * (0.028f * seat);
+		pos -= transform.up * (Constants.Television.BasketDrop * seat);
 
 		// Handoff shake: the cassette body wobbles slightly while it slides in.
 		float contact = inPart * (1f - inPart) * 4f;
-		float dz = Mathf.Sin((Time.time + _wobbleSeed) * 56f) * 0.0004f * contact;
+		float dz = Mathf.Sin((Time.time + _wobbleSeed) * Constants.Television.InsertBuzzRate) * Constants.Television.InsertBuzzAmplitude * contact;
 		pos += transform.up * dz;
 
 		_visual.transform.SetPositionAndRotation(pos, rot);
@@ -863,8 +863,8 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 		flap.SetParent(pivot, true);
 
 		Rigidbody body = pivot.gameObject.AddComponent<Rigidbody>();
-		body.mass = 0.06f;
-		body.angularDrag = 2.5f;
+		body.mass = Constants.Television.FlapMass;
+		body.angularDrag = Constants.Television.FlapAngularDrag;
 		body.useGravity = false;
 		body.interpolation = RigidbodyInterpolation.Interpolate;
 
@@ -874,12 +874,12 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 		joint.axis = Constants.Television.FlapHingeAxis * dirSign;
 		joint.anchor = UnityEngine.Vector3.zero;
 		joint.useLimits = true;
-		joint.limits = new JointLimits { min = -60f, max = 60f };
+		joint.limits = new JointLimits { min = Constants.Television.FlapHingeMinAngle, max = Constants.Television.FlapHingeMaxAngle };
 		joint.useSpring = true;
 		joint.spring = new JointSpring
 		{
-			spring = 22f,
-			damper = 2.5f,
+			spring = Constants.Television.FlapHingeSpring,
+			damper = Constants.Television.FlapHingeDamper,
 			targetPosition = 0f
 		};
 		return joint;
@@ -924,7 +924,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 	{
 		GetSlotGeometry(out Vector3 mid, out Vector3 outward, out Quaternion r);
 		dir = outward;
-		pos = mid + outward * 0.22f;
+		pos = mid + outward * Constants.Television.SlotOutsideOffset;
 		rot = r;
 	}
 
@@ -940,7 +940,7 @@ internal sealed class CassetteTakerDeck : MonoBehaviour
 
 	void Echo(string state)
 	{
-		if (_pressedAt.TryGetValue(state, out float at) && Time.time - at < 0.75f)
+		if (_pressedAt.TryGetValue(state, out float at) && Time.time - at < Constants.Television.LocalPressHold)
 		{
 			return;
 		}
