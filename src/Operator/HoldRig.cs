@@ -30,10 +30,10 @@ namespace Operator
 
             _graph = PlayableGraph.Create("CameraHoldPose");
             _graph.SetTimeUpdateMode(DirectorUpdateMode.GameTime);
-            _output = AddOutput(animator, clip, "CameraHoldPose", 500);
+            _output = AddOutput(animator, clip, "CameraHoldPose", Constants.Camera.HoldSortingOrder);
             var left = AssetsLoader.HoldLeftClip;
             if (left != null)
-                _leftOutput = AddOutput(animator, left, "CameraHoldLeft", 501);
+                _leftOutput = AddOutput(animator, left, "CameraHoldLeft", Constants.Camera.HoldLeftSortingOrder);
             _graph.Play();
         }
 
@@ -67,13 +67,13 @@ namespace Operator
                     || _player.inSpecialInteractAnimation || _player.inVehicleAnimation
                     || _player.performingEmote;
                 bool localPlayer = StartOfRound.Instance.localPlayerController == _player;
-                float fade = override_ && localPlayer ? 0.06f : 0.25f;
+                float fade = override_ && localPlayer ? Constants.Camera.HoldReleaseTime : Constants.Camera.HoldBlendTime;
                 _weight = Mathf.MoveTowards(_weight, override_ ? 0f : 1f, Time.deltaTime / fade);
                 // The left hand follows the screen: opening snaps to it,
                 // closing eases back.
                 float target = item.ScreenOpenAmount;
                 _left = target >= _left ? target :
-                    Mathf.MoveTowards(_left, target, Time.deltaTime / 0.12f);
+                    Mathf.MoveTowards(_left, target, Time.deltaTime / Constants.Camera.HoldLeftReleaseTime);
             }
             _output.SetWeight(_weight);
             if (_leftOutput.IsOutputValid())
