@@ -140,7 +140,7 @@ namespace Operator
 		// The live feed renders RenderFps times a second, a far screen FarScreenRate times.
 		private bool ShouldRenderFeed(bool far)
 		{
-			double interval = 1.0 / (far ? Constants.Visual.FarScreenRate : Mathf.Clamp(VideoCameraConfig.RenderFps.Value, 24, 60));
+			double interval = 1.0 / (far ? Constants.Visual.FarScreenRate : Mathf.Clamp(VideoCameraConfig.RenderFps.Value, Constants.ConfigRanges.FeedRenderFpsMin, Constants.ConfigRanges.FeedRenderFpsMax));
 			_gapAllowance = interval;
 			double now = Time.unscaledTimeAsDouble;
 			if (interval != _lastInterval)
@@ -273,13 +273,13 @@ namespace Operator
             {
                 _underwaterWeight = 1f;
             }
-            else if (_underwaterWeight < 0.05f)
+            else if (_underwaterWeight < Constants.Visual.UnderwaterFadeFloor)
             {
                 _underwaterWeight = 0f;
             }
             else
             {
-                _underwaterWeight = Mathf.Lerp(_underwaterWeight, 0f, 10f * Time.deltaTime);
+                _underwaterWeight = Mathf.Lerp(_underwaterWeight, 0f, Constants.Visual.UnderwaterFade * Time.deltaTime);
             }
         }
 
@@ -315,7 +315,7 @@ namespace Operator
         private static void RefreshWaterVolumes()
         {
             float now = Time.realtimeSinceStartup;
-            if (_waterVolumesAt >= 0f && now - _waterVolumesAt < 5f)
+            if (_waterVolumesAt >= 0f && now - _waterVolumesAt < Constants.Visual.WaterRescanInterval)
             {
                 return;
             }
@@ -340,7 +340,7 @@ namespace Operator
             }
 
             float now = Time.time;
-            if (_cameraCoveredAt >= 0f && now - _cameraCoveredAt < 0.75f)
+            if (_cameraCoveredAt >= 0f && now - _cameraCoveredAt < Constants.Visual.CoverCheckInterval)
             {
                 return _cameraCovered;
             }
@@ -349,7 +349,7 @@ namespace Operator
             int cover = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
             Vector3 cameraPos = active.transform.position;
 
-            _cameraCovered = Physics.Raycast(cameraPos, Vector3.up, 100f, cover, QueryTriggerInteraction.Ignore);
+            _cameraCovered = Physics.Raycast(cameraPos, Vector3.up, Constants.Visual.CoverCheckDistance, cover, QueryTriggerInteraction.Ignore);
 
             return _cameraCovered;
         }
@@ -387,7 +387,7 @@ namespace Operator
 
             _weatherScanned = true;
             _scannedWeather = time.currentLevelWeather;
-            _weatherScanNextTime = Time.realtimeSinceStartup + 2f;
+            _weatherScanNextTime = Time.realtimeSinceStartup + Constants.Visual.WeatherScanInterval;
             _weatherAnchors.Clear();
             if (indoors || weatherChanged)
             {
@@ -662,7 +662,7 @@ namespace Operator
 
                 if (_weatherHeld.Count == 0)
                 {
-                    _weatherHoldRetryTime = Time.realtimeSinceStartup + 3f;
+                    _weatherHoldRetryTime = Time.realtimeSinceStartup + Constants.Visual.WeatherRetryDelay;
                     LogWeatherHold(string.IsNullOrEmpty(declinedBy)
                         ? "No weather effect can follow camera"
                         : "Weather cannot follow camera because of " + declinedBy);
@@ -838,7 +838,7 @@ namespace Operator
                     sources[j].enabled = false;
                 }
 
-                ApplyLayerRecursively(holder.transform, 31);
+                ApplyLayerRecursively(holder.transform, Constants.Visual.WeatherCameraLayer);
                 copy.SetActive(true);
                 holder.SetActive(true);
 
