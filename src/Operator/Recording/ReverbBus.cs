@@ -28,9 +28,9 @@ namespace Operator.Recording
         private float _decayAt = -1f;
 
         // The Unity main thread sets these and the audio thread reads them.
-        private volatile float _decayTime = 1.8f;
-        private volatile float _damping = 0.35f;
-        private volatile float _outputGain = 0.048f;
+        private volatile float _decayTime = Constants.Audio.ShadowReverbDecayInside;
+        private volatile float _damping = Constants.Audio.ShadowReverbDamping;
+        private volatile float _outputGain = Constants.Audio.ShadowReverbOutputGain;
 
         internal ReverbBus(int sampleRate, int maxFrames)
         {
@@ -47,7 +47,7 @@ namespace Operator.Recording
                 _allpassRight[i] = new Allpass(Scale(AllpassTuning[i] + StereoSpread));
             }
 
-            _preDelay = new float[Mathf.Max(1, (int)(0.02f * _rate))];
+            _preDelay = new float[Mathf.Max(1, (int)(Constants.Audio.ShadowReverbPreDelay * _rate))];
             _input = new float[Mathf.Max(1024, maxFrames)];
         }
 
@@ -59,9 +59,9 @@ namespace Operator.Recording
         // Called on the Unity thread.
         internal void SetRoom(bool inside)
         {
-            _decayTime = inside ? 1.8f : 0.6f;
-            _damping = 0.35f;
-            _outputGain = 0.048f * Mathf.Max(0f, VideoCameraConfig.EchoStrength.Value);
+            _decayTime = inside ? Constants.Audio.EchoIndoorDecay : Constants.Audio.EchoOutdoorDecay;
+            _damping = Constants.Audio.ShadowReverbDamping;
+            _outputGain = Constants.Audio.ShadowReverbOutputGain * Mathf.Max(0f, VideoCameraConfig.EchoStrength.Value);
         }
 
         // Audio thread only.
