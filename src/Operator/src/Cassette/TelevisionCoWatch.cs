@@ -497,16 +497,16 @@ namespace Operator.Cassette
             }
 
             deck.GetSlotPose(out Vector3 pos, out Quaternion rot, out Vector3 toss);
-            GameObject obj = UnityEngine.Object.Instantiate(
+            GameObject cassetteObject = UnityEngine.Object.Instantiate(
                 CassetteRegistrar.CassettePrefab, pos, rot);
-            if (!obj.TryGetComponent(out NetworkObject net))
+            if (!cassetteObject.TryGetComponent(out NetworkObject net))
             {
-                UnityEngine.Object.Destroy(obj);
+                UnityEngine.Object.Destroy(cassetteObject);
                 return;
             }
             net.Spawn();
 
-            CassetteItem item = obj.GetComponent<CassetteItem>();
+            CassetteItem item = cassetteObject.GetComponent<CassetteItem>();
             if (item == null) return;
 
             item.ServerSetMetadata(
@@ -528,15 +528,15 @@ namespace Operator.Cassette
             // toss does not apply.
             float upForce = 2f;
             float horizontalForce = 1.5f;
-            if (UnityEngine.Random.value < 0.08f)
+            if (UnityEngine.Random.value < Constants.Television.DeckEjectCrazyChance)
             {
-                upForce *= 2.5f;
-                horizontalForce *= 2.5f;
+                upForce *= Constants.Television.DeckEjectCrazyMultiplier;
+                horizontalForce *= Constants.Television.DeckEjectCrazyMultiplier;
             }
             bool tossed = false;
             try
             {
-                tossed = item.ServerBeginEjectToss(toss, horizontalForce, upForce, 0.18f, 6f);
+                tossed = item.ServerBeginEjectToss(toss, horizontalForce, upForce, Constants.Television.DeckEjectSettleVelocity, Constants.Television.DeckEjectSettleTimeout);
             }
             catch (Exception ex)
             {
