@@ -17,7 +17,7 @@ internal sealed class MicInjector : MonoBehaviour
     {
         for (var i = 0; i < count; i++) _queue.Enqueue(samples[i]);
         Interlocked.Add(ref _queued, count);
-        if (Volatile.Read(ref _queued) <= 12000) return;
+        if (Volatile.Read(ref _queued) <= Constants.Audio.MicQueueLimit) return;
 
         var keep = 3000;
         while (Volatile.Read(ref _queued) > keep && _queue.TryDequeue(out _))
