@@ -112,7 +112,7 @@ namespace Operator
 
             if (_screenRenderer == null)
             {
-                Transform screenT = FindDeepChild(transform, "screenplane");
+                Transform screenT = FindDeepChild(transform, Constants.Assets.ScreenRendererObjectName);
                 if (screenT != null) _screenRenderer = screenT.GetComponent<Renderer>();
                 if (_screenRenderer == null)
                 {
@@ -124,13 +124,13 @@ namespace Operator
             }
             if (_walletAnimation == null)
             {
-                Transform walletT = FindDeepChild(transform, "PocketHinge");
+                Transform walletT = FindDeepChild(transform, Constants.Assets.PocketObjectName);
                 if (walletT != null) _walletAnimation = walletT.GetComponent<Animation>();
             }
             FindWalletDecor();
             if (_circlesAnimation == null)
             {
-                Transform circlesT = FindDeepChild(transform, "FilmGroup");
+                Transform circlesT = FindDeepChild(transform, Constants.Assets.FilmObjectName);
                 if (circlesT != null)
                 {
                     _circlesAnimation = circlesT.GetComponent<Animation>();
@@ -138,7 +138,7 @@ namespace Operator
             }
             if (_shellAnimation == null)
             {
-                Transform shellT = FindDeepChild(transform, "ScreenGroup");
+                Transform shellT = FindDeepChild(transform, Constants.Assets.ScreenShellObjectName);
                 if (shellT != null)
                 {
                     _shellAnimation = shellT.GetComponent<Animation>();
@@ -146,7 +146,7 @@ namespace Operator
             }
             if (_screenHinge == null && _shellAnimation != null)
             {
-                _screenHinge = FindDeepChild(_shellAnimation.transform, "ScreenHinge");
+                _screenHinge = FindDeepChild(_shellAnimation.transform, Constants.Assets.ScreenHingeObjectName);
             }
             for (int i = 0; i < 5; i++)
             {
@@ -156,7 +156,7 @@ namespace Operator
             }
             if (_redLight == null)
             {
-                Transform flash = FindDeepChild(transform, "RedLight");
+                Transform flash = FindDeepChild(transform, Constants.Assets.RedLightObjectName);
                 if (flash != null) _redLight = flash.GetComponent<Light>() ?? flash.GetComponentInChildren<Light>(true);
             }
             if (!_redLightCaptured && _redLight != null)
@@ -169,11 +169,11 @@ namespace Operator
             }
             if (_backCameraAnchor == null)
             {
-                Transform webcamRoot = FindDeepChild(transform, "WebcamGroup");
+                Transform webcamRoot = FindDeepChild(transform, Constants.Assets.WebcamObjectName);
                 if (webcamRoot != null)
                 {
                     _webcamAnimation = webcamRoot.GetComponent<Animation>();
-                    _backCameraAnchor = FindDeepChild(webcamRoot, "webcamglass") ?? webcamRoot;
+                    _backCameraAnchor = FindDeepChild(webcamRoot, Constants.Assets.WebcamGlassObjectName) ?? webcamRoot;
                     _backCamera = webcamRoot.GetComponent<Camera>() ?? webcamRoot.GetComponentInChildren<Camera>(true);
                     if (_backCamera != null)
                     {
@@ -189,18 +189,18 @@ namespace Operator
 
             if (_redLightRenderer == null)
             {
-                Transform recordLamp = FindDeepChild(transform, "recordlamp");
+                Transform recordLamp = FindDeepChild(transform, Constants.Assets.RecordLampObjectName);
                 if (recordLamp != null) _redLightRenderer = recordLamp.GetComponent<Renderer>() ?? recordLamp.GetComponentInChildren<Renderer>(true);
             }
             if (_redLight2Renderer == null)
             {
-                Transform webcamLamp = FindDeepChild(transform, "webcamlamp");
+                Transform webcamLamp = FindDeepChild(transform, Constants.Assets.WebcamLampObjectName);
                 if (webcamLamp != null)
                 {
                     _redLight2Renderer = webcamLamp.GetComponent<Renderer>() ?? webcamLamp.GetComponentInChildren<Renderer>(true);
                     if (_redLight2 == null)
                     {
-                        Transform flash2 = FindDeepChild(webcamLamp, "RedLight2");
+                        Transform flash2 = FindDeepChild(webcamLamp, Constants.Assets.RedLight2ObjectName);
                         if (flash2 != null)
                         {
                             _redLight2 = flash2.GetComponent<Light>() ?? flash2.GetComponentInChildren<Light>(true);
@@ -211,7 +211,7 @@ namespace Operator
             }
             if (_tallyRenderer == null)
             {
-                Transform tail = FindDeepChild(transform, "tallyFront");
+                Transform tail = FindDeepChild(transform, Constants.Assets.TallyLampObjectName);
                 if (tail != null) _tallyRenderer = tail.GetComponent<Renderer>() ?? tail.GetComponentInChildren<Renderer>(true);
             }
             if (_audioSource == null)
@@ -225,7 +225,7 @@ namespace Operator
         private void SetupScreenGlow()
         {
             if (_screenGlowLight != null) return;
-            Transform glowTransform = FindDeepChild(transform, "ScreenLight");
+            Transform glowTransform = FindDeepChild(transform, Constants.Assets.ScreenLightObjectName);
             Light glowLight = glowTransform != null ? glowTransform.GetComponent<Light>() : null;
             if (glowTransform == null || glowLight == null)
             {
@@ -244,18 +244,18 @@ namespace Operator
             glowTransform.localScale = Vector3.one;
 
             glowLight.type = LightType.Spot;
-            glowLight.spotAngle = 150f;
+            glowLight.spotAngle = Constants.Visual.ScreenGlowSpotAngle;
             glowLight.color = Color.white;
             glowLight.useColorTemperature = false;
-            glowLight.range = 1.3f;
+            glowLight.range = Constants.Visual.ScreenGlowRange;
             glowLight.shadows = LightShadows.None;
 
             HDAdditionalLightData hdAdditional = glowTransform.GetComponent<HDAdditionalLightData>();
             if (hdAdditional != null)
             {
                 hdAdditional.affectsVolumetric = false;
-                hdAdditional.range = 1.3f;
-                hdAdditional.SetSpotAngle(150f, 10f);
+                hdAdditional.range = Constants.Visual.ScreenGlowRange;
+                hdAdditional.SetSpotAngle(Constants.Visual.ScreenGlowSpotAngle, 10f);
                 hdAdditional.enableSpotReflector = true;
                 hdAdditional.SetIntensity(0.1f, LightUnit.Lumen);
             }
@@ -270,19 +270,19 @@ namespace Operator
         {
             lamp.useColorTemperature = false;
             lamp.color = Constants.Visual.LampColor;
-            lamp.range = 0.02f;
+            lamp.range = Constants.Visual.LampRange;
 
             HDAdditionalLightData hdAdditional = lamp.GetComponent<HDAdditionalLightData>();
             if (hdAdditional != null)
             {
                 hdAdditional.color = Constants.Visual.LampColor;
-                hdAdditional.range = 0.02f;
+                hdAdditional.range = Constants.Visual.LampRange;
                 // Same unit as the glow above, 0.1 lumen.
-                hdAdditional.SetIntensity(0.1f, LightUnit.Lumen);
+                hdAdditional.SetIntensity(Constants.Visual.LampIntensity, LightUnit.Lumen);
             }
             else
             {
-                lamp.intensity = 0.1f;
+                lamp.intensity = Constants.Visual.LampIntensity;
             }
         }
 
@@ -291,24 +291,24 @@ namespace Operator
             if (_screenGlowLight == null) return;
             SampleFeedAmbient();
 
-            float blend = 1f - Mathf.Exp(-10f * Mathf.Max(0f, Time.deltaTime));
+            float blend = 1f - Mathf.Exp(-Constants.Visual.ScreenGlowResponseSpeed * Mathf.Max(0f, Time.deltaTime));
             _feedAmbient = Color.Lerp(_feedAmbient, _feedAmbientTarget, blend);
 
             float brightness = Mathf.Max(_feedAmbient.r, Mathf.Max(_feedAmbient.g, _feedAmbient.b));
             Color tint = Color.white;
-            float intensity = 0.1f;
-            if (brightness >= 0.0001f)
+            float intensity = Constants.Visual.ScreenGlowFloor;
+            if (brightness >= Constants.Visual.ScreenGlowDarkPeak)
             {
                 tint = new Color(
                     Mathf.LinearToGammaSpace(_feedAmbient.r / brightness),
                     Mathf.LinearToGammaSpace(_feedAmbient.g / brightness),
                     Mathf.LinearToGammaSpace(_feedAmbient.b / brightness),
                     1f);
-                intensity = Mathf.Max(60f * brightness, 0.1f);
+                intensity = Mathf.Max(Constants.Visual.ScreenGlowWhite * brightness, Constants.Visual.ScreenGlowFloor);
             }
 
             // Camera mode dims the glow.
-            if (_cameraMode.Value) intensity = Mathf.Min(intensity * 0.5f, 3f);
+            if (_cameraMode.Value) intensity = Mathf.Min(intensity * Constants.Visual.ScreenGlowSelfieScale, Constants.Visual.ScreenGlowSelfieMax);
 
             // Fades out as the screen closes.
             const float glowGateEdge = 0.6f;
@@ -392,7 +392,7 @@ namespace Operator
             CreateRawProbe();
             if (_rawProbeRt == null || _rawReadbackPending) return;
 
-            _nextRawSampleTime = now + 0.08f;
+            _nextRawSampleTime = now + Constants.Visual.RawSampleInterval;
             Graphics.Blit(_feedTexture, _rawProbeRt);
             _rawProbeRt.GenerateMips();
             _rawReadbackPending = true;
@@ -454,9 +454,9 @@ namespace Operator
         {
             if (_camcorderChecked) return _camcorderMat != null;
             _camcorderChecked = true;
-            Shader sh = AssetsLoader.LoadOptionalAsset<Shader>("Camcorder");
-            if (sh == null) return false;
-            _camcorderMat = new Material(sh) { name = "VC_Camcorder" };
+            Shader shader = AssetsLoader.LoadOptionalAsset<Shader>("Camcorder");
+            if (shader == null) return false;
+            _camcorderMat = new Material(shader) { name = "VC_Camcorder" };
             return true;
         }
 
@@ -526,7 +526,7 @@ namespace Operator
                                    VideoCameraConfig.GetEffect(VideoCameraConfig.Vignette);
             float barrelAmount = Mathf.Min(
                 L(0.06f, 0.09f) *
-                VideoCameraConfig.GetEffect(VideoCameraConfig.BarrelDistortion), 0.2f);
+                VideoCameraConfig.GetEffect(VideoCameraConfig.BarrelDistortion), Constants.Visual.BarrelMax);
             float chromaticPixels = L(0.0012f, 0.003f) *
                                     VideoCameraConfig.GetEffect(VideoCameraConfig.ChromaticAberration);
             float grainStrength = L(0.006f, 0.0225f) *
@@ -584,7 +584,7 @@ namespace Operator
                           cold != 0f || _glitchIntensity != 0f || breath != 0f || whiteBalance != Vector3.one;
             if (!active)
             {
-                if (++_camcorderIdleFrames > 120) ReleaseCamcorderRts();
+                if (++_camcorderIdleFrames > Constants.Visual.CamcorderIdleReleaseFrames) ReleaseCamcorderRts();
                 return;
             }
             _camcorderIdleFrames = 0;
