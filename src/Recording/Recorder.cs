@@ -389,7 +389,7 @@ namespace Operator.Recording
         async Task WatchPipesAsync(CancellationToken token)
         {
             // Process start is much slower under Wine, so the deadline is longer there.
-            int limitMs = Wine.IsRunning ? 45000 : 15000;
+            int limitMs = Wine.IsRunning ? Constants.Recording.PipeConnectTimeoutWine : Constants.Recording.PipeConnectTimeout;
             try { await Task.Delay(limitMs, token).ConfigureAwait(false); } catch (OperationCanceledException) { return; }
             if (Volatile.Read(ref _pipesOpen) != 0 || _stopped) return;
             Plugin.Log.LogError($"FFmpeg did not open its pipes in {limitMs / 1000} s, this take cannot be recorded.");
@@ -457,9 +457,9 @@ namespace Operator.Recording
             string videoFilter = (_readbackWidth == width && _readbackHeight == height)
                 ? "-vf vflip"
                 : $"-vf scale={width}:{height}:force_original_aspect_ratio=decrease:force_divisible_by=2,pad={width}:{height}:(ow-iw)/2:(oh-ih)/2,setsar=1,vflip";
-            string fpsArg = "-fps_mode cfr";
+            string fpsArg = Constants.Recording.OutputSyncArg;
             string videoCodecArgs = $"-c:v {_videoCodec} -movflags +faststart {videoFilter} {videoArgs} {fpsArg}";
-            string shortestArg = VideoEncoder.HasShortestBuffer ? "-shortest -shortest_buf_duration 0.5" : "-shortest";
+            string shortestArg = VideoEncoder.HasShortestBuffer ? Constants.Recording.ShortestArg : Constants.Recording.ShortestPlainArg;
 
             var inputs = new List<FfmpegPipeInput>
             {
@@ -535,7 +535,7 @@ namespace Operator.Recording
 
         /// <summary>Takes not yet kept for a lobby.</summary>
         public static string GetUnsavedOutputDirectory() =>
-            Path.Combine(GetOutputDirectory(), "Unsaved");
+            Path.Combine(GetOutputDirectory(), Constants.Recording.UnsavedFolderName);
 
         /// <summary>Where files kept for the current lobby go.</summary>
         public static string GetLobbyOutputDirectory()
@@ -626,7 +626,7 @@ namespace Operator.Recording
             }
 
             lock (_encoderErrors)
-                if (_encoderErrors.Count < 20) _encoderErrors.Add(line);
+                if (_encoderErrors.Count < Constants.Recording.EncoderErrorLines) _encoderErrors.Add(line);
         }
 
         static void OnFfmpegStderr(string line)
@@ -658,7 +658,7 @@ namespace Operator.Recording
                 line.IndexOf("cannot", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 line.IndexOf("no such file", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                if (_stderrEchoed >= 8) return;
+                if (_stderrEchoed >= Constants.Recording.StderrEchoLimit) return;
                 _stderrEchoed++;
                 Plugin.Log.LogWarning("ffmpeg: " + line);
             }
@@ -837,7 +837,7 @@ namespace Operator.Recording
 
             // A take stopped right after it began still gets half a second of capture, bounded by the wall clock.
             const double minActiveSeconds = 0.5;
-            double wallLimit = minActiveSeconds + 15;
+            double wallLimit = minActiveSeconds + Constants.Recording.MinDurationGrace;
             while (_captureEnabled
                 && (_activeClock?.Elapsed.TotalSeconds ?? minActiveSeconds) < minActiveSeconds
                 && (_wallClock?.Elapsed.TotalSeconds ?? wallLimit) < wallLimit)
@@ -896,7 +896,7 @@ namespace Operator.Recording
 
                 long outputBytes = _outputPath != null && File.Exists(_outputPath)
                     ? new FileInfo(_outputPath).Length : 0L;
-                bool fileOk = outputBytes >= 1024;
+                bool fileOk = outputBytes >= Constants.Recording.MinOutputSize;
                 bool exitOk = _ffmpegExitCode == 0;
                 bool recordingOk = fileOk && exitOk;
 
