@@ -61,13 +61,13 @@ namespace Operator.Cassette
             if (mainObjectRenderer == null)
                 mainObjectRenderer = GetComponentInChildren<MeshRenderer>(false);
 
-            Renderer[] all2 = GetComponentsInChildren<Renderer>(true);
-            for (int i = 0; i < all2.Length; i++)
+            Renderer[] renderers = GetComponentsInChildren<Renderer>(true);
+            for (int i = 0; i < renderers.Length; i++)
             {
-                if (all2[i] == null) continue;
-                if (!all2[i].enabled) all2[i].enabled = true;
-                if (!all2[i].gameObject.activeSelf)
-                    all2[i].gameObject.SetActive(true);
+                if (renderers[i] == null) continue;
+                if (!renderers[i].enabled) renderers[i].enabled = true;
+                if (!renderers[i].gameObject.activeSelf)
+                    renderers[i].gameObject.SetActive(true);
             }
         }
 
@@ -348,14 +348,14 @@ namespace Operator.Cassette
 
             _arcGravity = Mathf.Max(0.01f, -Physics.gravity.y);
 
-            float dyLand = land.y - _arcStart.y + 0.05f;
+            float dyLand = land.y - _arcStart.y + Constants.Camera.EjectClearance;
             if (dyLand > 0f) up = Mathf.Max(up, Mathf.Sqrt(2f * _arcGravity * dyLand));
             _arcUp  = up;
 
             float apexY = up * up / (2f * _arcGravity) + _arcStart.y;
             float h     = Mathf.Max(0f, apexY - land.y);
             _arcAir     = up / _arcGravity + Mathf.Sqrt(2f * h / _arcGravity);
-            _arcHop     = 0.035f * Mathf.Clamp01(h);
+            _arcHop     = Constants.Camera.EjectHop * Mathf.Clamp01(h);
 
             _arcTime     = 0f;
             _arcLanded   = false;
@@ -426,7 +426,7 @@ namespace Operator.Cassette
             else if (lt < hopDur + wobDur)
             {
                 float p = (lt - hopDur) / wobDur;
-                float wobble = 4f * (1f - p) * Mathf.Sin(p * Mathf.PI * 3f);
+                float wobble = Constants.Camera.EjectRock * (1f - p) * Mathf.Sin(p * Mathf.PI * 3f);
                 rot = _arcEndRot * Quaternion.AngleAxis(wobble, Vector3.right);
             }
             else
@@ -463,8 +463,8 @@ namespace Operator.Cassette
             Vector3 land = GetLandPoint();
             const float posEps = 0.005f;
             bool synced = (transform.position - land).sqrMagnitude < posEps * posEps
-                       && Quaternion.Angle(transform.rotation, _arcEndRot) < 0.5f;
-            if (synced || _arcTime >= 1f)
+                       && Quaternion.Angle(transform.rotation, _arcEndRot) < Constants.Camera.EjectPinAngle;
+            if (synced || _arcTime >= Constants.Camera.EjectPinTimeout)
             {
                 _arcPinning = false;
                 return;
@@ -495,7 +495,7 @@ namespace Operator.Cassette
                         out RaycastHit floor, rayStart - p.y + 80f,
                         _floorRaycastMask, QueryTriggerInteraction.Ignore))
                 {
-                    float floorY = floor.point.y + verticalOffset + 0.1f;
+                    float floorY = floor.point.y + verticalOffset + Constants.Cassette.EjectRestHeightOffset;
                     if (p.y <= floorY)
                     {
                         floorRest  = new Vector3(p.x, floorY, p.z);
@@ -527,7 +527,7 @@ namespace Operator.Cassette
                 {
                     if (p.y < floor.point.y)
                     {
-                        floorRest = new Vector3(p.x, floor.point.y + verticalOffset + 0.1f, p.z);
+                        floorRest = new Vector3(p.x, floor.point.y + verticalOffset + Constants.Cassette.EjectRestHeightOffset, p.z);
                         clampToFloor = true;
                     }
                 }
@@ -725,8 +725,8 @@ namespace Operator.Cassette
             src.playOnAwake    = false;
             src.spatialBlend   = 1f;
             src.rolloffMode    = AudioRolloffMode.Linear;
-            src.minDistance    = 1f;
-            src.maxDistance    = 25f;
+            src.minDistance    = Constants.Cassette.MinSoundDistance;
+            src.maxDistance    = Constants.Cassette.MaxSoundDistance;
         }
 
         public override void EquipItem()
@@ -845,8 +845,8 @@ namespace Operator.Cassette
                 node.subText          = subText;
                 node.nodeType         = 2;
                 node.requiresLineOfSight = true;
-                node.minRange         = 1;
-                node.maxRange         = 13;
+                node.minRange         = Constants.Cassette.MinScanRange;
+                node.maxRange         = Constants.Cassette.MaxScanRange;
             }
         }
 
