@@ -21,17 +21,17 @@ namespace Operator
             }
             _partsCached = true;
 
-            Transform lensCover = FindDeepChild(transform, "LensCover");
+            Transform lensCover = FindDeepChild(transform, Constants.Assets.LensCoverObjectName);
             if (lensCover != null)
             {
                 _lensCoverAnimation = lensCover.GetComponent<Animation>();
                 _lensCoverRenderers = lensCover.GetComponentsInChildren<Renderer>(true);
             }
 
-            _focusRing = FindDeepChild(transform, "focusring");
-            _focusWheel = FindDeepChild(transform, "focuswheel");
-            _zoomRing = FindDeepChild(transform, "zoomring");
-            _needle = FindDeepChild(transform, "NeedlePivot");
+            _focusRing = FindDeepChild(transform, Constants.Assets.FocusRingObjectName);
+            _focusWheel = FindDeepChild(transform, Constants.Assets.FocusWheelObjectName);
+            _zoomRing = FindDeepChild(transform, Constants.Assets.ZoomRingObjectName);
+            _needle = FindDeepChild(transform, Constants.Assets.NeedleObjectName);
             if (_focusRing != null)
             {
                 _focusRingRest = _focusRing.localRotation;
@@ -50,7 +50,7 @@ namespace Operator
                 _needleRest = _needle.localRotation;
             }
 
-            Transform irLamp = FindDeepChild(transform, "irlamp");
+            Transform irLamp = FindDeepChild(transform, Constants.Assets.IrLampObjectName);
             if (irLamp != null)
             {
                 _irLamp = irLamp.GetComponent<Renderer>();
@@ -101,7 +101,7 @@ namespace Operator
             {
                 return;
             }
-            string clip = open ? "LensCoverOpen" : "LensCoverClose";
+            string clip = open ? Constants.Assets.LensCoverOpenAnimationName : Constants.Assets.LensCoverCloseAnimationName;
             if (animate)
             {
                 PlayClip(_lensCoverAnimation, clip, false);
@@ -114,12 +114,12 @@ namespace Operator
 
         private void ApplyToggle(CameraButton button, bool on, bool animate)
         {
-            PlayStateClip(button, on ? "On" : "Off", animate);
+            PlayStateClip(button, on ? Constants.Assets.ButtonOnClipSuffix : Constants.Assets.ButtonOffClipSuffix, animate);
         }
 
         private void ApplyRecordButton(bool down, bool animate)
         {
-            PlayStateClip(CameraButton.Record, down ? "Down" : "Up", animate);
+            PlayStateClip(CameraButton.Record, down ? Constants.Assets.ButtonDownClipSuffix : Constants.Assets.ButtonUpClipSuffix, animate);
         }
 
         private void PlayStateClip(CameraButton button, string suffix, bool animate)
@@ -146,9 +146,9 @@ namespace Operator
             Animation anim = _buttonAnimations[(int)button];
             switch (button)
             {
-                case CameraButton.Record: return FindClip(anim, "Down") != null;
+                case CameraButton.Record: return FindClip(anim, Constants.Assets.ButtonDownClipSuffix) != null;
                 case CameraButton.Flip:
-                case CameraButton.NightVision: return FindClip(anim, "On") != null;
+                case CameraButton.NightVision: return FindClip(anim, Constants.Assets.ButtonOnClipSuffix) != null;
                 default: return false;
             }
         }
@@ -222,18 +222,18 @@ namespace Operator
                 float minFov = VideoCameraConfig.MinFov.Value;
                 float maxFov = Mathf.Max(VideoCameraConfig.MaxFov.Value, minFov + 1f);
                 float t = Mathf.InverseLerp(maxFov, minFov, _currentFov);
-                _zoomRing.localRotation = _zoomRingRest * Quaternion.Euler(0f, 0f, t * 79f);
+                _zoomRing.localRotation = _zoomRingRest * Quaternion.Euler(0f, 0f, t * Constants.Parts.RingSweep);
             }
 
             // The focus ring shows the physical lens position, not the autofocus distance estimate.
-            float tmf = Mathf.Clamp01(_afLensDiopter / 1.25f);
+            float tmf = Mathf.Clamp01(_afLensDiopter / Constants.Parts.FocusNearDiopter);
             if (_focusRing != null)
             {
-                _focusRing.localRotation = _focusRingRest * Quaternion.Euler(0f, 0f, tmf * 79f);
+                _focusRing.localRotation = _focusRingRest * Quaternion.Euler(0f, 0f, tmf * Constants.Parts.RingSweep);
             }
             if (_focusWheel != null)
             {
-                _focusWheel.localRotation = _focusWheelRest * Quaternion.Euler(0f, 0f, -tmf * 79f * 3.48f);
+                _focusWheel.localRotation = _focusWheelRest * Quaternion.Euler(0f, 0f, -tmf * Constants.Parts.RingSweep * Constants.Parts.FocusWheelRatio);
             }
         }
 
@@ -244,8 +244,8 @@ namespace Operator
                 return;
             }
             float charge = HasUsableBattery() ? Mathf.Clamp01(CurrentCharge()) : 0f;
-            float target = Mathf.Lerp(50f, -50f, charge);
-            float alpha = 1f - Mathf.Exp(-3f * Time.deltaTime);
+            float target = Mathf.Lerp(Constants.Parts.NeedleEmptyAngle, Constants.Parts.NeedleFullAngle, charge);
+            float alpha = 1f - Mathf.Exp(-Constants.Parts.NeedleSpeed * Time.deltaTime);
             _needleAngle = Mathf.Lerp(_needleAngle, target, alpha);
 
             // Slight jitter while recording.
@@ -253,7 +253,7 @@ namespace Operator
             if (_recordingState.Value)
             {
                 float amp = Mathf.PerlinNoise(Time.time * 3f, 0.37f);
-                jitter = Mathf.Sin(Time.time * 17f) * 0.9f * (0.6f + 0.4f * amp);
+                jitter = Mathf.Sin(Time.time * Constants.Parts.NeedleTrembleRate) * Constants.Parts.NeedleTremble * (0.6f + 0.4f * amp);
             }
             _needle.localRotation = _needleRest * Quaternion.Euler(_needleAngle + jitter, 0f, 0f);
         }
@@ -300,7 +300,7 @@ namespace Operator
             if (_rainRampLastTime < 0f)
             {
                 _rainOccluded = IsLensOccluded();
-                _rainCeilingTimer = 0.75f;
+                _rainCeilingTimer = Constants.Visual.CoverCheckInterval;
                 _rainRampLastTime = now;
             }
             float dt = Mathf.Min(now - _rainRampLastTime, 0.25f);
@@ -314,13 +314,13 @@ namespace Operator
             if (_rainCeilingTimer <= 0f)
             {
                 _rainOccluded = IsLensOccluded();
-                _rainCeilingTimer = 0.75f;
+                _rainCeilingTimer = Constants.Visual.CoverCheckInterval;
             }
 
             // Live rain, gated on occlusion so a covered lens stays dry.
             bool rainingLive = IsRaining() && !_rainOccluded;
             float targetWetness = rainingLive ? 1f : 0f;
-            float rate = targetWetness > _rainWetness ? 0.4f : 1f / Mathf.Max(20f, 0.1f);
+            float rate = targetWetness > _rainWetness ? Constants.RainFeed.WetRampSpeed : 1f / Mathf.Max(Constants.RainFeed.DryTime, 0.1f);
             _rainWetness = Mathf.MoveTowards(_rainWetness, targetWetness, rate * dt);
 
             Camera cam = ActiveCamera;
@@ -335,12 +335,12 @@ namespace Operator
             }
 
             float livePart = rainingLive ? _rainWetness : 0f;
-            float rainAmount = livePart * Mathf.Lerp(0.85f, 1f, viewAboveHorizon) * lean
+            float rainAmount = livePart * Mathf.Lerp(Constants.RainFeed.LookUpBaseDensity, 1f, viewAboveHorizon) * lean
                                * 0.6f * amount;
             if (_rainWetness > 0.001f || _rainSim.DropCount > 0)
             {
                 _rainSim.Update(dt, rainAmount, !rainingLive,
-                    20f, 2f, Mathf.Lerp(0.6f, 1f, viewAboveHorizon),
+                    Constants.RainFeed.DryTime, Constants.RainFeed.DropSize, Mathf.Lerp(Constants.RainFeed.LookUpBaseSpeed, 1f, viewAboveHorizon),
                     _rainWindX, _rainFallMul);
             }
 
@@ -368,11 +368,11 @@ namespace Operator
             float pitchRate = (aCurr - aPrev) / dt;
 
             // Turning right tilts drops left; looking down makes them fall faster.
-            float targetWindX = Mathf.Clamp(-yawRate * 10f * 1f, -35f, 35f);
-            float pitchTerm = Mathf.Clamp(-pitchRate * 0.06f * 1f, -0.15f, 0.15f);
+            float targetWindX = Mathf.Clamp(-yawRate * Constants.RainFeed.WindGain * 1f, -Constants.RainFeed.WindMax, Constants.RainFeed.WindMax);
+            float pitchTerm = Mathf.Clamp(-pitchRate * Constants.RainFeed.PitchFallGain * 1f, -Constants.RainFeed.PitchFallClamp, Constants.RainFeed.PitchFallClamp);
             float targetFallMul = 1f + pitchTerm;
 
-            float alpha = 1f - Mathf.Exp(-dt / 0.1f);
+            float alpha = 1f - Mathf.Exp(-dt / Constants.RainFeed.WindTau);
             _rainWindX = Mathf.Lerp(_rainWindX, targetWindX, alpha);
             _rainFallMul = Mathf.Lerp(_rainFallMul, targetFallMul, alpha);
             _rainPrevFwd = fwd;
@@ -441,10 +441,10 @@ namespace Operator
             _rainPrepMaterial.SetBuffer(RainDropsId, _rainDropBuffer);
             _rainPrepMaterial.SetVector(RainCanvasSizeId,
                 new Vector4(800f, 450f, 1f / 800f, 1f / 450f));
-            _rainPrepMaterial.SetFloat(RainInBlackId, 90f);
-            _rainPrepMaterial.SetFloat(RainInWhiteId, 140f);
-            _rainPrepMaterial.SetFloat(RainOutWhiteId, 255f);
-            _rainPrepMaterial.SetFloat(RainOutBlackId, 0f);
+            _rainPrepMaterial.SetFloat(RainInBlackId, Constants.RainFeed.LevelInBlack);
+            _rainPrepMaterial.SetFloat(RainInWhiteId, Constants.RainFeed.LevelInWhite);
+            _rainPrepMaterial.SetFloat(RainOutWhiteId, Constants.RainFeed.LevelOutWhite);
+            _rainPrepMaterial.SetFloat(RainOutBlackId, Constants.RainFeed.LevelOutBlack);
 
             RenderTexture prev = RenderTexture.active;
 
@@ -455,7 +455,7 @@ namespace Operator
             {
                 Graphics.DrawProceduralNow(MeshTopology.Triangles, 6, count);
             }
-            for (int i = 0; i < 1; i++)
+            for (int i = 0; i < Constants.RainFeed.FusionIterations; i++)
             {
                 Graphics.Blit(_rainRtA, _rainRtB, _rainPrepMaterial, 0);
                 Graphics.Blit(_rainRtB, _rainRtA, _rainPrepMaterial, 1);
@@ -479,19 +479,19 @@ namespace Operator
         private void BindRainParams(Material applyMat, float rainAmount)
         {
             applyMat.SetFloat(RainAmountId, rainAmount);
-            applyMat.SetFloat(RainSpecularId, 0.15f);
-            applyMat.SetVector(RainRadiusScaleId, new Vector4(1f, 16f / 9f, 0f, 0f));
+            applyMat.SetFloat(RainSpecularId, Constants.RainFeed.Specular);
+            applyMat.SetVector(RainRadiusScaleId, new Vector4(1f, Constants.Camera.ScreenAspect, 0f, 0f));
 
             Camera cam = ActiveCamera;
             float fovRad = cam != null ? cam.fieldOfView * 0.5f * Mathf.Deg2Rad : 0.5236f;
             float tanHalf = Mathf.Max(0.05f, Mathf.Tan(fovRad));
             float pixelsPerUnit = 0.5f / tanHalf;
-            applyMat.SetFloat(RainRefractGainId, pixelsPerUnit * 0.55f * 0.5f * 2f);
+            applyMat.SetFloat(RainRefractGainId, pixelsPerUnit * Constants.RainFeed.RefractGain * Constants.RainFeed.Distortion * 2f);
 
-            applyMat.SetFloat(RainSinContactId, 0.94f);
-            applyMat.SetFloat(RainMipMaxId, 5f);
-            applyMat.SetFloat(RainRimDarkId, 0.55f);
-            applyMat.SetFloat(RainFresnelId, 0.12f);
+            applyMat.SetFloat(RainSinContactId, Constants.RainFeed.SinContactAngle);
+            applyMat.SetFloat(RainMipMaxId, Constants.RainFeed.MipMax);
+            applyMat.SetFloat(RainRimDarkId, Constants.RainFeed.RimDark);
+            applyMat.SetFloat(RainFresnelId, Constants.RainFeed.Fresnel);
 
             if (rainAmount > 0.001f)
             {
@@ -544,7 +544,7 @@ namespace Operator
             {
                 _recorder.SetCaptureEnabled(true);
                 ReportSessionOpen(true, false);
-                PlayRecordingCueClip("ComputerBeep6");
+                PlayRecordingCueClip(Constants.Assets.RecordingResumeClipName);
                 if (!_serverHasPendingCassette)
                 {
                     ApplyWalletDecor(false, string.Empty, 0);
@@ -582,7 +582,7 @@ namespace Operator
             ReportSessionOpen(true, false);
             if (!continuation)
             {
-                PlayRecordingCueClip("ComputerBeep3");
+                PlayRecordingCueClip(Constants.Assets.RecordingStartClipName);
             }
             if (_bountyTracker == null)
             {
@@ -669,7 +669,7 @@ namespace Operator
                 return;
             }
             _recorder.SetCaptureEnabled(false);
-            PlayRecordingCueClip("ComputerBeep1");
+            PlayRecordingCueClip(Constants.Assets.RecordingPauseClipName);
             if (!_serverHasPendingCassette)
             {
                 ApplyWalletDecor(true, string.Empty, 0);
@@ -743,7 +743,7 @@ namespace Operator
                 // Other side of the door.
                 return 0f;
             }
-            return 0.1f;
+            return Constants.Audio.BleedGain;
         }
 
         private void UpdateAudioDuckGain()
@@ -753,7 +753,7 @@ namespace Operator
                 return;
             }
             float target = GetBleedGain();
-            float t = Mathf.Clamp01(Time.deltaTime * 8f);
+            float t = Mathf.Clamp01(Time.deltaTime * Constants.Audio.DuckSmoothing);
             _audioDuckGain = Mathf.Lerp(_audioDuckGain, target, t);
             _recorder.SetAudioDuckGain(_audioDuckGain);
 
