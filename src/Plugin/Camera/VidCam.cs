@@ -348,7 +348,7 @@ namespace Operator {
 
 			if (fmode == CameraFocusMode.Auto) {
 				float sceneLuma = 0.2126f * _rawAmbient.r + 0.7152f * _rawAmbient.g + 0.0722f * _rawAmbient.b;
-				float darkness = 1f - Mathf.Clamp01(sceneLuma / 0.16f);
+				float darkness = 1f - Mathf.Clamp01(sceneLuma / Constants.Focus.DarkLumaThreshold);
 				// Night vision is sensor-lit, so darkness does not slow focusing.
 				if (_nvAmount > 0.5f) {
 					darkness = 0f;
@@ -359,9 +359,9 @@ namespace Operator {
 					_afZoomStableTimer = 0f;
 				} else if (_afZoomDirty) {
 					_afZoomStableTimer += dt;
-					if (_afZoomStableTimer >= 0.15f) {
+					if (_afZoomStableTimer >= Constants.Focus.ZoomSettleTime) {
 						_afZoomDirty = false;
-						StartFocusHunt(0.55f * Mathf.Sqrt(fovGain));
+						StartFocusHunt(Constants.Focus.HuntAmplitude * Mathf.Sqrt(fovGain));
 					}
 				}
 
@@ -370,22 +370,22 @@ namespace Operator {
 					ScheduleIdleHunt(now, darkness);
 				}
 				if (now >= _afNextIdleHunt) {
-					StartFocusHunt(0.55f * Mathf.Lerp(0.6f, 1.4f, darkness));
+					StartFocusHunt(Constants.Focus.HuntAmplitude * Mathf.Lerp(0.6f, 1.4f, darkness));
 					ScheduleIdleHunt(now, darkness);
 				}
 
 				// A large target change first passes through a 220 ms reaction, then moves the lens.
-				if (Mathf.Abs(rawTarget - _afTargetDiopter) > 0.18f) {
+				if (Mathf.Abs(rawTarget - _afTargetDiopter) > Constants.Focus.RetargetThreshold) {
 					_afReactTimer += dt;
-					if (_afReactTimer >= 0.22f) {
+					if (_afReactTimer >= Constants.Focus.ReactionDelay) {
 						_afTargetDiopter = rawTarget;
 						_afReactTimer = 0f;
 					}
 				} else {
-					_afTargetDiopter = Mathf.MoveTowards(_afTargetDiopter, rawTarget, 0.35f * dt);
+					_afTargetDiopter = Mathf.MoveTowards(_afTargetDiopter, rawTarget, Constants.Focus.DriftSpeed * dt);
 					_afReactTimer = 0f;
 				}
-				float actuator = 2.4f * errorGain * Mathf.Lerp(1f, 0.45f, darkness);
+				float actuator = Constants.Focus.RackSpeed * errorGain * Mathf.Lerp(1f, Constants.Focus.DarkRackMultiplier, darkness);
 				_afLensDiopter = Mathf.MoveTowards(_afLensDiopter, _afTargetDiopter, actuator * dt);
 				if (_afHuntTime >= 0f) {
 					_afHuntTime += dt;
@@ -395,7 +395,7 @@ namespace Operator {
 					} else {
 						float progress = _afHuntTime / totalDuration;
 						float decay = (1f - progress) * (1f - progress);
-						liveHunt = _afHuntAmp * Mathf.Sin(progress * Mathf.PI * 2f * 2.2f) * decay;
+						liveHunt = _afHuntAmp * Mathf.Sin(progress * Mathf.PI * 2f * Constants.Focus.HuntCycles) * decay;
 					}
 				}
 			} else {
@@ -414,7 +414,7 @@ namespace Operator {
 					}
 					if (adjust != 0f) {
 						const float manualSensitivity = 1.4f;
-						_afLensDiopter = Mathf.Clamp(_afLensDiopter + adjust * manualSensitivity * errorGain * dt, 1f / 120f, 10f / 3f);
+						_afLensDiopter = Mathf.Clamp(_afLensDiopter + adjust * manualSensitivity * errorGain * dt, 1f / Constants.Focus.ManualFarLimit, 10f / 3f);
 					}
 				} else {
 					_afLensDiopter = rawTarget;
@@ -429,7 +429,7 @@ namespace Operator {
 					areaError += Mathf.Max(0f, areaClearance - cal);
 				}
 				areaError /= _afRays.Length;
-				padding = Mathf.Abs(_afLensDiopter - _afTargetDiopter) > 0.001f ? 0.03f : 0.15f;
+				padding = Mathf.Abs(_afLensDiopter - _afTargetDiopter) > 0.001f ? Constants.Focus.AreaRackSmoothing : Constants.Focus.AreaSmoothing;
 				_afAreaError = Mathf.Lerp(_afAreaError, areaError, 1f - Mathf.Exp(-dt / padding));
 				rawTarget = _afAreaError + Mathf.Abs(liveHunt);
 			} else {
@@ -446,7 +446,7 @@ namespace Operator {
 			if (dt > 0.0001f) {
 				// OSD breath follows lens speed with a first-order lag.
 				float k = (displayedDiopter - _afLastDiopter) / dt;
-				float rawBreath = Mathf.Clamp(k * 0.0022f, -0.008f, 0.008f);
+				float rawBreath = Mathf.Clamp(k * Constants.Focus.BreathScale, -Constants.Focus.BreathMax, Constants.Focus.BreathMax);
 				const float breathLag = 6f;
 				_afBreath = Mathf.Lerp(_afBreath, rawBreath, 1f - Mathf.Exp(-dt * breathLag));
 			}
@@ -526,27 +526,27 @@ namespace Operator {
 			RenderTextureFormat fmt = _focusBlend != null
 				? RenderTextureFormat.RGB111110Float
 				: target.format;
-			RenderTexture tmp = FocusTemp(w, h, fmt);
-			RenderTexture tmp2 = FocusTemp(w, h, fmt);
+			RenderTexture blurA = FocusTemp(w, h, fmt);
+			RenderTexture blurB = FocusTemp(w, h, fmt);
 
-			float spread = _afBlur * 0.9f;
+			float spread = _afBlur * Constants.Focus.BlurStepMax;
 			// Downsample, then blur horizontally and vertically.
-			Graphics.Blit(target, tmp);
+			Graphics.Blit(target, blurA);
 			_veilMat.SetVector("_BlurDir", new Vector4(spread, 0f, 0f, 0f));
-			Graphics.Blit(tmp, tmp2, _veilMat, 1);
+			Graphics.Blit(blurA, blurB, _veilMat, 1);
 			_veilMat.SetVector("_BlurDir", new Vector4(0f, spread, 0f, 0f));
-			Graphics.Blit(tmp2, tmp, _veilMat, 1);
+			Graphics.Blit(blurB, blurA, _veilMat, 1);
 
-			float blend = Mathf.Clamp01(_afBlur / 0.4f);
+			float blend = Mathf.Clamp01(_afBlur / Constants.Focus.BlurFade);
 			if (_focusBlend != null && blend < 1f) {
 				_focusBlend.color = new Color(1f, 1f, 1f, blend);
-				Graphics.Blit(tmp, target, _focusBlend);
+				Graphics.Blit(blurA, target, _focusBlend);
 			} else {
-				Graphics.Blit(tmp, target);
+				Graphics.Blit(blurA, target);
 			}
 
-			RenderTexture.ReleaseTemporary(tmp);
-			RenderTexture.ReleaseTemporary(tmp2);
+			RenderTexture.ReleaseTemporary(blurA);
+			RenderTexture.ReleaseTemporary(blurB);
 		}
 
 		void CreateFocusBlend() {
@@ -724,10 +724,10 @@ namespace Operator {
 				multiplier += Mathf.Max(0f, VideoCameraConfig.IdleBatteryDrain.Value);
 			}
 			if (recording) {
-				multiplier += 0.4f;
+				multiplier += Constants.Battery.RecordDrainMultiplier;
 			}
 			if (_nightVisionOn.Value) {
-				multiplier += 1f;
+				multiplier += Constants.NightVision.BatteryDrainMultiplier;
 			}
 
 			return multiplier;
@@ -758,11 +758,11 @@ namespace Operator {
 			}
 
 			int minutes = Mathf.CeilToInt(charge / chargePerSecond / 60f);
-			return Mathf.Clamp(minutes, 0, 999);
+			return Mathf.Clamp(minutes, 0, Constants.Osd.BatteryMinutesCap);
 		}
 
 		IEnumerator DrainBattery() {
-			float interval = 0.25f;
+			float interval = Constants.Battery.DrainInterval;
 			WaitForSeconds wait = new WaitForSeconds(interval);
 
 			while (true) {
