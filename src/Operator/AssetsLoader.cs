@@ -70,7 +70,7 @@ namespace Operator
             {
                 if (_ledRedLightMaterial == null)
                 {
-                    _ledRedLightMaterial = LoadOptionalAsset<Material>("RedLight");
+                    _ledRedLightMaterial = LoadOptionalAsset<Material>(Constants.Assets.MaterialRedLightName);
                 }
                 return _ledRedLightMaterial;
             }
@@ -83,7 +83,7 @@ namespace Operator
             {
                 if (_ledBlackLightMaterial == null)
                 {
-                    _ledBlackLightMaterial = LoadOptionalAsset<Material>("BlackLight");
+                    _ledBlackLightMaterial = LoadOptionalAsset<Material>(Constants.Assets.MaterialBlackLightName);
                 }
                 return _ledBlackLightMaterial;
             }
@@ -96,7 +96,7 @@ namespace Operator
             {
                 if (_ledPauseLightMaterial == null)
                 {
-                    _ledPauseLightMaterial = LoadOptionalAsset<Material>("PauseMaterial");
+                    _ledPauseLightMaterial = LoadOptionalAsset<Material>(Constants.Assets.MaterialPauseLightName);
                 }
                 return _ledPauseLightMaterial;
             }
@@ -112,14 +112,14 @@ namespace Operator
                 {
                     return _ledIrLightMaterial;
                 }
-                Material zero = LedBlackLightMaterial;
+                Material blackLight = LedBlackLightMaterial;
                 // null when the bundle doesn't have the black led.
-                if (zero == null)
+                if (blackLight == null)
                 {
                     return null;
                 }
                 // a copy, so the bundle's own material stays as it is.
-                _ledIrLightMaterial = new Material(zero)
+                _ledIrLightMaterial = new Material(blackLight)
                 {
                     name = "OperatorIrLight",
                     hideFlags = HideFlags.DontSave | HideFlags.HideAndDontSave,
@@ -144,7 +144,7 @@ namespace Operator
                     return _holdClip;
                 }
                 _holdClipAttempted = true;
-                _holdClip = LoadOptionalAsset<AnimationClip>("CameraHoldPose");
+                _holdClip = LoadOptionalAsset<AnimationClip>(Constants.Assets.HoldClipName);
                 if (_holdClip == null)
                 {
                     Plugin.Log.LogWarning("Could not find camera hold animation.");
@@ -164,7 +164,7 @@ namespace Operator
                     return _holdLeftClip;
                 }
                 _holdLeftClipAttempted = true;
-                _holdLeftClip = LoadOptionalAsset<AnimationClip>("CameraHoldLeft");
+                _holdLeftClip = LoadOptionalAsset<AnimationClip>(Constants.Assets.HoldLeftClipName);
                 if (_holdLeftClip == null)
                 {
                     Plugin.Log.LogWarning("Could not find left hand hold animation. The left hand stays off the screen.");
@@ -227,7 +227,7 @@ namespace Operator
                 return null;
             }
             _cameraHandlingAttempted = true;
-            _cameraHandlingClip = LoadOptionalAsset<AudioClip>("camerahandling");
+            _cameraHandlingClip = LoadOptionalAsset<AudioClip>(Constants.Assets.CameraHandlingClipName);
             return _cameraHandlingClip;
         }
 
@@ -245,7 +245,7 @@ namespace Operator
                 return null;
             }
             _zoomAttempted = true;
-            _zoomClip = LoadOptionalAsset<AudioClip>("zoom");
+            _zoomClip = LoadOptionalAsset<AudioClip>(Constants.Assets.ZoomClipName);
             return _zoomClip;
         }
 
@@ -304,7 +304,7 @@ namespace Operator
                 return null;
             }
             _recordingRunAttempted = true;
-            _recordingRunClip = LoadOptionalAsset<AudioClip>("filmcamerarunning");
+            _recordingRunClip = LoadOptionalAsset<AudioClip>(Constants.Assets.RecordingRunClipName);
             return _recordingRunClip;
         }
 
@@ -321,7 +321,7 @@ namespace Operator
                 return null;
             }
             _buttonPressAttempted = true;
-            _buttonPressClip = LoadOptionalAsset<AudioClip>("buttonpress");
+            _buttonPressClip = LoadOptionalAsset<AudioClip>(Constants.Assets.ButtonPressClipName);
             return _buttonPressClip;
         }
 
@@ -338,7 +338,7 @@ namespace Operator
                 return null;
             }
             _buttonHoldAttempted = true;
-            _buttonHoldClip = LoadOptionalAsset<AudioClip>("buttonhold");
+            _buttonHoldClip = LoadOptionalAsset<AudioClip>(Constants.Assets.ButtonHoldClipName);
             return _buttonHoldClip;
         }
 
@@ -355,7 +355,7 @@ namespace Operator
                 return null;
             }
             _cassetteEjectAttempted = true;
-            _cassetteEjectClip = LoadOptionalAsset<AudioClip>("cassetteeject");
+            _cassetteEjectClip = LoadOptionalAsset<AudioClip>(Constants.Assets.CassetteEjectClipName);
             return _cassetteEjectClip;
         }
 
@@ -372,7 +372,7 @@ namespace Operator
                 return null;
             }
             _nightVisionOffAttempted = true;
-            _nightVisionOffClip = LoadOptionalAsset<AudioClip>("shutterclick");
+            _nightVisionOffClip = LoadOptionalAsset<AudioClip>(Constants.Assets.NightVisionOffClipName);
             return _nightVisionOffClip;
         }
 
@@ -476,7 +476,7 @@ namespace Operator
                 return true;
             }
             string bundlesFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string bundlePath = Path.Combine(bundlesFolder, "operatorassets");
+            string bundlePath = Path.Combine(bundlesFolder, Constants.Assets.BundleFileName);
             if (!File.Exists(bundlePath))
             {
                 Plugin.Log.LogError($"Could not find asset bundle at '{bundlePath}'. Camera is disabled.");
@@ -526,7 +526,7 @@ namespace Operator
             { }
 
             // the camera item.
-            [Dusk.LoadFromBundle("VideoCameraItem")]
+            [Dusk.LoadFromBundle(Constants.Assets.ItemAssetName)]
             public Item CameraItem { get; private set; }
         }
     }
