@@ -139,8 +139,8 @@ namespace Operator.Recording
             stream.Occluded = false;
             stream.OccludeCheckAt = 0f;
             stream.Openness = 1f;
-            stream.CutoffGlide = 22000f;
-            stream.Cutoff = 22000f;
+            stream.CutoffGlide = Constants.Audio.ShadowOccludeBypassCutoff;
+            stream.Cutoff = Constants.Audio.ShadowOccludeBypassCutoff;
             stream.ShelfGain = 0f;
             // Starts closed and opens over 100 ms once the player can be heard.
             stream.Gate = 0f;
@@ -181,7 +181,7 @@ namespace Operator.Recording
             if (_seenEpoch != _epoch || Stale() || Time.realtimeSinceStartup >= _nextScan)
             {
                 _seenEpoch = _epoch;
-                _nextScan = Time.realtimeSinceStartup + 1f;
+                _nextScan = Time.realtimeSinceStartup + Constants.Audio.ShadowVoiceScanInterval;
                 Rebuild();
             }
             if (_streams.Count == 0)
@@ -198,7 +198,7 @@ namespace Operator.Recording
                 if (source == null || player == null)
                     continue;
                 float gateTarget = VoiceFalloff.CanHear(player, _cameraInside) ? 1f : 0f;
-                stream.Gate = Mathf.MoveTowards(stream.Gate, gateTarget, Time.deltaTime / 0.1f);
+                stream.Gate = Mathf.MoveTowards(stream.Gate, gateTarget, Time.deltaTime / Constants.Audio.VoiceGateTime);
                 if (stream.Gate <= 0f)
                 {
                     stream.GainFlat = stream.GainLeft = stream.GainRight = stream.SendGain = 0f;
@@ -215,7 +215,7 @@ namespace Operator.Recording
                 float shadow = Mathf.Pow(10f, -(4f * weight) / 20f);
                 stream.ShelfGain = -16f * weight;
                 // An occluded voice is held at no less than half its level.
-                float settle = Mathf.Lerp(0.5f, 1f, stream.Openness);
+                float settle = Mathf.Lerp(Constants.Audio.ShadowOccludeGain, 1f, stream.Openness);
                 stream.GainFlat = flat * shadow * settle * stream.Gate;
                 stream.GainLeft = left * shadow * settle * stream.Gate;
                 stream.GainRight = right * shadow * settle * stream.Gate;
@@ -226,9 +226,9 @@ namespace Operator.Recording
                 if (targetEchoMix > 0f && stream.Echo == null)
                 {
                     int sampleRate = AudioSettings.outputSampleRate > 0 ? AudioSettings.outputSampleRate : 48000;
-                    stream.Echo = new float[Mathf.Max(1, Mathf.RoundToInt(0.5f * sampleRate))];
+                    stream.Echo = new float[Mathf.Max(1, Mathf.RoundToInt(Constants.Audio.ShadowVoiceEchoDelay * sampleRate))];
                 }
-                float ease = targetEchoMix > stream.EchoMix ? 0.2f : 1f;
+                float ease = targetEchoMix > stream.EchoMix ? Constants.Audio.ShadowVoiceEchoRise : Constants.Audio.ShadowVoiceEchoFall;
                 stream.EchoMix = Mathf.MoveTowards(stream.EchoMix, targetEchoMix, Time.deltaTime / Mathf.Max(0.01f, ease));
             }
         }
@@ -246,19 +246,19 @@ namespace Operator.Recording
         /// Voices further than 60 metres away carry a full echo.
         private static float EchoFor(float distance)
         {
-            return distance > 60f ? 1f : 0f;
+            return distance > Constants.Audio.ShadowVoiceEchoDistance ? 1f : 0f;
         }
 
         /// The muffling the speaker's own situation puts on their voice.
         private static float CarriedMuffle(PlayerControllerB speaker)
         {
             if (EnemyVoiceMuffle.IsFleaMuffled(speaker))
-                return 500f;
+                return Constants.Audio.ShadowVoiceFleaCutoff;
             if (speaker.isUnderwater)
-                return 600f;
+                return Constants.Audio.ShadowVoiceUnderwaterCutoff;
             if (speaker.voiceMuffledByEnemy)
-                return 300f;
-            return 22000f;
+                return Constants.Audio.ShadowVoiceMaskCutoff;
+            return Constants.Audio.ShadowOccludeBypassCutoff;
         }
 
         /// 0 when the speaker faces the camera, 1 when facing directly away, eased in between.
