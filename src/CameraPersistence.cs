@@ -50,12 +50,12 @@ namespace Operator.Cassette
                 return;
             }
             NamespacedKey key = EntryKey(handle);
-            string text = JsonUtility.ToJson(data);
-            if (TryReadText(save, key, out string current) && current == text)
+            string json = JsonUtility.ToJson(data);
+            if (TryReadText(save, key, out string current) && current == json)
             {
                 return; // do not touch DawnLib's save container when nothing changed
             }
-            save.Set(key, text);
+            save.Set(key, json);
         }
 
         public static bool TryLoad(int handle, out CameraSaveData data)
