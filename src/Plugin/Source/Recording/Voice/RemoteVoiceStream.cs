@@ -59,8 +59,8 @@ internal sealed class RemoteVoiceStream
     internal float[] Pending = new float[Mathf.Max(4096,
         AudioSettings.GetConfiguration().dspBufferSize * 4)];
     internal volatile float Compensation = 1f;
-    internal volatile float Cutoff = 22000f;
-    internal float CutoffGlide = 22000f;
+    internal volatile float Cutoff = Constants.Audio.ShadowOccludeBypassCutoff;
+    internal float CutoffGlide = Constants.Audio.ShadowOccludeBypassCutoff;
     internal float Openness = 1f;
     internal float[] Filtered = new float[Mathf.Max(4096,
         AudioSettings.GetConfiguration().dspBufferSize * 4)];
@@ -115,8 +115,8 @@ internal static class RemoteVoices
         var echo = stream.Echo;
         if (echo == null) return;
         int n = echo.Length;
-        var dry = Mathf.Lerp(1f, 0.5f, mix);
-        var wet = mix * 0.35f;
+        var dry = Mathf.Lerp(1f, Constants.Audio.ShadowVoiceEchoDry, mix);
+        var wet = mix * Constants.Audio.ShadowVoiceEchoWet;
         const float feedback = 0.3f;
         var i = stream.EchoIndex;
         for (var f = 0; f < count; f++)
@@ -181,7 +181,7 @@ internal static class RemoteVoices
             if (filtered.Length < n) continue;
 
             var cutoff = stream.Cutoff;
-            var filtering = cutoff < 22000f;
+            var filtering = cutoff < Constants.Audio.ShadowOccludeBypassCutoff;
             if (filtering && stream.BandAt != cutoff)
             {
                 stream.BandOne.Set(cutoff, rate, 0.5411961f);
@@ -211,7 +211,7 @@ internal static class RemoteVoices
             var darken = reduce < -0.05f;
             if (darken && stream.ShelfAt != reduce)
             {
-                stream.Shelf.Set(2500f, rate, reduce);
+                stream.Shelf.Set(Constants.Audio.ShadowVoiceDirectivityCorner, rate, reduce);
                 stream.ShelfAt = reduce;
             }
 
