@@ -81,7 +81,7 @@ namespace Operator.Cassette
                 return;
             }
 
-            _nextPoll = Time.time + 1f;
+            _nextPoll = Time.time + Constants.Television.AttachPollInterval;
 
             if (!VideoCameraConfig.TelevisionCassetteWatching.Value)
             {
@@ -178,7 +178,7 @@ namespace Operator.Cassette
                 return _deckPrefab;
             }
 
-            _deckPrefab = AssetsLoader.LoadOptionalAsset<GameObject>("CassetteDeck");
+            _deckPrefab = AssetsLoader.LoadOptionalAsset<GameObject>(Constants.Television.DeckPrefabAssetName);
             if (_deckPrefab == null && !_deckPrefabMissingLogged)
             {
                 _deckPrefabMissingLogged = true;
