@@ -95,7 +95,7 @@ internal sealed class MicCapture : MonoBehaviour
         var shelf = _shelf;
         if (shelf != _shelfAt)
         {
-            for (var c = 0; c < MaxChannels; c++) _shelves[c].Set(2500f, _rate, shelf);
+            for (var c = 0; c < MaxChannels; c++) _shelves[c].Set(Constants.Audio.ShadowVoiceDirectivityCorner, _rate, shelf);
             _shelfAt = shelf;
         }
 
