@@ -9,22 +9,22 @@ namespace Operator.Recording.Voice
                                        out float direct, out float room)
         {
             float d = Mathf.Max(0.01f, distance);
-            float reverbRef = inside ? 6f : 40f;
+            float reverbRef = inside ? Constants.Audio.EchoIndoorDistance : Constants.Audio.EchoOutdoorDistance;
             float range = Mathf.Max(1f, VideoCameraConfig.VoiceRange.Value);
-            float dist = VoiceCurve.At(source, d * 50f / range);
+            float dist = VoiceCurve.At(source, d * Constants.Audio.VoiceRange / range);
             float denom = Mathf.Sqrt(
                 1f / (d * d) + 1f / (reverbRef * reverbRef));
-            float boost = Mathf.Max(0.5f,
-                                    Mathf.Pow(0.6f / Mathf.Max(d, 0.6f),
-                                              0.4f));
+            float boost = Mathf.Max(Constants.Audio.NearFloor,
+                                    Mathf.Pow(Constants.Audio.NearReference / Mathf.Max(d, Constants.Audio.NearReference),
+                                              Constants.Audio.NearExponent));
             direct = (dist / d) / denom * boost;
             room = (dist / reverbRef) / denom * boost;
         }
 
         internal static float HeldRoom(bool inside)
         {
-            float reverbRef = inside ? 6f : 40f;
-            return 1.2f / reverbRef;
+            float reverbRef = inside ? Constants.Audio.EchoIndoorDistance : Constants.Audio.EchoOutdoorDistance;
+            return Constants.Audio.HeldRoomDistance / reverbRef;
         }
 
         internal static bool CanHear(PlayerControllerB speaker, bool cameraInside)
