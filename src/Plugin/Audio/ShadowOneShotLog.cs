@@ -24,7 +24,7 @@ namespace Operator.Recording
             if (host == null || clip == null)
                 return;
             // Clips shorter than three seconds are not remembered.
-            if (clip.length < 3f)
+            if (clip.length < Constants.Audio.ShadowMinResumeLength)
                 return;
             Prune();
             _recent.Add(new Entry { Source = host, Clip = clip, VolumeScale = volumeScale, StartedAt = Time.realtimeSinceStartup });
