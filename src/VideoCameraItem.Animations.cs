@@ -540,7 +540,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		{
 			_shellOpen = false;
 			StowWebcam();
-			_shellCloseCutTime = Time.unscaledTimeAsDouble + GetClipLength(_shellAnimation, "ScreenClosing") * Constants.Camera.ShellCloseCut;
+			_shellCloseCutTime = Time.unscaledTimeAsDouble + GetClipLength(_shellAnimation, Constants.Assets.ScreenShellCloseAnimationName) * Constants.Camera.ShellCloseCut;
 			PlayShellAnimation(opening: false);
 			ApplyLensCover(open: false, animate: true);
 		}
@@ -624,7 +624,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		_shellOpen = false;
 		_shellCloseCutTime = 0.0;
 		StowWebcam();
-		SampleClipEnd(_shellAnimation, "ScreenClosing");
+		SampleClipEnd(_shellAnimation, Constants.Assets.ScreenShellCloseAnimationName);
 		ApplyLensCover(open: false, animate: false);
 		if (_redLight != null)
 		{
@@ -637,19 +637,19 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 		_shellOpen = true;
 		_shellCloseCutTime = 0.0;
 		CancelWebcamRaise();
-		SampleClipEnd(_shellAnimation, "ScreenOpening");
+		SampleClipEnd(_shellAnimation, Constants.Assets.ScreenShellAnimationName);
 		ApplyLensCover(open: true, animate: false);
 		ApplyWebcamPose(_cameraMode.Value);
 	}
 
 	private void PlayShellAnimation(bool opening)
 	{
-		PlayClip(_shellAnimation, opening ? "ScreenOpening" : "ScreenClosing", reverseOfCurrent: true);
+		PlayClip(_shellAnimation, opening ? Constants.Assets.ScreenShellAnimationName : Constants.Assets.ScreenShellCloseAnimationName, reverseOfCurrent: true);
 	}
 
 	private void PlayCirclesAnimation(bool playing)
 	{
-		AnimationState spinState = ((_circlesAnimation != null) ? _circlesAnimation["FilmSpin"] : null);
+		AnimationState spinState = ((_circlesAnimation != null) ? _circlesAnimation[Constants.Assets.FilmSpinAnimationName] : null);
 		if (!(spinState == null))
 		{
 			if (!playing)
@@ -676,7 +676,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 			{
 				_walletOpenedAt = Time.unscaledTimeAsDouble;
 			}
-			string clipName = (opening ? "PocketOpen" : (eject ? "PocketEject" : "PocketClose"));
+			string clipName = (opening ? Constants.Assets.PocketOpenAnimationName : (eject ? Constants.Assets.PocketEjectAnimationName : Constants.Assets.PocketCloseAnimationName));
 			if (eject)
 			{
 				CrossFadeClip(_walletAnimation, clipName, Constants.Camera.EjectCrossfade);
@@ -770,12 +770,12 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 
 	private void PlayWebcamAnimation(bool back)
 	{
-		PlayClip(_webcamAnimation, back ? "WebcamOpen" : "WebcamClose", reverseOfCurrent: true);
+		PlayClip(_webcamAnimation, back ? Constants.Assets.WebcamOpenAnimationName : Constants.Assets.WebcamCloseAnimationName, reverseOfCurrent: true);
 	}
 
 	private void ApplyWebcamPose(bool back)
 	{
-		SampleClipEnd(_webcamAnimation, back ? "WebcamOpen" : "WebcamClose");
+		SampleClipEnd(_webcamAnimation, back ? Constants.Assets.WebcamOpenAnimationName : Constants.Assets.WebcamCloseAnimationName);
 	}
 
 	private void StowWebcam()
@@ -804,7 +804,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 
 	private IEnumerator RaiseWebcamAfterShell()
 	{
-		yield return new WaitForSecondsRealtime(GetClipLength(_shellAnimation, "ScreenOpening"));
+		yield return new WaitForSecondsRealtime(GetClipLength(_shellAnimation, Constants.Assets.ScreenShellAnimationName));
 		_webcamRaiseCoroutine = null;
 		if (this != null && _shellOpen && _cameraMode.Value)
 		{
@@ -816,7 +816,7 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 	{
 		if (!HasStateClips(button))
 		{
-			PlayButtonClip(button, "Press");
+			PlayButtonClip(button, Constants.Assets.ButtonPressClipSuffix);
 		}
 	}
 
@@ -824,19 +824,19 @@ internal sealed partial class VideoCameraItem : GrabbableObject
 	{
 		if (previous < 0)
 		{
-			PlayButtonClip(CameraButton.ZoomIn, "Up");
+			PlayButtonClip(CameraButton.ZoomIn, Constants.Assets.ButtonUpClipSuffix);
 		}
 		else if (previous > 0)
 		{
-			PlayButtonClip(CameraButton.ZoomOut, "Up");
+			PlayButtonClip(CameraButton.ZoomOut, Constants.Assets.ButtonUpClipSuffix);
 		}
 		if (current < 0)
 		{
-			PlayButtonClip(CameraButton.ZoomIn, "Down");
+			PlayButtonClip(CameraButton.ZoomIn, Constants.Assets.ButtonDownClipSuffix);
 		}
 		else if (current > 0)
 		{
-			PlayButtonClip(CameraButton.ZoomOut, "Down");
+			PlayButtonClip(CameraButton.ZoomOut, Constants.Assets.ButtonDownClipSuffix);
 		}
 	}
 
