@@ -104,7 +104,7 @@ internal sealed class AudioPipe
 
     /// <summary>ffmpeg input declaration for the streamed WAV.</summary>
     public string GetStreamArguments()
-        => $"-analyzeduration 0 -probesize 32 -f f32le -ar {_sampleRate} -ac {_channels}";
+        => $"{Constants.Recording.InputProbeArgs} -f f32le -ar {_sampleRate} -ac {_channels}";
     /// <summary>
     /// Writes queued audio to the stream, pads gaps against the playback clock with silence,
     /// and once generation is complete fills the remainder up to its end time.
