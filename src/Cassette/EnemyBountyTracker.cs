@@ -111,8 +111,7 @@ internal sealed class EnemyBountyTracker
                     System.Globalization.CultureInfo.InvariantCulture, out float secs) ||
                 float.IsNaN(secs)) continue;
             int packed = 0;
-            if (f.Length >= 4 &&
-                !int.TryParse(f[3], System.Globalization.NumberStyles.Integer,
+            if (!int.TryParse(f[3], System.Globalization.NumberStyles.Integer,
                     System.Globalization.CultureInfo.InvariantCulture, out packed)) continue;
             float danger = 1f;
             if (f.Length >= 5 &&

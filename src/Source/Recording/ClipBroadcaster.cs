@@ -338,7 +338,7 @@ namespace Operator.Recording
             // If recipients are still behind when the cache goes, recovery itself is broken and
             // holding on would only leak, so let them go at a longer timeout instead.
             var extraWaits = 0;
-            while (IsServer && _recipients.TryGetValue(fileName, out var left) && left != null && left.Count > 0
+            while (IsServer && _recipients.TryGetValue(fileName, out var left) && left.Count > 0
                    && extraWaits < Constants.ClipTransfer.MaxEvictWaits)
             {
                 yield return new WaitForSeconds(SenderCacheTime);

@@ -549,8 +549,9 @@ internal static class CassetteLibrary
         {
             foreach (KeyValuePair<string, Entry> pair in _entries)
             {
-                if (!string.IsNullOrWhiteSpace(pair.Value.FileName)) referenced.Add(pair.Value.FileName);
-                if (!string.IsNullOrWhiteSpace(pair.Value.FileName)) referenced.Add(GetMergedName(pair.Value.FileName));
+                if (string.IsNullOrWhiteSpace(pair.Value.FileName)) continue;
+                referenced.Add(pair.Value.FileName);
+                referenced.Add(GetMergedName(pair.Value.FileName));
             }
         }
 
